@@ -1,0 +1,9 @@
+namespace PMSDefinitions
+{
+    /// <summary>
+    /// Полный сервис модуля.
+    /// </summary>
+    public interface IFullService
+    {
+    }
+}
