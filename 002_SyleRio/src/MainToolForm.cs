@@ -276,8 +276,9 @@ namespace SyleRio
         private void btn_Shtrih_ValidateMarkingCode_Click(object sender, EventArgs e)
         {
             string cisCode = textBox_Shtrih_Lab.Text;
-            IFiscalPrinter f = new FiscalPrinter.Devices.VirtualFiscalPrinter();
-            f.EasyTest("dddd");
+            string b = shtrih.ValidateMarkingCode(richTextBox_SM_Configuration.Text, cisCode);
+            richTextBox_Status.AppendText(Environment.NewLine);
+            richTextBox_Status.AppendText(b);
         }
         private void btn_FPrint_ValidateMarkingCode_Click(object sender, EventArgs e)
         {
