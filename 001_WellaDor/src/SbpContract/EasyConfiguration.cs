@@ -1,0 +1,9 @@
+namespace SbpContract
+{
+    /// <summary>
+    /// Конфигурация, передаваемая плагину СБП при старте.
+    /// </summary>
+    public class EasyConfiguration
+    {
+    }
+}
