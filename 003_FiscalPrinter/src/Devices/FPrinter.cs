@@ -45,7 +45,7 @@ namespace FiscalPrinter.Devices
                 AtolFR = (FprnM45)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("E4795281-3564-11D4-8E97-0080C87C930A")));
                 // The shared status block is opened by name if another process already created it.
                 // Its size is SizeStatusInfo bytes.
-                sharedMemory = MemoryMappedFile.CreateOrOpen("FPrinter_FPOnlineInfo", SizeStatusInfo);
+                sharedMemory = MemoryMappedFile.CreateOrOpen("FPrint_FPOnlineInfo", SizeStatusInfo);
                 writer = sharedMemory.CreateViewAccessor();
                 Log.Debug("Участок разделяемой памяти успешно [для ФР FPrint] создан!");
 

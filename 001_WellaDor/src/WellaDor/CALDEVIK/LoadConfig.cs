@@ -210,7 +210,7 @@ namespace WellaDor.CALDEVIK
         /// </summary>
         public static string GetViewLogFileName()
         {
-            string ret = "WellaDor-" + System.DateTime.Now.ToString("yyyyMMdd") + ".Log";
+            string ret = "i" + LoadConfig.GetFrType() + "-" + System.DateTime.Now.ToString("yyyyMMdd") + ".log";
             return ret;
         }
 
@@ -580,7 +580,7 @@ namespace WellaDor.CALDEVIK
                     Connection = con
                 };
 
-                cmd.Parameters.Add(new AsaParameter("Title", AsaDbType.VarChar)).Value = "VatDefault";
+                cmd.Parameters.Add(new AsaParameter("Title", AsaDbType.VarChar)).Value = "SnoDefault";
                 ret = (int)cmd.ExecuteScalar();
 
                 con.Close();
@@ -607,8 +607,8 @@ namespace WellaDor.CALDEVIK
         {
             string ret = "";
 
-            if (ConfigurationManager.AppSettings["LogLevel"] != null)
-                ret = ConfigurationManager.AppSettings["LogLevel"];
+            if (ConfigurationManager.AppSettings["LogOnCode"] != null)
+                ret = ConfigurationManager.AppSettings["LogOnCode"];
             return ret;
         }
 

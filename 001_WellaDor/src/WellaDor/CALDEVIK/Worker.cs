@@ -151,7 +151,7 @@ namespace WellaDor.CALDEVIK
                     // This dumps the full configuration at Verbose level so the settings in effect
                     // can be checked in the log.
                     string json = Newtonsoft.Json.JsonConvert.SerializeObject(frconfigfprint, Newtonsoft.Json.Formatting.Indented);
-                    Log.Verbose($"{Environment.NewLine}{json}");
+                    LoadConfig.Log.Verbose($"{Environment.NewLine}{json}");
                     var frconfigshtrih = Newtonsoft.Json.JsonConvert.DeserializeObject<ShtrihConfiguration>("{\"DeviceIndex\":0,\"EnableCheckSumm\":false,\"CutRows\":5,\"UseFullCutForAuthCheck\":false,\"AppModuleId\":1,\"PortNumber\":1005,\"DeviceNumber\":1,\"Tax18Pos\":3,\"Tax12Pos\":2,\"Tax10Pos\":2,\"Tax0Pos\":0,\"TaxAdvance\":1,\"PaymentTypeBank\":2,\"PaymentTypeManualCard\":101,\"FrPaymentTypeCreditCard\":3,\"PaymentTypeManualCard_I\":101,\"FrPaymentTypeCreditCard_I\":3,\"PaymentTypeManualCard_II\":101,\"FrPaymentTypeCreditCard_II\":3,\"PaymentTypeManualCard_III\":101,\"FrPaymentTypeCreditCard_III\":3,\"PaymentTypeCreditCard\":3,\"StatusInfoOn\":false,\"CutChar\":\"\\u0001\",\"CheckReceiptRibbon\":false,\"ScrollDocument\":0,\"UseCheckCut\":false,\"UseSno\":true,\"Freeze\":5000,\"VatDefault\":3,\"SnoDefault\":0,\"FFD\":\"1.05\"}");
                     _printer = new FiscalPrinter.Devices.FPrinter(ref LoadConfig.Log, ref frconfigfprint);
                     break;
