@@ -10,6 +10,7 @@ using System.Net.Security;
 using System.Security.Authentication;
 using System.Windows.Forms;
 using System.Drawing.Printing;
+using PMSDefinitions;
 
 namespace FiscalPrinter
 {

@@ -1,4 +1,5 @@
 using DrvFRLib;
+using FiscalPrinter.Forms;
 using Newtonsoft.Json.Linq;
 using PMSDefinitions;
 using Serilog;

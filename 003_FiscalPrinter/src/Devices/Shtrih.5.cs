@@ -14,13 +14,9 @@ namespace FiscalPrinter.Devices
    /// Prints payment receipts through the DrvFR driver. All state passes through properties of the
    /// one Driver instance, so every call depends on values set just before it.
    /// </summary>
-   public class Shtrih : IFiscalPrinter
+   public partial class Shtrih : IFiscalPrinter
    {
       #region Поля и реквизиты класса
-
-      private ILogger Log;
-      private ShtrihConfiguration ShtrihConfig;
-      private DrvFRLib.DrvFR Driver;
 
       #endregion Поля и реквизиты класса
 

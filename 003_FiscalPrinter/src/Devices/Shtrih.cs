@@ -55,10 +55,10 @@ namespace FiscalPrinter.Devices
                 #endregion
 
 
-                // Creates the driver by its COM class id instead of a typed constructor. This
-                // throws when the driver is not registered on the machine, and the catch at the
-                // end of the constructor takes that exception.
-                Driver = (DrvFR)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("E187099F-8C5C-4723-8866-D8DBB6353ADE")));
+                // Creates the driver through its coclass interface. This throws when the driver is
+                // not registered on the machine, and the catch at the end of the constructor takes
+                // that exception.
+                Driver = new DrvFR();
                 // The password has to be set before GetCountLD, as the trailing comment says.
                 // Later the e-receipt path in AdvanceFn105 overwrites it, and the new value stays
                 // in effect for every later call on this Driver.
