@@ -20,6 +20,14 @@ namespace PMSDefinitions
         public bool UseFullCutForAuthCheck { get; set; }
 
         public int DeviceModelNum { get; set; }
+
+        /// <summary>
+        /// Коды возврата операций ККМ (0 - успешно).
+        /// </summary>
+        public enum errGaltedor
+        {
+            OK = 0,
+        }
     }
 
     /// <summary>

@@ -58,7 +58,7 @@ namespace FiscalPrinter.Devices
                 if (Atol10XConfig.SetTimeZone)
                 {
                     var tz = GetRussianTimeZoneNumber();
-                    var timeZoneNum = tz.tzNum.ToString();
+                    var timeZoneNum = tz.timeZone.ToString();
                     Log.Debug("Назначаем номер часовой зоны = {TimeZone}  инфо: {@TimeZoneInfo}", timeZoneNum, tz);
                     fptr.setSingleSetting("TimeZone", timeZoneNum);
                     fptr.applySingleSettings();//применение настроек
