@@ -293,15 +293,11 @@ namespace LocalModuleCRPTSettings
         {
             try
             {
-                using (var httpClient = new System.Net.Http.HttpClient())
+                // A new client per call, with a 10 s limit. The timeout surfaces as an
+                // exception, caught below.
+                using (var httpClient = new LocalModuleCRPTSettings.Config.LocalModuleCrptClient(localModuleUrl, null, null, TimeSpan.FromSeconds(10)))
                 {
-                    // A new client per call, with a 10 s limit. The timeout surfaces as an
-                    // exception, caught below.
-                    httpClient.Timeout = TimeSpan.FromSeconds(10);
-                    
-                    // TrimEnd keeps a URL ending in '/' from producing a double slash before
-                    // "api".
-                    var response = await httpClient.GetAsync($"{localModuleUrl.TrimEnd('/')}/api/v1/status");
+                    var response = await httpClient.GetStatusAsync();
                     var content = await response.Content.ReadAsStringAsync();
                     
                     if (response.IsSuccessStatusCode)
@@ -367,31 +363,10 @@ namespace LocalModuleCRPTSettings
         {
             try
             {
-                using (var httpClient = new System.Net.Http.HttpClient())
+                // A longer limit than the status check, 30 s against 10 s.
+                using (var httpClient = new LocalModuleCRPTSettings.Config.LocalModuleCrptClient(localModuleUrl, username, password, TimeSpan.FromSeconds(30)))
                 {
-                    // A longer limit than the status check, 30 s against 10 s.
-                    httpClient.Timeout = TimeSpan.FromSeconds(30);
-                    
-                    // Basic Auth
-                    var authBytes = System.Text.Encoding.UTF8.GetBytes($"{username}:{password}");
-                    // Encodes "user:password" as UTF-8, then Base64. A null name or password
-                    // interpolates as empty, giving ":password" or "user:".
-                    var authHeader = Convert.ToBase64String(authBytes);
-                    httpClient.DefaultRequestHeaders.Authorization = 
-                        new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", authHeader);
-                    
-                    var requestBody = new 
-                    {
-                        token = token
-                    };
-                    
-                    var content = new System.Net.Http.StringContent(
-                        Newtonsoft.Json.JsonConvert.SerializeObject(requestBody),
-                        System.Text.Encoding.UTF8,
-                        "application/json"
-                    );
-                    
-                    var response = await httpClient.PostAsync($"{localModuleUrl.TrimEnd('/')}/api/v1/init", content);
+                    var response = await httpClient.InitAsync(token);
                     var responseContent = await response.Content.ReadAsStringAsync();
                     
                     if (response.IsSuccessStatusCode)
