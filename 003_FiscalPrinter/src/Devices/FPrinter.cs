@@ -39,10 +39,10 @@ namespace FiscalPrinter.Devices
             FPrintConfig = aFPrintConfig;
             try
             {
-                // The driver object is created from its CLSID through COM. Any failure here,
+                // The driver object is created through its coclass interface. Any failure here,
                 // including from the shared memory or the device, is only logged, leaving a partly
                 // built object with possibly null fields.
-                AtolFR = (FprnM45)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("E4795281-3564-11D4-8E97-0080C87C930A")));
+                AtolFR = new FprnM45();
                 // The shared status block is opened by name if another process already created it.
                 // Its size is SizeStatusInfo bytes.
                 sharedMemory = MemoryMappedFile.CreateOrOpen("FPrint_FPOnlineInfo", SizeStatusInfo);
@@ -145,6 +145,37 @@ namespace FiscalPrinter.Devices
         public override bool ContinuePrint(ref Receipt receipt)
         {
             return true;
+        }
+
+        public override bool AdminCancelCheck(ref Receipt receipt)
+        {
+            Log.Information("Выполняется операция: Отмена открытого чека");
+            if (AtolFR.CancelCheck() != 0)
+            {
+                receipt.ResultCode = AtolFR.ResultCode;
+                receipt.JobResult = "Не удалось отменить чек! " + ParserErrorFp();
+                Log.Error("Не удалось отменить чек! {ParserErrorFp}", ParserErrorFp());
+                return false;
+            }
+            receipt.JobResult = "Чек отменен.";
+            Log.Information("Чек отменен.");
+            return true;
+        }
+
+        /// <summary>
+        /// The ATOL 8.x driver has no marking-code check, so this always reports false.
+        /// </summary>
+        public override bool MarkingCodePreValidate(ref Receipt receipt)
+        {
+            Log.Error("Проверка кода маркировки в ДТО 8.х не поддерживается!");
+            receipt.JobResult = "Проверка кода маркировки в ДТО 8.х не поддерживается!";
+            return false;
+        }
+
+        public override bool MarkingCodeProcessing(List<ReceiptData> items)
+        {
+            Log.Error("Обработка кодов маркировки в ДТО 8.х не поддерживается!");
+            return false;
         }
         
         public override bool PrintReceipt(ref Receipt receipt)
@@ -1369,7 +1400,7 @@ namespace FiscalPrinter.Devices
                         {
                             // The discount is an amount over the whole line: (PriceWithoutDiscount
                             // - Price) × Quantity, e.g. (1200 - 1000) × 2 = 400.
-                            decimal discountValue = (data.PriceWithoutDiscount - data.Price) * data.Quantity;
+                            decimal discountValue = (data.PriceWithoutDiscount - data.Price) * (decimal)data.Quantity;
                             AtolFR.DiscountValue = Convert.ToDouble(discountValue);
                             AtolFR.DiscountType = 0;//Сумма
                         }
@@ -1861,7 +1892,7 @@ namespace FiscalPrinter.Devices
 
                         if (data.IsDiscount == (int)IsDiscount.Скидка_1)
                         {
-                            decimal discountValue = (data.PriceWithoutDiscount - data.Price) * data.Quantity;
+                            decimal discountValue = (data.PriceWithoutDiscount - data.Price) * (decimal)data.Quantity;
                             AtolFR.DiscountValue = Convert.ToDouble(discountValue);
                             AtolFR.DiscountType = 0;//Сумма
                         }
@@ -2159,7 +2190,7 @@ namespace FiscalPrinter.Devices
 
                         if (data.IsDiscount == (int)IsDiscount.Скидка_1)
                         {
-                            decimal discountValue = (data.PriceWithoutDiscount - data.Price) * data.Quantity;
+                            decimal discountValue = (data.PriceWithoutDiscount - data.Price) * (decimal)data.Quantity;
                             AtolFR.DiscountValue = Convert.ToDouble(discountValue);
                             AtolFR.DiscountType = 0;//Сумма
                         }
@@ -2459,7 +2490,7 @@ namespace FiscalPrinter.Devices
 
                         if (data.IsDiscount == (int)IsDiscount.Скидка_1)
                         {
-                            decimal discountValue = (data.PriceWithoutDiscount - data.Price) * data.Quantity;
+                            decimal discountValue = (data.PriceWithoutDiscount - data.Price) * (decimal)data.Quantity;
                             AtolFR.DiscountValue = Convert.ToDouble(discountValue);
                             AtolFR.DiscountType = 0;//Сумма
                         }
@@ -2689,7 +2720,7 @@ namespace FiscalPrinter.Devices
                         decimal totalSumBySno = 0;
                         foreach (var item in newCheck.Items)
                         {
-                            totalSumBySno += item.Price * item.Quantity;
+                            totalSumBySno += item.Price * (decimal)item.Quantity;
                             Log.Debug("totalSumBySno = {@TotalSumBySno}", totalSumBySno);
                         }
                         Log.Debug("Итоговая totalSumBySno = {@TotalSumBySno}", totalSumBySno);
@@ -2947,7 +2978,7 @@ namespace FiscalPrinter.Devices
 
                         if (data.IsDiscount == (int)IsDiscount.Скидка_1)
                         {
-                            decimal discountValue = (data.PriceWithoutDiscount - data.Price) * data.Quantity;
+                            decimal discountValue = (data.PriceWithoutDiscount - data.Price) * (decimal)data.Quantity;
                             AtolFR.DiscountValue = Convert.ToDouble(discountValue);
                             AtolFR.DiscountType = 0;//Сумма
                         }
@@ -3483,7 +3514,7 @@ namespace FiscalPrinter.Devices
                         decimal totalSumBySno = 0;
                         foreach (var item in newCheck.Items)
                         {
-                            totalSumBySno += item.Price * item.Quantity;
+                            totalSumBySno += item.Price * (decimal)item.Quantity;
                             Log.Debug("totalSumBySno = {@TotalSumBySno}", totalSumBySno);
                             item.TotalSumBySno = totalSumBySno;
                         }
