@@ -186,13 +186,13 @@ namespace FiscalPrinter
                     // 1228  TagValueStr = Plater_inn  ИНН плательщика
                     if (receipt.PayerName?.Length > 0 || receipt.PayerINN?.Length > 0)
                     {
-                        // Tag 1256 is a composite: FNBeginSTLVTag returns an ID, and each sub-tag
+                        // Tag 1256 is a composite: FNBeginSTLVTag leaves an ID in TagID, and each sub-tag
                         // added with FNAddTag must carry that ID in TagID. FNSendSTLVTag then
                         // sends the whole group, and TagNumber must be set back to 1256 before
                         // that call.
                         Driver.TagNumber = 1256;
                         //Возвращает начало составного тега и его номер
-                        int CTagID = Driver.FNBeginSTLVTag();
+                        Driver.FNBeginSTLVTag(); int CTagID = Driver.TagID;
 
                         // The composite is opened when either the payer name or the payer INN is
                         // present, so it can be sent holding just one of the two sub-tags.

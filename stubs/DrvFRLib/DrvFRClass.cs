@@ -80,7 +80,7 @@ namespace DrvFRLib
         {
             st.Clear();
             if (File.Exists(StatePath))
-                foreach (var line in File.ReadAllLines(StatePath, Encoding.UTF8))
+                foreach (var line in File.ReadAllLines(StatePath, Utf8))
                 {
                     var i = line.IndexOf('=');
                     if (i > 0) st[line.Substring(0, i)] = line.Substring(i + 1);
@@ -108,7 +108,7 @@ namespace DrvFRLib
         {
             var dir = Path.GetDirectoryName(Path.GetFullPath(StatePath));
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            File.WriteAllLines(StatePath, st.OrderBy(k => k.Key).Select(k => k.Key + "=" + k.Value), Encoding.UTF8);
+            File.WriteAllLines(StatePath, st.OrderBy(k => k.Key).Select(k => k.Key + "=" + k.Value), Utf8);
         }
 
         bool ShiftOpened => B("shift");
@@ -271,7 +271,7 @@ namespace DrvFRLib
         {
             var dir = Path.GetDirectoryName(Path.GetFullPath(JournalPath));
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            File.AppendAllText(JournalPath, string.Join(Environment.NewLine, text) + Environment.NewLine, Encoding.UTF8);
+            File.AppendAllText(JournalPath, string.Join(Environment.NewLine, text) + Environment.NewLine, Utf8);
         }
 
         void Refresh()
@@ -317,9 +317,11 @@ namespace DrvFRLib
             return r;
         }
 
+        static readonly Encoding Utf8 = new UTF8Encoding(false);
+
         static Encoding Cp866
         {
-            get { try { return Encoding.GetEncoding(866); } catch { return Encoding.UTF8; } }
+            get { try { return Encoding.GetEncoding(866); } catch { return Utf8; } }
         }
 
         static void Tlv(List<byte> to, int tag, byte[] value)
@@ -361,6 +363,9 @@ namespace DrvFRLib
         static readonly int[] DateTags = { 1178, 1263 };
 
         static readonly string[] CheckTypeNames = { "ПРИХОД", "РАСХОД", "ВОЗВРАТ ПРИХОДА", "ВОЗВРАТ РАСХОДА" };
+        // Признак расчета (тег 1054) по типу чека и его название.
+        static readonly int[] CalculationSignOfType = { 1, 3, 2, 4 };
+        static readonly string[] CalculationSignNames = { "", "ПРИХОД", "ВОЗВРАТ ПРИХОДА", "РАСХОД", "ВОЗВРАТ РАСХОДА" };
 
         static string SnoName(int mask)
         {
@@ -402,7 +407,8 @@ namespace DrvFRLib
             Set("t.2.25.2", Money(total));
             SaveState();
 
-            var printed = new List<string> { "", "          " + title };
+            var printed = new List<string> { "" };
+            if (title.Length > 0) printed.Add("          " + title);
             printed.AddRange(body);
             printed.Add($"РН ККТ: {S("t.18.1.3")}  ЗН ККТ: {S("serial")}");
             printed.Add($"ФД: {number}  ФП: {sign}  {now:dd.MM.yyyy HH:mm}");
@@ -411,7 +417,7 @@ namespace DrvFRLib
             Print(printed.ToArray());
 
             File.AppendAllText(ArchivePath, string.Join("\t", number, type, now.Ticks, sign, Money(total), Hex(tlv),
-                Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("\n", printed)))) + Environment.NewLine, Encoding.UTF8);
+                Convert.ToBase64String(Utf8.GetBytes(string.Join("\n", printed)))) + Environment.NewLine, Utf8);
 
             DocumentNumber = number;
             FiscalSignAsString = sign;
@@ -424,7 +430,7 @@ namespace DrvFRLib
         string[] FindDocument(int number)
         {
             if (!File.Exists(ArchivePath)) return null;
-            return File.ReadAllLines(ArchivePath, Encoding.UTF8).Select(l => l.Split('\t'))
+            return File.ReadAllLines(ArchivePath, Utf8).Select(l => l.Split('\t'))
                 .FirstOrDefault(p => p.Length >= 7 && p[0] == number.ToString(CultureInfo.InvariantCulture));
         }
 
@@ -538,7 +544,7 @@ namespace DrvFRLib
             if (rc != Ok) return rc;
             var d = FindDocument(I("doc"));
             if (d == null) return R(ErrNotFound);
-            Print("", "              КОПИЯ", Encoding.UTF8.GetString(Convert.FromBase64String(d[6])));
+            Print("", "              КОПИЯ", Utf8.GetString(Convert.FromBase64String(d[6])));
             return R(Ok);
         }
         #endregion
@@ -617,7 +623,7 @@ namespace DrvFRLib
         {
             first = DateTime.MinValue;
             if (!File.Exists(ArchivePath)) return 0;
-            var docs = File.ReadAllLines(ArchivePath, Encoding.UTF8).Where(l => l.Length > 0).ToList();
+            var docs = File.ReadAllLines(ArchivePath, Utf8).Where(l => l.Length > 0).ToList();
             if (docs.Count > 0) first = new DateTime(long.Parse(docs[0].Split('\t')[2], CultureInfo.InvariantCulture));
             return docs.Count;
         }
@@ -774,6 +780,7 @@ namespace DrvFRLib
             if (paid - total > change) return R(ErrParams);       // безналичные больше итога
 
             int type = I("receiptType");
+            if (type == 2 && pays[0] - change > M("cash")) return R(ErrNoCash);   // возврат наличными из кассы
             var body = new List<string> { $"КАССОВЫЙ ЧЕК     {CheckTypeNames[type]}", $"СМЕНА: {I("shiftNo")}  ЧЕК: {I("shiftReceipts") + 1}" };
             var vat = new Dictionary<int, decimal>();
             foreach (var l in lines)
@@ -800,7 +807,7 @@ namespace DrvFRLib
             body.AddRange(TagLines());
 
             var tlv = new List<byte>(docTlv);
-            Tlv(tlv, 1054, new[] { (byte)(type + 1) });
+            Tlv(tlv, 1054, new[] { (byte)CalculationSignOfType[type] });
             Tlv(tlv, 1020, Vln(total));
             if (withSno && TaxType != 0) Tlv(tlv, 1055, new[] { (byte)TaxType });
 
@@ -848,12 +855,17 @@ namespace DrvFRLib
             int rc = CanPrint(true);
             if (rc != Ok) return rc;
             if (!B("correction")) return R(ErrNoReceipt);
-            var pays = Payments(5);
-            decimal total = pays.Sum();
-            var taxes = new[] { TaxValue1, TaxValue2, TaxValue3, TaxValue4, TaxValue5, TaxValue6 };
+            // Чек коррекции: Summ1 — итог, Summ2..Summ6 — оплата (наличными, безналичными,
+            // предоплатой, постоплатой, встречным предоставлением), Summ7..Summ12 — суммы налогов
+            // по ставкам таблицы 6 (строки 1..6).
+            var all = Payments(12);
+            decimal total = all[0];
+            var pays = all.Skip(1).Take(5).ToArray();
+            var taxes = all.Skip(6).Take(6).ToArray();
+            if (pays.Sum() != total) return R(ErrPaySum);
             var body = new List<string>
             {
-                $"ПРИЗНАК РАСЧЕТА: {(CalculationSign >= 1 && CalculationSign <= 4 ? CheckTypeNames[CalculationSign - 1] : CalculationSign.ToString())}",
+                $"ПРИЗНАК РАСЧЕТА: {(CalculationSign >= 1 && CalculationSign <= 4 ? CalculationSignNames[CalculationSign] : CalculationSign.ToString())}",
                 $"ТИП КОРРЕКЦИИ: {(CorrectionType == 0 ? "САМОСТОЯТЕЛЬНО" : "ПО ПРЕДПИСАНИЮ")}",
                 $"ИТОГ: ={Money(total)}",
             };
@@ -883,7 +895,7 @@ namespace DrvFRLib
             int rc = CanPrint(false);
             if (rc != Ok) return rc;
             if (!LoadDocument(DocumentNumber)) return R(ErrNotFound);
-            Print("", "          ДОКУМЕНТ ИЗ АРХИВА ФН", Encoding.UTF8.GetString(Convert.FromBase64String(FindDocument(DocumentNumber)[6])));
+            Print("", "          ДОКУМЕНТ ИЗ АРХИВА ФН", Utf8.GetString(Convert.FromBase64String(FindDocument(DocumentNumber)[6])));
             return R(Ok);
         }
 

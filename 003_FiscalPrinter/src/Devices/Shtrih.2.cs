@@ -401,7 +401,7 @@ namespace FiscalPrinter.Devices
                 if (receipt.PayerName?.Length > 0 || receipt.PayerINN?.Length > 0)
                 {
                     Driver.TagNumber = 1256;
-                    int tagId = Driver.FNBeginSTLVTag();
+                    Driver.FNBeginSTLVTag(); int tagId = Driver.TagID;
 
                     if (receipt.PayerName?.Length > 0)
                     {

@@ -191,11 +191,11 @@ namespace FiscalPrinter.Devices
             //       тега 1228 (ИНН плательщика)
             if ((receipt.PayerName?.Length ?? 0) > 0 || (receipt.PayerINN?.Length ?? 0) > 0)
             {
-               // Tag 1256 is a composite tag. FNBeginSTLVTag returns an id, and each nested
+               // Tag 1256 is a composite tag. FNBeginSTLVTag leaves an id in TagID, and each nested
                // 1227/1228 tag must carry that id in TagID before FNAddTag. The container is sent
                // only after all its children are added.
                Driver.TagNumber = 1256;
-               int tagId = Driver.FNBeginSTLVTag();
+               Driver.FNBeginSTLVTag(); int tagId = Driver.TagID;
 
                if ((receipt.PayerName?.Length ?? 0) > 0)
                {

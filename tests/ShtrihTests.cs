@@ -1,0 +1,373 @@
+using System;
+using System.IO;
+using System.Linq;
+using FiscalPrinter;
+using FiscalPrinter.Devices;
+using Newtonsoft.Json;
+using PMSDefinitions;
+using Serilog;
+using SyleRio.Controller;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Shtrih on the DrvFRLib stand-in: each test gets its own journal (SHTRIH_JOURNAL) and so a fresh device.
+    /// </summary>
+    public class ShtrihTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "shtrih-" + Guid.NewGuid().ToString("N"));
+        string JournalFile => Path.Combine(dir, "journal.txt");
+        string Journal => File.Exists(JournalFile) ? File.ReadAllText(JournalFile) : "";
+
+        // Marking code with a valid GTIN (check digit) and serial, GS before the crypto tail.
+        const string MarkingCode = "0104607000000007215Abc1234567890\u001d93ABCD";
+
+        public ShtrihTests()
+        {
+            Directory.CreateDirectory(dir);
+            Environment.SetEnvironmentVariable("SHTRIH_JOURNAL", JournalFile);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("SHTRIH_JOURNAL", null);
+            try { Directory.Delete(dir, true); } catch { }
+        }
+
+        static ShtrihConfiguration Cfg(string ffd = "1.05", string source = "GaltedorSybase")
+        {
+            var cfg = JsonConvert.DeserializeObject<ShtrihConfiguration>(Templates.ShtrihCfg);
+            cfg.Freeze = 0;
+            cfg.FFD = ffd;
+            cfg.CmdSource = source;
+            return cfg;
+        }
+
+        static Shtrih Printer(ShtrihConfiguration cfg)
+        {
+            ILogger log = new LoggerConfiguration().CreateLogger();
+            return new Shtrih(ref log, ref cfg);
+        }
+
+        static Receipt FromTemplate(string template) => JsonConvert.DeserializeObject<Receipt>(template);
+
+        // A command with no items (the report template with another operation code).
+        static Receipt Command(int operationCode, decimal sum = 0)
+        {
+            var r = FromTemplate(Templates.XReports);
+            r.OperationCode = operationCode;
+            r.TotalSum = sum;
+            return r;
+        }
+
+        // EasyCheck as the database sends it (Source "Edelweiss"), with the item's operation code.
+        static Receipt Check(int itemOperation, string name = "Проживание")
+        {
+            var r = FromTemplate(Templates.EasyCheck);
+            r.Items[0].OperationCode = itemOperation;
+            r.Items[0].Item = name;
+            return r;
+        }
+
+        // EasyCheck as the web API sends it (Source "Jalrevex"): tag 1214 in the item, payment object by name.
+        static Receipt WebCheck(int itemOperation)
+        {
+            var r = Check(itemOperation);
+            r.Source = "Jalrevex";
+            r.PaymentMethod = "fullPayment";
+            r.TypeClosePayment = 2;
+            r.ConsumerAddress = "guest@mail.example";
+            r.Items[0].PaymentMethod = 4;
+            r.Items[0].PaymentObject = "service";
+            r.Items[0].PaymentObjectId = 0;
+            return r;
+        }
+
+        static void Run(IFiscalPrinter printer, Receipt r) => Assert.True(printer.PrintReceipt(ref r), r.JobResult);
+
+        [Fact]
+        public void PrintReceiptRunsTheSyleRioTemplates()
+        {
+            var printer = Printer(Cfg());
+
+            var sale = FromTemplate(Templates.EasyCheck);
+            Assert.True(printer.PrintReceipt(ref sale), sale.JobResult);
+            Assert.True(sale.FiscalDocNumber > 0);
+            Assert.Contains("ИТОГ: =75.00", Journal);
+            Assert.Contains("ФД: " + sale.FiscalDocNumber + " ", Journal);
+
+            var x = FromTemplate(Templates.XReports);
+            Assert.True(printer.PrintReceipt(ref x), x.JobResult);
+            Assert.Contains("X-ОТЧЕТ", Journal);
+
+            var z = FromTemplate(Templates.ZReports);
+            Assert.True(printer.PrintReceipt(ref z), z.JobResult);
+            Assert.Contains("ОТЧЕТ О ЗАКРЫТИИ СМЕНЫ", Journal);
+        }
+
+        // ---- one test per operation kind ----
+
+        [Fact]
+        public void ShiftOpenAndClose()
+        {
+            var printer = Printer(Cfg());
+            Run(printer, Command(0));
+            Assert.Contains("ОТЧЕТ ОБ ОТКРЫТИИ СМЕНЫ", Journal);
+            Assert.Contains("КАССИР: Сист.Администратор", Journal);
+            Run(printer, Command(1));
+            Assert.Contains("\n          ОТЧЕТ О ЗАКРЫТИИ СМЕНЫ", Journal);
+        }
+
+        [Fact]
+        public void StateQueryOpensAClosedShift()
+        {
+            var printer = Printer(Cfg());
+            var q = Command(11);
+            Assert.True(printer.PrintReceipt(ref q), q.JobResult);
+            Assert.Contains("ОТЧЕТ ОБ ОТКРЫТИИ СМЕНЫ", Journal);
+        }
+
+        [Fact]
+        public void CashInAndOut()
+        {
+            var printer = Printer(Cfg());
+            Run(printer, Command(0));
+            Run(printer, Command(7, 500m));
+            Run(printer, Command(8, 200m));
+            Assert.Contains("ВНЕСЕНИЕ\r\nСУММА: =500.00".Replace("\r\n", Environment.NewLine), Journal);
+            Assert.Contains("ВЫПЛАТА\r\nСУММА: =200.00\r\nНАЛИЧНОСТЬ В КАССЕ: =300.00".Replace("\r\n", Environment.NewLine), Journal);
+        }
+
+        [Theory]
+        [InlineData(6, "[денежный ящик 0 открыт]")]
+        [InlineData(5, "[Свойства драйвера:")]
+        [InlineData(12, "ОТЧЕТ О ТЕКУЩЕМ СОСТОЯНИИ РАСЧЕТОВ")]
+        [InlineData(17, null)]
+        public void ServiceCommands(int code, string printed)
+        {
+            var printer = Printer(Cfg());
+            Run(printer, Command(0));
+            Run(printer, Command(code));
+            if (printed != null) Assert.Contains(printed, Journal);
+        }
+
+        [Fact]
+        public void OfdStatusTellsUnsentDocuments()
+        {
+            var printer = Printer(Cfg());
+            Run(printer, Command(0));
+            var q = Command(13);
+            Assert.True(printer.PrintReceipt(ref q), q.JobResult);
+            Assert.Contains("Кол-во ФД на которые нет квитанции: 1", q.JobResult);
+        }
+
+        [Fact]
+        public void AuthSlipAndNonFiscalDocument()
+        {
+            var printer = Printer(Cfg());
+            var slip = Command(10);
+            slip.ConsumerAddress = "ОПЛАТА КАРТОЙ\nСУММА 75.00\nОДОБРЕНО\u0001ОТМЕНА\nСУММА 10.00\nОДОБРЕНО";
+            Run(printer, slip);
+            Assert.Contains("ОПЛАТА КАРТОЙ\nСУММА 75.00\nОДОБРЕНО".Replace("\n", Environment.NewLine), Journal);
+            Assert.Contains("ОТМЕНА", Journal);
+
+            var doc = Command(21);
+            doc.FrNativeCommand = "{\"items\":[{\"text\":\"Счёт № 15\"},{\"text\":\"Итого 100\"}]}";
+            Run(printer, doc);
+            Assert.Contains("Счёт № 15", Journal);
+        }
+
+        [Fact]
+        public void AdminCancelCancelsAnOpenReceipt()
+        {
+            var printer = Printer(Cfg());
+            Run(printer, Command(0));
+            DrvFRLib.DrvFR device = new DrvFRLib.DrvFR();   // a receipt left open on the device
+            device.CheckType = 0;
+            Assert.Equal(0, device.OpenCheck());
+            Run(printer, Command(18));
+            Assert.Contains("ЧЕК АННУЛИРОВАН", Journal);
+        }
+
+        [Theory]
+        [InlineData("1.05")]
+        [InlineData("1.2")]
+        public void FiscalDocumentsByItemOperation(string ffd)
+        {
+            var printer = Printer(Cfg(ffd));
+            foreach (var op in new[] { 0, 1, 2, 4, 5, 3 })
+            {
+                var r = Check(op);
+                Assert.True(printer.PrintReceipt(ref r), $"{op}: {r.JobResult}");
+                Assert.Contains($"ФД: {r.FiscalDocNumber}  ФП: {r.DocumentFiscalSign} ", Journal);
+            }
+            Assert.Contains("КАССОВЫЙ ЧЕК     ВОЗВРАТ ПРИХОДА", Journal);
+            Assert.Contains("ППР: 10  СПР: 3", Journal);    // advance: payment object 10, full prepayment
+        }
+
+        [Theory]
+        [InlineData("1.05")]
+        [InlineData("1.2")]
+        public void WebReceiptsThroughAdapterMethods(string ffd)
+        {
+            var printer = Printer(Cfg(ffd, "JalrevexWebClient"));
+            var sale = WebCheck(0);
+            Assert.True(printer.PaymentSNO(ref sale), sale.JobResult);
+            Assert.Contains("ТЕЛ./ЭЛ.ПОЧТА ПОКУПАТЕЛЯ: guest@mail.example", Journal);
+            Assert.Contains($"ФД: {sale.FiscalDocNumber} ", Journal);
+
+            var advance = WebCheck(1);
+            advance.PaymentMethod = "advance";
+            Assert.True(printer.Advance(ref advance), advance.JobResult);
+
+            var refund = WebCheck(3);
+            Assert.True(printer.RefundSNO(ref refund), refund.JobResult);
+            Assert.Contains("ВОЗВРАТ ПРИХОДА", Journal);
+            Assert.Contains("ППР: 4  СПР: 4", Journal);     // "service" by name, 1214 from the item
+        }
+
+        [Fact]
+        public void MarkedItemIsSoldWithItsCode()
+        {
+            var printer = Printer(Cfg("1.2"));
+            Run(printer, Command(0));
+            var check = Check(0, "Вода");
+            check.Items[0].MarkingCodeType = (int)MarkingCodeType.Water;
+            check.Items[0].MarkingCode = MarkingCode;
+            Assert.True(printer.MarkingCodePreValidate(ref check), check.JobResult);
+            Assert.Equal(3, check.ResultCode);               // local check passed, no marking operator here
+
+            check = Check(0, "Вода");
+            check.Items[0].MarkingCodeType = (int)MarkingCodeType.Water;
+            check.Items[0].MarkingCode = MarkingCode;
+            Run(printer, check);
+            Assert.Contains("КМ: 0104607000000007215Abc1234567890<GS>93ABCD [М]", Journal);
+        }
+
+        [Fact]
+        public void DeviceInfoAndReadiness()
+        {
+            var printer = Printer(Cfg());
+            var q = Command(2);
+            var info = new KKMInfo();
+            Assert.True(printer.GetDeviceInfo(ref q, ref info), q.JobResult);
+            Assert.Equal("0000000000012345", info.serialnum);
+            Assert.True(info.isready);
+            Assert.True(printer.IsReady(ref q));
+            Assert.Equal("0000000000012345", q.SerialNumber);
+        }
+
+        [Fact]
+        public void FnDocumentAndLastReceiptCopy()
+        {
+            var printer = Printer(Cfg());
+            var sale = Check(0);
+            Run(printer, sale);
+
+            var q = Command(22);
+            q.FiscalDocNumber = sale.FiscalDocNumber;
+            Assert.True(printer.PrintFnDocument(ref q), q.JobResult);
+            Assert.Equal(sale.DocumentFiscalSign, q.DocumentFiscalSign);
+            Assert.Contains("ДОКУМЕНТ ИЗ АРХИВА ФН", Journal);
+
+            q = Command(22);
+            Assert.True(printer.PrintLastReceiptCopy(ref q), q.JobResult);
+            Assert.Contains("КОПИЯ", Journal);
+        }
+
+        // ---- rules the receipts rest on ----
+
+        [Fact]
+        public void PaymentAndRefundSplitPerTaxSystem()
+        {
+            var printer = Printer(Cfg());
+            var sale = Check(0);
+            var second = JsonConvert.DeserializeObject<ReceiptData>(JsonConvert.SerializeObject(sale.Items[0]));
+            second.Item = "Ресторан";
+            second.Price = 25m;
+            second.TotalSum = 25m;
+            second.TotalSumBySno = 0;
+            second.TaxSystemNum = 0;
+            sale.Items = new[] { sale.Items[0], second };
+            sale.TotalSum = 100m;
+            Run(printer, sale);
+            Assert.Contains("ИТОГ: =75.00\r\nНАЛИЧНЫМИ: =75.00".Replace("\r\n", Environment.NewLine), Journal);
+            Assert.Contains("ИТОГ: =25.00\r\nНАЛИЧНЫМИ: =25.00".Replace("\r\n", Environment.NewLine), Journal);
+            Assert.Contains("СНО: УСН ДОХОД", Journal);
+            Assert.Contains("СНО: ОСН", Journal);
+
+            var refund = Check(3);
+            refund.Items = new[] { refund.Items[0], second };
+            refund.Items[1].OperationCode = 3;
+            refund.TotalSum = 100m;
+            Assert.True(printer.PrintReceipt(ref refund), refund.JobResult);
+            Assert.Equal(2, Journal.Split(new[] { "ВОЗВРАТ ПРИХОДА" }, StringSplitOptions.None).Length - 1);
+            Assert.Contains($"ФД: {refund.FiscalDocNumber} ", Journal);   // the last part's document comes back
+        }
+
+        [Fact]
+        public void PaymentTypeFollowsAccountType()
+        {
+            var printer = Printer(Cfg());
+            Assert.Equal(1, printer.GetPaymentType(5));
+            Assert.Equal(2, printer.GetPaymentType(6));      // PaymentTypeBank
+            Assert.Equal(1, printer.GetPaymentType(3));      // PaymentTypeCreditCard
+            Assert.Equal(1, printer.GetPaymentType(101));    // manual card -> FrPaymentTypeCreditCard
+            Assert.Equal(99, printer.GetPaymentType(7));
+
+            var card = Check(0);
+            card.Items[0].AccountType = 6;
+            Run(printer, card);
+            Assert.Contains("БЕЗНАЛИЧНЫМИ: =75.00", Journal);
+        }
+
+        [Theory]
+        [InlineData(20, "НДС 20%", "12.50")]
+        [InlineData(10, "НДС 10%", "6.82")]
+        public void VatRateMapsToTaxPosition(int rate, string taxName, string vat)
+        {
+            var printer = Printer(Cfg());
+            var sale = Check(0);
+            sale.Items[0].NDSPrint = rate;
+            Run(printer, sale);
+            Assert.Contains($"75.00  {taxName}", Journal);
+            Assert.Contains($"СУММА {taxName}: ={vat}", Journal);
+        }
+
+        [Fact]
+        public void CorrectionFromTheWeb()
+        {
+            var printer = Printer(Cfg("1.05", "JalrevexWebClient"));
+            Run(printer, Command(0));
+            var c = FromTemplate(Templates.Correction);
+            c.dtCorrectionBaseDate = new DateTime(2018, 9, 27);
+            Assert.True(printer.CorrectionCheck(ref c), c.JobResult);
+            Assert.Contains("КАССОВЫЙ ЧЕК КОРРЕКЦИИ", Journal);
+            Assert.Contains("ПРИЗНАК РАСЧЕТА: ПРИХОД", Journal);
+            Assert.Contains("ТИП КОРРЕКЦИИ: САМОСТОЯТЕЛЬНО", Journal);
+            Assert.Contains("ИТОГ: =500.00\r\nНАЛИЧНЫМИ: =500.00\r\nСУММА НДС 20%: =90.00".Replace("\r\n", Environment.NewLine), Journal);
+            Assert.Contains("НОМЕР ДОК. ОСНОВАНИЯ: 455", Journal);
+            Assert.Contains("ДАТА ДОК. ОСНОВАНИЯ: 27.09.2018", Journal);
+            Assert.Contains("ОПИСАНИЕ КОРРЕКЦИИ: shuba", Journal);
+        }
+
+        [Fact]
+        public void CorrectionFromTheDatabase()
+        {
+            var printer = Printer(Cfg());
+            Run(printer, Command(0));
+            var c = Check(0, "Ошибка кассира");
+            c.OperationCode = 16;
+            c.Items[0].ListCheckNum = "t:buyCorrection ct:instruction cbn:77 cbd:2018-09-27";
+            c.Items[0].AccountType = 3;
+            c.Items[0].NDSPrintPos = 10;
+            c.Items[0].NDSPrint = 6.82m;
+            Run(printer, c);
+            Assert.Contains("ПРИЗНАК РАСЧЕТА: РАСХОД", Journal);
+            Assert.Contains("ТИП КОРРЕКЦИИ: ПО ПРЕДПИСАНИЮ", Journal);
+            Assert.Contains("БЕЗНАЛИЧНЫМИ: =75.00\r\nСУММА НДС 10%: =6.82".Replace("\r\n", Environment.NewLine), Journal);
+            Assert.Contains("НОМЕР ДОК. ОСНОВАНИЯ: 77", Journal);
+        }
+    }
+}
