@@ -246,6 +246,25 @@ namespace Tests
         }
 
         [Fact]
+        public void WebKassaRefundPrintsTheBasisOfTheSale()
+        {
+            var cfg = Cfg("1.2");
+            cfg.UseWebKassa = true;
+            var printer = Printer(cfg);
+            var sale = Check(0);
+            Run(printer, sale);
+            var basis = Assert.IsType<string>(sale.Payload);     // read back from table 2
+            Assert.StartsWith($"NUM:[{sale.DocumentFiscalSign}];RNM:[0000000001012345];DATETIME:[", basis);
+            Assert.EndsWith(";TOTAL:[75.00];ISOFF:[нет]", basis);
+
+            var refund = Check(3);
+            refund.Payload = basis;
+            Run(printer, refund);
+            Assert.Contains("ВОЗВРАТ ПРИХОДА", Journal);
+            Assert.Contains("TOTAL:[75.00]\nISOFF:[нет]\nИТОГ: =75.00".Replace("\n", Environment.NewLine), Journal);
+        }
+
+        [Fact]
         public void DeviceInfoAndReadiness()
         {
             var printer = Printer(Cfg());

@@ -122,6 +122,7 @@ namespace DrvFRLib
         // Открытый чек: позиции, реквизиты, коды маркировки.
         class Line { public string Name; public decimal Price; public double Qty; public decimal Sum; public int Tax; public int Sign1214; public int Sign1212; public List<string> Extra = new List<string>(); }
         readonly List<Line> lines = new List<Line>();
+        readonly List<object> flow = new List<object>();   // позиции и строки текста чека по порядку
         readonly List<KeyValuePair<int, string>> docTags = new List<KeyValuePair<int, string>>();
         readonly List<byte> docTlv = new List<byte>();
         readonly Dictionary<int, List<KeyValuePair<int, string>>> stlv = new Dictionary<int, List<KeyValuePair<int, string>>>();
@@ -511,7 +512,8 @@ namespace DrvFRLib
         {
             Refresh();
             if (!Paper) return R(ErrNoPaper);
-            Print(StringForPrinting ?? "");
+            if (ReceiptIsOpen) flow.Add(StringForPrinting ?? "");   // строка печатается в открытом чеке
+            else Print(StringForPrinting ?? "");
             return R(Ok);
         }
         public int FeedDocument()
@@ -653,7 +655,7 @@ namespace DrvFRLib
         #region чек
         void BeginReceipt(int type)
         {
-            lines.Clear(); docTags.Clear(); docTlv.Clear(); acceptedCodes.Clear();
+            lines.Clear(); flow.Clear(); docTags.Clear(); docTlv.Clear(); acceptedCodes.Clear();
             Set("receipt", true); Set("receiptType", type);
             SaveState();
         }
@@ -677,7 +679,7 @@ namespace DrvFRLib
                 BeginReceipt(type);
             }
             if (Price < 0 || Quantity <= 0) return R(ErrParams);
-            lines.Add(new Line
+            flow.Add(new Line
             {
                 Name = StringForPrinting ?? "",
                 Price = Price,
@@ -687,6 +689,7 @@ namespace DrvFRLib
                 Sign1214 = PaymentTypeSign,
                 Sign1212 = PaymentItemSign,
             });
+            lines.Add((Line)flow[flow.Count - 1]);
             return R(Ok);
         }
 
@@ -783,8 +786,10 @@ namespace DrvFRLib
             if (type == 2 && pays[0] - change > M("cash")) return R(ErrNoCash);   // возврат наличными из кассы
             var body = new List<string> { $"КАССОВЫЙ ЧЕК     {CheckTypeNames[type]}", $"СМЕНА: {I("shiftNo")}  ЧЕК: {I("shiftReceipts") + 1}" };
             var vat = new Dictionary<int, decimal>();
-            foreach (var l in lines)
+            foreach (var f in flow)
             {
+                if (f is string text) { body.Add(text); continue; }
+                var l = (Line)f;
                 body.Add(l.Name);
                 var taxName = S($"t.6.{l.Tax}.2");
                 body.Add($"   {l.Qty.ToString("0.###", CultureInfo.InvariantCulture)} x {Money(l.Price)} = {Money(l.Sum)}  {taxName}");
@@ -818,7 +823,7 @@ namespace DrvFRLib
             Set("receipt", false);
             SaveState();
             FiscalDocument(3, "", body, tlv, total);
-            lines.Clear(); docTags.Clear(); docTlv.Clear(); acceptedCodes.Clear();
+            lines.Clear(); flow.Clear(); docTags.Clear(); docTlv.Clear(); acceptedCodes.Clear();
             return R(Ok);
         }
 
@@ -831,7 +836,7 @@ namespace DrvFRLib
             if (!ReceiptIsOpen) return R(ErrNoReceipt);
             Set("receipt", false);
             SaveState();
-            lines.Clear(); docTags.Clear(); docTlv.Clear(); acceptedCodes.Clear();
+            lines.Clear(); flow.Clear(); docTags.Clear(); docTlv.Clear(); acceptedCodes.Clear();
             Print("", "          ЧЕК АННУЛИРОВАН", "--------------------------------");
             return R(Ok);
         }

@@ -65,8 +65,8 @@ namespace FiscalPrinter.Forms
 
             dtpDateTime.Format = DateTimePickerFormat.Custom;
             dtpDateTime.CustomFormat = "dd.MM.yyyy HH:mm:ss";
-            dtpDateTime.Value = DateTime.TryParse(basisInfo.DateTime, CultureInfo.CurrentCulture, DateTimeStyles.None, out var dt)
-                || DateTime.TryParse(basisInfo.DateTime, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt) ? dt : DateTime.Now;
+            dtpDateTime.Value = DateTime.TryParse(basisInfo.DateTime, CultureInfo.GetCultureInfo("ru-RU"), DateTimeStyles.None, out var dt)
+                || DateTime.TryParse(basisInfo.DateTime, CultureInfo.CurrentCulture, DateTimeStyles.None, out dt) ? dt : DateTime.Now;
 
             nudAmount.DecimalPlaces = 2;
             nudAmount.Maximum = 100000000m;
