@@ -14,7 +14,7 @@ namespace LocalModuleCrptStub
             if (args.Length > 0)
                 settings.Port = int.Parse(args[0]);
 
-            var server = new StubServer(settings);
+            var server = new StubServer(settings) { Log = Console.Out };
             server.Start();
             Console.WriteLine($"Local module ЧЗ stand-in on {server.Url} (codes: {settings.CodesFile})");
             Thread.Sleep(Timeout.Infinite);

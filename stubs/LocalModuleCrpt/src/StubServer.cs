@@ -61,6 +61,9 @@ namespace LocalModuleCrptStub
 
         public string Url => $"http://127.0.0.1:{_settings.Port}";
 
+        // Where each request is written, one line each; null writes nothing.
+        public TextWriter Log { get; set; }
+
         public void Start()
         {
             _listener.Start();
@@ -119,7 +122,7 @@ namespace LocalModuleCrptStub
                 (status, body) = (500, new { code = 500, description = ex.Message });
             }
 
-            Console.WriteLine($"{DateTime.Now:HH:mm:ss} {req.HttpMethod} {req.Url.AbsolutePath} -> {status}");
+            Log?.WriteLine($"{DateTime.Now:HH:mm:ss} {req.HttpMethod} {req.Url.AbsolutePath} -> {status}");
             var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body));
             ctx.Response.StatusCode = status;
             ctx.Response.ContentType = "application/json; charset=utf-8";
