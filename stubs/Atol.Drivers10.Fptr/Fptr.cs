@@ -92,8 +92,8 @@ namespace Atol.Drivers10.Fptr
         static readonly Dictionary<string, string> DocumentTitles = new Dictionary<string, string>
         {
             { "sell", "ПРИХОД" }, { "sellReturn", "ВОЗВРАТ ПРИХОДА" }, { "buy", "РАСХОД" }, { "buyReturn", "ВОЗВРАТ РАСХОДА" },
-            { "sellCorrection", "КОРРЕКЦИЯ ПРИХОДА" }, { "sellReturnCorrection", "КОРРЕКЦИЯ ВОЗВРАТА ПРИХОДА" },
-            { "buyCorrection", "КОРРЕКЦИЯ РАСХОДА" }, { "buyReturnCorrection", "КОРРЕКЦИЯ ВОЗВРАТА РАСХОДА" },
+            { "sellCorrection", "ПРИХОДА" }, { "sellReturnCorrection", "ВОЗВРАТА ПРИХОДА" },
+            { "buyCorrection", "РАСХОДА" }, { "buyReturnCorrection", "ВОЗВРАТА РАСХОДА" },
         };
         static readonly string[] PaymentTypeNames = { "cash", "electronically", "prepaid", "credit", "other", "5", "6", "7", "8", "9" };
         static readonly Dictionary<string, string> PaymentTitles = new Dictionary<string, string>
@@ -382,7 +382,7 @@ namespace Atol.Drivers10.Fptr
                     string sumLine = null;
                     if (b[0].StartsWith("КАССОВЫЙ ЧЕК ") || b[0].StartsWith("ЧЕК КОРРЕКЦИИ "))
                     {
-                        title = b[0].Substring(b[0].IndexOf(' ', b[0].IndexOf(' ') + 1) + 1);
+                        title = b[0].StartsWith("КАССОВЫЙ ЧЕК ") ? b[0].Substring(13) : "КОРРЕКЦИЯ " + b[0].Substring(14);
                         sumLine = b.FirstOrDefault(l => l.StartsWith("ИТОГ: "));
                     }
                     else if (b[0] == "ВНЕСЕНИЕ" || b[0] == "ВЫПЛАТА")
@@ -409,7 +409,8 @@ namespace Atol.Drivers10.Fptr
             if (block == null)
                 return Fail(13, "Документ не найден в ФН");
             var lines = new List<string> { Device.Separator, "КОПИЯ" };
-            lines.AddRange(block);
+            lines.AddRange(block.TakeWhile(l => !l.StartsWith("ФД: ")));
+            lines.Add(block.First(l => l.StartsWith("ФД: ")));
             device.Print(lines);
             looseText = false;
             return Ok();

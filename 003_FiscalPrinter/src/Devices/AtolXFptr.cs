@@ -3768,7 +3768,7 @@ namespace FiscalPrinter.Devices
             }
 
             // "finalsettlement" always pays with type 2, whatever TypeClosePayment holds.
-            if (receipt.PaymentMethod.Equals("finalsettlement"))
+            if ("finalsettlement".Equals(receipt.PaymentMethod))
             {
                 ekType = 2;
             }
@@ -4203,7 +4203,7 @@ namespace FiscalPrinter.Devices
                 ekType--;
             }
 
-            if (receipt.PaymentMethod.Equals("finalsettlement"))
+            if ("finalsettlement".Equals(receipt.PaymentMethod))
             {
                 ekType = 2;
             }
@@ -4814,7 +4814,7 @@ namespace FiscalPrinter.Devices
                 // The "|$" alternative lets Match always succeed. A missing key yields an empty
                 // Value instead of a failed match. For example, "...;t:sellCorrection" gives
                 // "sellCorrection".
-                Regex regexT = new Regex(@"(?<=t:)\w+|$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                Regex regexT = new Regex(@"(?<=\bt:)\w+|$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 var strRegOp = regexT.Match(strReg).Value;
                 var typeCorrectionCheck = strRegOp;
                 if (typeCorrectionCheck.Length == 0)
@@ -4834,7 +4834,7 @@ namespace FiscalPrinter.Devices
                     return null;
                 }
 
-                Regex regexCbn = new Regex(@"(?<=cbn:)[0-9-]+|$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                Regex regexCbn = new Regex(@"(?<=cbn:)[^;]+|$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 var strRegOp_cbn = regexCbn.Match(strReg).Value;
                 var correctionBaseNumber = "";
                 if (typeOfCorrection.Length == 0)
@@ -4848,7 +4848,7 @@ namespace FiscalPrinter.Devices
                     correctionBaseNumber = strRegOp_cbn;
                 }
 
-                Regex regexCbd = new Regex(@"(?<=cbd:)[0-9-]+|$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                Regex regexCbd = new Regex(@"(?<=cbd:)[0-9.]+|$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 var strRegOp_cbd = regexCbd.Match(strReg).Value;
                 var correctionBaseDate = "";
                 if (DateTime.TryParse(strRegOp_cbd, out DateTime dtCorrectionBaseDate))

@@ -16,6 +16,7 @@ namespace FiscalPrinter.Devices
         public bool IgnoreNonFiscalPrintErrors { get; set; }
         public Operator Operator { get; set; }
         public ClientInfo ClientInfo { get; set; }
+        [JsonProperty("electronically")]
         public bool Ectronically { get; set; }
         public bool Internet { get; set; }
         public string PaymentsPlace { get; set; }
