@@ -20,8 +20,8 @@ namespace Tests
         string JournalFile => Path.Combine(dir, "journal.txt");
         string Journal => File.Exists(JournalFile) ? File.ReadAllText(JournalFile) : "";
 
-        // Marking code with a valid GTIN (check digit) and serial, GS before the crypto tail.
-        const string MarkingCode = "0104607000000007215Abc1234567890\u001d93ABCD";
+        // Marking code as the PMS sends it: GTIN (valid check digit), 13-character serial, crypto tail; no GS.
+        const string MarkingCode = "0104607000000007215Abc12345678993ABCD";
 
         public ShtrihTests()
         {
@@ -242,7 +242,14 @@ namespace Tests
             check.Items[0].MarkingCodeType = (int)MarkingCodeType.Water;
             check.Items[0].MarkingCode = MarkingCode;
             Run(printer, check);
-            Assert.Contains("КМ: 0104607000000007215Abc1234567890<GS>93ABCD [М]", Journal);
+            Assert.Contains("КМ: 0104607000000007215Abc123456789<GS>93ABCD [М]", Journal);
+
+            var refund = Check(3, "Вода");
+            refund.Items[0].MarkingCodeType = (int)MarkingCodeType.Water;
+            refund.Items[0].MarkingCode = MarkingCode;
+            Run(printer, refund);
+            Assert.Equal(3, refund.Items[0].MarkingCodeCheckingStatus);
+            Assert.Equal(2, Journal.Split(new[] { "<GS>93ABCD [М]" }, StringSplitOptions.None).Length - 1);
         }
 
         [Fact]
@@ -323,6 +330,17 @@ namespace Tests
             Assert.True(printer.PrintReceipt(ref refund), refund.JobResult);
             Assert.Equal(2, Journal.Split(new[] { "ВОЗВРАТ ПРИХОДА" }, StringSplitOptions.None).Length - 1);
             Assert.Contains($"ФД: {refund.FiscalDocNumber} ", Journal);   // the last part's document comes back
+        }
+
+        [Fact]
+        public void BuyerDataGoesIntoTag1256()
+        {
+            var printer = Printer(Cfg("1.2"));
+            var sale = Check(0);
+            sale.PayerName = "ООО Ромашка";
+            sale.PayerINN = "7700000000";
+            Run(printer, sale);
+            Assert.Contains("СВЕДЕНИЯ О ПОКУПАТЕЛЕ: ПОКУПАТЕЛЬ: ООО Ромашка, ИНН ПОКУПАТЕЛЯ: 7700000000", Journal);
         }
 
         [Fact]

@@ -129,7 +129,7 @@ namespace DrvFRLib
         readonly List<string> checkedCodes = new List<string>();
         readonly List<string> acceptedCodes = new List<string>();
         int nextTagId = 1;
-        int stlvTagNumber;
+        readonly Dictionary<int, int> stlvNumber = new Dictionary<int, int>();   // номер составного тега по TagID
         object lastField;   // значение поля, заданное последним (строка или число)
         byte[] tlvRead;
 
@@ -717,7 +717,7 @@ namespace DrvFRLib
         {
             int id = nextTagId++;
             stlv[id] = new List<KeyValuePair<int, string>>();
-            stlvTagNumber = TagNumber;
+            stlvNumber[id] = TagNumber;
             TagID = id;
             return R(Ok);
         }
@@ -734,11 +734,10 @@ namespace DrvFRLib
         public int FNSendSTLVTag()
         {
             if (!stlv.ContainsKey(TagID)) return R(ErrParams);
-            var name = TagNames.TryGetValue(TagNumber, out var n) ? n : "ТЕГ " + TagNumber;
-            docTags.Add(new KeyValuePair<int, string>(TagNumber, StlvText(TagID)));
+            docTags.Add(new KeyValuePair<int, string>(stlvNumber[TagID], StlvText(TagID)));
             var inner = new List<byte>();
             foreach (var t in stlv[TagID]) Tlv(inner, t.Key, Cp866.GetBytes(t.Value));
-            Tlv(docTlv, TagNumber, inner.ToArray());
+            Tlv(docTlv, stlvNumber[TagID], inner.ToArray());
             return R(Ok);
         }
 
@@ -746,7 +745,7 @@ namespace DrvFRLib
         {
             if (!stlv.ContainsKey(TagID)) return R(ErrParams);
             if (lines.Count == 0) return R(ErrNoReceipt);
-            lines[lines.Count - 1].Extra.Add($"{(TagNames.TryGetValue(TagNumber, out var n) ? n : "ТЕГ " + TagNumber)}: {StlvText(TagID)}");
+            lines[lines.Count - 1].Extra.Add($"{(TagNames.TryGetValue(stlvNumber[TagID], out var n) ? n : "ТЕГ " + stlvNumber[TagID])}: {StlvText(TagID)}");
             return R(Ok);
         }
 
@@ -769,7 +768,9 @@ namespace DrvFRLib
             return all.Take(count).ToArray();
         }
 
-        static readonly string[] PaymentNames = { "НАЛИЧНЫМИ", "БЕЗНАЛИЧНЫМИ", "ПРЕДВАРИТЕЛЬНАЯ ОПЛАТА (АВАНС)", "ПОСЛЕДУЮЩАЯ ОПЛАТА (КРЕДИТ)", "ИНАЯ ФОРМА ОПЛАТЫ" };
+        // Названия сумм оплаты Summ1..Summ16 (Summ14 — зачет аванса).
+        static readonly string[] PaymentNames = { "НАЛИЧНЫМИ", "БЕЗНАЛИЧНЫМИ", "ПРЕДВАРИТЕЛЬНАЯ ОПЛАТА (АВАНС)", "ПОСЛЕДУЮЩАЯ ОПЛАТА (КРЕДИТ)", "ИНАЯ ФОРМА ОПЛАТЫ", "ЗАЧЕТ",
+            "ОПЛАТА 7", "ОПЛАТА 8", "ОПЛАТА 9", "ОПЛАТА 10", "ОПЛАТА 11", "ОПЛАТА 12", "ОПЛАТА 13", "ЗАЧЕТ АВАНСА", "ОПЛАТА 15", "ОПЛАТА 16" };
 
         int Close(decimal[] pays, bool withSno)
         {
@@ -804,7 +805,7 @@ namespace DrvFRLib
             }
             body.Add($"ИТОГ: ={Money(total)}");
             for (int i = 0; i < pays.Length; i++)
-                if (pays[i] != 0) body.Add($"{(i < PaymentNames.Length ? PaymentNames[i] : "ОПЛАТА " + (i + 1))}: ={Money(pays[i])}");
+                if (pays[i] != 0) body.Add($"{PaymentNames[i]}: ={Money(pays[i])}");
             if (change > 0) body.Add($"СДАЧА: ={Money(change)}");
             foreach (var v in vat) body.Add($"СУММА {S($"t.6.{v.Key}.2")}: ={Money(v.Value)}");
             if (withSno && TaxType != 0) body.Add($"СНО: {SnoName(TaxType)}");
@@ -823,6 +824,8 @@ namespace DrvFRLib
             Set("receipt", false);
             SaveState();
             FiscalDocument(3, "", body, tlv, total);
+            // Флаг «только электронный чек» (таблица 17, поле 7) действует на один чек.
+            if (ElectronicOnly) { Set("t.17.1.7", 0); SaveState(); }
             lines.Clear(); flow.Clear(); docTags.Clear(); docTlv.Clear(); acceptedCodes.Clear();
             return R(Ok);
         }
