@@ -276,12 +276,25 @@ namespace Tests
         {
             var printer = Printer(Cfg());
             var q = Command(2);
+            q.JalrevexMethod = "deviceinfo";                 // the web's device query leaves a closed shift closed
             var info = new KKMInfo();
+            Assert.True(printer.GetDeviceInfo(ref q, ref info));
+            Assert.False(info.isready);
+            Assert.Equal("Закрытая смена", info.status);
+            Assert.DoesNotContain("ОТЧЕТ ОБ ОТКРЫТИИ СМЕНЫ", Journal);
+
+            q = Command(2);
+            info = new KKMInfo();
             Assert.True(printer.GetDeviceInfo(ref q, ref info), q.JobResult);
             Assert.Equal("0000000000012345", info.serialnum);
             Assert.True(info.isready);
             Assert.True(printer.IsReady(ref q));
             Assert.Equal("0000000000012345", q.SerialNumber);
+
+            File.AppendAllText(JournalFile + ".state", "paper=0\n");   // the paper runs out
+            q = Command(4);
+            Assert.False(printer.IsReady(ref q));
+            Assert.Contains("Чековой ленты нет под оптическим датчиком.", q.JobResult);
         }
 
         [Fact]
