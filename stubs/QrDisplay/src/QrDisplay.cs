@@ -2,7 +2,13 @@
 // It opens a pseudo-terminal and links its device as <folder>/COM<n>: under Mono,
 // SerialPort("COM<n>") opens that name relative to the current folder. Each command arrives as
 // one line "command;n;data" (QrDispAdapter's frame); the display answers "OK" or "ERR: reason"
-// and logs what it would show.
+// and logs what it would show: the payment link's QR code for qrpay, a blank screen for clear,
+// the screen of that name for any other command.
+//
+// Mono 6.8 can't open a pseudo-terminal as a serial port on Linux 5.13 and later: SerialPort.Open
+// sets DTR with TIOCMGET, which a pseudo-terminal refuses with ENOTTY, and Mono takes only EINVAL
+// as "pseudo-terminal". UseWithMonoSerialPort maps Mono's set_signal to a harmless libc call in
+// this process; another process gets the same through MONO_CONFIG (see Program).
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -42,6 +48,32 @@ namespace QrDisplayStub
 
         public string PortPath => _link;
 
+        [DllImport("__Internal")]
+        private static extern void mono_dllmap_insert(IntPtr image, string dll, string func, string targetDll, string targetFunc);
+
+        /// <summary>
+        /// Lets Mono's SerialPort in this process open the pseudo-terminal (see the note at the top).
+        /// </summary>
+        public static void UseWithMonoSerialPort()
+        {
+            if (Type.GetType("Mono.Runtime") != null)
+                mono_dllmap_insert(IntPtr.Zero, "MonoPosixHelper", "set_signal", "libMonoPosixHelper.so", "getpid");
+        }
+
+        /// <summary>
+        /// The same for another process: a copy of Mono's config with that mapping, for MONO_CONFIG.
+        /// </summary>
+        public static void WriteMonoConfig(string path)
+        {
+            const string helperMap = "<dllmap dll=\"MonoPosixHelper\" target=";
+            string config = File.ReadAllText("/etc/mono/config");
+            int at = config.IndexOf(helperMap, StringComparison.Ordinal);
+            if (at < 0)
+                throw new IOException("В /etc/mono/config нет строки " + helperMap);
+            // Listed before Mono's own MonoPosixHelper line, so that line still names the library.
+            File.WriteAllText(path, config.Insert(at, "<dllmap dll=\"MonoPosixHelper\" os=\"!windows\"><dllentry name=\"set_signal\" target=\"getpid\"/></dllmap>\n\t"));
+        }
+
         public void Start()
         {
             _master = posix_openpt(O_RDWR | O_NOCTTY);
@@ -56,6 +88,7 @@ namespace QrDisplayStub
             if (symlink(device, _link) != 0)
                 throw new IOException("Не удалось создать ссылку " + _link + " на " + device);
 
+            UseWithMonoSerialPort();
             _running = true;
             _thread = new Thread(Run) { IsBackground = true, Name = "QrDisplayStub" };
             _thread.Start();
@@ -123,8 +156,12 @@ namespace QrDisplayStub
                     Shown = "";
                     Log("Экран очищен");
                     return Answer(frame, "OK");
+                case "":
+                    return Answer(frame, "ERR: пустая команда");
                 default:
-                    return Answer(frame, "ERR: неизвестная команда " + command);
+                    Shown = command;
+                    Log("Показывает экран: " + command);
+                    return Answer(frame, "OK");
             }
         }
 
