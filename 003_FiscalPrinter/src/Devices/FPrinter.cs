@@ -2739,6 +2739,8 @@ namespace FiscalPrinter.Devices
                         receipt.JobResult = newCheck.JobResult;
                         return false;
                     }
+                    receipt.JobResult = newCheck.JobResult;
+                    receipt.FiscalDocNumber = newCheck.FiscalDocNumber;
                     Thread.Sleep(FPrintConfig.Freeze);
                 }
                 //
@@ -2758,8 +2760,8 @@ namespace FiscalPrinter.Devices
                 }
 
                 res = Payment(ref newCheck);
-                // Only the single-group path copies the fiscal document number back. In the split
-                // path the caller's receipt keeps its original value.
+                // The fiscal document number is copied back here, and in the split path after each
+                // group, so the caller sees the last document printed.
                 receipt.JobResult = newCheck.JobResult;
                 receipt.FiscalDocNumber = newCheck.FiscalDocNumber;
             }
@@ -3531,6 +3533,8 @@ namespace FiscalPrinter.Devices
                         receipt.JobResult = newCheck.JobResult;
                         return false;
                     }
+                    receipt.JobResult = newCheck.JobResult;
+                    receipt.FiscalDocNumber = newCheck.FiscalDocNumber;
                     Thread.Sleep(FPrintConfig.Freeze);
                 }
                 //
