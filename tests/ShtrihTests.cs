@@ -141,7 +141,7 @@ namespace Tests
 
         [Theory]
         [InlineData(6, "[денежный ящик 0 открыт]")]
-        [InlineData(5, "[Свойства драйвера:")]
+        [InlineData(5, null)]
         [InlineData(12, "ОТЧЕТ О ТЕКУЩЕМ СОСТОЯНИИ РАСЧЕТОВ")]
         [InlineData(17, null)]
         public void ServiceCommands(int code, string printed)

@@ -469,12 +469,8 @@ namespace DrvFRLib
             return R(Ok);
         }
         public int SetTime() { Set("clockSet", Time.Ticks); SaveState(); return R(Ok); }
-        public int ShowProperties()
-        {
-            Refresh();
-            Print("", "[Свойства драйвера: ЛУ " + I("ld", 1) + ", ЗН " + S("serial") + ", РНМ " + S("t.18.1.3") + ", " + ECRModeDescription + ", журнал " + JournalPath + "]");
-            return R(Ok);
-        }
+        // Окно свойств драйвера стенд не показывает (настраивается файлом состояния).
+        public int ShowProperties() { Refresh(); return R(Ok); }
         public int ContinuePrint() { Refresh(); return R(Paper ? Ok : ErrNoPaper); }
         #endregion
 
