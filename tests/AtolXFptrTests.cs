@@ -223,7 +223,7 @@ namespace Tests
         {
             var p = Printer(tune: c => c.UseAtolAuthPrint_50 = atolAuthPrint50);
             var r = Cmd(10);
-            r.ConsumerAddress = "ОПЛАТА\nОДОБРЕНО\u0001КОПИЯ КЛИЕНТА\nОДОБРЕНО";
+            r.ConsumerAddress = "ОПЛАТА\nОДОБРЕНО\u0001КОПИЯ КЛИЕНТА";
             Assert.True(p.PrintReceipt(ref r), r.JobResult);
             Assert.Contains("ОПЛАТА", Journal);
             Assert.Contains("КОПИЯ КЛИЕНТА", Journal);
@@ -251,6 +251,21 @@ namespace Tests
             p.fptr.openReceipt();
             Assert.False(p.IsReady(ref r));
             Assert.Contains("Состояние чека: открыт чек прихода", r.JobResult);
+        }
+
+        [Fact]
+        public void ExpiredShift_RefusesSaleButClosesTheShift()
+        {
+            File.WriteAllLines(journal, new[] { "==========================================", "ОТЧЕТ ОБ ОТКРЫТИИ СМЕНЫ", "Смена № 7", "Кассир: Кассир",
+                "ФД: 30  ФП: 0123456789  " + DateTime.Now.AddHours(-25).ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture) });
+            var p = Printer();
+            var sale = Gal(0);
+            Assert.False(p.PrintReceipt(ref sale));
+            Assert.Contains("Закончились 24 часа", sale.JobResult);
+            var close = Cmd(1);
+            Assert.True(p.PrintReceipt(ref close), close.JobResult);
+            Assert.Contains("ФД: 31  ", Journal);
+            Assert.Contains("Смена № 7", Journal.Substring(Journal.IndexOf("ОТЧЕТ О ЗАКРЫТИИ СМЕНЫ")));
         }
 
         [Fact]

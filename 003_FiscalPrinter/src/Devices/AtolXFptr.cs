@@ -391,7 +391,7 @@ namespace FiscalPrinter.Devices
                 return true;
             }
 
-            var skipCheck = receipt.OperationCode != FpCmdCode.fpcsZReport || !(receipt.OperationCode == FpCmdCode.fpcsShiftClose);
+            var skipCheck = receipt.OperationCode != FpCmdCode.fpcsZReport && !(receipt.OperationCode == FpCmdCode.fpcsShiftClose);
 
             // Once a shift has run past 24 hours, other operations are refused until it is closed.
             if (bReady && shiftState == Fptr.LIBFPTR_SS_EXPIRED && skipCheck)
@@ -1458,7 +1458,7 @@ namespace FiscalPrinter.Devices
                 }
                 // Carriage returns become spaces, so both "\r\n" and "\n" separate lines.
                 string[] rows = slip.Replace('\r', ' ')?.Split('\n');
-                if (rows.Length > 1)
+                if (rows.Length > 0)
                 {
                     foreach (var cur_row in rows)
                     {
