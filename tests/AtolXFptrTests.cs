@@ -198,6 +198,22 @@ namespace Tests
         }
 
         [Fact]
+        public void ValidateMarkingCodeByJson_BuildsTag2106FromTheReply()
+        {
+            var p = Printer("1.2");
+            int code = 0;
+            string description = "";
+            Assert.Empty(p.ValidateMarkingCodeByJson(MarkCode, ref code, ref description));
+            Assert.Contains("Смена закрыта", description);
+            var open = Cmd(0);
+            p.PrintReceipt(ref open);
+            var reply = p.ValidateMarkingCodeByJson("010465998522302521jKM33GA=6*lWF\u001d93dGVz", ref code, ref description);
+            Assert.Single(reply);
+            Assert.Equal(19, code);
+            Assert.Equal(p.Tag2016Result(19), description);
+        }
+
+        [Fact]
         public void CashInOutAndDrawer()
         {
             var p = Printer();

@@ -569,7 +569,7 @@ namespace Atol.Drivers10.Fptr
             var vat = taxSum ?? VatOf(tax, amount);
             r.Positions.Add($"   НДС: {tax}{(vat.HasValue ? " " + Device.Money(vat.Value) : "")}  {method}/{subject}");
             if (!string.IsNullOrEmpty(imc))
-                r.Positions.Add($"   [М] КМ: {imc}");
+                r.Positions.Add($"   [М] КМ: {imc.Replace('\u001d', ' ')}");
             r.Sum += amount;
         }
 
@@ -742,7 +742,7 @@ namespace Atol.Drivers10.Fptr
                 var imc = (string)item["imcParams"]?["imc"];
                 if (!string.IsNullOrEmpty(imc))
                 {
-                    try { imc = Encoding.ASCII.GetString(Convert.FromBase64String(imc)).Replace('\u001d', ' '); }
+                    try { imc = Encoding.ASCII.GetString(Convert.FromBase64String(imc)); }
                     catch (FormatException) { return Fail(92, "Код маркировки не в base64"); }
                 }
                 AddPosition(r, (string)item["name"], price, qty, amount, (string)item["tax"]?["type"], (decimal?)item["tax"]?["sum"],
