@@ -236,10 +236,15 @@ namespace Tests
 
                 Send(HttpMethod.Post, "qrdisp/api/generate", "{\"ref\":\"\"}").EnsureStatus(HttpStatusCode.BadGateway);
 
-                _f.Config.QRDispTimeOut = 1;
+                // Each action clears the screen QRDispTimeOut seconds later; a new action cancels the earlier timer.
+                _f.Config.QRDispTimeOut = 2;
                 Send(HttpMethod.Get, "qrdisp/api?action=success").EnsureStatus(HttpStatusCode.OK);
                 Assert.Equal("success", display.Shown);
-                Thread.Sleep(2500);
+                Thread.Sleep(1000);
+                Send(HttpMethod.Get, "qrdisp/api?action=welcome").EnsureStatus(HttpStatusCode.OK);
+                Thread.Sleep(1500);
+                Assert.Equal("welcome", display.Shown);
+                Thread.Sleep(1500);
                 Assert.Equal("", display.Shown);
                 _f.Config.QRDispTimeOut = 0;
             }

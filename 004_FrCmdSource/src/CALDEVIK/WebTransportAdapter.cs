@@ -25,7 +25,7 @@ namespace FrCmdSource.CALDEVIK
 {
     public class WebTransportAdapter : NancyModule
     {
-        private Thread th;
+        private static Thread th;
         private VerificationMarkingCodeMode _verificationMarkingCodeMode;
         private bool IsInitOkVerificationModule;
 
@@ -626,9 +626,9 @@ namespace FrCmdSource.CALDEVIK
                     if (string.IsNullOrEmpty(receipt.PaymentsPlace) || string.IsNullOrEmpty(receipt.ConsumerAddress))
                     {
                         receipt.JobResult = "Это оплата через интернет, при этом не указан обязательный тег: место расчетов, телефон гостя или почта.";
-                        Log.Warning(receipt.JobResult);
-                        Log.Warning("(Тег 1008) Телефон или элетронный адрес покупателя: [{X}]", receipt.ConsumerAddress);
-                        Log.Warning("(Тег 1187) Место расчетов: [{Y}]", receipt.PaymentsPlace);
+                        JalrevexWebClient._log.Warning(receipt.JobResult);
+                        JalrevexWebClient._log.Warning("(Тег 1008) Телефон или элетронный адрес покупателя: [{X}]", receipt.ConsumerAddress);
+                        JalrevexWebClient._log.Warning("(Тег 1187) Место расчетов: [{Y}]", receipt.PaymentsPlace);
                         return Response.AsJson(new ResponseError { desc = receipt.JobResult }, HttpStatusCode.OK);
                     }
                 }
