@@ -162,14 +162,18 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(Galtedor)]
-        [InlineData(Jalrevex)]
-        public void MarkedItem_FFD12_GoesWithItsCode(string source)
+        [InlineData(Galtedor, false)]
+        [InlineData(Galtedor, true)]
+        [InlineData(Jalrevex, false)]
+        public void MarkedItem_FFD12_GoesWithItsCode(string source, bool hex)
         {
             var p = Printer("1.2", source);
             var r = source == Galtedor ? Gal(0) : Web(0);
             r.Items[0].MarkingCodeType = 1;
-            r.Items[0].MarkingCode = MarkCode;
+            if (hex)
+                r.Items[0].MarkingCodeHex = PMSTool.ASCIIStringToHexString(MarkCode.Insert(31, "\u001d"));
+            else
+                r.Items[0].MarkingCode = MarkCode;
             r.Items[0].MarkingCodeUUID = "uuid-1";
             Assert.True(p.PrintReceipt(ref r), r.JobResult);
             var doc = Document(r.FiscalDocNumber);

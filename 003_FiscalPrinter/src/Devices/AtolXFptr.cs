@@ -3613,7 +3613,7 @@ namespace FiscalPrinter.Devices
                     items[i].PaymentObject = "commodityWithMarking";
                     if (string.IsNullOrEmpty(receipt.Items[i].MarkingCode) && !string.IsNullOrEmpty(receipt.Items[i].MarkingCodeHex))
                     {
-                        items[i].ImcParams = new ImcParams() { Imc = PMSTool.HexStringToASCIIString(receipt.Items[i].MarkingCodeHex), ItemInfoCheckResult = null };
+                        items[i].ImcParams = new ImcParams() { Imc = Convert.ToBase64String(Encoding.ASCII.GetBytes(PMSTool.HexStringToASCIIString(receipt.Items[i].MarkingCodeHex))), ItemInfoCheckResult = null };
                     }
                     else
                         if (!string.IsNullOrEmpty(receipt.Items[i].MarkingCode))
