@@ -302,6 +302,26 @@ namespace Tests
         }
 
         [Fact]
+        public void Readiness_WithoutPaperOnlyAnElectronicReceiptPrints()
+        {
+            File.WriteAllText(journal + ".state", "Paper=0");
+            var fp = Printer(c => c.CheckReceiptRibbon = true);
+            var paperReceipt = Doc(0);
+            Assert.False(fp.PrintReceipt(ref paperReceipt));
+            // With the shift closed the answer asks to open it.
+            Assert.Equal((int)DTOErrors.wrnSessionClosed, paperReceipt.ResultCode);
+            var eReceipt = Doc(0);
+            eReceipt.IsEReceipt = true;
+            eReceipt.ConsumerAddress = "guest@mail.example";
+            Assert.True(fp.PrintReceipt(ref eReceipt), eReceipt.JobResult);
+            Assert.Contains("КАССОВЫЙ ЧЕК ПРИХОД (электронный)", Journal);
+            Assert.Contains("[1008] guest@mail.example", Journal);
+            paperReceipt = Doc(0);
+            Assert.False(fp.PrintReceipt(ref paperReceipt));
+            Assert.Contains("Чековая лента: закончилась", paperReceipt.JobResult);
+        }
+
+        [Fact]
         public void PaymentTypeMapping_FromPmsAccountTypes()
         {
             var fp = Printer();

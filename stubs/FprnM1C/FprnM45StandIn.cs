@@ -3,8 +3,8 @@
 // FPrinter reads (connection, mode, shift, open check, document number, cash in the drawer, paper)
 // and appends what the device would print to a journal file: $ATOL8_JOURNAL, by default
 // atol8-journal.txt beside the program. The device's own memory (shift, last document number,
-// cash) is kept beside the journal in <journal>.state. Result codes other than 0, -6 and -11 are
-// the stand-in's own.
+// cash) and its paper are kept beside the journal in <journal>.state, where Paper=0 makes the
+// receipt paper run out. Result codes other than 0, -6 and -11 are the stand-in's own.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -37,6 +37,7 @@ namespace FprnM1C
         int sessionNumber;
         int docNumber;
         decimal cash;
+        bool paper = true;
 
         public FprnM45StandIn()
         {
@@ -88,7 +89,7 @@ namespace FprnM1C
         public int AdvancedMode => 0;
         public int BadParam { get; private set; }
         public string BadParamDescription { get; private set; } = "";
-        public bool CheckPaperPresent => true;
+        public bool CheckPaperPresent => paper;
         public bool ControlPaperPresent => true;
         public bool CoverOpened => false;
         public int CheckState => checkState;
@@ -244,6 +245,7 @@ namespace FprnM1C
             if (currentMode != 1) return Fail(-101, "Неверный режим");
             if (checkState != 0) return Fail(-104, "Открыт чек - операция невозможна");
             if (CheckType <= 0) return BadValue(32, "CheckType");
+            if (CheckMode != 0 && !paper) return Fail(-110, "Нет бумаги");
             // The shift opens by itself with the first check after it was closed.
             if (!sessionOpened) OpenShift();
             checkState = CheckType;
@@ -524,6 +526,7 @@ namespace FprnM1C
                     case "SessionNumber": sessionNumber = int.Parse(kv[1], Inv); break;
                     case "DocNumber": docNumber = int.Parse(kv[1], Inv); break;
                     case "Cash": cash = decimal.Parse(kv[1], Inv); break;
+                    case "Paper": paper = kv[1] != "0"; break;
                 }
             }
         }
@@ -536,6 +539,7 @@ namespace FprnM1C
                 "SessionNumber=" + sessionNumber.ToString(Inv),
                 "DocNumber=" + docNumber.ToString(Inv),
                 "Cash=" + cash.ToString(Inv),
+                "Paper=" + (paper ? "1" : "0"),
             });
         }
     }
