@@ -27,7 +27,11 @@ namespace Tests
             Environment.SetEnvironmentVariable("ATOL10_JOURNAL", journal);
         }
 
-        public void Dispose() => File.Delete(journal);
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("ATOL10_JOURNAL", null);
+            File.Delete(journal);
+        }
 
         string Journal => File.Exists(journal) ? File.ReadAllText(journal) : "";
 
