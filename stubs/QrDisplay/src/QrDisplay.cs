@@ -37,7 +37,7 @@ namespace QrDisplayStub
         private Thread _thread;
         private volatile bool _running;
 
-        /// <summary>What the screen shows now: "" is a blank screen, else the QR code's link.</summary>
+        /// <summary>What the screen shows now: "" is a blank screen, else the QR code's link or the screen's name.</summary>
         public string Shown { get; private set; } = "";
 
         public QrDisplay(int portNumber, string folder, TextWriter log)
@@ -45,8 +45,6 @@ namespace QrDisplayStub
             _link = Path.Combine(folder, "COM" + portNumber);
             _log = log ?? TextWriter.Null;
         }
-
-        public string PortPath => _link;
 
         [DllImport("__Internal")]
         private static extern void mono_dllmap_insert(IntPtr image, string dll, string func, string targetDll, string targetFunc);
