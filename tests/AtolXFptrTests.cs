@@ -132,6 +132,9 @@ namespace Tests
             Assert.Contains("Смена уже открыта", again.JobResult);
             var close = Cmd(1);
             Assert.True(p.PrintReceipt(ref close), close.JobResult);
+            var closeAgain = Cmd(1);
+            Assert.False(p.PrintReceipt(ref closeAgain));
+            Assert.StartsWith("Не удалось закрыть смену.", closeAgain.JobResult);
             Assert.Contains("ОТЧЕТ ОБ ОТКРЫТИИ СМЕНЫ", Journal);
             Assert.Contains("ОТЧЕТ О ЗАКРЫТИИ СМЕНЫ", Journal);
         }

@@ -5635,7 +5635,7 @@ namespace FiscalPrinter.Devices
             bool fSuccess = (fptr.report() == 0);
             if (!fSuccess)
             {
-                info = $@"Не удалось зарегистрировать кассира. Код ошибки: {fptr.errorCode()} Описание: {fptr.errorDescription()}";
+                info = $@"Не удалось закрыть смену. Код ошибки: {fptr.errorCode()} Описание: {fptr.errorDescription()}";
                 Log.Error(info);
                 receipt.JobResult = info;
             }
