@@ -86,6 +86,10 @@ namespace Tests
             Green("Z-Отчет успешно распечатан!");
             fp.ShiftClose(cfg, Templates.ZReports);
             Assert.StartsWith("Не удалось закрыть смену! Причина:", status.Text);
+            fp.ValidateMarkingCode(cfg, Sale);
+            Assert.Equal("0: Дальнейшая проверка кода маркировки невозможна, так как: Смена закрыта.", status.Text);
+            fp.Lab(cfg, "MarkingCode");
+            Assert.Equal("MarkingCode AtolXFprt!", status.Text);
         }
 
         [Fact]

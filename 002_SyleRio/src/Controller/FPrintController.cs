@@ -269,6 +269,7 @@ namespace SyleRio.Controller
             // The result code and text are passed by ref and are filled in by the call. They start
             // as 0 and an empty string.
             prt.ValidateMarkingCodeByJson(code, ref resultCode, ref resultString);
+            this.ShowStatus($"{resultCode}: {resultString}");
         }
 
         public void Lab(string cfg, string labParam)
@@ -277,7 +278,7 @@ namespace SyleRio.Controller
             // outside any try, so exceptions reach the caller and are not logged here.
             var pc = JsonConvert.DeserializeObject<Atol10XConfiguration>(Templates.FPrintCfg);
             this._printer = new AtolXFptr(ref MainToolForm._logger, ref pc);
-            this._printer.EasyTest(labParam);
+            this.ShowStatus(this._printer.EasyTest(labParam));
         }
 
         public void FinalSettlement(string cfg, string receipt)
