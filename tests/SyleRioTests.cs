@@ -148,7 +148,7 @@ namespace Tests
 
             Click(form, "btn_SM_PrintAuthCheck_Click");
 
-            Assert.Equal(Color.DarkGreen, status.ForeColor);
+            Green("Авторизационный чек успешно распечатан");
             Assert.Contains("buyer@mail.example", File.ReadAllText(Environment.GetEnvironmentVariable("SHTRIH_JOURNAL")));
         }
 

@@ -182,16 +182,16 @@ namespace SyleRio.Controller
 
                 if (_shtrih.PrintAuthCheck(ref h))
                 {
-                    ShowStatus("X-Отчет успешно распечатан", Color.DarkGreen);
+                    ShowStatus("Авторизационный чек успешно распечатан", Color.DarkGreen);
                 }
                 else
                 {
-                    ShowStatus($"Не удалось распечатать X-отчет! Причина: {h.JobResult}", Color.DarkRed);
+                    ShowStatus($"Не удалось распечатать авторизационный чек! Причина: {h.JobResult}", Color.DarkRed);
                 }
             }
             catch (Exception ex)
             {
-                MainToolForm._logger.Error(ex, "Сбой при печати X-отчета!");
+                MainToolForm._logger.Error(ex, "Сбой при печати авторизационного чека!");
 
                 ShowStatus(ex.Message);
             }
