@@ -138,18 +138,20 @@ namespace Tests
             Green("Z-Отчет успешно распечатан");
         }
 
-        [Fact]
-        public void ShtrihAuthCheckButtonSendsTheAddressFromTheReceiptBox()
+        [Theory]
+        [InlineData("buyer@mail.example")]
+        [InlineData("\"Гость\" <buyer@mail.example>")]
+        public void ShtrihAuthCheckButtonSendsTheAddressFromTheReceiptBox(string address)
         {
             var form = new MainToolForm();
             Set(form, "shtrih", new ShtrihMController(status));
             Get<RichTextBox>(form, "richTextBox_SM_Configuration").Text = Cfg(Templates.ShtrihCfg);
-            Get<RichTextBox>(form, "richTextBox_Receipts").Text = "buyer@mail.example";
+            Get<RichTextBox>(form, "richTextBox_Receipts").Text = address;
 
             Click(form, "btn_SM_PrintAuthCheck_Click");
 
             Green("Авторизационный чек успешно распечатан");
-            Assert.Contains("buyer@mail.example", File.ReadAllText(Environment.GetEnvironmentVariable("SHTRIH_JOURNAL")));
+            Assert.Contains(address, File.ReadAllText(Environment.GetEnvironmentVariable("SHTRIH_JOURNAL")));
         }
 
         [Fact]

@@ -77,7 +77,7 @@ namespace SyleRio
                 // This message names FPrint for any failure here, including creating the Shtrih
                 // controller or loading the templates.
                 richTextBox_Status.AppendText("Проблемы при инициализации FPrint: " + ex.Message);
-                _logger.Debug(ex, "Проблемы при инициализации FPrint");
+                _logger?.Debug(ex, "Проблемы при инициализации FPrint");
             }
         }
         #endregion
@@ -179,10 +179,10 @@ namespace SyleRio
 
         private void btn_SM_PrintAuthCheck_Click(object sender, EventArgs e)
         {
-            // The receipt box text is inserted as-is into ConsumerAddress, after a leading space.
+            // The receipt box text goes into ConsumerAddress, after a leading space, as a JSON string.
             // The doubled quotes and doubled braces are the escapes of a verbatim interpolated
             // string, so the JSON itself has single quotes and braces.
-            string authData = $@"{{""AppModuleId"":0,""GuestAccountId"":0,""OperationCode"":3,""OperationType"":null,""RequestReceiptNumber"":"""",""TotalSum"":0.0,""Na"":""30"",""Nu"":""30"",""CashierFio"":""Сист.Администратор"",""CashierINN"":"""",""DeviceNumber"":1,""Items"":null,""DiscountSum"":0.0,""TypeClosePayment"":0,""ResultCode"":0,""JobResult"":""Неопределённо"",""FrNativeCommand"":null,""ConsumerAddress"":"" {richTextBox_Receipts.Text}"", ""GuestInfo"":{{""RoomNumber"":""-.-"",""GuestInfo"":"""",""IsGuestAcc"":true}},""IsEReceipt"":false,""SerialNumber"":""Empty"",""HotelId"":""www.fiscal-vendor.example"",""ScrollingRows"":0}}";
+            string authData = $@"{{""AppModuleId"":0,""GuestAccountId"":0,""OperationCode"":3,""OperationType"":null,""RequestReceiptNumber"":"""",""TotalSum"":0.0,""Na"":""30"",""Nu"":""30"",""CashierFio"":""Сист.Администратор"",""CashierINN"":"""",""DeviceNumber"":1,""Items"":null,""DiscountSum"":0.0,""TypeClosePayment"":0,""ResultCode"":0,""JobResult"":""Неопределённо"",""FrNativeCommand"":null,""ConsumerAddress"":{JsonConvert.ToString(" " + richTextBox_Receipts.Text)}, ""GuestInfo"":{{""RoomNumber"":""-.-"",""GuestInfo"":"""",""IsGuestAcc"":true}},""IsEReceipt"":false,""SerialNumber"":""Empty"",""HotelId"":""www.fiscal-vendor.example"",""ScrollingRows"":0}}";
             shtrih.PrintAuthCheck(richTextBox_SM_Configuration.Text, authData);
         }
 
@@ -268,7 +268,7 @@ namespace SyleRio
         private void btn_Shtrih_Lab_Click(object sender, EventArgs e)
         {
             string lab = textBox_Shtrih_Lab.Text;
-            string b = shtrih.Lab(richTextBox_SM_Configuration.Text, "MarkingCode");
+            string b = shtrih.Lab(richTextBox_SM_Configuration.Text, lab);
             richTextBox_Status.AppendText(Environment.NewLine);
             richTextBox_Status.AppendText(b);
         }
