@@ -28,6 +28,13 @@ namespace Tests
         }
 
         [Fact]
+        public void OrbitaConfigurationReadThroughTheBaseTypeNamesItsOwnAssembly()
+        {
+            LockSystemConfiguration cfg = JsonConvert.DeserializeObject<OrbitaConfiguration>("{\"AuthCode\":\"1\"}");
+            Assert.Equal("OrbitaStatusInfo", cfg.MMF);
+        }
+
+        [Fact]
         public void Md5HashIsLowercaseHex()
         {
             Assert.Equal("900150983cd24fb0d6963f7d28e17f72", PmsMD5Hash.GetMd5Hash("abc"));

@@ -10,7 +10,7 @@ namespace PMSDefinitions
         /// <summary>
         /// Код сборки замковой системы конкретного провайдера.
         /// </summary>
-        public string MMF { get; set; } = "ELockSystemInfo";
+        public virtual string MMF { get; set; } = "ELockSystemInfo";
 
         /// <summary>
         /// Тип устройства, используемый в замковой системе. 
@@ -158,7 +158,7 @@ namespace PMSDefinitions
         /// <summary>
         /// Код сборки замковой системы конкретного провайдера.
         /// </summary>
-        public string MMF { get; set; } = "OrbitaStatusInfo";
+        public override string MMF { get; set; } = "OrbitaStatusInfo";
 
         /// <summary>
         /// (OrbitaLock) код доступа к номерам 
