@@ -128,18 +128,26 @@ namespace LocalModuleCRPTSettings
             textBox_LMHZ_Username.Text = _settings.UserName;
             textBox_LMHZ__Password.Text = password;
             // Shows only the first and last character, so "secret" becomes "s - t". If the
-            // password has 2 characters or fewer, the label keeps its previous text.
+            // password has 2 characters or fewer, the label is cleared.
             if (!string.IsNullOrEmpty(password) && password.Length > 2)
             {
                 lbl_Psw.Text = password.Substring(0, 1) + " - " + password.Substring(password.Length - 1, 1);
             }
+            else
+            {
+                lbl_Psw.Text = "";
+            }
 
             // Shows 8 leading and 12 trailing characters, 20 in all. The length must be over 21 so
             // at least 2 characters stay hidden. A 30-character token shows characters 1–8 and
-            // 19–30.
+            // 19–30. A shorter token clears the label.
             if (!string.IsNullOrEmpty(token) && token.Length > 21)
             {
                 lbl_Token.Text = token.Substring(0, 8) + " -...- " + token.Substring(token.Length - 12, 12);
+            }
+            else
+            {
+                lbl_Token.Text = "";
             }
         }
 
