@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using FiscalPrinter.Devices;
 using Newtonsoft.Json;
 using PMSDefinitions;
@@ -293,6 +294,31 @@ namespace Tests
             Assert.True(p.PrintReceipt(ref close), close.JobResult);
             Assert.Contains("ФД: 31  ", Journal);
             Assert.Contains("Смена № 7", Journal.Substring(Journal.IndexOf("ОТЧЕТ О ЗАКРЫТИИ СМЕНЫ")));
+        }
+
+        /// <summary>The stand-in losing the link after a report, or (unprinted) leaving its end unprinted and losing the link at the reprint.</summary>
+        class LinkLost : Atol.Drivers10.Fptr.Fptr, Atol.Drivers10.Fptr.IFptr
+        {
+            readonly bool unprinted;
+            public LinkLost(bool unprinted) { this.unprinted = unprinted; open(); }
+            public new int report() { int rc = base.report(); if (!unprinted) close(); return rc; }
+            public new bool getParamBool(int paramId) => !(unprinted && paramId == 65709) && base.getParamBool(paramId);
+            public new int continuePrint() { close(); return base.continuePrint(); }
+        }
+
+        [Theory]
+        [InlineData(false, "Нет связи")]
+        [InlineData(true, "Не удалось напечатать документ!")]
+        public void Report_LinkLostAfterIt_FailsAndDoesNotRetryForever(bool unprinted, string error)
+        {
+            var p = Printer();
+            p.fptr = new LinkLost(unprinted);
+            var x = Cmd(2);
+            var run = Task.Run(() => p.PrintReceipt(ref x));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(10)), "повтор без конца");
+            Assert.False(run.Result);
+            Assert.StartsWith(error, x.JobResult);
+            Assert.Contains("X-ОТЧЕТ", Journal);
         }
 
         [Fact]

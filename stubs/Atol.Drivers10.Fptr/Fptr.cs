@@ -164,6 +164,12 @@ namespace Atol.Drivers10.Fptr
 
         public bool isOpened() => opened;
 
+        public int close()
+        {
+            opened = false;
+            return Ok();
+        }
+
         public string version() => "10 (стенд)";
 
         public int showProperties(uint parentType, IntPtr parent) => Ok();

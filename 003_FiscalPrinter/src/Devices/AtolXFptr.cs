@@ -426,15 +426,14 @@ namespace FiscalPrinter.Devices
         {
             var fSuccess = true;
 
-            // The loop retries with no delay or limit while the driver cannot report document
-            // status. It exits only when the driver answers.
+            // A driver that cannot report document status ends the check with a failure.
             while (fptr.checkDocumentClosed() < 0)
             {
                 aError = fptr.errorDescription();
                 //ошибка получения статуса документа
                 Log.Error(aError);
                 fSuccess = false;
-                continue;//пробуем снова запросить статуса закрытия документа
+                return fSuccess;//статус закрытия документа не получен
             }
 
             // кассовый документ открыт??? - выполняем отмену документа
@@ -454,7 +453,7 @@ namespace FiscalPrinter.Devices
             // идет допечатка информации - повтор печати
             if (!fptr.getParamBool(65709)) //документ напечатан
             {
-                // The reprint is retried with no delay or limit until continuePrint succeeds.
+                // A failed reprint is not retried: the error is returned for the user to repeat.
                 while (fptr.continuePrint() < 0)
                 {
                     // Если не удалось допечатать до конца, значит что-то со связью с ККМ,
@@ -462,7 +461,7 @@ namespace FiscalPrinter.Devices
                     fSuccess = false;
                     aError = $"Не удалось напечатать документ! Код ошибки:  {fptr.errorCode()} Описание: {fptr.errorDescription()} Устраните неполадку и повторите.";
                     Log.Error(aError);
-                    continue;//повтор попытки печати документа
+                    break;//допечатка не удалась
                 }
             }
             return fSuccess;
