@@ -696,14 +696,14 @@ namespace FiscalPrinter.Devices
                 result = JsonConvert.DeserializeObject<List<ValidateMarksResp>>(fptr.getParamString(Fptr.LIBFPTR_PARAM_JSON_DATA));
                 for (int k = 0; k < result.Count; k++)
                 {
-                    bool sentImcRequest = result[0].sentImcRequest;
+                    bool sentImcRequest = result[k].sentImcRequest;
                     sb.Append(sentImcRequest ? "Запрос о проверке КМ был отправлен." : "Запрос о проверке КМ НЕ был отправлен.");
-                    bool imcCheckFlag = result[0].onlineValidation.itemInfoCheckResult.imcCheckFlag;
+                    bool imcCheckFlag = result[k].onlineValidation.itemInfoCheckResult.imcCheckFlag;
                     sb.AppendLine(imcCheckFlag ? "     Код маркировки не был проверен ФН и (или) ОИСМ." : "     Код маркировки проверен ФН и (или) ОИСМ.");
-                    bool imcCheckResult = result[0].onlineValidation.itemInfoCheckResult.imcCheckResult;
-                    bool imcStatusInfo = result[0].onlineValidation.itemInfoCheckResult.imcStatusInfo;
-                    bool imcEstimatedStatusCorrect = result[0].onlineValidation.itemInfoCheckResult.imcEstimatedStatusCorrect;
-                    bool ecrStandAloneFlag = result[0].onlineValidation.itemInfoCheckResult.ecrStandAloneFlag;
+                    bool imcCheckResult = result[k].onlineValidation.itemInfoCheckResult.imcCheckResult;
+                    bool imcStatusInfo = result[k].onlineValidation.itemInfoCheckResult.imcStatusInfo;
+                    bool imcEstimatedStatusCorrect = result[k].onlineValidation.itemInfoCheckResult.imcEstimatedStatusCorrect;
+                    bool ecrStandAloneFlag = result[k].onlineValidation.itemInfoCheckResult.ecrStandAloneFlag;
 
                     // Tag 2106 is built bit by bit: bit 0 imcCheckFlag, bit 1 imcCheckResult, bit
                     // 2 imcStatusInfo, bit 3 imcEstimatedStatusCorrect, bit 4 ecrStandAloneFlag.
@@ -762,7 +762,7 @@ namespace FiscalPrinter.Devices
                 } while (!fptr.getParamBool(65850));
 
                 result = fptr.getParamInt(65886);
-                description = Tag2016Result((int)result);
+                sb.Append(Tag2016Result((int)result));
                 // Every code is accepted regardless of the result value, so the device will allow
                 // it in the next receipt.
                 fptr.acceptMarkingCode();
@@ -1573,6 +1573,7 @@ namespace FiscalPrinter.Devices
             catch (Exception e)
             {
                 Log.Error(e, "Сбой при печати терминальных чеков для платформы 5.0");
+                fSuccess = false;
             }
             return fSuccess;
         }
@@ -1668,7 +1669,7 @@ namespace FiscalPrinter.Devices
 
                     //печатем второй слипп
                     //если вторая початка слипа пустая, то нужно просто отрезать чек
-                    string slip2 = slip.Substring(delim);
+                    string slip2 = slip.Substring(delim + 1);
                     if (slip2.Length > 2)
                     {
                         // Cut type 1 is used unless UseFullCutForAuthCheck is set, in which case
@@ -1774,6 +1775,8 @@ namespace FiscalPrinter.Devices
             {
                 info = $@"Не удалось распечатать чек авторизации. Код ошибки: {fptr.errorCode()} Описание: {fptr.errorDescription()}";
                 Log.Error(e, info);
+                receipt.JobResult = info;
+                fSuccess = false;
             }
 
             //Печать чека авторизации завершена
@@ -4836,11 +4839,11 @@ namespace FiscalPrinter.Devices
                 Regex regexCbn = new Regex(@"(?<=cbn:)[^;]+|$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 var strRegOp_cbn = regexCbn.Match(strReg).Value;
                 var correctionBaseNumber = "";
-                if (typeOfCorrection.Length == 0)
+                if (strRegOp_cbn.Length == 0)
                 {
-                    var res = $@"Не удалось определить тип коррекции.";
+                    var res = $@"Не удалось определить номер документа основания на коррекцию.";
                     receipt.JobResult = res;
-                    Log.Error("Не удалось определить тип коррекции в " + strReg + ".");
+                    Log.Error("Не удалось определить номер документа основания на коррекцию в " + strReg + ".");
                 }
                 else
                 {
