@@ -170,6 +170,8 @@ namespace Tests
             string tm = Tm();
             JObject bad = Json(HttpMethod.Get, "fr/api/printXreport?tm=" + tm + "&token=bad");
             Assert.Equal("Ошибочный формат данных", (string)bad["desc"]);
+            string old = DateTime.Now.AddHours(-1).ToString("ddMMyyHHmmssfff");
+            Assert.Equal("Ошибочный формат данных", (string)Json(HttpMethod.Get, "fr/api/1/deviceinfo?tm=" + old + "&token=" + WebTransportAdapter.GenerateSign(old))["desc"]);
 
             JObject info = Json(HttpMethod.Get, "fr/api/1/deviceinfo?HotelId=7&tm=" + tm + "&token=" + WebTransportAdapter.GenerateSign(tm));
             Assert.Equal(200, (int)info["code"]);

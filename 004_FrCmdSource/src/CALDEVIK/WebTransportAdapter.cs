@@ -166,10 +166,16 @@ namespace FrCmdSource.CALDEVIK
             return sign;
         }
 
+        // How far, in minutes, a signed request's tm may stand from this machine's clock.
+        private const int SignLifetimeMinutes = 5;
+
         public static bool CheckSign(string tm, string tk)
         {
             string sign = GenerateSign(tm);
-            return !string.IsNullOrEmpty(sign) && sign.Equals(tk);
+            DateTime signedAt;
+            return !string.IsNullOrEmpty(sign) && sign.Equals(tk)
+                && DateTime.TryParseExact(tm, "ddMMyyHHmmssfff", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out signedAt)
+                && Math.Abs((DateTime.Now - signedAt).TotalMinutes) <= SignLifetimeMinutes;
         }
 
         private static void LogRestRequest(RestSharp.RestClient client, RestSharp.RestRequest req, ILogger log)
