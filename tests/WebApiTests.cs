@@ -227,7 +227,8 @@ namespace Tests
             Assert.Contains("Не удалось открыть порт", (string)noDisplay["desc"]);
             Assert.Contains("Не удалось открыть порт", Send(HttpMethod.Get, "qrdisp/api?action=clear").EnsureStatus(HttpStatusCode.BadGateway));
 
-            using (var display = new QrDisplay(91, Directory.GetCurrentDirectory(), null))
+            // The display answers in two pieces, as a slow one does.
+            using (var display = new QrDisplay(91, Directory.GetCurrentDirectory(), null) { AnswerPause = 50 })
             {
                 display.Start();
                 Send(HttpMethod.Post, "qrdisp/api/generate", "{\"ref\":\"https://pay.example/qr/1\"}").EnsureStatus(HttpStatusCode.OK);

@@ -70,18 +70,24 @@ namespace FrCmdSource.CALDEVIK
             }
         }
 
-        public void Read(byte[] bytes)
+        public int Read(byte[] bytes)
         {
+            int count = 0, n;
             try
             {
-                // Returns as soon as some bytes arrive or throws after 200 ms, so the buffer may
-                // be only partly filled and the count is not reported.
-                sp.Read(bytes, 0, bytes.Length);
+                // Each read returns as soon as some bytes arrive or throws after 200 ms, so the
+                // reply is read chunk by chunk up to its line end; the count read is returned.
+                do
+                {
+                    n = sp.Read(bytes, count, bytes.Length - count);
+                    count += n;
+                } while (n > 0 && count < bytes.Length && bytes[count - 1] != '\n');
             }
             catch (System.Exception ex)
             {
                 log_easy("Сбой при чтении из порта: " + ex.Message);
             }
+            return count;
         }
 
         static void DataReceivedHandler(object sender, SerialDataReceivedEventArgs e)

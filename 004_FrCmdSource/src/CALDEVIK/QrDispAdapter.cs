@@ -23,8 +23,8 @@ namespace FrCmdSource.CALDEVIK
             _port.Write(Encoding.UTF8.GetBytes(command + ";" + n + ";" + data + "\r\n"));
 
             byte[] answer = new byte[256];
-            _port.Read(answer);
-            string text = Encoding.UTF8.GetString(answer).TrimEnd('\0', '\r', '\n');
+            int count = _port.Read(answer);
+            string text = Encoding.UTF8.GetString(answer, 0, count).TrimEnd('\0', '\r', '\n');
             if (text.Length > 0)
                 ComPort.lastRes = text;
             else if (ComPort.lastRes.Length == 0)

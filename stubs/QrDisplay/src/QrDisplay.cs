@@ -3,7 +3,8 @@
 // SerialPort("COM<n>") opens that name relative to the current folder. Each command arrives as
 // one line "command;n;data" (QrDispAdapter's frame); the display answers "OK" or "ERR: reason"
 // and logs what it would show: the payment link's QR code for qrpay, a blank screen for clear,
-// the screen of that name for any other command.
+// the screen of that name for any other command. With AnswerPause set, each answer comes in two
+// pieces, its first byte and then the rest after that pause, as a slow display sends it.
 //
 // Mono 6.8 can't open a pseudo-terminal as a serial port on Linux 5.13 and later: SerialPort.Open
 // sets DTR with TIOCMGET, which a pseudo-terminal refuses with ENOTTY, and Mono takes only EINVAL
@@ -39,6 +40,9 @@ namespace QrDisplayStub
 
         /// <summary>What the screen shows now: "" is a blank screen, else the QR code's link or the screen's name.</summary>
         public string Shown { get; private set; } = "";
+
+        /// <summary>Milliseconds between an answer's first byte and the rest (0: the answer in one piece).</summary>
+        public int AnswerPause { get; set; }
 
         public QrDisplay(int portNumber, string folder, TextWriter log)
         {
@@ -126,6 +130,12 @@ namespace QrDisplayStub
                     {
                         string answer = Execute(line.ToString().TrimEnd('\r'));
                         byte[] bytes = Encoding.UTF8.GetBytes(answer + "\r\n");
+                        if (AnswerPause > 0)
+                        {
+                            write(_master, bytes, (IntPtr)1);
+                            Thread.Sleep(AnswerPause);
+                            bytes = Encoding.UTF8.GetBytes(answer.Substring(1) + "\r\n");
+                        }
                         write(_master, bytes, (IntPtr)bytes.Length);
                         line.Clear();
                     }
