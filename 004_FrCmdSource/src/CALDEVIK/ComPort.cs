@@ -28,8 +28,8 @@ namespace FrCmdSource.CALDEVIK
             sp.WriteBufferSize = 4096;
             sp.ReadTimeout = 200;
             sp.PortName = "COM" + ComPortNumber.ToString();
-            // Subscribed on every call, so calling StartComPort twice on one instance makes each
-            // received chunk be logged twice.
+            // Unsubscribed first, so calling StartComPort again on one instance keeps one handler.
+            sp.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
             sp.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
             try
             {

@@ -899,7 +899,7 @@ namespace FrCmdSource.CALDEVIK
                         result = hmaProxy.PostHmaTest(body);
                         response = result
                             ? Response.AsJson(new ResponseSuccess { fr_num = JalrevexWebClient.WebSrvConfig.CurrDevNum }, HttpStatusCode.OK)
-                            : Response.AsJson(new ResponseError { desc = receipt.JobResult }, HttpStatusCode.OK);
+                            : Response.AsJson(new ResponseError { desc = "Не удалось выполнить тестовый запрос HMA" }, HttpStatusCode.OK);
                         break;
 
                     default:
