@@ -419,5 +419,41 @@ namespace Tests
             Assert.Contains("БЕЗНАЛИЧНЫМИ: =75.00\r\nСУММА НДС 10%: =6.82".Replace("\r\n", Environment.NewLine), Journal);
             Assert.Contains("НОМЕР ДОК. ОСНОВАНИЯ: 77", Journal);
         }
+
+        // ---- a receipt that fails once its check is open cancels the check ----
+
+        [Theory]
+        [InlineData("1.2", 1, "price0")]     // advance, zero item price
+        [InlineData("1.0", 1, "price0")]
+        [InlineData("1.05", 1, "price0")]
+        [InlineData("1.05", 1, "na")]        // e-receipt without the admin or cashier password
+        [InlineData("1.05", 0, "na")]
+        [InlineData("1.05", 0, "nu")]
+        [InlineData("1.2", 1, "nu")]
+        [InlineData("1.2", 3, "address")]    // no consumer address: an exception
+        [InlineData("1.2", 1, "address")]
+        [InlineData("1.05", 1, "address")]
+        [InlineData("1.05", 0, "address")]
+        [InlineData("1.0", 1, "address")]
+        [InlineData("1.0", 0, "address")]
+        [InlineData("1.2", 3, "quantity0")]  // the register rejects the item
+        [InlineData("1.2", 1, "quantity0")]
+        [InlineData("1.05", 0, "quantity0")]
+        [InlineData("1.2", 3, "code")]       // the register rejects the marking code
+        public void AFailedReceiptCancelsItsOpenCheck(string ffd, int op, string fault)
+        {
+            var printer = Printer(Cfg(ffd));
+            var r = Check(op);
+            r.TypeClosePayment = 1;
+            if (fault == "price0") r.Items[0].Price = 0;
+            if (fault == "na" || fault == "nu") { r.IsEReceipt = true; r.ConsumerAddress = "guest@mail.example"; }
+            if (fault == "na") r.Na = "";
+            if (fault == "nu") r.Nu = "";
+            if (fault == "address") r.ConsumerAddress = null;
+            if (fault == "quantity0") r.Items[0].Quantity = 0;
+            if (fault == "code") { r.Items[0].MarkingCodeType = (int)MarkingCodeType.Water; r.Items[0].MarkingCodeHex = "КМ"; }
+            Assert.False(op == 1 ? printer.Advance(ref r) : op == 3 ? printer.RefundSNO(ref r) : printer.PaymentSNO(ref r));   // as the web calls them
+            Assert.Contains("receipt=0", File.ReadAllText(JournalFile + ".state"));
+        }
     }
 }

@@ -536,8 +536,8 @@ namespace FiscalPrinter
                             Driver.PaymentTypeSign = rc.PaymentMethod;
                         }
 
-                        // A failed item registration is recorded in JobResult but does not stop
-                        // the loop; later items and the close are still attempted.
+                        // A failed item registration is recorded in JobResult and cancels the open
+                        // receipt, so nothing is closed without that item.
                         if (Driver.FNOperation() != 0)
                         {
                             string resultCodeDescription = Driver.ResultCodeDescription;
@@ -545,6 +545,8 @@ namespace FiscalPrinter
                             Log.Warning("Проблемы при регистрации услуги: [{ResultCode}]  {ResultCodeDescription}", Driver.ResultCode, resultCodeDescription);
                             StatusInfo(statusInfo);
                             receipt.JobResult = resultCodeDescription;
+                            Driver.CancelCheck();   // отменяем открытый чек
+                            return false;
                         }
 
                         // Registration of a marked item always comes before its barcode is
@@ -552,8 +554,8 @@ namespace FiscalPrinter
                         if (rc.MarkingCodeType > 0)
                         {
                             // A marking code that only exists as text is given GS separators by
-                            // its type and converted to hex. A bad format aborts the whole method
-                            // with the receipt still open, and no cancel is sent.
+                            // its type and converted to hex. A bad format cancels the open receipt
+                            // and aborts the whole method.
                             if (String.IsNullOrEmpty(rc.MarkingCodeHex) && !String.IsNullOrEmpty(rc.MarkingCode))
                             {
                                 // Преобразование в шестнадцатеричный формат
@@ -561,18 +563,23 @@ namespace FiscalPrinter
                                 if (!res)
                                 {
                                     receipt.JobResult = "Ошибочный формат кода маркировки!";
+                                    Driver.CancelCheck();   // отменяем открытый чек
                                     return false;
                                 }
                                 rc.MarkingCodeHex = PMSDefinitions.PMSTool.ASCIIStringToHexString(result);
                                 Log.Debug("Код маркировки: {X} преобразован к: {Y}", rc.MarkingCode, rc.MarkingCodeHex);
                             }
                             Driver.BarcodeHex = rc.MarkingCodeHex;
-                            // A barcode send failure is read from the driver but has no effect on
-                            // the result.
+                            // A rejected marking code cancels the open receipt, so the item is not
+                            // sold without it.
                             if (Driver.FNSendItemBarcode() != 0)
                             {
                                 var errorCode = Driver.ResultCode;
                                 var errorMess = Driver.ResultCodeDescription;
+                                Log.Warning("Код маркировки не принят: [{ResultCode}]  {ResultCodeDescription}", errorCode, errorMess);
+                                receipt.JobResult = errorMess;
+                                Driver.CancelCheck();   // отменяем открытый чек
+                                return false;
                             }
                         }
 
@@ -846,8 +853,8 @@ namespace FiscalPrinter
                         }
                     }
 
-                    // Only a failed close turns the result to false. Errors on tags and items
-                    // before this point leave it true.
+                    // Only a failed close turns the result to false here. Errors on tags before
+                    // this point leave it true.
                     if (Driver.FNCloseCheckEx() != 0)
                     {
                         string resultCodeDescription = Driver.ResultCodeDescription;
@@ -871,8 +878,9 @@ namespace FiscalPrinter
                 catch (Exception e)
                 {
                     // Any exception, including from null fields or an empty Items list, is turned
-                    // into a false result. A receipt that is already open is not cancelled here.
+                    // into a false result, and a receipt that is already open is cancelled.
                     receipt.JobResult = "Ошибка при обработке чека Возврата! " + e.Message;
+                    Driver?.CancelCheck();   // отменяем чек, если он был открыт
                     Log.Error(e, "Ошибка при обработке чека Возврата! {@receipt}", receipt);
                     opResult = false;
                 }

@@ -132,13 +132,14 @@ namespace FiscalPrinter.Devices
                 Driver.StringForPrinting = receipt.Items[0].Item;
 
                 // The price is checked only after OpenCheck succeeded. A zero or negative price
-                // therefore returns false while a check is still open on the device.
+                // therefore cancels the open check and returns false.
                 decimal price = Convert.ToDecimal(receipt.Items[0].Price);
 
                 if (price <= 0)
                 {
                     receipt.JobResult = "Получена нулевая либо отрицательная цена!";
                     Log.Error("Получена отрицательная цена! {price}   Печать невозможна!", price);
+                    Driver.CancelCheck();   // отменяем открытый чек
                     return false;
                 }
 
@@ -156,6 +157,7 @@ namespace FiscalPrinter.Devices
                         {
                             receipt.JobResult = "Некорректный пароль администратора!";
                             Log.Error("Некорректный пароль администратора!");
+                            Driver.CancelCheck();   // отменяем открытый чек
                             return false;
                         }
 
@@ -185,6 +187,7 @@ namespace FiscalPrinter.Devices
                         {
                             receipt.JobResult = "Некорректный пароль кассира!";
                             Log.Error("Некорректный пароль кассира!");
+                            Driver.CancelCheck();   // отменяем открытый чек
                             return false;
                         }
                     }
@@ -216,6 +219,7 @@ namespace FiscalPrinter.Devices
                     Log.Warning("Проблемы при регистрации продажи (Аванс): [{ResultCode}]  {ResultCodeDescription}", Driver.ResultCode, Driver.ResultCodeDescription);
                     StatusInfo(info);
                     receipt.JobResult = Driver.ResultCodeDescription;
+                    Driver.CancelCheck();   // отменяем открытый чек
                     return false;
                 }
 
@@ -244,6 +248,7 @@ namespace FiscalPrinter.Devices
             catch (Exception ex)
             {
                 receipt.JobResult = "Ошибка при обработке чека Аванса! " + ex.Message;
+                Driver?.CancelCheck();   // отменяем чек, если он был открыт
                 Log.Error(ex, "Ошибка при обработке чека Аванса! {@receipt}",receipt);
                 result = false;
             }
@@ -260,8 +265,8 @@ namespace FiscalPrinter.Devices
         /// </summary>
         public bool AdvanceFn1_2(ref Receipt receipt)
         {
-            // Starts as true, so a failed FNOperation still reaches close and the method can
-            // return true if the close succeeds.
+            // Starts as true; a failed close or an exception turns it to false, and every
+            // earlier failure returns false directly.
             bool result = true;
 
             Log.Information("Выполняется операция: Печать Аванса (Предоплаты 100%){NewLine} по ФФД 1.2 {@receipt}", Environment.NewLine, receipt);
@@ -521,6 +526,7 @@ namespace FiscalPrinter.Devices
                         {
                             receipt.JobResult = "Некорректный пароль администратора!";
                             Log.Error("Некорректный пароль администратора!");
+                            Driver.CancelCheck();   // отменяем открытый чек
                             return false;
                         }
 
@@ -547,6 +553,7 @@ namespace FiscalPrinter.Devices
                         {
                             receipt.JobResult = "Некорректный пароль кассира!";
                             Log.Error("Некорректный пароль кассира!");
+                            Driver.CancelCheck();   // отменяем открытый чек
                             return false;
                         }
                     }
@@ -560,14 +567,15 @@ namespace FiscalPrinter.Devices
                     }
                 }
 
-                // The item price is checked after the check is opened and the tags are sent.
-                // Returning false here leaves an open check on the device.
+                // The item price is checked after the check is opened and the tags are sent, so
+                // the open check is cancelled before returning false.
                 decimal price = Convert.ToDecimal(receipt.Items[0].Price);
 
                 if (price <= 0)
                 {
                     receipt.JobResult = "Получена нулевая либо отрицательная цена Аванса (Предоплаты 100%)!";
                     Log.Error("Получена отрицательная либо нулевая цена {price} для Аванса (Предоплаты 100%)", price);
+                    Driver.CancelCheck();   // отменяем открытый чек
                     return false;
                 }
 
@@ -608,8 +616,7 @@ namespace FiscalPrinter.Devices
                 // The item sign is fixed at 10 whatever the configured default is;
                 // PaymentObjectDef is only logged.
                 Driver.PaymentItemSign = 10;
-                // A failed registration sets JobResult but carries on to close. If the close then
-                // succeeds, the method still returns true.
+                // A failed registration sets JobResult and cancels the open check.
                 if (Driver.FNOperation() != 0)
                 {
                     var description = Driver.ResultCodeDescription;
@@ -617,6 +624,8 @@ namespace FiscalPrinter.Devices
                     Log.Warning("Проблемы при регистрации Аванса (Предоплаты 100%): [{ResultCode}]  {ResultCodeDescription}", Driver.ResultCode, description);
                     StatusInfo(info);
                     receipt.JobResult = description;
+                    Driver.CancelCheck();   // отменяем открытый чек
+                    return false;
                 }
                 
                 // All sixteen payment sums are cleared first, so a sum left in the driver by an
@@ -899,6 +908,7 @@ namespace FiscalPrinter.Devices
             catch (Exception ex)
             {
                 receipt.JobResult = "Сбой при обработке чека Аванса (Предоплаты 100%)! " + ex.Message;
+                Driver?.CancelCheck();   // отменяем чек, если он был открыт
                 Log.Error(ex, "Сбой при обработке чека Аванса (Предоплаты 100%)! {@receipt}", receipt);
                 result = false;
             }

@@ -659,6 +659,7 @@ namespace FiscalPrinter.Devices
                         {
                             receipt.JobResult = "Некорректный пароль администратора!";
                             Log.Error("Некорректный пароль администратора!");
+                            Driver.CancelCheck();   // отменяем открытый чек
                             return false;
                         }
                         Driver.TableNumber = 17;
@@ -680,6 +681,7 @@ namespace FiscalPrinter.Devices
                         {
                             receipt.JobResult = "Некорректный пароль кассира!";
                             Log.Error("Некорректный пароль кассира!");
+                            Driver.CancelCheck();   // отменяем открытый чек
                             return false;
                         }
                     }
@@ -738,6 +740,7 @@ namespace FiscalPrinter.Devices
             catch (Exception exc)
             {
                 receipt.JobResult = "Ошибка при обработке чека Платежа! " + exc.Message;
+                Driver?.CancelCheck();   // отменяем чек, если он был открыт
                 Log.Error(exc, "Ошибка при обработке чека Платежа! {@receipt}", receipt);
                 result = false;
             }

@@ -20,10 +20,10 @@ namespace FiscalPrinter.Devices
         public bool PaymentFn105(ref Receipt receipt)
         {
             // Returns false when validation fails, the total is not positive, the receipt cannot
-            // be opened, a password is not numeric, or closing fails. Any exception is caught
-            // below and turned into false with receipt.JobResult set. Receipt tags are sent before
-            // the items because the register fixes the tax system on the first registered
-            // operation.
+            // be opened, a password is not numeric, an item is not registered, or closing fails.
+            // Any exception is caught below and turned into false with receipt.JobResult set.
+            // Receipt tags are sent before the items because the register fixes the tax system on
+            // the first registered operation.
             bool result = true;
             Log.Information("Выполняется операция: Печать Платежа{NewLine} по ФФД 1.05 {@receipt}", Environment.NewLine, receipt);
             Log.Information(String.Format("Тип платежа: {0}", receipt.TypeClosePayment));
@@ -249,8 +249,9 @@ namespace FiscalPrinter.Devices
                             {
                                 receipt.JobResult = "Некорректный пароль администратора!";
                                 Log.Error("Некорректный пароль администратора!");
-                                // This return happens after OpenCheck has succeeded, and the open
-                                // receipt is not cancelled here.
+                                // This return happens after OpenCheck has succeeded, so the open
+                                // receipt is cancelled first.
+                                Driver.CancelCheck();   // отменяем открытый чек
                                 return false;
 
                             }
@@ -278,6 +279,7 @@ namespace FiscalPrinter.Devices
                             {
                                 receipt.JobResult = "Некорректный пароль кассира!";
                                 Log.Error("Некорректный пароль кассира!");
+                                Driver.CancelCheck();   // отменяем открытый чек
                                 return false;
                             }
 
@@ -527,9 +529,8 @@ namespace FiscalPrinter.Devices
                             }
                         }
 
-                        // A failed item registration is only reported. The loop continues and
-                        // JobResult keeps the driver's description unless a later step overwrites
-                        // it.
+                        // A failed item registration is reported in JobResult and cancels the open
+                        // receipt.
                         if (Driver.FNOperation() != 0)
                         {
                             string resCodeDescr = Driver.ResultCodeDescription;
@@ -537,6 +538,8 @@ namespace FiscalPrinter.Devices
                             Log.Warning("Проблемы при регистрации услуги № {itemNum} причина: [{ResultCode}]  {ResultCodeDescription}", itemNum, Driver.ResultCode, resCodeDescr);
                             StatusInfo(strInfo);
                             receipt.JobResult = resCodeDescr;
+                            Driver.CancelCheck();   // отменяем открытый чек
+                            return false;
                         }
 
                         // Заполняем процессинговый чек.
@@ -822,6 +825,7 @@ namespace FiscalPrinter.Devices
             catch (Exception ex)
             {
                 receipt.JobResult = "Ошибка при обработке чека Платежа! " + ex.Message;
+                Driver?.CancelCheck();   // отменяем чек, если он был открыт
                 Log.Error(ex, "Ошибка при обработке чека Платежа! {@receipt}", receipt);
                 result = false;
             }

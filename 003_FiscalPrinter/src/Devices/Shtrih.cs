@@ -316,7 +316,7 @@ namespace FiscalPrinter.Devices
         /// <summary>
         /// Prints a full prepayment sale receipt for FFD 1.05 from Items[0] alone, so any further
         /// items are ignored. Returns false on validation, open or close failure. A failed
-        /// FNOperation only records JobResult and the method goes on to close the check.
+        /// FNOperation records JobResult, cancels the open check and returns false.
         /// </summary>
         public bool AdvanceFn105(ref Receipt receipt)
         {
@@ -523,8 +523,8 @@ namespace FiscalPrinter.Devices
                         // For an electronic-only receipt the administrator password from Na is
                         // installed, table 17, field 7 is set to 1, and then the cashier password
                         // from Nu is installed. The cashier password stays active for the rest of
-                        // the receipt. A password that does not parse aborts with the check
-                        // already open.
+                        // the receipt. A password that does not parse cancels the open check and
+                        // aborts.
                         if (receipt.IsEReceipt)
                         {
                             //    * Установить пароль администратора
@@ -536,6 +536,7 @@ namespace FiscalPrinter.Devices
                             {
                                 receipt.JobResult = "Некорректный пароль администратора!";
                                 Log.Error("Некорректный пароль администратора!");
+                                Driver.CancelCheck();   // отменяем открытый чек
                                 return false;
                             }
 
@@ -565,6 +566,7 @@ namespace FiscalPrinter.Devices
                             {
                                 receipt.JobResult = "Некорректный пароль кассира!";
                                 Log.Error("Некорректный пароль кассира!");
+                                Driver.CancelCheck();   // отменяем открытый чек
                                 return false;
                             }
                         }
@@ -579,12 +581,13 @@ namespace FiscalPrinter.Devices
 
                     Log.Debug("Назначаем стоимость!");
                     // The item price is validated separately from the total, so a positive total
-                    // with a zero item price still aborts, and the check is left open.
+                    // with a zero item price still aborts, and the open check is cancelled.
                     decimal iSumm = Convert.ToDecimal(receipt.Items[0].Price);
                     if (iSumm <= 0)     //   Ошибка при попытке передать нулевую сумму
                     {
                         receipt.JobResult = "Получена нулевая либо отрицательная цена Аванса (Предоплаты 100%)!";
                         Log.Error("Получена отрицательная либо нулевая цена {price} для Аванса (Предоплаты 100%)", iSumm);
+                        Driver.CancelCheck();   // отменяем открытый чек
                         return false;
                     }
 
@@ -626,6 +629,8 @@ namespace FiscalPrinter.Devices
                         Log.Warning("Проблемы при регистрации Аванса (Предоплаты 100%): [{ResultCode}]  {ResultCodeDescription}", Driver.ResultCode, strErr);
                         StatusInfo(msg);
                         receipt.JobResult = strErr;
+                        Driver.CancelCheck();   // отменяем открытый чек
+                        return false;
                     }
 
                     // All sixteen payment sums are cleared before one of them is set, so that
@@ -844,8 +849,9 @@ namespace FiscalPrinter.Devices
             catch (Exception e)
             {
                 // The exception message is appended so that the calling system sees the cause in
-                // JobResult.
+                // JobResult. A check that is already open is cancelled.
                 receipt.JobResult = "Сбой при обработке чека Аванса (Предоплаты 100%)! " + e.Message;
+                Driver?.CancelCheck();   // отменяем чек, если он был открыт
                 Log.Error(e, "Сбой при обработке чека Аванса (Предоплаты 100%)! {@receipt}", receipt);
                 res = false;
             }
