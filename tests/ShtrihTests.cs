@@ -455,5 +455,20 @@ namespace Tests
             Assert.False(op == 1 ? printer.Advance(ref r) : op == 3 ? printer.RefundSNO(ref r) : printer.PaymentSNO(ref r));   // as the web calls them
             Assert.Contains("receipt=0", File.ReadAllText(JournalFile + ".state"));
         }
+
+        [Fact]
+        public void RefundItemAfterAPartialPaymentIsAFullSettlement()
+        {
+            var printer = Printer(Cfg("1.2"));
+            var refund = Check(3);
+            refund.Items[0].TotalSumBySno = 150m;
+            refund.Items[0].AccountType = 6;
+            var second = JsonConvert.DeserializeObject<ReceiptData>(JsonConvert.SerializeObject(refund.Items[0]));
+            refund.Items[0].PaymentMethod = 5;
+            refund.Items = new[] { refund.Items[0], second };
+            refund.TotalSum = 150m;
+            Run(printer, refund);
+            Assert.Contains("ППР: 4  СПР: 4", Journal);
+        }
     }
 }

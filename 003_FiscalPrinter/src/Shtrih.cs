@@ -504,6 +504,7 @@ namespace FiscalPrinter
                         // advance, a full-prepayment refund sets full prepayment, partial payment
                         // overrides both, and this source finally replaces the payment type with
                         // the item's own method.
+                        Driver.PaymentTypeSign = 4; // полный расчет, если ниже не переназначен
                         if (rc.TypeCheck == 5) // TypeCheck: 1-Оплата, 2-Возвраты аванса, 3-Возвраты платежа, 4-Переносы на другой счет, 5-Сальдо
                         {
                             Driver.PaymentTypeSign = (int)RBSPaymentType.advance;
