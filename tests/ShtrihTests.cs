@@ -470,5 +470,25 @@ namespace Tests
             Run(printer, refund);
             Assert.Contains("ППР: 4  СПР: 4", Journal);
         }
+
+        [Fact]
+        public void CorrectionAt20PercentCarriesItsVat()
+        {
+            var printer = Printer(Cfg());
+            Run(printer, Command(0));
+            var c = Check(0, "Ошибка кассира");
+            c.OperationCode = 16;
+            c.Items[0].ListCheckNum = "t:sellCorrection ct:self cbn:78 cbd:2018-09-27";
+            c.Items[0].NDSPrintPos = 20;
+            c.Items[0].NDSPrint = 12.50m;
+            Run(printer, c);
+            Assert.Contains("НАЛИЧНЫМИ: =75.00\r\nСУММА НДС 20%: =12.50".Replace("\r\n", Environment.NewLine), Journal);
+
+            printer = Printer(Cfg("1.05", "JalrevexWebClient"));
+            var w = FromTemplate(Templates.Correction);
+            w.Items[0].Taxes.type = "vat20";
+            Run(printer, w);
+            Assert.Contains("НАЛИЧНЫМИ: =500.00\r\nСУММА НДС 20%: =90.00".Replace("\r\n", Environment.NewLine), Journal);
+        }
     }
 }

@@ -244,7 +244,7 @@ namespace FiscalPrinter.Devices
                         break;
                 }
                 // Tax sums are zeroed first, and then at most one of them is filled from the first
-                // item. Rate 20 leaves all of them at zero, and Summ9 and Summ10 are never filled.
+                // item. Rate 20 goes into Summ7 like 18, and Summ9 and Summ10 are never filled.
                 Driver.Summ7 = 0;
                 Driver.Summ8 = 0;
                 Driver.Summ9 = 0;
@@ -269,6 +269,7 @@ namespace FiscalPrinter.Devices
                             Driver.Summ12 = nds;
                             break;
                         case 20:
+                            Driver.Summ7 = nds;
                             break;
                         default:
                             // An unknown rate only logs and sets JobResult, and the receipt is
@@ -489,6 +490,7 @@ namespace FiscalPrinter.Devices
                         Driver.Summ12 = taxSum;
                         break;
                     case "vat20":
+                        Driver.Summ7 = taxSum;
                         break;
                     default:
                         receipt.JobResult = "Получена необрабатываемая ставка налога";
