@@ -322,8 +322,8 @@ namespace FiscalPrinter
                     {
                         Log.Debug("Заносим в тэг 1192 значение: {Fd}", receipt.FiscalDocNumber);
                         Driver.TagNumber = 1192;
-                        Driver.TagType = (int)FFDTagType.Byte;
-                        Driver.TagValueInt = receipt.FiscalDocNumber;
+                        Driver.TagType = (int)FFDTagType.String;
+                        Driver.TagValueStr = receipt.FiscalDocNumber.ToString();
                         if (Driver.FNSendTagOperation() != 0)
                         {
                             string info = Driver.ResultCodeDescription;
