@@ -750,11 +750,10 @@ namespace FiscalPrinter.Devices
         }
         public static string BarcodeHexForWater(string markingCode)
         {
-            // Codes under 33 characters are returned as they are, not hex-encoded. Callers then
-            // pass them on as BarcodeHex unchanged.
+            // Codes under 33 characters are hex-encoded with no GS inserted.
             if (markingCode.Length < 33)
             {
-                return markingCode;
+                return string.Join("", ASCIIEncoding.ASCII.GetBytes(markingCode).Select(i => i.ToString("X2")));
             }
             var bytes = ASCIIEncoding.ASCII.GetBytes(markingCode);
             string hex = string.Join("", bytes.Select(i => i.ToString("X2")));
@@ -865,8 +864,8 @@ namespace FiscalPrinter.Devices
             {
                 foreach (ReceiptData r in items)
                 {
-                    // If no hex form was given, it is built from the raw code. Short codes stay as
-                    // raw text.
+                    // If no hex form was given, it is built from the raw code. Short codes get no
+                    // GS.
                     if (String.IsNullOrEmpty(r.MarkingCodeHex))
                     {
                         r.MarkingCodeHex = BarcodeHexForWater(r.MarkingCode);
