@@ -70,7 +70,7 @@ namespace Tests
             _client.Start();
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -162,6 +162,34 @@ namespace Tests
             Assert.Equal("Ok", (string)shown["message"]);
             Assert.Equal(1, (int)shown["fr_num"]);
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "fr/api/1/2/3").StatusCode);
+        }
+
+        [Theory]
+        [InlineData(200, 200)]
+        [InlineData(500, 404)]
+        public void TestHmaPostsTheBodyToTheConfiguredAddressAndAnswersByItsStatus(int status, int code)
+        {
+            string hmaUri = "http://127.0.0.1:" + WebApiFixture.FreePort() + "/";
+            var hma = new HttpListener();
+            hma.Prefixes.Add(hmaUri);
+            hma.Start();
+            var posted = hma.GetContextAsync().ContinueWith(t =>
+            {
+                string body = new StreamReader(t.Result.Request.InputStream).ReadToEnd();
+                t.Result.Response.StatusCode = status;
+                t.Result.Response.Close();
+                return body;
+            });
+            _f.Config.HmaUri = hmaUri;
+            string tm = Tm();
+
+            JObject answer = Json(HttpMethod.Post, "fr/api/1/testhma", new JObject { ["tm"] = tm, ["token"] = WebTransportAdapter.GenerateSign(tm) }.ToString());
+            hma.Close();
+
+            Assert.Equal(hmaUri, _f.Config.HmaUri);
+            _f.Config.HmaUri = null;
+            Assert.Equal(tm, (string)JObject.Parse(posted.Result)["tm"]);
+            Assert.Equal(code, (int)answer["code"]);
         }
 
         [Fact]

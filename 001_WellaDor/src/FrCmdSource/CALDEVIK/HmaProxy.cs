@@ -27,10 +27,8 @@ namespace FrCmdSource.CALDEVIK
             this._fr = printer;
             this._log = log;
 
-            // The configured HmaUri is overwritten here, so the caller's config object also ends
-            // up holding this URI after construction.
-            jalrevexWebServerConfig.HmaUri = "https://hma.example/tests/rest_client/";
-            this.HmaWebClient = new RestClient(jalrevexWebServerConfig.HmaUri);
+            // The configured HmaUri is used; the test endpoint only when none is configured.
+            this.HmaWebClient = new RestClient(jalrevexWebServerConfig.HmaUri ?? "https://hma.example/tests/rest_client/");
         }
         public bool PostHmaTest(string body)
         {
@@ -40,7 +38,7 @@ namespace FrCmdSource.CALDEVIK
             // value rather than re-serialized as an object.
             req.AddJsonBody(body);
             var response = HmaWebClient.Execute(req);
-            return TestResponse(response.Content);
+            return TestResponse(response.Content) && response.IsSuccessful;
         }
 
         bool TestResponse(string respData)
