@@ -159,21 +159,35 @@ namespace Tests
             Assert.Contains("Используется ФР:  VirtualFiscalPrinter", Log("VirtualFiscalPrinter"));
         }
 
-        [Fact]
-        public void DefaultSourceNamesTheHotelAndTakesVatAndSnoDefaultsFromCfgDict()
+        [Theory]
+        [InlineData("update CfgDict set IntVal=3 where Title='VatDefault'; update CfgDict set IntVal=2 where Title='SnoDefault'", 3, 2)]
+        [InlineData("delete from CfgDict where Title<>'UseSNO'", -1, -1)]
+        public void DefaultSourceNamesTheHotelAndTakesVatAndSnoDefaultsFromCfgDict(string sql, int vat, int sno)
         {
             var db = Path.Combine(dir, "Galtedor32");
             var schema = Path.Combine(bin, "..", "004_FrCmdSource", "db", "schema.sql");
-            var sqlite = Process.Start(new ProcessStartInfo("sqlite3", $"\"{db}\" \".read '{schema}'\" \"update CfgDict set IntVal=3 where Title='VatDefault'\" \"update CfgDict set IntVal=2 where Title='SnoDefault'\"") { UseShellExecute = false });
+            var sqlite = Process.Start(new ProcessStartInfo("sqlite3", $"\"{db}\" \".read '{schema}'\" \"{sql}\"") { UseShellExecute = false });
             sqlite.WaitForExit();
 
             Start("FPrint", null, "", $"Data Source={db};POOLING=FALSE");
 
             string log = Log("FPrint");
             Assert.Contains("<www.hotel.example> [Information]", log);
-            Assert.Contains("\"VatDefault\": 3,", log);
-            Assert.Contains("\"SnoDefault\": 2,", log);
+            Assert.Contains($"\"VatDefault\": {vat},", log);
+            Assert.Contains($"\"SnoDefault\": {sno},", log);
             Assert.Contains("Источник GaltedorSybase запущен!", log);
+        }
+
+        [Fact]
+        public void StatusTicksKeepOneMappedView()
+        {
+            var host = Start("VirtualFiscalPrinter", "UdpClient");
+            Func<int> views = () => File.ReadAllLines("/proc/self/maps").Count(l => l.Contains(" rw-s "));
+            host.ShowStatus();
+            int before = views();
+            for (int i = 0; i < 50; i++)
+                host.ShowStatus();
+            Assert.InRange(views() - before, -5, 5);
         }
 
         [Fact]

@@ -150,6 +150,7 @@ namespace WellaDor
         {
             try
             {
+                readerShowInfo?.Dispose();
                 readerShowInfo = sharedMemoryShowInfo.CreateViewAccessor(0, SizeShowInfo, MemoryMappedFileAccess.ReadWrite);
 
                 //Читаем признак новых данных

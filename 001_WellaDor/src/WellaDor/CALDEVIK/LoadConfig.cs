@@ -522,8 +522,8 @@ namespace WellaDor.CALDEVIK
 
                 cmd.Parameters.Add(new AsaParameter("Title", AsaDbType.VarChar)).Value = "VatDefault";
                 // The unboxing cast expects the scalar to be a 32-bit integer. A row with NULL
-                // IntVal yields 0 through isnull.
-                ret = (int)cmd.ExecuteScalar();
+                // IntVal yields 0 through isnull; no row keeps -1.
+                ret = (int?)cmd.ExecuteScalar() ?? ret;
 
                 con.Close();
             }
@@ -581,7 +581,7 @@ namespace WellaDor.CALDEVIK
                 };
 
                 cmd.Parameters.Add(new AsaParameter("Title", AsaDbType.VarChar)).Value = "SnoDefault";
-                ret = (int)cmd.ExecuteScalar();
+                ret = (int?)cmd.ExecuteScalar() ?? ret;
 
                 con.Close();
             }
