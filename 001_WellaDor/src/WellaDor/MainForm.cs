@@ -61,7 +61,7 @@ namespace WellaDor
                 //задаем имя лог-файла
                 var startInfo = new ProcessStartInfo(viewerName)
                 {
-                    Arguments = LoadConfig.GetLogFileDir() + LoadConfig.GetViewLogFileName()
+                    Arguments = "\"" + LoadConfig.GetLogFileDir() + LoadConfig.GetViewLogFileName() + "\""
                 };
 
                 Process.Start(startInfo);

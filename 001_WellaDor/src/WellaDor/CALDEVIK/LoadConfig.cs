@@ -66,7 +66,7 @@ namespace WellaDor.CALDEVIK
                 {
                     try
                     {
-                        AsaConnection con = new AsaConnection(GetConnectionString());
+                        using AsaConnection con = new AsaConnection(GetConnectionString());
                         con.Open();
 
                         AsaCommand cmd = new AsaCommand
@@ -242,13 +242,13 @@ namespace WellaDor.CALDEVIK
         /// <summary>
         /// The setting is multiplied by 1000. For example, a setting of 2048 returns 2048000.
         /// </summary>
-        public static int GetLogMaxSize()
+        public static long GetLogMaxSize()
         {
             int ret = 10485760;
             string LogMaxSize = ConfigurationManager.AppSettings["LogMaxSize"];
             if (LogMaxSize != null)
                 Int32.TryParse(LogMaxSize, out ret);
-            return ret * 1000;
+            return ret * 1000L;
         }
 
         /// <summary>
@@ -479,7 +479,7 @@ namespace WellaDor.CALDEVIK
             bool ret = false;
             try
             {
-                AsaConnection con = new AsaConnection(GetConnectionString());
+                using AsaConnection con = new AsaConnection(GetConnectionString());
                 con.Open();
 
                 AsaCommand cmd = new AsaCommand
@@ -511,7 +511,7 @@ namespace WellaDor.CALDEVIK
             int ret = -1;
             try
             {
-                AsaConnection con = new AsaConnection(GetConnectionString());
+                using AsaConnection con = new AsaConnection(GetConnectionString());
                 con.Open();
 
                 AsaCommand cmd = new AsaCommand
@@ -571,7 +571,7 @@ namespace WellaDor.CALDEVIK
             int ret = -1;
             try
             {
-                AsaConnection con = new AsaConnection(GetConnectionString());
+                using AsaConnection con = new AsaConnection(GetConnectionString());
                 con.Open();
 
                 AsaCommand cmd = new AsaCommand

@@ -55,7 +55,7 @@ namespace WellaDor.CALDEVIK
             InitializeContainer();
 
             // SBP
-            var plugin = _importSpbExt.ISbpExtCollection.Where(plg => plg.Value.Title.Equals(LoadConfig.GetSBPType())).FirstOrDefault();
+            var plugin = _importSpbExt.ISbpExtCollection.Where(plg => LoadConfig.GetSBPType().Equals(plg.Value?.Title)).FirstOrDefault();
             // Matching on Title is exact and case-sensitive. If no plugin matches, _isbp stays
             // null, and every later use goes through ?. so the module runs without SBP.
             _isbp = plugin?.Value;
@@ -423,8 +423,8 @@ namespace WellaDor.CALDEVIK
             // process.
             var safeName = (processName ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"");
             var query = $"Select * from Win32_Process Where Name = \"{safeName}\"";
-            var searcher = new ManagementObjectSearcher(query);
-            var processList = searcher.Get();
+            using var searcher = new ManagementObjectSearcher(query);
+            using var processList = searcher.Get();
 
             if (processList.Count > 0)
             {
@@ -444,6 +444,7 @@ namespace WellaDor.CALDEVIK
                     string Name = argList[1] + "\\" + argList[0];
                     LoadConfig.Log.Debug("    ***    " + Name);
                 }
+                obj.Dispose();
             }
         }
 
