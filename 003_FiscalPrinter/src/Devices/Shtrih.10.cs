@@ -79,7 +79,9 @@ namespace FiscalPrinter.Devices
             }
             catch (Exception ex)
             {
-                // An exception is logged but result stays true, and JobResult is not set.
+                // An exception is logged, reported in JobResult and fails the diagnosis.
+                receipt.JobResult = "Ошибка при диагностике связи с ОФД! " + ex.Message;
+                result = false;
                 Log.Error(ex, "Ошибка при диагностике связи с ОФД!");
                 StatusInfo($"Ошибка при диагностике связи с ОФД!");
             }

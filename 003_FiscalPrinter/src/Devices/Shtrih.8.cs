@@ -760,9 +760,8 @@ namespace FiscalPrinter.Devices
                         StatusInfo(receipt.JobResult);
                     }
                 }
-                // The result is set true even when the request failed; only an exception leaves it
-                // false.
-                result = true; // true
+                // The result is true only when the request and the read succeeded.
+                result = Driver.ResultCode == 0;
             }
             catch (Exception e)
             {
@@ -782,7 +781,7 @@ namespace FiscalPrinter.Devices
             {
                 var desc = "";
                 // FirstOrDefault returns null on an empty list, and reading MarkingCodeType then
-                // throws. The catch below returns false without setting JobResult.
+                // throws. The catch below returns false with the reason in JobResult.
                 var type = (MarkingCodeType)r.Items.FirstOrDefault().MarkingCodeType;
                 switch (type)
                 {
@@ -832,6 +831,7 @@ namespace FiscalPrinter.Devices
             }
             catch (Exception e)
             {
+                r.JobResult = "Сбой при предварительной проверке КМ! " + e.Message;
                 Log.Error(e, "Сбой при предварительной проверке КМ!");
             }
             return result;

@@ -184,8 +184,8 @@ namespace FiscalPrinter.Devices
                 Driver.FontType = ShtrihConfig.FontType;
                 
 
-                // With a custom cliche, it is printed once here and again at the start of every
-                // slip in the loop below, so the first slip gets two headers.
+                // With a custom cliche, it is printed once here for the first slip and again at
+                // the start of every later slip in the loop below.
                 if (ShtrihConfig.UseCustomCliche)
                 {
                     PrintCustomCliche(ref receipt);
@@ -194,7 +194,7 @@ namespace FiscalPrinter.Devices
                 int checCounter = 0;
                 foreach (var cs in cheks)
                 {
-                    if (ShtrihConfig.UseCustomCliche)
+                    if (ShtrihConfig.UseCustomCliche && checCounter > 0)
                     {
                         PrintCustomCliche(ref receipt);
                     }
@@ -352,7 +352,7 @@ namespace FiscalPrinter.Devices
                 int checCounter = 0;
                 foreach (var cs in cheks)
                 {
-                    if (ShtrihConfig.UseCustomCliche)
+                    if (ShtrihConfig.UseCustomCliche && checCounter > 0)
                     {
                         PrintCustomCliche(ref receipt);
                     }
@@ -664,10 +664,11 @@ namespace FiscalPrinter.Devices
             }
             catch (System.Exception e)
             {
+                receipt.JobResult = "Ошибка при получении информации о ККМ! " + e.Message;
+                result = false;
                 Log.Error(e, "Ошибка при получении информации о ККМ!");
             }
-            // An exception still returns true, so callers must use kkmInfo.isready rather than the
-            // return value.
+            // An exception returns false with the reason in JobResult.
             return result;
         }
 
