@@ -883,6 +883,7 @@ namespace FiscalPrinter.Devices
                      }
                   }
 
+                  Driver.TagNumber = 1224;
                   if (Driver.FNSendSTLVTagOperation() != 0)
                   {
                      string info = Driver.ResultCodeDescription;
@@ -956,6 +957,7 @@ namespace FiscalPrinter.Devices
                      }
                   }
 
+                  Driver.TagNumber = 1224;
                   if (Driver.FNSendSTLVTagOperation() != 0)
                   {
                      string info = Driver.ResultCodeDescription;

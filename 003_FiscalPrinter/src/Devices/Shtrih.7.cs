@@ -647,6 +647,7 @@ namespace FiscalPrinter.Devices
                                 StatusInfo(xError);
                             }
                         }
+                        Driver.TagNumber = 1224;
                         if (Driver.FNSendSTLVTagOperation() != 0)
                         {
                             var xError = Driver.ResultCodeDescription;
@@ -709,6 +710,7 @@ namespace FiscalPrinter.Devices
                                     StatusInfo(xError);
                                 }
                             }
+                            Driver.TagNumber = 1224;
                             if (Driver.FNSendSTLVTagOperation() != 0)
                             {
                                 var xError = Driver.ResultCodeDescription;
