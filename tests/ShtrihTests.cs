@@ -456,6 +456,45 @@ namespace Tests
             Assert.Contains("receipt=0", File.ReadAllText(JournalFile + ".state"));
         }
 
+        bool CheckOpen => File.ReadAllLines(JournalFile + ".state").Contains("receipt=1");
+
+        // The web adapter's sale and refund, or the final-settlement and full-prepayment receipts; by card.
+        static bool Job(Shtrih p, string job, Receipt r)
+        {
+            r.TypeClosePayment = 2;
+            return job == "final" ? p.Dbg_FinalSettlement(ref r) : job == "prepay" ? p.Dbg_FullPrepayment(ref r) : job == "refund" ? p.RefundSNO(ref r) : p.PaymentSNO(ref r);
+        }
+
+        [Theory]
+        [InlineData("1.05", "refund", "Na")]
+        [InlineData("1.05", "refund", "Nu")]
+        [InlineData("1.2", "sale", "Na")]
+        [InlineData("1.2", "sale", "Nu")]
+        [InlineData("1.05", "final", "Na")]
+        [InlineData("1.05", "prepay", "Nu")]
+        [InlineData("1.2", "sale", "code")]
+        [InlineData("1.0", "refund", "ReturnSale!")]
+        [InlineData("1.05", "refund", "FNOperation!")]
+        [InlineData("1.2", "sale", "FNOperation!")]
+        [InlineData("1.05", "final", "FNOperation!")]
+        [InlineData("1.05", "refund", "FNOperation")]
+        [InlineData("1.2", "sale", "FNOperation")]
+        [InlineData("1.05", "final", "FNOperation")]
+        [InlineData("1.05", "prepay", "FNOperation")]
+        public void AFailedReceiptLeavesNoOpenCheck(string ffd, string job, string fault)
+        {
+            var printer = Printer(Cfg(ffd));
+            var r = Check(job == "refund" ? 3 : 0);
+            r.IsEReceipt = true;
+            r.ConsumerAddress = "guest@mail.example";
+            if (fault == "Na") r.Na = "admin";           // a password that is not a number
+            else if (fault == "Nu") r.Nu = "";
+            else if (fault == "code") { r.Items[0].MarkingCodeType = (int)MarkingCodeType.Water; r.Items[0].MarkingCode = "0104607000000007"; }
+            else File.AppendAllText(JournalFile + ".state", "fail=" + fault + "\n");   // the device rejects the item or throws
+            Assert.False(Job(printer, job, r));
+            Assert.False(CheckOpen, r.JobResult);
+        }
+
         [Fact]
         public void RefundItemAfterAPartialPaymentIsAFullSettlement()
         {

@@ -689,9 +689,18 @@ namespace DrvFRLib
             return R(Ok);
         }
 
-        public int FNOperation() => AddLine(CheckType);
+        // Сбой по файлу состояния: fail=<команда> — команда отвечает ошибкой, fail=<команда>! —
+        // вызов драйвера бросает исключение (FNOperation, ReturnSale).
+        int Fail(string command)
+        {
+            LoadState();
+            if (S("fail") == command + "!") throw new System.Runtime.InteropServices.COMException("Сбой драйвера: " + command);
+            return S("fail") == command ? R(ErrParams) : Ok;
+        }
+
+        public int FNOperation() => Fail("FNOperation") != Ok ? ResultCode : AddLine(CheckType);
         public int Sale() => AddLine(0);
-        public int ReturnSale() => AddLine(2);
+        public int ReturnSale() => Fail("ReturnSale") != Ok ? ResultCode : AddLine(2);
 
         public int FNSendTag()
         {

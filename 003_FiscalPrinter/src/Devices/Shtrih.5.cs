@@ -298,7 +298,7 @@ namespace FiscalPrinter.Devices
 
                // Electronic-only receipts need a table write under the admin password. Afterwards
                // the cashier password must be restored before the items are registered. A password
-               // that cannot be parsed aborts with the check already open.
+               // that cannot be parsed cancels the open check and aborts.
                if (receipt.IsEReceipt)
                {
                   int pass;
@@ -310,6 +310,7 @@ namespace FiscalPrinter.Devices
                   {
                      receipt.JobResult = "Некорректный пароль администратора!";
                      Log.Error("Некорректный пароль администратора!");
+                     Driver.CancelCheck();
 
                      return false;
                   }
@@ -341,6 +342,7 @@ namespace FiscalPrinter.Devices
                   {
                      receipt.JobResult = "Некорректный пароль кассира!";
                      Log.Error("Некорректный пароль кассира!");
+                     Driver.CancelCheck();
 
                      return false;
                   }
@@ -669,8 +671,8 @@ namespace FiscalPrinter.Devices
                }
 
 
-               // A failed registration does not abort the loop. JobResult records the reason and
-               // the remaining items are still registered.
+               // A failed registration cancels the open check and aborts the receipt. JobResult
+               // records the reason.
                if (Driver.FNOperation() != 0)
                {
                   string strinfo = Driver.ResultCodeDescription;
@@ -681,6 +683,8 @@ namespace FiscalPrinter.Devices
 
                   StatusInfo(s);
                   receipt.JobResult = strinfo;
+                  Driver.CancelCheck();
+                  return false;
                }
 
 
@@ -688,8 +692,8 @@ namespace FiscalPrinter.Devices
                if (item.MarkingCodeType > 0)
                {
                   // When only the raw marking code is present, GS separators are inserted and the
-                  // code is converted to hex. An invalid format aborts while the check is still
-                  // open.
+                  // code is converted to hex. An invalid format cancels the open check and
+                  // aborts.
                   if (string.IsNullOrEmpty(item.MarkingCodeHex) && !string.IsNullOrEmpty(item.MarkingCode))
                   {
                      string newMarkingCode = IFiscalPrinter.SetGSInMarkingCode(item.MarkingCode, (MarkingCodeType)item.MarkingCodeType, out bool checkCodeStatus);
@@ -697,6 +701,7 @@ namespace FiscalPrinter.Devices
                      if (!checkCodeStatus)
                      {
                         receipt.JobResult = "Ошибочный формат кода маркировки!";
+                        Driver.CancelCheck();
 
                         return false;
                      }
@@ -1106,6 +1111,7 @@ namespace FiscalPrinter.Devices
          {
             receipt.JobResult = "Ошибка при обработке чека Платежа! " + excp.Message;
             Log.Error(excp, "Ошибка при обработке чека Платежа! {@receipt}", receipt);
+            Driver.CancelCheck();
 
             bPaymentFn1_2 = false;
          }

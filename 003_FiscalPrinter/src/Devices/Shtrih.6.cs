@@ -301,6 +301,7 @@ namespace FiscalPrinter.Devices
                         {
                             receipt.JobResult = "Некорректный пароль администратора!";
                             Log.Error("Некорректный пароль администратора!");
+                            Driver.CancelCheck();
                             return false;
                         }
 
@@ -325,6 +326,7 @@ namespace FiscalPrinter.Devices
                         {
                             receipt.JobResult = "Некорректный пароль кассира!";
                             Log.Error("Некорректный пароль кассира!");
+                            Driver.CancelCheck();
                             return false;
                         }
                     }
@@ -406,8 +408,9 @@ namespace FiscalPrinter.Devices
                 receipt.JobResult = "Ошибка при обработке чека Возврата! " + ex.Message;
                 // Any exception, including one from an empty Items list or a null address, is
                 // reported through JobResult and the method returns false. A check already opened
-                // on the register is not cancelled on this path.
+                // on the register is cancelled on this path.
                 Log.Error(ex, "Ошибка при обработке чека Возврат! {@receipt}", receipt);
+                Driver.CancelCheck();
                 return false;
             }
 

@@ -164,7 +164,7 @@ namespace FiscalPrinter.Devices
                     {
                         // The admin password Na must be set before writing table 17. After the
                         // write, the password is switched to the cashier's (Nu) for the rest of
-                        // the check. Both must parse as integers or the receipt is abandoned.
+                        // the check. Both must parse as integers or the open check is cancelled.
                         if (int.TryParse(receipt.Na, out int v))
                         {
                             Driver.Password = v;
@@ -173,8 +173,9 @@ namespace FiscalPrinter.Devices
                         {
                             receipt.JobResult = "Некорректный пароль администратора!";
                             Log.Error("Некорректный пароль администратора!");
-                            // This return happens after OpenCheck succeeded, so the check is left
-                            // open on the device.
+                            // This return happens after OpenCheck succeeded, so the check is
+                            // cancelled first.
+                            Driver.CancelCheck();
                             return false;
                         }
                         // Настраиваем в системных таблицах передачу только электронного чека (плюс бумажный, если указали) 
@@ -202,6 +203,7 @@ namespace FiscalPrinter.Devices
                         {
                             receipt.JobResult = "Некорректный пароль кассира!";
                             Log.Error("Некорректный пароль кассира!");
+                            Driver.CancelCheck();
                             return false;
                         }
                         // The cashier and payer tags in this block are sent at document level. The
@@ -454,6 +456,8 @@ namespace FiscalPrinter.Devices
                         Log.Warning("Проблемы при регистрации услуги: [{ResultCode}]  {ResultCodeDescription}", Driver.ResultCode, error);
                         StatusInfo(info);
                         receipt.JobResult = error;
+                        Driver.CancelCheck();
+                        return false;
                     }
 
                     if (receipt.CashierFio?.Length > 0)
@@ -807,6 +811,7 @@ namespace FiscalPrinter.Devices
             {
                 receipt.JobResult = "Ошибка при обработке чека Возврата! " + ex.Message;
                 Log.Error(ex, "Ошибка при обработке чека Возврата! {@receipt}", receipt);
+                Driver.CancelCheck();
                 result = false;
             }
             // возвращаем результат

@@ -153,8 +153,8 @@ namespace FiscalPrinter.Devices
                     if (receipt.IsEReceipt)
                     {
                         // The administrator and cashier passwords arrive as strings in Na and Nu.
-                        // One that does not parse as an int aborts the job with the check still
-                        // open.
+                        // One that does not parse as an int cancels the open check and aborts the
+                        // job.
                         if (int.TryParse(receipt.Na, out int pwd))
                         {
                             Driver.Password = pwd;
@@ -163,6 +163,7 @@ namespace FiscalPrinter.Devices
                         {
                             receipt.JobResult = "Некорректный пароль администратора!";
                             Log.Error("Некорректный пароль администратора!");
+                            Driver.CancelCheck();
                             return false;
                         }
                         // Writing this table field needs the administrator password, which is why
@@ -185,8 +186,8 @@ namespace FiscalPrinter.Devices
                         }
                         // The cashier password must be restored before anything else goes to the
                         // device, because it stays in effect for every later command. If it does
-                        // not parse, the method stops after the table write and leaves the
-                        // administrator password set.
+                        // not parse, the method cancels the check after the table write and leaves
+                        // the administrator password set.
                         if (int.TryParse(receipt.Nu, out pwd))    // Возвращаем предыдущий пароль оператора, т. к. оставляем его после выполнения. 
                         {
                             Driver.Password = pwd;
@@ -195,6 +196,7 @@ namespace FiscalPrinter.Devices
                         {
                             receipt.JobResult = "Некорректный пароль кассира!";
                             Log.Error("Некорректный пароль кассира!");
+                            Driver.CancelCheck();
                             return false;
                         }
                         // Исключительно для регистрации электронного чека при не квитируемом режиме передачи документов в ОФД
@@ -348,8 +350,8 @@ namespace FiscalPrinter.Devices
                     }
                     // This is set for every item, including ones whose id was left at 0.
                     Driver.PaymentItemSign = item.PaymentObjectId;
-                    // A failed item registration is logged and written to JobResult, but the loop
-                    // goes on and the check is still closed.
+                    // A failed item registration is logged and written to JobResult, and the open
+                    // check is cancelled.
                     if (Driver.FNOperation() != 0) // Integer; Определяет тип способа расчёта позиции: начисление или выплата средств
                     {
                         var err_des = Driver.ResultCodeDescription;
@@ -357,6 +359,8 @@ namespace FiscalPrinter.Devices
                         Log.Warning("Проблемы при регистрации услуги: [{ResultCode}]  {ResultCodeDescription}", Driver.ResultCode, err_des);
                         StatusInfo(info);
                         receipt.JobResult = err_des;
+                        Driver.CancelCheck();
+                        return false;
                     }
                     // --------- Закрытие чека ----------------------------
                     Driver.Summ1 = 0.0M;   // наличными
@@ -434,6 +438,7 @@ namespace FiscalPrinter.Devices
             {
                 receipt.JobResult = "Ошибка при обработке чека Платежа! " + exc.Message;
                 Log.Error(exc, "Ошибка при обработке чека Платежа! {@receipt}", receipt);
+                Driver.CancelCheck();
                 result = false;
             }
             return result;
@@ -575,6 +580,7 @@ namespace FiscalPrinter.Devices
                         {
                             receipt.JobResult = "Некорректный пароль администратора!";
                             Log.Error("Некорректный пароль администратора!");
+                            Driver.CancelCheck();
                             return false;
                         }
                         Driver.TableNumber = 17;        // Таблица 17. Настройка ФС 
@@ -597,6 +603,7 @@ namespace FiscalPrinter.Devices
                         {
                             receipt.JobResult = "Некорректный пароль кассира!";
                             Log.Error("Некорректный пароль кассира!");
+                            Driver.CancelCheck();
                             return false;
                         }
                         // Исключительно для регистрации электронного чека при не квитируемом режиме передачи документов в ОФД
@@ -692,6 +699,8 @@ namespace FiscalPrinter.Devices
                         Log.Warning("Проблемы при регистрации услуги: [{ResultCode}]  {ResultCodeDescription}", Driver.ResultCode, err_des);
                         StatusInfo(info);
                         receipt.JobResult = err_des;
+                        Driver.CancelCheck();
+                        return false;
                     }
                     // --------- Закрытие чека ----------------------------
                     Driver.Summ1 = 0.0M;   // наличными
@@ -786,6 +795,7 @@ namespace FiscalPrinter.Devices
             {
                 receipt.JobResult = "Ошибка при обработке чека Платежа! " + exc.Message;
                 Log.Error(exc, "Ошибка при обработке чека Платежа! {@receipt}", receipt);
+                Driver.CancelCheck();
                 result = false;
             }
             return result;
