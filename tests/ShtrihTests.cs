@@ -495,6 +495,22 @@ namespace Tests
             Assert.False(CheckOpen, r.JobResult);
         }
 
+        [Theory]
+        [InlineData("1.05", "refund", "ППР: 13  СПР: 4")]
+        [InlineData("1.0", "refund", "ВОЗВРАТ ПРИХОДА")]
+        [InlineData("1.05", "final", "ППР: 13  СПР: 4")]
+        [InlineData("1.05", "prepay", "ППР: 10  СПР: 1")]
+        public void AReceiptWithNoBuyerAddressPrints(string ffd, string job, string printed)
+        {
+            var printer = Printer(Cfg(ffd));
+            var r = Check(job == "refund" ? 3 : 0);
+            r.ConsumerAddress = null;
+            r.Items[0].PaymentObject = "another";
+            r.Items[0].PaymentObjectId = 0;
+            Assert.True(Job(printer, job, r), r.JobResult);
+            Assert.Contains(printed, Journal);
+        }
+
         [Fact]
         public void RefundItemAfterAPartialPaymentIsAFullSettlement()
         {

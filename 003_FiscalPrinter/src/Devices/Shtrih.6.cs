@@ -285,7 +285,7 @@ namespace FiscalPrinter.Devices
 
                 // Если указан адрес покупателя, передаем его в ККТ.
                 // Для электронного чека дополнительно устанавливается флаг печати только ЭК.
-                if (receipt.ConsumerAddress.Length > 0)
+                if (receipt.ConsumerAddress?.Length > 0)
                 {
                     if (receipt.IsEReceipt)         // Электронный чек
                     {
@@ -406,9 +406,9 @@ namespace FiscalPrinter.Devices
             catch (Exception ex)
             {
                 receipt.JobResult = "Ошибка при обработке чека Возврата! " + ex.Message;
-                // Any exception, including one from an empty Items list or a null address, is
-                // reported through JobResult and the method returns false. A check already opened
-                // on the register is cancelled on this path.
+                // Any exception, including one from an empty Items list, is reported through
+                // JobResult and the method returns false. A check already opened on the register
+                // is cancelled on this path.
                 Log.Error(ex, "Ошибка при обработке чека Возврат! {@receipt}", receipt);
                 Driver.CancelCheck();
                 return false;

@@ -139,9 +139,8 @@ namespace FiscalPrinter.Devices
                         StatusInfo(xError);
                     }
                 }
-                // ConsumerAddress is read for its length without a null check, so a null value
-                // lands in the catch block.
-                if (receipt.ConsumerAddress.Length > 0) // определяем покупателя по указанному в кассовом плагине адресу
+                // A null or empty ConsumerAddress skips the buyer's contact.
+                if (receipt.ConsumerAddress?.Length > 0) // определяем покупателя по указанному в кассовом плагине адресу
                 {
                     // передать телефон покупателя / email адрес из настроек
                     Driver.CustomerEmail = receipt.ConsumerAddress;

@@ -143,10 +143,8 @@ namespace FiscalPrinter.Devices
                     }
                 }
 
-                // ConsumerAddress is read without a null check, unlike the other optional fields,
-                // so a null address throws and ends in the catch block. An empty address skips
-                // electronic delivery.
-                if (receipt.ConsumerAddress.Length > 0)     // Назначаем телефон или e-mail гостя
+                // A null or empty address skips electronic delivery.
+                if (receipt.ConsumerAddress?.Length > 0)     // Назначаем телефон или e-mail гостя
                 {
                     Driver.CustomerEmail = receipt.ConsumerAddress;
                     Driver.FNSendCustomerEmail();
@@ -337,7 +335,7 @@ namespace FiscalPrinter.Devices
                                     item.PaymentObjectId = 12;
                                     break;
                                 case "another":             // Другое                                                                  13
-                                    item.PaymentObjectId = 1213;
+                                    item.PaymentObjectId = 13;
                                     break;
                                 // An unknown name leaves PaymentObjectId at 0, and that zero is
                                 // sent to the device as the payment-item sign.
@@ -565,8 +563,8 @@ namespace FiscalPrinter.Devices
                     }
                 }
 
-                // Null ConsumerAddress throws here, as in the final settlement.
-                if (receipt.ConsumerAddress.Length > 0)     // Назначаем телефон или e-mail гостя
+                // A null or empty address skips electronic delivery, as in the final settlement.
+                if (receipt.ConsumerAddress?.Length > 0)     // Назначаем телефон или e-mail гостя
                 {
                     Driver.CustomerEmail = receipt.ConsumerAddress;
                     Driver.FNSendCustomerEmail();
