@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using FiscalPrinter.Devices;
 using Newtonsoft.Json;
 using PMSDefinitions;
@@ -366,6 +367,23 @@ namespace Tests
             Assert.Contains("ИТОГ =75.00", j);
             Assert.Contains("[1055] 1" + Environment.NewLine + "Завтрак", j);
             Assert.Contains("ИТОГ =25.00", j);
+        }
+
+        [Fact]
+        public void PaymentAndRefundSno_SplitAfterAFailedCommandPrintWithoutHanging()
+        {
+            var fp = Printer(c => c.Freeze = 100);
+            foreach (var refund in new[] { false, true })
+            {
+                var cancel = new Receipt();
+                Assert.False(fp.AdminCancelCheck(ref cancel)); // no open check: the driver's last result code stays nonzero
+                var r = Web(refund ? 3 : 0);
+                r.Items = new[] { Item("Проживание", 75, sno: 1), Item("Завтрак", 25, sno: 0) };
+                r.TotalSum = 100;
+                var job = Task.Run(() => refund ? fp.RefundSNO(ref r) : fp.PaymentSNO(ref r));
+                Assert.True(job.Wait(TimeSpan.FromSeconds(10)), "split " + (refund ? "refund" : "payment") + " hangs");
+                Assert.True(job.Result, r.JobResult);
+            }
         }
     }
 }

@@ -2689,11 +2689,11 @@ namespace FiscalPrinter.Devices
                     //Задержка для очистки состояния ФР после печати предыдущего чека.
                     DateTime dtbefore = DateTime.Now;
                     int rc;
-                    // Polls the driver's last result code until it reads 0 or the Freeze limit
-                    // passes. Printing a group starts only from a zero result code.
+                    // Polls the device's status until it reads 0 or Freeze milliseconds pass.
+                    // Printing a group starts only from a zero result code.
                     do
                     {
-                        rc = AtolFR.ResultCode;
+                        rc = AtolFR.GetStatus();
                         Log.Debug("Вошли статус ФР: {rc}", rc);
                         if (rc != 0)
                         {
@@ -2704,7 +2704,7 @@ namespace FiscalPrinter.Devices
                             break;
                         }
                     }
-                    while ((DateTime.Now - dtbefore).Seconds <= FPrintConfig.Freeze);
+                    while ((DateTime.Now - dtbefore).TotalMilliseconds <= FPrintConfig.Freeze);
                     if (rc != 0)
                     {
                         string msg = string.Format("При печати чеков произошел непредвиденный сбой ФР Код: {0}, Описание: {1}", AtolFR.ResultCode, AtolFR.ResultDescription);
@@ -3490,7 +3490,7 @@ namespace FiscalPrinter.Devices
                     int rc;
                     do
                     {
-                        rc = AtolFR.ResultCode;
+                        rc = AtolFR.GetStatus();
                         Log.Debug("Вошли статус ФР: {rc}", rc);
                         if (rc != 0)
                         {
@@ -3501,7 +3501,7 @@ namespace FiscalPrinter.Devices
                             break;
                         }
                     }
-                    while ((DateTime.Now - dtbefore).Seconds <= FPrintConfig.Freeze);
+                    while ((DateTime.Now - dtbefore).TotalMilliseconds <= FPrintConfig.Freeze);
                     if (rc != 0)
                     {
                         string msg = string.Format("При печати чеков произошел непредвиденный сбой ФР Код: {0}, Описание: {1}", AtolFR.ResultCode, AtolFR.ResultDescription);
