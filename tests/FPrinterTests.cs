@@ -232,9 +232,28 @@ namespace Tests
             Assert.True(fp.PrintReceipt(ref sale), sale.JobResult);
             Assert.Contains("ИТОГ =75.00", Journal);
             var refund = Doc(3);
-            refund.TotalSum = 1000;
+            refund.TotalSum = refund.Items[0].TotalSumBySno = 1000;
             Assert.False(fp.PrintReceipt(ref refund));
             Assert.Contains("В ФР не достаточно наличности! Есть: 75", refund.JobResult);
+            // The refund stopped before its check opened leaves no tag 1055 for the next document.
+            var cashIn = Cmd(7, 10);
+            Assert.True(fp.PrintReceipt(ref cashIn), cashIn.JobResult);
+            Assert.Contains("ВНЕСЕНИЕ" + Environment.NewLine + "Сумма: 10.00", Journal);
+        }
+
+        [Fact]
+        public void Ffd10_SplitCashRefundPaysOutEachGroupsTotal()
+        {
+            var fp = Printer(c => c.FFD = "1.0");
+            var sale = Web(0);
+            sale.Items = new[] { Item("Проживание", 100) };
+            sale.TotalSum = 100;
+            Assert.True(fp.PaymentSNO(ref sale), sale.JobResult);
+            var refund = Web(3);
+            refund.Items = new[] { Item("Проживание", 75, sno: 1), Item("Завтрак", 25, sno: 0) };
+            refund.TotalSum = 100;
+            Assert.True(fp.RefundSNO(ref refund), refund.JobResult);
+            Assert.Contains("ИТОГ =75.00" + Environment.NewLine + "НАЛИЧНЫМИ =75.00", Journal);
         }
 
         [Fact]

@@ -2797,7 +2797,7 @@ namespace FiscalPrinter.Devices
             Log.Information("Выполняется операция: Печать Возврата{NewLine}{@receipt}", Environment.NewLine, receipt);
             try
             {
-                var sum = Convert.ToDouble(receipt.TotalSum);
+                var sum = Convert.ToDouble(FPrintConfig.UseSno ? receipt.Items[0].TotalSumBySno : receipt.TotalSum);
                 if (sum <= 0)
                 {
                     Log.Error("Получена общая нулевая либо отрицательная цена! {price}   Печать невозможна!", sum);
@@ -2820,24 +2820,9 @@ namespace FiscalPrinter.Devices
                 AtolFR.Caption = "";
                 AtolFR.Password = receipt.Nu;
 
-                var sno = receipt.Items[0].TaxSystemNum;
-                // Prepayment and deposit-payment refunds, like code 99, use the configured default
-                // tax system.
-                if (receipt.Items[0].TypeCheck == (int)TypeCheck.ОплатаДоЗавершения_2 || receipt.Items[0].TypeCheck == (int)TypeCheck.ОплатаСДепозита_5 || sno == 99)
-                {
-                    sno = FPrintConfig.SnoDefault;
-                }
-                if (FPrintConfig.UseSno)
-                {
-                    AtolFR.AttrNumber = 1055;
-                    Log.Debug("Назначена СНО: {TaxSystemNum}", sno);
-                    AtolFR.AttrValue = GetFprintSno(sno).ToString();
-                    AtolFR.WriteAttribute();
-                }
-
                 // For cash refunds the drawer's cash is read first. If it holds less than the
-                // refund total the job stops before a check is opened, e.g. 500 in the drawer
-                // against a 700 refund.
+                // refund total (of this tax system's group when split) the job stops before a
+                // check is opened, e.g. 500 in the drawer against a 700 refund.
                 if (receipt.TypeClosePayment == (int)ClosePaymentType.Наличные_0)
                 {
                     // A GetSumm failure is recorded but does not stop the job; Summ is read
@@ -2851,11 +2836,11 @@ namespace FiscalPrinter.Devices
                     }
                     double frSumm = AtolFR.Summ;
                     Log.Information("В денежном ящике наличности: {@frSumm}", frSumm);
-                    if (frSumm < Convert.ToDouble(receipt.TotalSum))
+                    if (frSumm < sum)
                     {
-                        var info = string.Format("В ФР не достаточно наличности! Есть: {0} Требуется {1}", frSumm, receipt.TotalSum);
+                        var info = string.Format("В ФР не достаточно наличности! Есть: {0} Требуется {1}", frSumm, sum);
                         receipt.JobResult = info;
-                        Log.Information("В ФР не достаточно наличности! Есть: {frSumm} Требуется {TotalSum}", frSumm, receipt.TotalSum);
+                        Log.Information("В ФР не достаточно наличности! Есть: {frSumm} Требуется {TotalSum}", frSumm, sum);
                         StatusInfo(info);
                         return false;
                     }
@@ -2912,6 +2897,28 @@ namespace FiscalPrinter.Devices
                     AtolFR.AttrNumber = 1008;
                     AtolFR.AttrValue = receipt.ConsumerAddress;
                     AtolFR.WriteAttribute();
+                }
+
+                var sno = receipt.Items[0].TaxSystemNum;
+                // Prepayment and deposit-payment refunds, like code 99, use the configured default
+                // tax system.
+                if (receipt.Items[0].TypeCheck == (int)TypeCheck.ОплатаДоЗавершения_2 || receipt.Items[0].TypeCheck == (int)TypeCheck.ОплатаСДепозита_5 || sno == 99)
+                {
+                    sno = FPrintConfig.SnoDefault;
+                }
+                if (FPrintConfig.UseSno)
+                {
+                    AtolFR.AttrNumber = 1055;
+                    Log.Debug("Назначена СНО: {TaxSystemNum}", sno);
+                    AtolFR.AttrValue = GetFprintSno(sno).ToString();
+
+                    if (AtolFR.WriteAttribute() != 0)
+                    {
+                        int resCode = AtolFR.ResultCode;
+                        string disc = AtolFR.ResultDescription;
+                        Log.Error("Ошибка при записи атрибута 1055 (СНО): ResultCode = {resCode}  ResultDescription = {disc}", resCode, disc);
+                        StatusInfo(disc);
+                    }
                 }
 
                 foreach (ReceiptData data in receipt.Items)
@@ -2999,7 +3006,7 @@ namespace FiscalPrinter.Devices
                     }
                 }
 
-                AtolFR.Summ = (double)receipt.TotalSum;
+                AtolFR.Summ = sum;
                 AtolFR.TypeClose = receipt.TypeClosePayment;
                 if (AtolFR.CloseCheck() != 0)
                 {
@@ -3686,8 +3693,8 @@ namespace FiscalPrinter.Devices
             {
                 Log.Information("Ошибка при включении устройства (Диагностика ОФД) Код ошибки: {ResultCode} Описание: {ResultDescription}", AtolFR.ResultCode, AtolFR.ResultDescription);
             }
-            // The command runs even if re-enabling failed; the outcome is only logged, and the
-            // caller ignores the return value.
+            // The command runs even if re-enabling failed; the outcome is logged and returned to
+            // the caller.
             var res = AtolFR.RunCommand();
             Log.Information("Результат выполнения команды: {res} Содержимое: {InboundStream}  Код: {ResultCode} Описане: {ResultDescription}", res == 0, AtolFR.InboundStream, AtolFR.ResultCode, AtolFR.ResultDescription);
             return res;
