@@ -533,5 +533,21 @@ namespace Tests
             Assert.DoesNotContain("null", json);
             Assert.DoesNotContain("clientInfo", json);
         }
+
+        // ---------------- marking codes too short for their type's separators ----------------
+
+        [Theory]
+        [InlineData(1, 30)]
+        [InlineData(6, 30)]
+        [InlineData(2, 36)]
+        [InlineData(7, 33)]
+        public void MarkingCodePreValidate_CodeTooShortForItsSeparators_IsABadFormat(int type, int length)
+        {
+            var r = Web(0);
+            r.Items[0].MarkingCodeType = type;
+            r.Items[0].MarkingCode = (MarkCode + MarkCode).Substring(0, length);
+            Assert.False(Printer("1.2", Jalrevex).MarkingCodePreValidate(ref r));
+            Assert.Equal("Ошибочный формат кода маркировки!", r.JobResult);
+        }
     }
 }

@@ -261,7 +261,8 @@ namespace FiscalPrinter
             ok = true;
 
             // Every branch inserts at offset 24 or more, and some at 31 or 38, so codes under 30
-            // characters are rejected before any Insert can throw.
+            // characters are rejected here, and the branches that insert at 31 or 38 reject codes
+            // too short for their offsets.
             if (markingCode == null || markingCode.Length < 30)
             {
                 ok = false;
@@ -279,11 +280,12 @@ namespace FiscalPrinter
             switch (mkType)
             {
                 case MarkingCodeType.mkaSimple:
-                    // Insert(31, ...) needs at least 31 characters; a 30-character code passes the
-                    // length check but throws ArgumentOutOfRangeException here.
+                    // Insert(31, ...) needs at least 31 characters.
+                    if (markingCode.Length < 31) { ok = false; break; }
                     result = markingCode.Insert(31, "\u001d");                   
                     break;
                 case MarkingCodeType.mkaExtCode:                   
+                    if (markingCode.Length < 37) { ok = false; break; }
                     result = markingCode.Insert(31, "\u001d");
                     // The second offset counts the separator already added, so 38 in the result is
                     // 37 in the original code.
@@ -314,13 +316,16 @@ namespace FiscalPrinter
                     result = markingCode.Insert(25, "\u001d");               
                     break;
                 case MarkingCodeType.mkmAlocomarkingByK:
+                    if (markingCode.Length < 31) { ok = false; break; }
                     result = markingCode.Insert(31, "\u001d");
                     break;
                 case MarkingCodeType.mkaTobaccoOld:
+                    if (markingCode.Length < 37) { ok = false; break; }
                     result = markingCode.Insert(31, "\u001d");
                     result = result.Insert(38, "\u001d");
                     break;
                 case MarkingCodeType.mkmShoeShirt:
+                    if (markingCode.Length < 37) { ok = false; break; }
                     result = markingCode.Insert(31, "\u001d");
                     result = result.Insert(38, "\u001d");
                     break;
