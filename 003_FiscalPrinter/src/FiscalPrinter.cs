@@ -341,7 +341,7 @@ namespace FiscalPrinter
         /// <summary>
         /// Euclid's algorithm; GCD(0, b) returns b, and GCD(a, 0) returns a.
         /// </summary>
-        public static int GCD(int a, int b)
+        public static long GCD(long a, long b)
         {
             if (b == 0)
                 return a;
@@ -363,12 +363,12 @@ namespace FiscalPrinter
             // 1E-05 are counted as characters, not digits.
             var decimalPlaces = decimalString.Substring(decimalString.IndexOf('.') + 1).Length;
 
-            // Casting to int overflows past nine decimal places, so long fractions such as 1/3
-            // give wrong results.
-            var denominator = (int)Math.Pow(10, decimalPlaces);
-            // Truncates rather than rounds, so binary noise can drop a unit, e.g. a product of
-            // 0.29 * 100 that falls just under 29 becomes 28.
-            var numerator = (int)(decimalNumber * denominator);
+            // A long holds the denominator up to eighteen decimal places, so long fractions such as
+            // 1/3 fit.
+            var denominator = (long)Math.Pow(10, decimalPlaces);
+            // Rounded, not truncated, so binary noise such as 0.29 * 100 falling just under 29
+            // still gives 29.
+            var numerator = (long)Math.Round(decimalNumber * denominator);
 
             var divisor = GCD(numerator, denominator);
 
