@@ -524,6 +524,10 @@ namespace FiscalPrinter.Devices
                     string.Format("Чек все-таки не закрыт.  Код: {0}  Описание: {1}", AtolFR.ResultCode, AtolFR.ResultDescription);
                     Log.Error("Чек все-таки не закрыт.  Код: {ResultCode}  Описание: {ResultDescription}", AtolFR.ResultCode, AtolFR.ResultDescription);
                 }
+                else
+                {
+                    numCheckState = 0;
+                }
             }
 
             string strSess = (flSessionOpened ? "открыта" : "закрыта");
@@ -858,6 +862,7 @@ namespace FiscalPrinter.Devices
                     else
                     {
                         receipt.JobResult = AtolFR.DrawerOpened ? "Денежный ящик успешно открыт." : "Не удалось открыть ящик. Причина: " + AtolFR.ResultDescription;
+                        if (!AtolFR.DrawerOpened) resOpenDrawer = -1;
                     }
                 }
             }
@@ -894,8 +899,8 @@ namespace FiscalPrinter.Devices
                     // The raw four-byte command is sent as hex text. RunCommand sets StreamFormat
                     // 5 to match, and the result is printed by the device.
                     receipt.FrNativeCommand = "82 01 06 00";//Необходимо отправлять четырёхбайтовую посылку: 0x82, 0x01, 0x06, 0x00
-                    RunCommand(ref receipt);
-                    receipt.JobResult = "Диагностика соединения с ОФД - завершена. Результат на чеке!";
+                    res = RunCommand(ref receipt);
+                    receipt.JobResult = res == 0 ? "Диагностика соединения с ОФД - завершена. Результат на чеке!" : AtolFR.ResultDescription;
                 }
             }
             catch (Exception ex)
