@@ -722,6 +722,7 @@ namespace FiscalPrinter
                                     StatusInfo(info);
                                 }
                             }
+                            Driver.TagNumber = 1224;
                             if (Driver.FNSendSTLVTagOperation() != 0)
                             {
                                 string info = Driver.ResultCodeDescription;
@@ -778,6 +779,7 @@ namespace FiscalPrinter
                                     StatusInfo(info);
                                 }
                             }
+                            Driver.TagNumber = 1224;
                             if (Driver.FNSendSTLVTagOperation() != 0)
                             {
                                 string info = Driver.ResultCodeDescription;

@@ -763,6 +763,7 @@ namespace FiscalPrinter.Devices
 					}
 
 					// Заполнение составного тега завершено
+					Driver.TagNumber = 1224;
 					if (Driver.FNSendSTLVTagOperation() != 0)
 					{
 						var description = Driver.ResultCodeDescription;
@@ -831,6 +832,7 @@ namespace FiscalPrinter.Devices
 					}
 
 					// Заполнение составного тега завершено
+					Driver.TagNumber = 1224;
 					if (Driver.FNSendSTLVTagOperation() != 0)
 					{
 						var description = Driver.ResultCodeDescription;

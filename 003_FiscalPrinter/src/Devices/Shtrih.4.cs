@@ -684,6 +684,7 @@ namespace FiscalPrinter.Devices
                                 }
                             }
                             // 1224
+                            Driver.TagNumber = 1224;
                             if (Driver.FNSendSTLVTagOperation() != 0)
                             {
                                 string info = Driver.ResultCodeDescription;
@@ -745,6 +746,7 @@ namespace FiscalPrinter.Devices
                                 }
                             }
                             // 1224
+                            Driver.TagNumber = 1224;
                             if (Driver.FNSendSTLVTagOperation() != 0)
                             {
                                 string info = Driver.ResultCodeDescription;

@@ -727,6 +727,7 @@ namespace FiscalPrinter.Devices
                             }
                         }
                         // Второй этап - отсылает на ККТ комплексный тег
+                        Driver.TagNumber = 1224;
                         if (Driver.FNSendSTLVTagOperation() != 0)
                         {
                             string info = Driver.ResultCodeDescription;
@@ -784,6 +785,7 @@ namespace FiscalPrinter.Devices
                             }
                         }
                         // Второй этап - отсылает на ККТ комплексный тег
+                        Driver.TagNumber = 1224;
                         if (Driver.FNSendSTLVTagOperation() != 0)
                         {
                             string info = Driver.ResultCodeDescription;
