@@ -273,8 +273,8 @@ namespace FiscalPrinter.Devices
                     // запишем в 1192
                     Log.Debug("Заносим в тэг 1192 значение: {Fd}", receipt.FiscalDocNumber);
                     Driver.TagNumber = 1192;
-                    Driver.TagType = 0;
-                    Driver.TagValueInt = receipt.FiscalDocNumber;
+                    Driver.TagType = 7;
+                    Driver.TagValueStr = receipt.FiscalDocNumber.ToString();
                     if (Driver.FNSendTagOperation() != 0)
                     {
                         var xError = Driver.ResultCodeDescription;
