@@ -422,88 +422,83 @@ namespace Tests
 
         // ---- a receipt that fails once its check is open cancels the check ----
 
-        [Theory]
-        [InlineData("1.2", 1, "price0")]     // advance, zero item price
-        [InlineData("1.0", 1, "price0")]
-        [InlineData("1.05", 1, "price0")]
-        [InlineData("1.05", 1, "na")]        // e-receipt without the admin or cashier password
-        [InlineData("1.05", 0, "na")]
-        [InlineData("1.05", 0, "nu")]
-        [InlineData("1.2", 1, "nu")]
-        [InlineData("1.2", 3, "address")]    // no consumer address: an exception
-        [InlineData("1.2", 1, "address")]
-        [InlineData("1.05", 1, "address")]
-        [InlineData("1.05", 0, "address")]
-        [InlineData("1.0", 1, "address")]
-        [InlineData("1.0", 0, "address")]
-        [InlineData("1.2", 3, "quantity0")]  // the register rejects the item
-        [InlineData("1.2", 1, "quantity0")]
-        [InlineData("1.05", 0, "quantity0")]
-        [InlineData("1.2", 3, "code")]       // the register rejects the marking code
-        public void AFailedReceiptCancelsItsOpenCheck(string ffd, int op, string fault)
-        {
-            var printer = Printer(Cfg(ffd));
-            var r = Check(op);
-            r.TypeClosePayment = 1;
-            if (fault == "price0") r.Items[0].Price = 0;
-            if (fault == "na" || fault == "nu") { r.IsEReceipt = true; r.ConsumerAddress = "guest@mail.example"; }
-            if (fault == "na") r.Na = "";
-            if (fault == "nu") r.Nu = "";
-            if (fault == "address") r.ConsumerAddress = null;
-            if (fault == "quantity0") r.Items[0].Quantity = 0;
-            if (fault == "code") { r.Items[0].MarkingCodeType = (int)MarkingCodeType.Water; r.Items[0].MarkingCodeHex = "КМ"; }
-            Assert.False(op == 1 ? printer.Advance(ref r) : op == 3 ? printer.RefundSNO(ref r) : printer.PaymentSNO(ref r));   // as the web calls them
-            Assert.Contains("receipt=0", File.ReadAllText(JournalFile + ".state"));
-        }
-
         bool CheckOpen => File.ReadAllLines(JournalFile + ".state").Contains("receipt=1");
 
-        // The web adapter's sale and refund, or the final-settlement and full-prepayment receipts; by card.
+        // The web adapter's sale, advance and refund, or the final-settlement and full-prepayment receipts; by card.
         static bool Job(Shtrih p, string job, Receipt r)
         {
             r.TypeClosePayment = 2;
-            return job == "final" ? p.Dbg_FinalSettlement(ref r) : job == "prepay" ? p.Dbg_FullPrepayment(ref r) : job == "refund" ? p.RefundSNO(ref r) : p.PaymentSNO(ref r);
+            r.Items[0].OperationCode = job == "refund" ? 3 : job == "advance" ? 1 : 0;
+            return job == "final" ? p.Dbg_FinalSettlement(ref r) : job == "prepay" ? p.Dbg_FullPrepayment(ref r) : job == "advance" ? p.Advance(ref r) : job == "refund" ? p.RefundSNO(ref r) : p.PaymentSNO(ref r);
         }
 
         [Theory]
+        [InlineData("1.0", "advance", "price0")]      // a zero item price
+        [InlineData("1.05", "advance", "price0")]
+        [InlineData("1.2", "advance", "price0")]
+        [InlineData("1.05", "advance", "Na")]         // a password that is not a number
+        [InlineData("1.05", "sale", "Na")]
+        [InlineData("1.05", "sale", "Nu")]
         [InlineData("1.05", "refund", "Na")]
         [InlineData("1.05", "refund", "Nu")]
-        [InlineData("1.2", "sale", "Na")]
-        [InlineData("1.2", "sale", "Nu")]
         [InlineData("1.05", "final", "Na")]
         [InlineData("1.05", "prepay", "Nu")]
-        [InlineData("1.2", "sale", "code")]
-        [InlineData("1.0", "refund", "ReturnSale!")]
-        [InlineData("1.05", "refund", "FNOperation!")]
-        [InlineData("1.2", "sale", "FNOperation!")]
-        [InlineData("1.05", "final", "FNOperation!")]
+        [InlineData("1.2", "advance", "Nu")]
+        [InlineData("1.2", "sale", "Na")]
+        [InlineData("1.2", "sale", "Nu")]
+        [InlineData("1.2", "sale", "code")]           // a marking code of a bad format
+        [InlineData("1.2", "sale", "codehex")]        // the register rejects the marking code
+        [InlineData("1.2", "refund", "codehex")]
+        [InlineData("1.05", "sale", "FNOperation")]   // the register rejects the item
         [InlineData("1.05", "refund", "FNOperation")]
-        [InlineData("1.2", "sale", "FNOperation")]
         [InlineData("1.05", "final", "FNOperation")]
         [InlineData("1.05", "prepay", "FNOperation")]
+        [InlineData("1.2", "advance", "FNOperation")]
+        [InlineData("1.2", "sale", "FNOperation")]
+        [InlineData("1.2", "refund", "FNOperation")]
+        [InlineData("1.0", "advance", "Sale!")]       // the driver throws
+        [InlineData("1.0", "sale", "Sale!")]
+        [InlineData("1.0", "refund", "ReturnSale!")]
+        [InlineData("1.05", "advance", "FNOperation!")]
+        [InlineData("1.05", "sale", "FNOperation!")]
+        [InlineData("1.05", "refund", "FNOperation!")]
+        [InlineData("1.05", "final", "FNOperation!")]
+        [InlineData("1.05", "prepay", "FNOperation!")]
+        [InlineData("1.2", "advance", "FNOperation!")]
+        [InlineData("1.2", "sale", "FNOperation!")]
+        [InlineData("1.2", "refund", "FNOperation!")]
         public void AFailedReceiptLeavesNoOpenCheck(string ffd, string job, string fault)
         {
             var printer = Printer(Cfg(ffd));
-            var r = Check(job == "refund" ? 3 : 0);
+            var r = Check(0);
             r.IsEReceipt = true;
             r.ConsumerAddress = "guest@mail.example";
-            if (fault == "Na") r.Na = "admin";           // a password that is not a number
+            if (fault == "price0") r.Items[0].Price = 0;
+            else if (fault == "Na") r.Na = "admin";
             else if (fault == "Nu") r.Nu = "";
-            else if (fault == "code") { r.Items[0].MarkingCodeType = (int)MarkingCodeType.Water; r.Items[0].MarkingCode = "0104607000000007"; }
-            else File.AppendAllText(JournalFile + ".state", "fail=" + fault + "\n");   // the device rejects the item or throws
+            else if (fault.StartsWith("code")) r.Items[0].MarkingCodeType = (int)MarkingCodeType.Water;
+            else File.AppendAllText(JournalFile + ".state", "fail=" + fault + "\n");
+            if (fault == "code") r.Items[0].MarkingCode = "0104607000000007";
+            if (fault == "codehex") r.Items[0].MarkingCodeHex = "КМ";
             Assert.False(Job(printer, job, r));
             Assert.False(CheckOpen, r.JobResult);
         }
 
         [Theory]
-        [InlineData("1.05", "refund", "ППР: 13  СПР: 4")]
+        [InlineData("1.0", "advance", "КАССОВЫЙ ЧЕК     ПРИХОД")]
+        [InlineData("1.0", "sale", "КАССОВЫЙ ЧЕК     ПРИХОД")]
         [InlineData("1.0", "refund", "ВОЗВРАТ ПРИХОДА")]
+        [InlineData("1.05", "advance", "ППР: 10  СПР: 3")]
+        [InlineData("1.05", "sale", "ППР: 13  СПР: 4")]
+        [InlineData("1.05", "refund", "ППР: 13  СПР: 4")]
         [InlineData("1.05", "final", "ППР: 13  СПР: 4")]
         [InlineData("1.05", "prepay", "ППР: 10  СПР: 1")]
+        [InlineData("1.2", "advance", "ППР: 10  СПР: 3")]
+        [InlineData("1.2", "refund", "ППР: 13  СПР: 4")]
         public void AReceiptWithNoBuyerAddressPrints(string ffd, string job, string printed)
         {
             var printer = Printer(Cfg(ffd));
-            var r = Check(job == "refund" ? 3 : 0);
+            var r = Check(0);
             r.ConsumerAddress = null;
             r.Items[0].PaymentObject = "another";
             r.Items[0].PaymentObjectId = 0;

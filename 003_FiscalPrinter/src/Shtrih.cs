@@ -272,9 +272,8 @@ namespace FiscalPrinter
                         }
                     }
 
-                    // ConsumerAddress is read without a null check, so this line throws for a null
-                    // address and the catch block then reports the failure.
-                    if (receipt.ConsumerAddress.Length > 0) // We have some consumer address info - E-mail or phone raw Number
+                    // A null or empty ConsumerAddress skips the buyer's contact.
+                    if (receipt.ConsumerAddress?.Length > 0) // We have some consumer address info - E-mail or phone raw Number
                     {
                         Driver.CustomerEmail = receipt.ConsumerAddress;
                         if (Driver.FNSendCustomerEmail() == (int)ECRAnswerError.TagMustOnlyPhoneOrEmail && receipt.Internet)

@@ -690,7 +690,7 @@ namespace DrvFRLib
         }
 
         // Сбой по файлу состояния: fail=<команда> — команда отвечает ошибкой, fail=<команда>! —
-        // вызов драйвера бросает исключение (FNOperation, ReturnSale).
+        // вызов драйвера бросает исключение (FNOperation, Sale, ReturnSale).
         int Fail(string command)
         {
             LoadState();
@@ -699,7 +699,7 @@ namespace DrvFRLib
         }
 
         public int FNOperation() => Fail("FNOperation") != Ok ? ResultCode : AddLine(CheckType);
-        public int Sale() => AddLine(0);
+        public int Sale() => Fail("Sale") != Ok ? ResultCode : AddLine(0);
         public int ReturnSale() => Fail("ReturnSale") != Ok ? ResultCode : AddLine(2);
 
         public int FNSendTag()

@@ -143,9 +143,8 @@ namespace FiscalPrinter.Devices
                     return false;
                 }
 
-                // ConsumerAddress is read without a null check, so a null value throws and lands
-                // in the catch. An empty string skips the contact step.
-                if (receipt.ConsumerAddress.Length > 0)
+                // A null or empty ConsumerAddress skips the contact step.
+                if (receipt.ConsumerAddress?.Length > 0)
                 {
                     if (receipt.IsEReceipt == true)
                     {
@@ -490,7 +489,7 @@ namespace FiscalPrinter.Devices
 
                 // требуется для ЭЧ 
 
-                if (receipt.ConsumerAddress.Length > 0)
+                if (receipt.ConsumerAddress?.Length > 0)
                 {
                     Driver.CustomerEmail = receipt.ConsumerAddress;
 

@@ -645,10 +645,10 @@ namespace FiscalPrinter.Devices
                     receipt.JobResult = resdec;
                     return false;
                 }
-                // ConsumerAddress must not be null here; an empty string skips sending the
-                // customer contact. With IsEReceipt, the same admin-write-then-cashier-password
-                // switch as above sets the electronic-only flag.
-                if (receipt.ConsumerAddress.Length > 0)
+                // A null or empty ConsumerAddress skips sending the customer contact. With
+                // IsEReceipt, the same admin-write-then-cashier-password switch as above sets the
+                // electronic-only flag.
+                if (receipt.ConsumerAddress?.Length > 0)
                 {
                     Driver.CustomerEmail = receipt.ConsumerAddress;
                     Driver.FNSendCustomerEmail();

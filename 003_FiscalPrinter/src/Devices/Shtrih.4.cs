@@ -210,10 +210,8 @@ namespace FiscalPrinter.Devices
                     будет приниматься просто, те его не нужно назначать для каждой услуги если он в чеке присутствует.
                     Для корректного расчета способа налогообложениия, если клиент юрик, то по документации он должен быть 
                     назначен до передачи операции 1212, 1214.*/
-                    if (receipt.ConsumerAddress.Length > 0)
+                    if (receipt.ConsumerAddress?.Length > 0)
                     {
-                        // ConsumerAddress is read without a null check. A null value throws here
-                        // and ends in the catch block as a failed receipt.
                         Driver.CustomerEmail = receipt.ConsumerAddress;
                         if (Driver.FNSendCustomerEmail() == 51)
                         {

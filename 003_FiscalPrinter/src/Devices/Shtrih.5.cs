@@ -712,8 +712,8 @@ namespace FiscalPrinter.Devices
                   }
 
                   Driver.BarcodeHex = item.MarkingCodeHex;
-                  // A non-zero result here is only logged as debug information, not treated as a
-                  // failure.
+                  // A rejected marking code cancels the open check and aborts the receipt, so the
+                  // item is not sold without it.
                   if (Driver.FNSendItemBarcode() != 0)
                   {
                      // Код ошибки (тег 2106)
@@ -734,6 +734,9 @@ namespace FiscalPrinter.Devices
                      Log.Debug("В чек добавлена информация о коде маркировки: Результат проверки сведений о товаре (тег 2016) = {X} - {Y}", ires, s);
                      Log.Debug(Environment.NewLine);
                      Log.Debug("Код маркировки: {X}", item.MarkingCodeHex);
+                     receipt.JobResult = s;
+                     Driver.CancelCheck();
+                     return false;
                   }
                }
 

@@ -505,7 +505,7 @@ namespace FiscalPrinter.Devices
                     }
 
                     // 1008 - телефон или e-mail гостя
-                    if (receipt.ConsumerAddress.Length > 0)
+                    if (receipt.ConsumerAddress?.Length > 0)
                     {
                         Driver.CustomerEmail = receipt.ConsumerAddress;
                         if (Driver.FNSendCustomerEmail() == 0x33 && receipt.Internet)  // Error: 33H - Некорректные параметры в команде
