@@ -202,6 +202,13 @@ namespace Tests
         }
 
         [Fact]
+        public void Ffd11Sale_IsRefusedNotShownAsPrinted()
+        {
+            var r = Doc(0);
+            Assert.False(Printer(c => c.FFD = "1.1").PrintReceipt(ref r));
+        }
+
+        [Fact]
         public void Refund_PrintsAReturnCheck()
         {
             var r = Doc(3, accountType: 3);

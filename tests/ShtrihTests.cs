@@ -120,6 +120,14 @@ namespace Tests
         }
 
         [Fact]
+        public void Ffd11SaleIsRefusedNotShownAsPrinted()
+        {
+            var r = Check(0);
+            Assert.False(Printer(Cfg("1.1")).PrintReceipt(ref r));
+            Assert.Equal("ФФД 1.1 в разработке!", r.JobResult);
+        }
+
+        [Fact]
         public void StateQueryOpensAClosedShift()
         {
             var printer = Printer(Cfg());

@@ -2652,8 +2652,8 @@ namespace FiscalPrinter.Devices
 
         public bool PaymentFn110(ref Receipt receipt)
         {
-            // This branch always returns true and prints nothing.
-            var res = true;
+            // This branch always returns false and prints nothing.
+            var res = false;
             StatusInfo("ФФД 1.1 в разработке!");
             Log.Warning("ФФД 1.1 в разработке!");
             return res;
@@ -3464,8 +3464,8 @@ namespace FiscalPrinter.Devices
 
         public bool RefundFn110(ref Receipt receipt)
         {
-            // This branch always returns true and prints nothing.
-            var res = true;
+            // This branch always returns false and prints nothing.
+            var res = false;
             StatusInfo("ФФД 1.1 в разработке!");
             Log.Warning("ФФД 1.1 в разработке!");
             return res;

@@ -942,12 +942,13 @@ namespace FiscalPrinter.Devices
         }
 
         /// <summary>
-        /// Always returns true without printing anything; only a status message and a warning are
+        /// Always returns false without printing anything; only a status message and a warning are
         /// produced.
         /// </summary>
         public bool PaymentFn110(ref Receipt receipt)
         {
-            bool result = true;
+            bool result = false;
+            receipt.JobResult = "ФФД 1.1 в разработке!";
             StatusInfo("ФФД 1.1 в разработке!");
             Log.Warning("ФФД 1.1 в разработке!");
             return result;
