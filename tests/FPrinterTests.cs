@@ -201,6 +201,22 @@ namespace Tests
             Assert.Contains("ФД № " + r.FiscalDocNumber + " ", Journal);
         }
 
+        [Theory]
+        [InlineData("1.0", 0)]
+        [InlineData("1.05", 0)]
+        [InlineData("1.0", 1)]
+        [InlineData("1.05", 1)]
+        [InlineData("1.0", 3)]
+        [InlineData("1.05", 3)]
+        [InlineData("1.05", 4)]
+        [InlineData("1.05", 5)]
+        public void Receipt_WithNoBuyerAddress_Prints(string ffd, int itemOperation)
+        {
+            var r = Doc(itemOperation, accountType: itemOperation == 4 ? 25 : 3);
+            r.ConsumerAddress = null;
+            Assert.True(Printer(c => c.FFD = ffd).PrintReceipt(ref r), r.JobResult);
+        }
+
         [Fact]
         public void Ffd11Sale_IsRefusedNotShownAsPrinted()
         {

@@ -1116,9 +1116,8 @@ namespace FiscalPrinter.Devices
                     Log.Information("Открыт чек продажи!");
                 }
 
-                // ConsumerAddress is dereferenced without a null check; it must be non-null, and
-                // an empty string skips tag 1008.
-                if (receipt.ConsumerAddress.Length > 0)
+                // A missing or empty ConsumerAddress skips tag 1008.
+                if (receipt.ConsumerAddress?.Length > 0)
                 {
                     AtolFR.AttrNumber = 1008;
                     AtolFR.AttrValue = receipt.ConsumerAddress;
@@ -1307,7 +1306,7 @@ namespace FiscalPrinter.Devices
                     Log.Information("Открыт чек Предоплата 100%!");
                 }
 
-                if (receipt.ConsumerAddress.Length > 0)
+                if (receipt.ConsumerAddress?.Length > 0)
                 {
                     AtolFR.AttrNumber = 1008;
                     AtolFR.AttrValue = receipt.ConsumerAddress;
@@ -1566,7 +1565,7 @@ namespace FiscalPrinter.Devices
                     Log.Information("Открыт чек прихода!");
                 }
 
-                if (receipt.ConsumerAddress.Length > 0)
+                if (receipt.ConsumerAddress?.Length > 0)
                 {
                     AtolFR.AttrNumber = 1008;
                     AtolFR.AttrValue = receipt.ConsumerAddress;
@@ -1812,7 +1811,7 @@ namespace FiscalPrinter.Devices
                     Log.Information("Чек открыт!");
                 }
 
-                if (receipt.ConsumerAddress.Length > 0)
+                if (receipt.ConsumerAddress?.Length > 0)
                 {
                     AtolFR.AttrNumber = 1008;
                     AtolFR.AttrValue = receipt.ConsumerAddress;
@@ -2106,7 +2105,7 @@ namespace FiscalPrinter.Devices
                     Log.Information("Открыт чек продажи!");
                 }
 
-                if (receipt.ConsumerAddress.Length > 0)
+                if (receipt.ConsumerAddress?.Length > 0)
                 {
                     AtolFR.AttrNumber = 1008;
                     AtolFR.AttrValue = receipt.ConsumerAddress;
@@ -2362,7 +2361,7 @@ namespace FiscalPrinter.Devices
                     Log.Information("Открыт чек продажи!");
                 }
 
-                if (receipt.ConsumerAddress.Length > 0)
+                if (receipt.ConsumerAddress?.Length > 0)
                 {
                     AtolFR.AttrNumber = 1008;
                     AtolFR.AttrValue = receipt.ConsumerAddress;
@@ -2897,7 +2896,7 @@ namespace FiscalPrinter.Devices
                     Log.Information("Открыт чек Возврата!");
                 }
 
-                if (receipt.ConsumerAddress.Length > 0)
+                if (receipt.ConsumerAddress?.Length > 0)
                 {
                     AtolFR.AttrNumber = 1008;
                     AtolFR.AttrValue = receipt.ConsumerAddress;
@@ -3170,7 +3169,7 @@ namespace FiscalPrinter.Devices
                     Log.Information("Открыт чек Возврата!");
                 }
 
-                if (receipt.ConsumerAddress.Length > 0)
+                if (receipt.ConsumerAddress?.Length > 0)
                 {
                     AtolFR.AttrNumber = 1008;
                     AtolFR.AttrValue = receipt.ConsumerAddress;
