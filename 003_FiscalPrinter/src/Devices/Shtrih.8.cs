@@ -751,6 +751,7 @@ namespace FiscalPrinter.Devices
                         var length = Driver.DataLength;
                         Driver.FNReadFiscalDocumentTLV();
                         var tlv = Driver.TLVData;
+                        receipt.JobResult = Driver.ResultCode == 0 ? BitConverter.ToString(tlv).Replace("-", "") : Driver.ResultCodeDescription;
                     }
                     else
                     {
