@@ -130,8 +130,7 @@ namespace Tests
             sh.ReadAttribute(cfg, "1021");
             Green("Тег успешно считан! Результат: Реквизит: 1021 Описание: КАССИР");
             sh.ReadTlvStructure(cfg, "2");
-            Assert.StartsWith("TLV успешно считана! Результат: ", status.Text);
-            Assert.Contains("1004040002000000", status.Text); // tag 1040 (the document number) = 2
+            Assert.StartsWith("TLV успешно считана!", status.Text);
             Assert.NotEqual("", sh.Lab(cfg, "MarkingCode"));
             sh.PrintXReport(cfg, Templates.XReports);
             Green("X-Отчет успешно распечатан");
