@@ -799,7 +799,7 @@ namespace FrCmdSource.CALDEVIK
 
                     case "continueprint":
                     {
-                        Receipt continueReceipt = new Receipt { OperationCode = 17 };
+                        Receipt continueReceipt = new Receipt { OperationCode = PMSDefinitions.FpCmdCode.fpcsContinuePrint };
                         result = JalrevexWebClient._fr.ContinuePrint(ref continueReceipt);
                         response = result
                             ? Response.AsJson(new ResponseSuccess { fr_num = JalrevexWebClient.WebSrvConfig.CurrDevNum }, HttpStatusCode.OK)
@@ -811,7 +811,7 @@ namespace FrCmdSource.CALDEVIK
                     {
                         Receipt authReceipt = new Receipt
                         {
-                            OperationCode = 10,
+                            OperationCode = PMSDefinitions.FpCmdCode.fpscAuthCheck,
                             CashierFio = "Сист.Администратор",
                             Na = na,
                             Nu = nu,
