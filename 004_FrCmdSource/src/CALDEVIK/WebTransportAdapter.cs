@@ -645,7 +645,7 @@ namespace FrCmdSource.CALDEVIK
                     case "fullPayment":
                         if (receipt.PaymentMethod != null && receipt.PaymentMethod.Equals("finalsettlement"))
                         {
-                            receipt.TypeClosePayment = 25;
+                            receipt.TypeClosePayment = (int)PMSDefinitions.PaymentTypePms.ГашениеАвансаИлиПредоплаты100;
                         }
 
                         receipt.ConnectedRNM = JalrevexWebClient._fr.GetConnectedRNM();
