@@ -240,7 +240,7 @@ namespace FrCmdSource.CALDEVIK
             JalrevexWebClient._log.Debug(Environment.NewLine + content);
         }
 
-        private Response ShowProperties(DynamicDictionary pms)
+        private Response ShowProperties(DynamicDictionary prm)
         {
             try
             {
