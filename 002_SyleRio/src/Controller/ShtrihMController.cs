@@ -53,11 +53,11 @@ namespace SyleRio.Controller
         }
 
 
-        public void IsReady(string cfg, string receiption)
+        public void IsReady(string cfg, string receipt)
         {
             // Only null is rejected here; an empty string still goes on to deserialization, unlike
             // ShiftOpen and the receipt methods, which also reject empty text.
-            if (receiption == null)
+            if (receipt == null)
             {
                 ShowStatus("Тело чека не может отсутствовать или быть пустое!!!", Color.Black);
 
@@ -68,19 +68,19 @@ namespace SyleRio.Controller
             {
                 var fcCfg = JsonConvert.DeserializeObject<ShtrihConfiguration>(cfg);
 
-                var h = JsonConvert.DeserializeObject<Receipt>(receiption);
+                var rc = JsonConvert.DeserializeObject<Receipt>(receipt);
 
                 // The receipt is passed by ref, so after the call its JobResult carries the
                 // device's reason, which the failure branch shows.
                 IFiscalPrinter _shtrih = new Shtrih(ref MainToolForm._logger, ref fcCfg);
                 
-                if (_shtrih.IsReady(ref h, true))
+                if (_shtrih.IsReady(ref rc, true))
                 {
                     ShowStatus("Проверка связи - успешно!", Color.DarkGreen);
                 }
                 else
                 {
-                    ShowStatus($"Проверка связи - ошибка! Причина: {h.JobResult}", Color.DarkRed);
+                    ShowStatus($"Проверка связи - ошибка! Причина: {rc.JobResult}", Color.DarkRed);
                 }
             }
             catch(Exception ex)
@@ -93,9 +93,9 @@ namespace SyleRio.Controller
             }
         }
 
-        public void PrintXReport(string cfg, string receiption)
+        public void PrintXReport(string cfg, string receipt)
         {
-            if (receiption == null)
+            if (receipt == null)
             {
                 ShowStatus("Тело чека пустое!!!", Color.Black);
 
@@ -106,17 +106,17 @@ namespace SyleRio.Controller
             {
                 var fcCfg = JsonConvert.DeserializeObject<ShtrihConfiguration>(cfg);
 
-                var h = JsonConvert.DeserializeObject<Receipt>(receiption);
+                var rc = JsonConvert.DeserializeObject<Receipt>(receipt);
 
                 IFiscalPrinter _shtrih = new Shtrih(ref MainToolForm._logger, ref fcCfg);
 
-                if (_shtrih.PrintXReport(ref h))
+                if (_shtrih.PrintXReport(ref rc))
                 {
                     ShowStatus("X-Отчет успешно распечатан", Color.DarkGreen);
                 }
                 else
                 {
-                    ShowStatus($"Не удалось распечатать X-отчет! Причина: {h.JobResult}", Color.DarkRed);
+                    ShowStatus($"Не удалось распечатать X-отчет! Причина: {rc.JobResult}", Color.DarkRed);
                 }
             }
             catch (Exception ex)
@@ -127,9 +127,9 @@ namespace SyleRio.Controller
             }
         }
 
-        public void PrintZReport(string cfg, string receiption)
+        public void PrintZReport(string cfg, string receipt)
         {
-            if (receiption == null)
+            if (receipt == null)
             {
                 ShowStatus("Тело чека пустое!!!", Color.Black);
 
@@ -140,17 +140,17 @@ namespace SyleRio.Controller
             {
                 var fcCfg = JsonConvert.DeserializeObject<ShtrihConfiguration>(cfg);
 
-                var h = JsonConvert.DeserializeObject<Receipt>(receiption);
+                var rc = JsonConvert.DeserializeObject<Receipt>(receipt);
 
                 IFiscalPrinter _shtrih = new Shtrih(ref MainToolForm._logger, ref fcCfg);
 
-                if (_shtrih.PrintZReport(ref h))
+                if (_shtrih.PrintZReport(ref rc))
                 {
                     ShowStatus("Z-Отчет успешно распечатан", Color.DarkGreen);
                 }
                 else
                 {
-                    ShowStatus($"Не удалось распечатать Z-отчет! Причина: {h.JobResult}", Color.DarkRed);
+                    ShowStatus($"Не удалось распечатать Z-отчет! Причина: {rc.JobResult}", Color.DarkRed);
                 }
             }
             catch (Exception ex)
@@ -161,9 +161,9 @@ namespace SyleRio.Controller
             }
         }
 
-        public void PrintAuthCheck(string cfg, string receiption)
+        public void PrintAuthCheck(string cfg, string receipt)
         {
-            if (receiption == null)
+            if (receipt == null)
             {
                 ShowStatus("Тело чека пустое!!!", Color.Black);
 
@@ -174,19 +174,19 @@ namespace SyleRio.Controller
             {
                 var fcCfg = JsonConvert.DeserializeObject<ShtrihConfiguration>(cfg);
 
-                var h = JsonConvert.DeserializeObject<Receipt>(receiption);
+                var rc = JsonConvert.DeserializeObject<Receipt>(receipt);
 
                 // The concrete Shtrih type is kept here because PrintAuthCheck is called on it
                 // directly rather than through IFiscalPrinter.
                 var _shtrih = new Shtrih(ref MainToolForm._logger, ref fcCfg);
 
-                if (_shtrih.PrintAuthCheck(ref h))
+                if (_shtrih.PrintAuthCheck(ref rc))
                 {
                     ShowStatus("Авторизационный чек успешно распечатан", Color.DarkGreen);
                 }
                 else
                 {
-                    ShowStatus($"Не удалось распечатать авторизационный чек! Причина: {h.JobResult}", Color.DarkRed);
+                    ShowStatus($"Не удалось распечатать авторизационный чек! Причина: {rc.JobResult}", Color.DarkRed);
                 }
             }
             catch (Exception ex)
@@ -212,17 +212,17 @@ namespace SyleRio.Controller
             {
                 var fcCfg = JsonConvert.DeserializeObject<ShtrihConfiguration>(cfg);
 
-                var h = JsonConvert.DeserializeObject<Receipt>(receipt);
+                var rc = JsonConvert.DeserializeObject<Receipt>(receipt);
 
                 IFiscalPrinter _shtrih = new Shtrih(ref MainToolForm._logger, ref fcCfg);
 
-                if (_shtrih.ShiftOpen(ref h))
+                if (_shtrih.ShiftOpen(ref rc))
                 {
                     ShowStatus("Смена успешно открыта!", Color.DarkGreen);
                 }
                 else
                 {
-                    ShowStatus($"Не удалось открыть смену! Причина: {h.JobResult}", Color.DarkRed);
+                    ShowStatus($"Не удалось открыть смену! Причина: {rc.JobResult}", Color.DarkRed);
                 }
             }
             catch (Exception ex)
@@ -293,17 +293,17 @@ namespace SyleRio.Controller
             {
                 var fcCfg = JsonConvert.DeserializeObject<ShtrihConfiguration>(cfg);
 
-                var h = JsonConvert.DeserializeObject<Receipt>(receipt);
+                var rc = JsonConvert.DeserializeObject<Receipt>(receipt);
 
                 IFiscalPrinter _shtrih = new Shtrih(ref MainToolForm._logger, ref fcCfg);
 
-                if (_shtrih.ShiftClose(ref h))
+                if (_shtrih.ShiftClose(ref rc))
                 {
                     ShowStatus("Смена успешно закрыта!", Color.DarkGreen);
                 }
                 else
                 {
-                    ShowStatus($"Не удалось закрыть смену! Причина: {h.JobResult}", Color.DarkRed);
+                    ShowStatus($"Не удалось закрыть смену! Причина: {rc.JobResult}", Color.DarkRed);
                 }
             }
             catch (Exception ex)
@@ -329,18 +329,18 @@ namespace SyleRio.Controller
             {
                 var fcCfg = JsonConvert.DeserializeObject<ShtrihConfiguration>(cfg);
 
-                var h = JsonConvert.DeserializeObject<Receipt>(receipt);
+                var rc = JsonConvert.DeserializeObject<Receipt>(receipt);
 
                 IFiscalPrinter _shtrih = new Shtrih(ref MainToolForm._logger, ref fcCfg);
 
                 // The outcome and reason come back in the same receipt instance through ref.
-                if (_shtrih.CorrectionCheck(ref h))
+                if (_shtrih.CorrectionCheck(ref rc))
                 {
                     ShowStatus("Чек коррекции успешно сформирован!", Color.DarkGreen);
                 }
                 else
                 {
-                    ShowStatus($"Не удалось сформировать чек коррекции! Причина: {h.JobResult}", Color.DarkRed);
+                    ShowStatus($"Не удалось сформировать чек коррекции! Причина: {rc.JobResult}", Color.DarkRed);
                 }
             }
             catch (Exception ex)
@@ -358,7 +358,7 @@ namespace SyleRio.Controller
         /// </summary>
         public void ReadAttribute(string cfg, string attributeNum)
         {
-            var h = new Receipt
+            var rc = new Receipt
             {
                 ResultCode = Convert.ToInt32(attributeNum)
             };
@@ -369,13 +369,13 @@ namespace SyleRio.Controller
 
                 IFiscalPrinter _shtrih = new Shtrih(ref MainToolForm._logger, ref fcCfg);
 
-                if (_shtrih.ReadAttribute(ref h))
+                if (_shtrih.ReadAttribute(ref rc))
                 {
-                    ShowStatus($"Тег успешно считан! Результат: {h.JobResult}", Color.DarkGreen);
+                    ShowStatus($"Тег успешно считан! Результат: {rc.JobResult}", Color.DarkGreen);
                 }
                 else
                 {
-                    ShowStatus($"Не удалось прочитать тег! Причина: {h.JobResult}", Color.DarkRed);
+                    ShowStatus($"Не удалось прочитать тег! Причина: {rc.JobResult}", Color.DarkRed);
                 }
             }
             catch (Exception ex)
@@ -392,7 +392,7 @@ namespace SyleRio.Controller
         /// </summary>
         public void ReadTlvStructure(string cfg, string fiscalDocNum)
         {
-            var h = new Receipt
+            var rc = new Receipt
             {
                 ResultCode = Convert.ToInt32(fiscalDocNum)
             };
@@ -403,13 +403,13 @@ namespace SyleRio.Controller
 
                 var _shtrih = new Shtrih(ref MainToolForm._logger, ref fcCfg);
 
-                if (_shtrih.ReadTlvStructure(ref h))
+                if (_shtrih.ReadTlvStructure(ref rc))
                 {
-                    ShowStatus($"TLV успешно считана! Результат: {h.JobResult}", Color.DarkGreen);
+                    ShowStatus($"TLV успешно считана! Результат: {rc.JobResult}", Color.DarkGreen);
                 }
                 else
                 {
-                    ShowStatus($"Не удалось прочитать TLV! Причина: {h.JobResult}", Color.DarkRed);
+                    ShowStatus($"Не удалось прочитать TLV! Причина: {rc.JobResult}", Color.DarkRed);
                 }
             }
             catch (Exception ex)
@@ -433,19 +433,19 @@ namespace SyleRio.Controller
             {
                 var fcCfg = JsonConvert.DeserializeObject<ShtrihConfiguration>(cfg);
 
-                var h = JsonConvert.DeserializeObject<Receipt>(receipt);
+                var rc = JsonConvert.DeserializeObject<Receipt>(receipt);
 
                 IFiscalPrinter _shtrih = new Shtrih(ref MainToolForm._logger, ref fcCfg);
 
                 // The receipt body decides what kind of document is printed. This method only
                 // forwards it and reports the result.
-                if (_shtrih.PrintReceipt(ref h))
+                if (_shtrih.PrintReceipt(ref rc))
                 {
                     ShowStatus("Чек оплаты успешно сформирован!", Color.DarkGreen);
                 }
                 else
                 {
-                    ShowStatus($"Не удалось сформировать чек оплаты! Причина: {h.JobResult}", Color.DarkRed);
+                    ShowStatus($"Не удалось сформировать чек оплаты! Причина: {rc.JobResult}", Color.DarkRed);
                 }
             }
             catch (Exception ex)
@@ -472,17 +472,17 @@ namespace SyleRio.Controller
             {
                 var fcCfg = JsonConvert.DeserializeObject<ShtrihConfiguration>(cfg);
 
-                var h = JsonConvert.DeserializeObject<Receipt>(receipt);
+                var rc = JsonConvert.DeserializeObject<Receipt>(receipt);
 
                 IFiscalPrinter _shtrih = new Shtrih(ref MainToolForm._logger, ref fcCfg);
 
-                if (_shtrih.Payment(ref h))
+                if (_shtrih.Payment(ref rc))
                 {
                     ShowStatus("Чек оплаты успешно сформирован!", Color.DarkGreen);
                 }
                 else
                 {
-                    ShowStatus($"Не удалось сформировать чек оплаты! Причина: {h.JobResult}", Color.DarkRed);
+                    ShowStatus($"Не удалось сформировать чек оплаты! Причина: {rc.JobResult}", Color.DarkRed);
                 }
             }
             catch (Exception ex)
@@ -510,17 +510,17 @@ namespace SyleRio.Controller
             {
                 var fcCfg = JsonConvert.DeserializeObject<ShtrihConfiguration>(cfg);
 
-                var h = JsonConvert.DeserializeObject<Receipt>(receipt);
+                var rc = JsonConvert.DeserializeObject<Receipt>(receipt);
 
                 IFiscalPrinter _shtrih = new Shtrih(ref MainToolForm._logger, ref fcCfg);
 
-                if (_shtrih.PrintReceipt(ref h))
+                if (_shtrih.PrintReceipt(ref rc))
                 {
                     ShowStatus("Чек Полного расчета Аванса(Предоплаты 100%) успешно сформирован!", Color.DarkGreen);
                 }
                 else
                 {
-                    ShowStatus($"Не удалось сформировать чек Полного расчета Аванса(Предоплаты 100%)! Причина: {h.JobResult}", Color.DarkRed);
+                    ShowStatus($"Не удалось сформировать чек Полного расчета Аванса(Предоплаты 100%)! Причина: {rc.JobResult}", Color.DarkRed);
                 }
             }
             catch (Exception ex)
@@ -548,17 +548,17 @@ namespace SyleRio.Controller
             {
                 var fcCfg = JsonConvert.DeserializeObject<ShtrihConfiguration>(cfg);
 
-                var h = JsonConvert.DeserializeObject<Receipt>(receipt);
+                var rc = JsonConvert.DeserializeObject<Receipt>(receipt);
 
                 IFiscalPrinter _shtrih = new Shtrih(ref MainToolForm._logger, ref fcCfg);
 
-                if (_shtrih.Refund(ref h))
+                if (_shtrih.Refund(ref rc))
                 {
                     ShowStatus("Чек возврата успешно сформирован!", Color.DarkGreen);
                 }
                 else
                 {
-                    ShowStatus($"Не удалось сформировать чек возврата! Причина: {h.JobResult}", Color.DarkRed);
+                    ShowStatus($"Не удалось сформировать чек возврата! Причина: {rc.JobResult}", Color.DarkRed);
                 }
             }
             catch (Exception ex)
