@@ -268,17 +268,17 @@ namespace SyleRio
         private void btn_Shtrih_Lab_Click(object sender, EventArgs e)
         {
             string lab = textBox_Shtrih_Lab.Text;
-            string b = shtrih.Lab(richTextBox_SM_Configuration.Text, lab);
+            string answer = shtrih.Lab(richTextBox_SM_Configuration.Text, lab);
             richTextBox_Status.AppendText(Environment.NewLine);
-            richTextBox_Status.AppendText(b);
+            richTextBox_Status.AppendText(answer);
         }
 
         private void btn_Shtrih_ValidateMarkingCode_Click(object sender, EventArgs e)
         {
             string cisCode = textBox_Shtrih_Lab.Text;
-            string b = shtrih.ValidateMarkingCode(richTextBox_SM_Configuration.Text, cisCode);
+            string answer = shtrih.ValidateMarkingCode(richTextBox_SM_Configuration.Text, cisCode);
             richTextBox_Status.AppendText(Environment.NewLine);
-            richTextBox_Status.AppendText(b);
+            richTextBox_Status.AppendText(answer);
         }
         private void btn_FPrint_ValidateMarkingCode_Click(object sender, EventArgs e)
         {
