@@ -166,12 +166,12 @@ namespace WellaDor
                 if (!newTm.Equals(LastTm))
                 {
                     //Читаем длину сообщения
-                    var messageLength = readerShowInfo.ReadUInt16(17);
+                    var messageLength = readerShowInfo.ReadUInt16(tmLength);
                     //Подготавливаем массив для чтения сообщения
                     var buffer = new byte[messageLength];
 
                     //Читаем данные из общей памяти
-                    readerShowInfo.ReadArray(17 + 2, buffer, 0, buffer.Length);
+                    readerShowInfo.ReadArray(tmLength + 2, buffer, 0, buffer.Length);
                     //Декодируем массив байт в кодировке 1251 с учетом кириллицы
                     string info = System.Text.Encoding.GetEncoding(1251).GetString(buffer);
 
