@@ -52,7 +52,7 @@ namespace FrCmdSource.CALDEVIK
         /// <summary>
         /// The id is ignored; every call returns the same fixed name parts.
         /// </summary>
-        public static (string Name, string SurnameMame, string Pathronymic) LookupName(long id)
+        public static (string Name, string Surname, string Pathronymic) LookupName(long id)
         {
             string name = "XXX";
             string surname = "YYY";
