@@ -79,7 +79,7 @@ namespace FiscalPrinter.Devices
                         string version = vi.FileVersion;
                         Log.Information("fptr10.dll загружена из: {FileName} Версия: {Version}", module.FileName, version);
                         Log.Information(" < ========================================================================================================== > ");
-                        ((FRConfiguration)Atol10XConfig).RegServiceDescription = "fptr10.dll Версия: " + module.FileName;
+                        Atol10XConfig.RegServiceDescription = "fptr10.dll Версия: " + module.FileName;
                         break;
                     }
                 }
@@ -115,7 +115,7 @@ namespace FiscalPrinter.Devices
                         fptr.setSingleSetting(Fptr.LIBFPTR_SETTING_PORT, (0).ToString());
                         // The configured port number carries an offset of 1000. For example,
                         // PortNumber 1003 opens "COM3".
-                        var strNumComPort = "COM" + (((FRConfiguration)Atol10XConfig).PortNumber - 1000).ToString();
+                        var strNumComPort = "COM" + (Atol10XConfig.PortNumber - 1000).ToString();
                         fptr.setSingleSetting("ComFile", strNumComPort);
                         fptr.setSingleSetting("BaudRate", 115200.ToString());
                         Log.Information("Тип подключения: COM");
@@ -823,9 +823,9 @@ namespace FiscalPrinter.Devices
                 fptr.setParam(65852, 0);
                 fptr.beginMarkingCodeValidation();
 
-                var timeLimit = TimeSpan.FromSeconds(((FRConfiguration)Atol10XConfig).MarkingCodeValidationTimeOut);
+                var timeLimit = TimeSpan.FromSeconds(Atol10XConfig.MarkingCodeValidationTimeOut);
                 var startTime = DateTime.Now;
-                Log.Debug("Дожидаемся окончания проверки и запоминаем результат ({Sek} сек.) Флаг очистки таблицы проверенных КМ в ФН: {Flag}", ((FRConfiguration)Atol10XConfig).MarkingCodeValidationTimeOut, needClearBuffer);
+                Log.Debug("Дожидаемся окончания проверки и запоминаем результат ({Sek} сек.) Флаг очистки таблицы проверенных КМ в ФН: {Flag}", Atol10XConfig.MarkingCodeValidationTimeOut, needClearBuffer);
                 // Short pause after starting, so the first status poll does not hit a check that
                 // has not begun.
                 Thread.Sleep(300);
@@ -1077,7 +1077,7 @@ namespace FiscalPrinter.Devices
                 {
                     code = PMSTool.HexStringToASCIIString(r.Items.FirstOrDefault().MarkingCodeHex);
                 }
-                var fn = ValidateMarkingCodeByParam(code, ref description, ((FRConfiguration)Atol10XConfig).ClearMarkingCodeValidationResult);
+                var fn = ValidateMarkingCodeByParam(code, ref description, Atol10XConfig.ClearMarkingCodeValidationResult);
                 mkCodeResult = Convert.ToInt32(fn);
                 description = Tag2016Result((int)mkCodeResult);
                 // ResultCode carries the raw tag 2106 value, while JobResult carries its text.
@@ -1130,7 +1130,7 @@ namespace FiscalPrinter.Devices
                     }
                     // The clear-buffer flag comes from configuration. With it off, results pile up
                     // in the device across items.
-                    var fn = ValidateMarkingCodeByParam(code, ref description, ((FRConfiguration)Atol10XConfig).ClearMarkingCodeValidationResult);
+                    var fn = ValidateMarkingCodeByParam(code, ref description, Atol10XConfig.ClearMarkingCodeValidationResult);
                     mkCodeResult = Convert.ToInt32(fn);
                     Log.Debug("Результат проверки КМ: {C}", mkCodeResult);
                     if (fn == 0xFFFF)
@@ -1264,7 +1264,7 @@ namespace FiscalPrinter.Devices
                         StatusInfo("Получена команда: Печать чека авторизации");
                         // Configuration chooses between the multi-slip printer and the older
                         // printer that handles one split.
-                        fSuccess = ((FRConfiguration)Atol10XConfig).UseAtolAuthPrint_50 ? PrintAuthCheck50(ref receipt) : PrintAuthCheck(ref receipt);
+                        fSuccess = Atol10XConfig.UseAtolAuthPrint_50 ? PrintAuthCheck50(ref receipt) : PrintAuthCheck(ref receipt);
                         break;
                     case FpCmdCode.fpcsNonFiscalDocument:    //21 - Печать нефискального документа
                         StatusInfo("Получена команда: Печать нефискального документа");
@@ -1674,7 +1674,7 @@ namespace FiscalPrinter.Devices
                     {
                         // Cut type 1 is used unless UseFullCutForAuthCheck is set, in which case
                         // it is 0.
-                        fptr.setParam(Fptr.LIBFPTR_PARAM_CUT_TYPE, (!((FPrintConfiguration)Atol10XConfig).UseFullCutForAuthCheck ? 1 : 0)); //Часть, Полная
+                        fptr.setParam(Fptr.LIBFPTR_PARAM_CUT_TYPE, (!Atol10XConfig.UseFullCutForAuthCheck ? 1 : 0)); //Часть, Полная
                         fptr.applySingleSettings();
                         if (fptr.cut() < 0)
                         {
@@ -1719,12 +1719,12 @@ namespace FiscalPrinter.Devices
                     else
                     {
                         // With no second part, CutRows blank lines are printed before the cut.
-                        for (int i = 0; i < ((FPrintConfiguration)Atol10XConfig).CutRows; i++)
+                        for (int i = 0; i < Atol10XConfig.CutRows; i++)
                         {
                             fptr.setParam(Fptr.LIBFPTR_PARAM_TEXT, "       ");
                             fptr.printText();
                         }
-                        fptr.setParam(Fptr.LIBFPTR_PARAM_CUT_TYPE, (!((FPrintConfiguration)Atol10XConfig).UseFullCutForAuthCheck ? 1 : 0)); //Часть, Полная
+                        fptr.setParam(Fptr.LIBFPTR_PARAM_CUT_TYPE, (!Atol10XConfig.UseFullCutForAuthCheck ? 1 : 0)); //Часть, Полная
                         fptr.cut();
                     }
                 }
@@ -1796,13 +1796,13 @@ namespace FiscalPrinter.Devices
         public void ScrollDocument()
         {
             //Прокрутка и отрезка
-            if (((FPrintConfiguration)Atol10XConfig).CutRows == 0)
+            if (Atol10XConfig.CutRows == 0)
             {
                 return;
             }
 
-            Log.Information("Выполняется прокрутка на {CutRows} позиций.", ((FPrintConfiguration)Atol10XConfig).CutRows);
-            for (int i = 0; i < ((FPrintConfiguration)Atol10XConfig).CutRows; i++)
+            Log.Information("Выполняется прокрутка на {CutRows} позиций.", Atol10XConfig.CutRows);
+            for (int i = 0; i < Atol10XConfig.CutRows; i++)
             {
                 fptr.lineFeed();
             }
@@ -1817,7 +1817,7 @@ namespace FiscalPrinter.Devices
         public override bool Advance(ref Receipt receipt)
         {
             var fSuccess = false;
-            switch (((FRConfiguration)Atol10XConfig).FFD)
+            switch (Atol10XConfig.FFD)
             {
                 case "1.0":
                     {
@@ -1840,7 +1840,7 @@ namespace FiscalPrinter.Devices
                     break;
 
                 default:
-                    Log.Warning("Необрабатываемая версия ФФД {Ffd}", ((FRConfiguration)Atol10XConfig).FFD);
+                    Log.Warning("Необрабатываемая версия ФФД {Ffd}", Atol10XConfig.FFD);
                     break;
             }
             return fSuccess;
@@ -1891,7 +1891,7 @@ namespace FiscalPrinter.Devices
         public override bool Payment(ref Receipt receipt)
         {
             bool fSuccess;
-            switch (((FRConfiguration)Atol10XConfig).FFD)
+            switch (Atol10XConfig.FFD)
             {
                 case "1.0":
                     {
@@ -1915,7 +1915,7 @@ namespace FiscalPrinter.Devices
 
                 default:
                     fSuccess = false;
-                    Log.Warning("Необрабатываемая версия ФФД {Ffd}", ((FRConfiguration)Atol10XConfig).FFD);
+                    Log.Warning("Необрабатываемая версия ФФД {Ffd}", Atol10XConfig.FFD);
                     break;
             }
             return fSuccess;
@@ -1937,7 +1937,7 @@ namespace FiscalPrinter.Devices
             receipt.OperationType = "sell";
 
             AtolXFiscalCheck atolCheck = null;
-            switch (((FRConfiguration)Atol10XConfig).CmdSource)
+            switch (Atol10XConfig.CmdSource)
             {
                 case "GaltedorSybase":
                     {
@@ -1953,7 +1953,7 @@ namespace FiscalPrinter.Devices
                 default:
                     {
                         receipt.JobResult = "Неизвестный источник данных:";
-                        Log.Error("Неизвестный источник данных: " + ((FRConfiguration)Atol10XConfig).CmdSource);
+                        Log.Error("Неизвестный источник данных: " + Atol10XConfig.CmdSource);
                     }
                     break;
             }
@@ -2054,7 +2054,7 @@ namespace FiscalPrinter.Devices
             receipt.OperationType = "sell";
 
             AtolXFiscalCheck atolCheck = null;
-            switch (((FRConfiguration)Atol10XConfig).CmdSource)
+            switch (Atol10XConfig.CmdSource)
             {
                 case "GaltedorSybase":
                     {
@@ -2070,7 +2070,7 @@ namespace FiscalPrinter.Devices
                 default:
                     {
                         receipt.JobResult = "Неизвестный источник данных:";
-                        Log.Error("Неизвестный источник данных: " + ((FRConfiguration)Atol10XConfig).CmdSource);
+                        Log.Error("Неизвестный источник данных: " + Atol10XConfig.CmdSource);
                     }
                     break;
             }
@@ -2193,7 +2193,7 @@ namespace FiscalPrinter.Devices
         {
             Log.Information("Начало формирования Чека Коррекции.");
             CorrectionCheck corCheck = null;
-            switch (((FRConfiguration)Atol10XConfig).CmdSource)
+            switch (Atol10XConfig.CmdSource)
             {
                 case "GaltedorSybase":
                     {
@@ -2209,7 +2209,7 @@ namespace FiscalPrinter.Devices
                 default:
                     {
                         receipt.JobResult = "Неизвестный источник данных:";
-                        Log.Error("Неизвестный источник данных: " + ((FRConfiguration)Atol10XConfig).CmdSource);
+                        Log.Error("Неизвестный источник данных: " + Atol10XConfig.CmdSource);
                         return false;
                     }
             }
@@ -2261,7 +2261,7 @@ namespace FiscalPrinter.Devices
             if (sno == 99)
             {
                 //Назначаем СНО по умолчанию
-                sno = ((FRConfiguration)Atol10XConfig).SnoDefault;
+                sno = Atol10XConfig.SnoDefault;
             }
 
             //Переопределяем название для Аванса
@@ -2269,7 +2269,7 @@ namespace FiscalPrinter.Devices
             {
                 // For advances the first item's name is replaced with SubAdvanceTitle. This
                 // changes the caller's receipt object.
-                receipt.Items[0].Item = ((FRConfiguration)Atol10XConfig).SubAdvanceTitle;
+                receipt.Items[0].Item = Atol10XConfig.SubAdvanceTitle;
             }
 
             string taxationType = "";
@@ -2312,27 +2312,27 @@ namespace FiscalPrinter.Devices
             if (ekType > 27) // значит вернулось значение из платежного шлюза или переназначенный тип оплаты
             {
                 string galtedorType = "Не назначен! (см. TAccountType)";
-                if (ekType == ((FRConfiguration)Atol10XConfig).PaymentTypeManualCard)
+                if (ekType == Atol10XConfig.PaymentTypeManualCard)
                 {
-                    ekType = ((FRConfiguration)Atol10XConfig).FrPaymentTypeCreditCard;
+                    ekType = Atol10XConfig.FrPaymentTypeCreditCard;
                     galtedorType = "Galtedor: Config.FrPaymentTypeCreditCard";
                 }
                 else
-                if (ekType == ((FRConfiguration)Atol10XConfig).PaymentTypeManualCard_I)
+                if (ekType == Atol10XConfig.PaymentTypeManualCard_I)
                 {
-                    ekType = ((FRConfiguration)Atol10XConfig).FrPaymentTypeCreditCard_I;
+                    ekType = Atol10XConfig.FrPaymentTypeCreditCard_I;
                     galtedorType = "Galtedor: Config.FrPaymentTypeCreditCard_I";
                 }
                 else
-                if (ekType == ((FRConfiguration)Atol10XConfig).PaymentTypeManualCard_II)
+                if (ekType == Atol10XConfig.PaymentTypeManualCard_II)
                 {
-                    ekType = ((FRConfiguration)Atol10XConfig).FrPaymentTypeCreditCard_II;
+                    ekType = Atol10XConfig.FrPaymentTypeCreditCard_II;
                     galtedorType = "Galtedor: Config.FrPaymentTypeCreditCard_II";
                 }
                 else
-                if (ekType == ((FRConfiguration)Atol10XConfig).PaymentTypeManualCard_III)
+                if (ekType == Atol10XConfig.PaymentTypeManualCard_III)
                 {
-                    ekType = ((FRConfiguration)Atol10XConfig).FrPaymentTypeCreditCard_III;
+                    ekType = Atol10XConfig.FrPaymentTypeCreditCard_III;
                     galtedorType = "Galtedor: Config.FrPaymentTypeCreditCard_III";
                 }
 
@@ -2466,8 +2466,8 @@ namespace FiscalPrinter.Devices
                     if (receipt.Items[i].TypeCheck == 5) comment = "Возврата аванса";
 
                     //Резервируем / назначаем позицию налога по умолчанию!
-                    Log.Information($@"Назначаем позицию налога №: {((FRConfiguration)Atol10XConfig).VatDefault} для {comment}");
-                    switch (((FRConfiguration)Atol10XConfig).VatDefault)
+                    Log.Information($@"Назначаем позицию налога №: {Atol10XConfig.VatDefault} для {comment}");
+                    switch (Atol10XConfig.VatDefault)
                     {
                         case -1:
                             ndsTitle = "none";
@@ -2512,7 +2512,7 @@ namespace FiscalPrinter.Devices
                             ndsTitle = "vat122";
                             break;
                         default:
-                            Log.Warning($@"Получена необрабатываемая ставка налога, параметр VatDefault = {((FRConfiguration)Atol10XConfig).VatDefault}");
+                            Log.Warning($@"Получена необрабатываемая ставка налога, параметр VatDefault = {Atol10XConfig.VatDefault}");
                             break;
                     }
                     Log.Debug($@"Для {comment} назначена ставка налога: {ndsTitle}");
@@ -2536,12 +2536,12 @@ namespace FiscalPrinter.Devices
                                 // The 5/105-style rate is used for a full-prepayment refund or a
                                 // prepayment item (code 4), but only when UseFullPrepaymentNDS is
                                 // on.
-                                if (receipt.IsRefundFullPrepayment && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                if (receipt.IsRefundFullPrepayment && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat105";
                                 }
                                 else
-                                    if (receipt.Items[i].OperationCode == 4 && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                    if (receipt.Items[i].OperationCode == 4 && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat105";
                                 }
@@ -2554,12 +2554,12 @@ namespace FiscalPrinter.Devices
 
                         case 700: //атПРЕДМЕТРАСЧЕТАНДС_7 расчетная ставка 7/107 (7%)
                             {
-                                if (receipt.IsRefundFullPrepayment && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                if (receipt.IsRefundFullPrepayment && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat107";
                                 }
                                 else
-                                    if (receipt.Items[i].OperationCode == 4 && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                    if (receipt.Items[i].OperationCode == 4 && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat107";
                                 }
@@ -2572,12 +2572,12 @@ namespace FiscalPrinter.Devices
 
                         case 1000: //атПРЕДМЕТРАСЧЕТАНДС_10 - расчетная ставка 10/110 (10%)
                             {
-                                if (receipt.IsRefundFullPrepayment && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                if (receipt.IsRefundFullPrepayment && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat110";
                                 }
                                 else
-                                    if (receipt.Items[i].OperationCode == 4 && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                    if (receipt.Items[i].OperationCode == 4 && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat110";
                                 }
@@ -2590,12 +2590,12 @@ namespace FiscalPrinter.Devices
 
                         case 2000: //атПРЕДМЕТРАСЧЕТАНДС_20 НДС 20 / 120 (20%)
                             {
-                                if (receipt.IsRefundFullPrepayment && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                if (receipt.IsRefundFullPrepayment && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat120";
                                 }
                                 else
-                                    if (receipt.Items[i].OperationCode == 4 && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                    if (receipt.Items[i].OperationCode == 4 && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat120";
                                 }
@@ -2624,12 +2624,12 @@ namespace FiscalPrinter.Devices
 
                         case 2200: //атПРЕДМЕТРАСЧЕТАНДС_22 НДС 22 / 122 (22%)
                             {
-                                if (receipt.IsRefundFullPrepayment && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                if (receipt.IsRefundFullPrepayment && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat122";
                                 }
                                 else
-                                    if (receipt.Items[i].OperationCode == 4 && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                    if (receipt.Items[i].OperationCode == 4 && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat122";
                                 }
@@ -2816,17 +2816,17 @@ namespace FiscalPrinter.Devices
                 //Сесли задан тег 1070 Данные агента и как минимум один из тегов в составе тега 1224 Данные поставщика
                 if (receipt.Items[i].SupplierInfo != null)
                 {
-                    items[i].AgentInfo = new AgentInfo() { Agents = new string[] { ((FRConfiguration)Atol10XConfig).AgentType } };
+                    items[i].AgentInfo = new AgentInfo() { Agents = new string[] { Atol10XConfig.AgentType } };
                     items[i].SupplierInfo = new SupplierInfo()
                     {
                         Phones = new string[] { receipt.Items[i].SupplierInfo.HotelPhone },
                         Name = receipt.Items[i].SupplierInfo.Title,
                         Vatin = receipt.Items[i].SupplierInfo.Inn,
-                        SupplierPrint = !((FRConfiguration)Atol10XConfig).AgentPrintOnlyINN,
+                        SupplierPrint = !Atol10XConfig.AgentPrintOnlyINN,
                     };
                     // In INN-only mode the supplier phone and name are cleared, leaving only the
                     // INN.
-                    if (((FRConfiguration)Atol10XConfig).AgentPrintOnlyINN)
+                    if (Atol10XConfig.AgentPrintOnlyINN)
                     {
                         items[i].SupplierInfo.Phones = null;
                         items[i].SupplierInfo.Name = null;
@@ -2880,7 +2880,7 @@ namespace FiscalPrinter.Devices
 
                 // receipt.TotalSum is rewritten on every pass, so after the loop it holds the last
                 // item's value. That value becomes the receipt Total.
-                if (((FRConfiguration)Atol10XConfig).UseSno)
+                if (Atol10XConfig.UseSno)
                 {
                     //Сумма без разделения по СНО - нужна для расчетов
                     Log.Debug("Так как активирован флаг СНО, назначаем TotalSum = TotalSumBySno т.е. [{Sum}]", receipt.Items[i].TotalSumBySno);
@@ -2893,7 +2893,7 @@ namespace FiscalPrinter.Devices
             }
 
 
-            if (((FRConfiguration)Atol10XConfig).UseSno)
+            if (Atol10XConfig.UseSno)
             {
                 //Сумма без разделения по СНО - нужна для расчетов
                 pays.Sum = receipt.Items[0].TotalSumBySno;
@@ -2969,7 +2969,7 @@ namespace FiscalPrinter.Devices
             }
 
             //  Периоды проживания гостей
-            if (((FRConfiguration)Atol10XConfig).PrintGuestPeriodsInfoOnCheck && receipt.GuestPeriodsInfo?.Length > 0)
+            if (Atol10XConfig.PrintGuestPeriodsInfoOnCheck && receipt.GuestPeriodsInfo?.Length > 0)
             {
                 TextItems[] textItems = new TextItems[receipt.GuestPeriodsInfo.Length];
                 for (var r = 0; r < receipt.GuestPeriodsInfo.Length; r++)
@@ -3016,13 +3016,13 @@ namespace FiscalPrinter.Devices
             if (sno == 99)
             {
                 //Назначаем СНО по умолчанию
-                sno = ((FRConfiguration)Atol10XConfig).SnoDefault;
+                sno = Atol10XConfig.SnoDefault;
             }
 
             //Переопределяем название для Аванса
             if (receipt.Items[0].OperationCode == 1 || receipt.Items[0].OperationCode == 2)
             {
-                receipt.Items[0].Item = ((FRConfiguration)Atol10XConfig).SubAdvanceTitle;
+                receipt.Items[0].Item = Atol10XConfig.SubAdvanceTitle;
             }
 
             string taxationType = "";
@@ -3064,27 +3064,27 @@ namespace FiscalPrinter.Devices
             if (ekType > 27) // значит вернулось значение из платежного шлюза
             {
                 string galtedorType = "Не назначен! (см. TAccountType)";
-                if (ekType == ((FRConfiguration)Atol10XConfig).PaymentTypeManualCard)
+                if (ekType == Atol10XConfig.PaymentTypeManualCard)
                 {
-                    ekType = ((FRConfiguration)Atol10XConfig).FrPaymentTypeCreditCard;
+                    ekType = Atol10XConfig.FrPaymentTypeCreditCard;
                     galtedorType = "Galtedor: Config.FrPaymentTypeCreditCard";
                 }
                 else
-                if (ekType == ((FRConfiguration)Atol10XConfig).PaymentTypeManualCard_I)
+                if (ekType == Atol10XConfig.PaymentTypeManualCard_I)
                 {
-                    ekType = ((FRConfiguration)Atol10XConfig).FrPaymentTypeCreditCard_I;
+                    ekType = Atol10XConfig.FrPaymentTypeCreditCard_I;
                     galtedorType = "Galtedor: Config.FrPaymentTypeCreditCard_I";
                 }
                 else
-                if (ekType == ((FRConfiguration)Atol10XConfig).PaymentTypeManualCard_II)
+                if (ekType == Atol10XConfig.PaymentTypeManualCard_II)
                 {
-                    ekType = ((FRConfiguration)Atol10XConfig).FrPaymentTypeCreditCard_II;
+                    ekType = Atol10XConfig.FrPaymentTypeCreditCard_II;
                     galtedorType = "Galtedor: Config.FrPaymentTypeCreditCard_II";
                 }
                 else
-                if (ekType == ((FRConfiguration)Atol10XConfig).PaymentTypeManualCard_III)
+                if (ekType == Atol10XConfig.PaymentTypeManualCard_III)
                 {
-                    ekType = ((FRConfiguration)Atol10XConfig).FrPaymentTypeCreditCard_III;
+                    ekType = Atol10XConfig.FrPaymentTypeCreditCard_III;
                     galtedorType = "Galtedor: Config.FrPaymentTypeCreditCard_III";
                 }
 
@@ -3211,10 +3211,10 @@ namespace FiscalPrinter.Devices
                     if (receipt.Items[i].TypeCheck == 5) comment = "Возврата аванса";
 
                     //Резервируем / назначаем позицию налога по умолчанию!
-                    Log.Information($@"Назначаем позицию налога №: {((FRConfiguration)Atol10XConfig).VatDefault} для {comment}");
+                    Log.Information($@"Назначаем позицию налога №: {Atol10XConfig.VatDefault} для {comment}");
                     // The configured rate index goes through GetNDSByIndxConfig. An unknown index
                     // gives an empty tax type.
-                    ndsTitle = GetNDSByIndxConfig(((FRConfiguration)Atol10XConfig).VatDefault);
+                    ndsTitle = GetNDSByIndxConfig(Atol10XConfig.VatDefault);
                 }
                 else
                 {
@@ -3232,12 +3232,12 @@ namespace FiscalPrinter.Devices
                             break;
                         case 500: //атПРЕДМЕТРАСЧЕТАНДС_5 - расчетная ставка 5/105 (5%)
                             {
-                                if (receipt.IsRefundFullPrepayment && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                if (receipt.IsRefundFullPrepayment && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat105";
                                 }
                                 else
-                                    if (receipt.Items[i].OperationCode == 4 && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                    if (receipt.Items[i].OperationCode == 4 && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat105";
                                 }
@@ -3250,12 +3250,12 @@ namespace FiscalPrinter.Devices
 
                         case 700: //атПРЕДМЕТРАСЧЕТАНДС_7 расчетная ставка 7/107 (7%)
                             {
-                                if (receipt.IsRefundFullPrepayment && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                if (receipt.IsRefundFullPrepayment && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat107";
                                 }
                                 else
-                                    if (receipt.Items[i].OperationCode == 4 && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                    if (receipt.Items[i].OperationCode == 4 && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat107";
                                 }
@@ -3268,12 +3268,12 @@ namespace FiscalPrinter.Devices
 
                         case 1000: //атПРЕДМЕТРАСЧЕТАНДС_10 - расчетная ставка 10/110 (10%)
                             {
-                                if (receipt.IsRefundFullPrepayment && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                if (receipt.IsRefundFullPrepayment && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat110";
                                 }
                                 else
-                                    if (receipt.Items[i].OperationCode == 4 && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                    if (receipt.Items[i].OperationCode == 4 && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat110";
                                 }
@@ -3286,12 +3286,12 @@ namespace FiscalPrinter.Devices
 
                         case 2000: //атПРЕДМЕТРАСЧЕТАНДС_20 НДС 20 / 120 (20%)
                             {
-                                if (receipt.IsRefundFullPrepayment && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                if (receipt.IsRefundFullPrepayment && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat120";
                                 }
                                 else
-                                    if (receipt.Items[i].OperationCode == 4 && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                    if (receipt.Items[i].OperationCode == 4 && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat120";
                                 }
@@ -3320,12 +3320,12 @@ namespace FiscalPrinter.Devices
 
                         case 2200: //атПРЕДМЕТРАСЧЕТАНДС_22 НДС 22 / 122 (22%)
                             {
-                                if (receipt.IsRefundFullPrepayment && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                if (receipt.IsRefundFullPrepayment && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat122";
                                 }
                                 else
-                                    if (receipt.Items[i].OperationCode == 4 && ((FRConfiguration)Atol10XConfig).UseFullPrepaymentNDS)
+                                    if (receipt.Items[i].OperationCode == 4 && Atol10XConfig.UseFullPrepaymentNDS)
                                 {
                                     ndsTitle = "vat122";
                                 }
@@ -3544,13 +3544,13 @@ namespace FiscalPrinter.Devices
                 //Сесли задан тег 1070 Данные агента и как минимум один из тегов в составе тега 1224 Данные поставщика
                 if (receipt.Items[i].SupplierInfo != null)
                 {
-                    items[i].AgentInfo = new AgentInfo() { Agents = new string[] { ((FRConfiguration)Atol10XConfig).AgentType } };
+                    items[i].AgentInfo = new AgentInfo() { Agents = new string[] { Atol10XConfig.AgentType } };
                     items[i].SupplierInfo = new SupplierInfo()
                     {
                         Phones = string.IsNullOrEmpty(receipt.Items[i].SupplierInfo.HotelPhone) ? null : new string[] { receipt.Items[i].SupplierInfo.HotelPhone },
                         Name = receipt.Items[i].SupplierInfo.Title,
                         Vatin = receipt.Items[i].SupplierInfo.Inn,
-                        SupplierPrint = !((FRConfiguration)Atol10XConfig).AgentPrintOnlyINN,
+                        SupplierPrint = !Atol10XConfig.AgentPrintOnlyINN,
                     };
                     Log.Debug("Завершено формирование составного тега 1224 (Данные поставщика)");
                 }
@@ -3598,7 +3598,7 @@ namespace FiscalPrinter.Devices
                     items[i].Tax.Sum = taxsum * 18 / 118;
                 }
 
-                if (((FRConfiguration)Atol10XConfig).UseSno)
+                if (Atol10XConfig.UseSno)
                 {
                     //Сумма без разделения по СНО - нужна для расчетов
                     Log.Debug("Так как активирован флаг СНО, назначаем TotalSum = TotalSumBySno т.е. [{Sum}]", receipt.Items[i].TotalSumBySno);
@@ -3632,7 +3632,7 @@ namespace FiscalPrinter.Devices
             }
 
 
-            if (((FRConfiguration)Atol10XConfig).UseSno)
+            if (Atol10XConfig.UseSno)
             {
                 //Сумма без разделения по СНО - нужна для расчетов
                 pays.Sum = receipt.Items[0].TotalSumBySno;
@@ -3690,7 +3690,7 @@ namespace FiscalPrinter.Devices
             }
 
             //  Периоды проживания гостей
-            if (((FRConfiguration)Atol10XConfig).PrintGuestPeriodsInfoOnCheck && receipt.GuestPeriodsInfo?.Length > 0)
+            if (Atol10XConfig.PrintGuestPeriodsInfoOnCheck && receipt.GuestPeriodsInfo?.Length > 0)
             {
                 TextItems[] textItems = new TextItems[receipt.GuestPeriodsInfo.Length];
                 for (var r = 0; r < receipt.GuestPeriodsInfo.Length; r++)
@@ -3724,7 +3724,7 @@ namespace FiscalPrinter.Devices
 
             if (sno == 99)
             {
-                sno = ((FRConfiguration)Atol10XConfig).SnoDefault;
+                sno = Atol10XConfig.SnoDefault;
             }
 
             string taxationType = "";
@@ -3844,7 +3844,7 @@ namespace FiscalPrinter.Devices
             }
 
             //Сумма без разделения по СНО - нужна для расчетов
-            if (((FRConfiguration)Atol10XConfig).UseSno && (receipt.Items[0].TotalSumBySno > 0))
+            if (Atol10XConfig.UseSno && (receipt.Items[0].TotalSumBySno > 0))
             {
                 //Сумма без разделения по СНО - нужна для расчетов
                 payments[0] = new Payments()
@@ -3970,9 +3970,9 @@ namespace FiscalPrinter.Devices
                 }
 
                 //Своя обработка локальной ставки НДС
-                if (receipt.Items[i].PaymentMethod == 3 && ((FRConfiguration)Atol10XConfig).UseJalrevexLocalNDS)
+                if (receipt.Items[i].PaymentMethod == 3 && Atol10XConfig.UseJalrevexLocalNDS)
                 {
-                    ndsTitle = GetNDSByIndxConfig(((FRConfiguration)Atol10XConfig).VatDefault);
+                    ndsTitle = GetNDSByIndxConfig(Atol10XConfig.VatDefault);
                 }
 
                 items[j] = new AtolXItems()
@@ -4018,27 +4018,27 @@ namespace FiscalPrinter.Devices
                 //Агент из данных позиции
                 if (receipt.Items[i].SupplierInfo != null)
                 {
-                    items[j].AgentInfo = new AgentInfo() { Agents = new string[] { ((FRConfiguration)Atol10XConfig).AgentType } };
+                    items[j].AgentInfo = new AgentInfo() { Agents = new string[] { Atol10XConfig.AgentType } };
                     items[j].SupplierInfo = new SupplierInfo()
                     {
                         Phones = new string[] { receipt.Items[i].SupplierInfo.HotelPhone },
                         Name = receipt.Items[i].SupplierInfo.Name,
                         Vatin = receipt.Items[i].SupplierInfo.Inn,
-                        SupplierPrint = !((FRConfiguration)Atol10XConfig).AgentPrintOnlyINN,
+                        SupplierPrint = !Atol10XConfig.AgentPrintOnlyINN,
                     };
                     Log.Debug("Завершено формирование составного тега 1224 (Данные поставщика)");
                 }
-                else if (((FRConfiguration)Atol10XConfig).JalrevexUseDefaultAgent && !string.IsNullOrEmpty(receipt.HotelName)) // Агента из УК
+                else if (Atol10XConfig.JalrevexUseDefaultAgent && !string.IsNullOrEmpty(receipt.HotelName)) // Агента из УК
                 {
-                    items[j].AgentInfo = new AgentInfo() { Agents = new string[] { ((FRConfiguration)Atol10XConfig).AgentType } };
+                    items[j].AgentInfo = new AgentInfo() { Agents = new string[] { Atol10XConfig.AgentType } };
                     items[j].SupplierInfo = new SupplierInfo()
                     {
                         Phones = new string[] { receipt.HotelPhone },
                         Name = receipt.HotelName,
                         Vatin = receipt.HotelInn,
-                        SupplierPrint = !((FRConfiguration)Atol10XConfig).AgentPrintOnlyINN,
+                        SupplierPrint = !Atol10XConfig.AgentPrintOnlyINN,
                     };
-                    if (((FRConfiguration)Atol10XConfig).AgentPrintOnlyINN)
+                    if (Atol10XConfig.AgentPrintOnlyINN)
                     {
                         items[j].SupplierInfo.Phones = null;
                         items[j].SupplierInfo.Name = null;
@@ -4080,7 +4080,7 @@ namespace FiscalPrinter.Devices
                 },
                 Items = items,
                 Paymentses = payments,
-                Total = ((FRConfiguration)Atol10XConfig).UseSno && receipt.Items[0].TotalSumBySno > 0 ?
+                Total = Atol10XConfig.UseSno && receipt.Items[0].TotalSumBySno > 0 ?
                 receipt.Items[0].TotalSumBySno : receipt.TotalSum
             };
 
@@ -4160,7 +4160,7 @@ namespace FiscalPrinter.Devices
 
             if (sno == 99)
             {
-                sno = ((FRConfiguration)Atol10XConfig).SnoDefault;
+                sno = Atol10XConfig.SnoDefault;
             }
 
             string taxationType = "";
@@ -4279,7 +4279,7 @@ namespace FiscalPrinter.Devices
             }
 
             //Сумма без разделения по СНО - нужна для расчетов
-            if (((FRConfiguration)Atol10XConfig).UseSno && (receipt.Items[0].TotalSumBySno > 0))
+            if (Atol10XConfig.UseSno && (receipt.Items[0].TotalSumBySno > 0))
             {
                 //Сумма без разделения по СНО - нужна для расчетов
                 payments[0] = new Payments()
@@ -4416,9 +4416,9 @@ namespace FiscalPrinter.Devices
                 }
 
                 //Своя обработка локальной ставки НДС
-                if (receipt.Items[i].PaymentMethod == 3 && ((FRConfiguration)Atol10XConfig).UseJalrevexLocalNDS)
+                if (receipt.Items[i].PaymentMethod == 3 && Atol10XConfig.UseJalrevexLocalNDS)
                 {
-                    ndsTitle = GetNDSByIndxConfig(((FRConfiguration)Atol10XConfig).VatDefault);
+                    ndsTitle = GetNDSByIndxConfig(Atol10XConfig.VatDefault);
                 }
 
 
@@ -4470,27 +4470,27 @@ namespace FiscalPrinter.Devices
                 //Агент из данных позиции
                 if ((receipt.Items[i].SupplierInfo != null) && !string.IsNullOrEmpty(receipt.Items[i].SupplierInfo.Inn))
                 {
-                    items[j].AgentInfo = new AgentInfo() { Agents = new string[] { ((FRConfiguration)Atol10XConfig).AgentType } };
+                    items[j].AgentInfo = new AgentInfo() { Agents = new string[] { Atol10XConfig.AgentType } };
                     items[j].SupplierInfo = new SupplierInfo()
                     {
                         Phones = new string[] { receipt.Items[i].SupplierInfo.HotelPhone },
                         Name = receipt.Items[i].SupplierInfo.Name,
                         Vatin = receipt.Items[i].SupplierInfo.Inn,
-                        SupplierPrint = !((FRConfiguration)Atol10XConfig).AgentPrintOnlyINN,
+                        SupplierPrint = !Atol10XConfig.AgentPrintOnlyINN,
                     };
                     Log.Debug("Завершено формирование составного тега 1224 (Данные поставщика)");
                 }
-                else if (((FRConfiguration)Atol10XConfig).JalrevexUseDefaultAgent && !string.IsNullOrEmpty(receipt.HotelName)) // Агента из УК
+                else if (Atol10XConfig.JalrevexUseDefaultAgent && !string.IsNullOrEmpty(receipt.HotelName)) // Агента из УК
                 {
-                    items[j].AgentInfo = new AgentInfo() { Agents = new string[] { ((FRConfiguration)Atol10XConfig).AgentType } };
+                    items[j].AgentInfo = new AgentInfo() { Agents = new string[] { Atol10XConfig.AgentType } };
                     items[j].SupplierInfo = new SupplierInfo()
                     {
                         Phones = new string[] { receipt.HotelPhone },
                         Name = receipt.HotelName,
                         Vatin = receipt.HotelInn,
-                        SupplierPrint = !((FRConfiguration)Atol10XConfig).AgentPrintOnlyINN,
+                        SupplierPrint = !Atol10XConfig.AgentPrintOnlyINN,
                     };
-                    if (((FRConfiguration)Atol10XConfig).AgentPrintOnlyINN)
+                    if (Atol10XConfig.AgentPrintOnlyINN)
                     {
                         items[j].SupplierInfo.Phones = null;
                         items[j].SupplierInfo.Name = null;
@@ -4564,7 +4564,7 @@ namespace FiscalPrinter.Devices
                 },
                 Items = items,
                 Paymentses = payments,
-                Total = ((FRConfiguration)Atol10XConfig).UseSno && receipt.Items[0].TotalSumBySno > 0 ?
+                Total = Atol10XConfig.UseSno && receipt.Items[0].TotalSumBySno > 0 ?
                 receipt.Items[0].TotalSumBySno : receipt.TotalSum
             };
 
@@ -4642,7 +4642,7 @@ namespace FiscalPrinter.Devices
 
                 if (sno == 99)
                 {
-                    sno = ((FRConfiguration)Atol10XConfig).SnoDefault;
+                    sno = Atol10XConfig.SnoDefault;
                 }
 
                 string taxationType = "";
@@ -4905,7 +4905,7 @@ namespace FiscalPrinter.Devices
 
                 if (sno == 99)
                 {
-                    sno = ((FRConfiguration)Atol10XConfig).SnoDefault;
+                    sno = Atol10XConfig.SnoDefault;
                 }
 
                 //Переопределяем название для Аванса
@@ -5051,7 +5051,7 @@ namespace FiscalPrinter.Devices
                         return false;
                     }
                     //пауза между чеками
-                    Thread.Sleep(((FRConfiguration)Atol10XConfig).Freeze);
+                    Thread.Sleep(Atol10XConfig.Freeze);
                 }
             }
             else
@@ -5085,7 +5085,7 @@ namespace FiscalPrinter.Devices
         public override bool Refund(ref Receipt receipt)
         {
             bool fSuccess;
-            switch (((FRConfiguration)Atol10XConfig).FFD)
+            switch (Atol10XConfig.FFD)
             {
                 case "1.0":
                     {
@@ -5108,7 +5108,7 @@ namespace FiscalPrinter.Devices
 
                 default:
                     fSuccess = false;
-                    Log.Warning("Необрабатываемая версия ФФД {Ffd}", ((FRConfiguration)Atol10XConfig).FFD);
+                    Log.Warning("Необрабатываемая версия ФФД {Ffd}", Atol10XConfig.FFD);
                     break;
             }
             return fSuccess;
@@ -5208,7 +5208,7 @@ namespace FiscalPrinter.Devices
                     }
 
                     //пауза между чеками
-                    Thread.Sleep(((FRConfiguration)Atol10XConfig).Freeze);
+                    Thread.Sleep(Atol10XConfig.Freeze);
                 }
             }
             else
@@ -5247,7 +5247,7 @@ namespace FiscalPrinter.Devices
             receipt.OperationType = "sellReturn";
 
             AtolXFiscalCheck atolCheck = null;
-            switch (((FRConfiguration)Atol10XConfig).CmdSource)
+            switch (Atol10XConfig.CmdSource)
             {
                 case "GaltedorSybase":
                     {
@@ -5263,7 +5263,7 @@ namespace FiscalPrinter.Devices
                 default:
                     {
                         receipt.JobResult = "Неизвестный источник данных:";
-                        Log.Error("Неизвестный источник данных: " + ((FRConfiguration)Atol10XConfig).CmdSource);
+                        Log.Error("Неизвестный источник данных: " + Atol10XConfig.CmdSource);
                     }
                     break;
             }
@@ -5343,7 +5343,7 @@ namespace FiscalPrinter.Devices
             receipt.OperationType = "sellReturn";
 
             AtolXFiscalCheck atolCheck = null;
-            switch (((FRConfiguration)Atol10XConfig).CmdSource)
+            switch (Atol10XConfig.CmdSource)
             {
                 case "GaltedorSybase":
                     {
@@ -5359,7 +5359,7 @@ namespace FiscalPrinter.Devices
                 default:
                     {
                         receipt.JobResult = "Неизвестный источник данных:";
-                        Log.Error("Неизвестный источник данных: " + ((FRConfiguration)Atol10XConfig).CmdSource);
+                        Log.Error("Неизвестный источник данных: " + Atol10XConfig.CmdSource);
                     }
                     break;
             }
@@ -5792,7 +5792,7 @@ namespace FiscalPrinter.Devices
             nonFiscalDoc.OperationType = "nonFiscal";
 
             AtolXNonFiscalDoc neFinalDoc = null;
-            switch (((FRConfiguration)Atol10XConfig).CmdSource)
+            switch (Atol10XConfig.CmdSource)
             {
                 case "GaltedorSybase":
                     {
@@ -5808,7 +5808,7 @@ namespace FiscalPrinter.Devices
                 default:
                     {
                         nonFiscalDoc.JobResult = "Неизвестный источник данных:";
-                        Log.Error("Неизвестный источник данных: " + ((FRConfiguration)Atol10XConfig).CmdSource);
+                        Log.Error("Неизвестный источник данных: " + Atol10XConfig.CmdSource);
                         neFinalDoc = null;
                     }
                     break;
