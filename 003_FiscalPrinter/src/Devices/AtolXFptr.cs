@@ -123,7 +123,7 @@ namespace FiscalPrinter.Devices
                         Log.Information("Скорость: 115200");
                         break;
                     case "USB":
-                        fptr.setSingleSetting(Fptr.LIBFPTR_SETTING_PORT, ((uint)1).ToString());
+                        fptr.setSingleSetting(Fptr.LIBFPTR_SETTING_PORT, (1).ToString());
                         Log.Information("Тип подключения: USB");
                         break;
                     case "REMOTE_SERVER":
@@ -134,7 +134,7 @@ namespace FiscalPrinter.Devices
                         Log.Information("Таймаут подключения к серверу: {X}", Atol10XConfig.RemoteServerTimeout);
                         break;
                     case "TCPIP":
-                        fptr.setSingleSetting(Fptr.LIBFPTR_SETTING_PORT, ((uint)2).ToString());
+                        fptr.setSingleSetting(Fptr.LIBFPTR_SETTING_PORT, (2).ToString());
                         fptr.setSingleSetting("IPAddress", Atol10XConfig.IPAddr);
                         fptr.setSingleSetting(Fptr.LIBFPTR_SETTING_IPPORT, Atol10XConfig.IPPort);
                         break;
@@ -1020,7 +1020,7 @@ namespace FiscalPrinter.Devices
             fptr.setParam(Fptr.LIBFPTR_PARAM_RECEIPT_TYPE, Fptr.LIBFPTR_RT_SELL);
             fptr.openReceipt();
             fptr.setParam(Fptr.LIBFPTR_PARAM_COMMODITY_NAME, "Пивас");
-            fptr.setParam(Fptr.LIBFPTR_PARAM_PRICE, (int)100);
+            fptr.setParam(Fptr.LIBFPTR_PARAM_PRICE, 100);
             fptr.setParam(Fptr.LIBFPTR_PARAM_QUANTITY, 1);
             fptr.setParam(Fptr.LIBFPTR_PARAM_TAX_TYPE, 1);
             fptr.registration();
@@ -1079,7 +1079,7 @@ namespace FiscalPrinter.Devices
                 }
                 var fn = ValidateMarkingCodeByParam(code, ref description, Atol10XConfig.ClearMarkingCodeValidationResult);
                 mkCodeResult = Convert.ToInt32(fn);
-                description = Tag2016Result((int)mkCodeResult);
+                description = Tag2016Result(mkCodeResult);
                 // ResultCode carries the raw tag 2106 value, while JobResult carries its text.
                 r.ResultCode = mkCodeResult;
                 r.JobResult = description;
@@ -2647,7 +2647,7 @@ namespace FiscalPrinter.Devices
                 }
 
 
-                int po = (int)receipt.Items[i].PaymentObjectId;
+                int po = receipt.Items[i].PaymentObjectId;
                 string po_str = "";
                 // Payment object: advances and prepayments are always "payment". Sales and returns
                 // map PaymentObjectId 1..26, and other codes get "service".
@@ -2869,7 +2869,7 @@ namespace FiscalPrinter.Devices
                 decimal taxsum = 0;
                 // The tax sum is set only on a return at rate vat18: 18/118 of price times
                 // quantity. For example, 118.00 gives 18.00.
-                taxsum = (decimal)receipt.Items[i].Price * (decimal)receipt.Items[i].Quantity;
+                taxsum = receipt.Items[i].Price * (decimal)receipt.Items[i].Quantity;
                 Log.Debug($@"Возврат в 2019 году по ставке 18% БУДЕТ: {taxsum * 18 / 118}");
                 var tmpDateNow = DateTime.Now;
                 var tmpDate = new DateTime(2019, 1, 1);
@@ -3343,7 +3343,7 @@ namespace FiscalPrinter.Devices
                 }
 
 
-                int po = (int)receipt.Items[i].PaymentObjectId;
+                int po = receipt.Items[i].PaymentObjectId;
                 string po_str = "";
                 switch (receipt.Items[i].OperationCode)
                 {
@@ -3589,7 +3589,7 @@ namespace FiscalPrinter.Devices
 
                 //Добавлено по задаче 63505
                 decimal taxsum = 0;
-                taxsum = (decimal)receipt.Items[i].Price * (decimal)receipt.Items[i].Quantity;
+                taxsum = receipt.Items[i].Price * (decimal)receipt.Items[i].Quantity;
                 Log.Debug($@"Возврат в 2019 году по ставке 18% БУДЕТ: {taxsum * 18 / 118}");
                 var tmpDateNow = DateTime.Now;
                 var tmpDate = new DateTime(2019, 1, 1);
@@ -4055,7 +4055,7 @@ namespace FiscalPrinter.Devices
 
                 //Добавлено по задаче 63505
                 decimal taxsum = 0;
-                taxsum = (decimal)receipt.Items[i].Price * (decimal)receipt.Items[i].Quantity;
+                taxsum = receipt.Items[i].Price * (decimal)receipt.Items[i].Quantity;
                 Log.Debug($@"Возврат в 2019 году по ставке 18% БУДЕТ: {taxsum * 18 / 118}");
                 var tmpDateNow = DateTime.Now;
                 var tmpDate = new DateTime(2019, 1, 1);
@@ -4507,7 +4507,7 @@ namespace FiscalPrinter.Devices
 
                 //Добавлено по задаче 63505
                 decimal taxsum = 0;
-                taxsum = (decimal)receipt.Items[i].Price * (decimal)receipt.Items[i].Quantity;
+                taxsum = receipt.Items[i].Price * (decimal)receipt.Items[i].Quantity;
                 Log.Debug($@"Возврат в 2019 году по ставке 18% БУДЕТ: {taxsum * 18 / 118}");
                 var tmpDateNow = DateTime.Now;
                 var tmpDate = new DateTime(2019, 1, 1);
@@ -5519,7 +5519,7 @@ namespace FiscalPrinter.Devices
             var fSuccess = true;
             var info = "";
             // The driver takes the sum as a double, so the decimal total is converted.
-            fptr.setParam(Fptr.LIBFPTR_PARAM_SUM, (double)(double)receipt.TotalSum);
+            fptr.setParam(Fptr.LIBFPTR_PARAM_SUM, (double)receipt.TotalSum);
             if (fptr.cashIncome() < 0)
             {
                 fSuccess = false;
@@ -5538,7 +5538,7 @@ namespace FiscalPrinter.Devices
         {
             var fSuccess = true;
             var info = "";
-            fptr.setParam(Fptr.LIBFPTR_PARAM_SUM, (double)(double)receipt.TotalSum);
+            fptr.setParam(Fptr.LIBFPTR_PARAM_SUM, (double)receipt.TotalSum);
             if (fptr.cashOutcome() < 0)
             {
                 fSuccess = false;
