@@ -246,8 +246,7 @@ namespace FiscalPrinter.Devices
             // FFDVersion is compared against 120 when building receipts: below 120,
             // measurementUnit is stripped from the JSON.
             fptr.fnQueryData();
-            uint i = fptr.getParamInt(65629); //версия ФФД
-            FFDVersion = i;
+            FFDVersion = fptr.getParamInt(65629); //версия ФФД
             Log.Information("Версия ФФД: {X}", FFDVersion);
 
             fptr.setParam(Fptr.LIBFPTR_PARAM_DATA_TYPE, 17);
@@ -4817,8 +4816,7 @@ namespace FiscalPrinter.Devices
                 // Value instead of a failed match. For example, "...;t:sellCorrection" gives
                 // "sellCorrection".
                 Regex regexT = new Regex(@"(?<=\bt:)\w+|$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-                var strRegOp = regexT.Match(strReg).Value;
-                var typeCorrectionCheck = strRegOp;
+                var typeCorrectionCheck = regexT.Match(strReg).Value;
                 if (typeCorrectionCheck.Length == 0)
                 {
                     receipt.JobResult = "Не удалось определить тип чека коррекции.";
@@ -4826,8 +4824,7 @@ namespace FiscalPrinter.Devices
                     return null;
                 }
                 Regex regex = new Regex(@"(?<=ct:)\w+|$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-                var strRegOp_ct = regex.Match(strReg).Value;
-                var typeOfCorrection = strRegOp_ct;
+                var typeOfCorrection = regex.Match(strReg).Value;
                 if (typeOfCorrection.Length == 0)
                 {
                     var res = $@"Не удалось определить тип коррекции.";
