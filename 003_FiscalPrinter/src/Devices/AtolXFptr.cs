@@ -565,7 +565,7 @@ namespace FiscalPrinter.Devices
             fptr.registration();
             fptr.setParam(Fptr.LIBFPTR_PARAM_SUM, 120);
             fptr.receiptTotal();
-            fptr.setParam(Fptr.LIBFPTR_PARAM_PAYMENT_TYPE, 0);
+            fptr.setParam(Fptr.LIBFPTR_PARAM_PAYMENT_TYPE, Fptr.LIBFPTR_PT_CASH);
             fptr.setParam(Fptr.LIBFPTR_PARAM_PAYMENT_SUM, 1000);
             fptr.payment();
             fptr.closeReceipt();
@@ -626,11 +626,11 @@ namespace FiscalPrinter.Devices
                 // check.
                 switch (fptr.getParamInt(Fptr.LIBFPTR_PARAM_SHIFT_STATE))
                 {
-                    case 0:
+                    case Fptr.LIBFPTR_SS_CLOSED:
                         fReady = false;
                         sb.Append("Смена закрыта.");
                         break;
-                    case 2:
+                    case Fptr.LIBFPTR_SS_EXPIRED:
                         sb.Append(" Смена истекла (продолжительность смены больше 24 часов).");
                         fReady = false;
                         break;
@@ -996,7 +996,7 @@ namespace FiscalPrinter.Devices
             fptr.registration();
             fptr.setParam(Fptr.LIBFPTR_PARAM_SUM, 10);
             fptr.receiptTotal();
-            fptr.setParam(Fptr.LIBFPTR_PARAM_PAYMENT_TYPE, 0);
+            fptr.setParam(Fptr.LIBFPTR_PARAM_PAYMENT_TYPE, Fptr.LIBFPTR_PT_CASH);
 
             fptr.setParam(Fptr.LIBFPTR_PARAM_PAYMENT_SUM, 1000);
             fptr.payment();
