@@ -293,7 +293,7 @@ namespace FiscalPrinter.Devices
 
             var shiftState = fptr.getParamInt(Fptr.LIBFPTR_PARAM_SHIFT_STATE);     //возможные состояния:LIBFPTR_SS_CLOSED;LIBFPTR_SS_OPENED;LIBFPTR_SS_EXPIRED
             var isPaperPresent = fptr.getParamBool(Fptr.LIBFPTR_PARAM_RECEIPT_PAPER_PRESENT);
-            var opRegMode = fptr.getParamBool(Fptr.LIBFPTR_PARAM_COVER_OPENED);
+            var isCoverOpened = fptr.getParamBool(Fptr.LIBFPTR_PARAM_COVER_OPENED);
             // The blocked-by-errors flag is checked first, so its message replaces the usual state
             // summary.
             var errBlocked = fptr.getParamBool(65708); //ККТ заблокирована из-за ошибок
@@ -324,7 +324,7 @@ namespace FiscalPrinter.Devices
             }
 
             var isPaperPresent_str = isPaperPresent ? "есть" : "закончилась";
-            var opRegMode_str = opRegMode ? "открыта" : "закрыта";
+            var isCoverOpened_str = isCoverOpened ? "открыта" : "закрыта";
             var receiptType_str = "";
             if (receiptType == Fptr.LIBFPTR_RT_CLOSED)
             {
@@ -361,7 +361,7 @@ namespace FiscalPrinter.Devices
                 receiptType_str = "открыт чек коррекции расхода";
             }
 
-            var info = Environment.NewLine + "               Сессия: " + shiftState_str + "." + Environment.NewLine + "                Чековая лента: " + isPaperPresent_str + "." + Environment.NewLine + "                Крышка: " + opRegMode_str +
+            var info = Environment.NewLine + "               Сессия: " + shiftState_str + "." + Environment.NewLine + "                Чековая лента: " + isPaperPresent_str + "." + Environment.NewLine + "                Крышка: " + isCoverOpened_str +
                        "." + Environment.NewLine + "                Состояние чека: " + receiptType_str + ".";
             Log.Information(info);
 
@@ -370,7 +370,7 @@ namespace FiscalPrinter.Devices
             var bReady = (!isPaperPresent && receiptType == Fptr.LIBFPTR_RT_CLOSED) || (receipt.IsEReceipt || isPaperPresent || ((!isPaperPresent) && receiptType == Fptr.LIBFPTR_RT_CLOSED));
 
             // Only this branch can keep bReady true. Every other combination resets it to false.
-            if (bReady && opRegMode == false && receiptType == Fptr.LIBFPTR_RT_CLOSED)
+            if (bReady && isCoverOpened == false && receiptType == Fptr.LIBFPTR_RT_CLOSED)
             {
                 if (!isPaperPresent && receiptType == Fptr.LIBFPTR_RT_CLOSED)
                 {
@@ -390,17 +390,17 @@ namespace FiscalPrinter.Devices
                 return true;
             }
 
-            var skipCheck = receipt.OperationCode != FpCmdCode.fpcsZReport && !(receipt.OperationCode == FpCmdCode.fpcsShiftClose);
+            var checkExpiry = receipt.OperationCode != FpCmdCode.fpcsZReport && !(receipt.OperationCode == FpCmdCode.fpcsShiftClose);
 
             // Once a shift has run past 24 hours, other operations are refused until it is closed.
-            if (bReady && shiftState == Fptr.LIBFPTR_SS_EXPIRED && skipCheck)
+            if (bReady && shiftState == Fptr.LIBFPTR_SS_EXPIRED && checkExpiry)
             {
                 bReady = false;
             }
 
             var status = (bReady)
              ? "ККТ готова к работе"
-             : "ККТ не готова к работе! Сессия: " + shiftState_str + ",Чековая лента: " + isPaperPresent_str + ",Крышка: " + opRegMode_str + ",Состояние чека: " + receiptType_str + ".";
+             : "ККТ не готова к работе! Сессия: " + shiftState_str + ",Чековая лента: " + isPaperPresent_str + ",Крышка: " + isCoverOpened_str + ",Состояние чека: " + receiptType_str + ".";
 
 
             // The expiry hint is added even when bReady is true, so callers see it in JobResult.
