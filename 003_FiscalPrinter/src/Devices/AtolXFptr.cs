@@ -251,20 +251,20 @@ namespace FiscalPrinter.Devices
 
             fptr.setParam(Fptr.LIBFPTR_PARAM_DATA_TYPE, 17);
             fptr.queryData();
-            string deviceConfiguration = fptr.getParamString(Fptr.LIBFPTR_PARAM_UNIT_VERSION);
-            Log.Information("Версия прошивки: " + deviceConfiguration);
+            string unitVersion = fptr.getParamString(Fptr.LIBFPTR_PARAM_UNIT_VERSION);
+            Log.Information("Версия прошивки: " + unitVersion);
 
             fptr.setParam(Fptr.LIBFPTR_PARAM_DATA_TYPE, Fptr.LIBFPTR_DT_UNIT_VERSION);
             fptr.setParam(Fptr.LIBFPTR_PARAM_UNIT_TYPE, 3); //блок управления
             fptr.queryData();
-            deviceConfiguration = fptr.getParamString(Fptr.LIBFPTR_PARAM_UNIT_VERSION);
-            Log.Information("Версия блока управления: " + deviceConfiguration);
+            unitVersion = fptr.getParamString(Fptr.LIBFPTR_PARAM_UNIT_VERSION);
+            Log.Information("Версия блока управления: " + unitVersion);
 
             fptr.setParam(Fptr.LIBFPTR_PARAM_DATA_TYPE, Fptr.LIBFPTR_DT_UNIT_VERSION);
             fptr.setParam(Fptr.LIBFPTR_PARAM_UNIT_TYPE, 4); //загрузчик
             fptr.queryData();
-            deviceConfiguration = fptr.getParamString(Fptr.LIBFPTR_PARAM_UNIT_VERSION);
-            Log.Information("Версия загрузчика: " + deviceConfiguration);
+            unitVersion = fptr.getParamString(Fptr.LIBFPTR_PARAM_UNIT_VERSION);
+            Log.Information("Версия загрузчика: " + unitVersion);
 
             Log.Information("Версия установленного ДТО: " + fptr.version());
 
@@ -1076,13 +1076,13 @@ namespace FiscalPrinter.Devices
                 {
                     code = PMSTool.HexStringToASCIIString(r.Items.FirstOrDefault().MarkingCodeHex);
                 }
-                var fn = ValidateMarkingCodeByParam(code, ref description, Atol10XConfig.ClearMarkingCodeValidationResult);
-                mkCodeResult = Convert.ToInt32(fn);
+                var validationResult = ValidateMarkingCodeByParam(code, ref description, Atol10XConfig.ClearMarkingCodeValidationResult);
+                mkCodeResult = Convert.ToInt32(validationResult);
                 description = Tag2016Result(mkCodeResult);
                 // ResultCode carries the raw tag 2106 value, while JobResult carries its text.
                 r.ResultCode = mkCodeResult;
                 r.JobResult = description;
-                if (fn == 0xFFFF)
+                if (validationResult == 0xFFFF)
                 {
                     return false;
                 }
@@ -1129,10 +1129,10 @@ namespace FiscalPrinter.Devices
                     }
                     // The clear-buffer flag comes from configuration. With it off, results pile up
                     // in the device across items.
-                    var fn = ValidateMarkingCodeByParam(code, ref description, Atol10XConfig.ClearMarkingCodeValidationResult);
-                    mkCodeResult = Convert.ToInt32(fn);
+                    var validationResult = ValidateMarkingCodeByParam(code, ref description, Atol10XConfig.ClearMarkingCodeValidationResult);
+                    mkCodeResult = Convert.ToInt32(validationResult);
                     Log.Debug("Результат проверки КМ: {C}", mkCodeResult);
-                    if (fn == 0xFFFF)
+                    if (validationResult == 0xFFFF)
                     {
                         return false;
                     }
@@ -1367,9 +1367,9 @@ namespace FiscalPrinter.Devices
         //Отладочный метод печати чека Окончательный Расчёт
         public bool Dbg_FinalSettlement(ref Receipt receipt)
         {
-            foreach (var z in receipt.Items)
+            foreach (var item in receipt.Items)
             {
-                z.AccountType = 2;
+                item.AccountType = 2;
             }
 
             return PaymentFn105(ref receipt);
@@ -4319,7 +4319,7 @@ namespace FiscalPrinter.Devices
                 var ndsPrintPos = Convert.ToInt16(receipt.Items[i].NDSPrint);
                 var ndsTitle = "";
                 // Item methods 1..3 select the 5/105-style rates for bare rates such as 10 or 20.
-                var payment = (receipt.Items[i].PaymentMethod == 1 ||
+                var isPrepayment = (receipt.Items[i].PaymentMethod == 1 ||
                                receipt.Items[i].PaymentMethod == 2 ||
                                receipt.Items[i].PaymentMethod == 3);
 
@@ -4340,31 +4340,31 @@ namespace FiscalPrinter.Devices
 
                     case 5: //атПРЕДМЕТРАСЧЕТАНДС_5 - расчетная ставка 5/105 (5%)
                         {
-                            ndsTitle = payment ? "vat105" : "vat5";
+                            ndsTitle = isPrepayment ? "vat105" : "vat5";
                         }
                         break;
 
                     case 7: //атПРЕДМЕТРАСЧЕТАНДС_7 расчетная ставка 7/107 (7%)
                         {
-                            ndsTitle = payment ? "vat107" : "vat7";
+                            ndsTitle = isPrepayment ? "vat107" : "vat7";
                         }
                         break;
 
                     case 10: //атПРЕДМЕТРАСЧЕТАНДС_10 - расчетная ставка 10/110 (10%)
                         {
-                            ndsTitle = payment ? "vat110" : "vat10";
+                            ndsTitle = isPrepayment ? "vat110" : "vat10";
                         }
                         break;
 
                     case 20: //атПРЕДМЕТРАСЧЕТАНДС_20 НДС 20 / 120 (20%)
                         {
-                            ndsTitle = payment ? "vat120" : "vat20";
+                            ndsTitle = isPrepayment ? "vat120" : "vat20";
                         }
                         break;
 
                     case 18: //атПРЕДМЕТРАСЧЕТАНДС_18 НДС 18% (tax18)
                         {
-                            ndsTitle = payment ? "vat118" : "vat18";
+                            ndsTitle = isPrepayment ? "vat118" : "vat18";
                         }
                         break;
 
@@ -4400,7 +4400,7 @@ namespace FiscalPrinter.Devices
 
                     case 22: // атПРЕДМЕТРАСЧЕТАНДС_22 НДС 22% (tax22)
                         {
-                            ndsTitle = payment ? "vat122" : "vat22";
+                            ndsTitle = isPrepayment ? "vat122" : "vat22";
                         }
                         break;
 
@@ -5788,17 +5788,17 @@ namespace FiscalPrinter.Devices
 
             nonFiscalDoc.OperationType = "nonFiscal";
 
-            AtolXNonFiscalDoc neFinalDoc = null;
+            AtolXNonFiscalDoc atolNonFiscalDoc = null;
             switch (Atol10XConfig.CmdSource)
             {
                 case "GaltedorSybase":
                     {
-                        neFinalDoc = GaltedorNonFiscalProxy(ref nonFiscalDoc);
+                        atolNonFiscalDoc = GaltedorNonFiscalProxy(ref nonFiscalDoc);
                     }
                     break;
                 case "JalrevexWebClient":
                     {
-                        neFinalDoc = JalrevexNonFiscalProxy(ref nonFiscalDoc);
+                        atolNonFiscalDoc = JalrevexNonFiscalProxy(ref nonFiscalDoc);
                     }
                     break;
 
@@ -5806,18 +5806,18 @@ namespace FiscalPrinter.Devices
                     {
                         nonFiscalDoc.JobResult = "Неизвестный источник данных:";
                         Log.Error("Неизвестный источник данных: " + Atol10XConfig.CmdSource);
-                        neFinalDoc = null;
+                        atolNonFiscalDoc = null;
                     }
                     break;
             }
 
-            if (neFinalDoc == null)
+            if (atolNonFiscalDoc == null)
             {
                 Log.Error("Не удалось сформировать нефискальный документ");
                 nonFiscalDoc.JobResult = "Не удалось сформировать нефискальный документ!";
                 return false;
             }
-            string strJson = JsonConvert.SerializeObject(neFinalDoc, Formatting.Indented);
+            string strJson = JsonConvert.SerializeObject(atolNonFiscalDoc, Formatting.Indented);
             Log.Verbose(Environment.NewLine + strJson);
             fptr.setParam(Fptr.LIBFPTR_PARAM_JSON_DATA, strJson);
             int rc = this.fptr.processJson();       //требование к C#
