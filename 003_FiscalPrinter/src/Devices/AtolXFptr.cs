@@ -3771,7 +3771,7 @@ namespace FiscalPrinter.Devices
             // "finalsettlement" always pays with type 2, whatever TypeClosePayment holds.
             if ("finalsettlement".Equals(receipt.PaymentMethod))
             {
-                ekType = 2;
+                ekType = (int)AtolPaymentTypes.prepaid;
             }
 
             switch (ekType)
@@ -4206,7 +4206,7 @@ namespace FiscalPrinter.Devices
 
             if ("finalsettlement".Equals(receipt.PaymentMethod))
             {
-                ekType = 2;
+                ekType = (int)AtolPaymentTypes.prepaid;
             }
 
             switch (ekType)
