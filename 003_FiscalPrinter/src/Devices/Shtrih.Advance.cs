@@ -66,9 +66,9 @@ namespace FiscalPrinter.Devices
                     // password from receipt.Nu is put back afterwards, so the check is opened as
                     // the cashier. If either one does not parse, the method stops before any check
                     // is opened.
-                    if (int.TryParse(receipt.Na, out int problem))
+                    if (int.TryParse(receipt.Na, out int password))
                     {
-                        Driver.Password = problem;
+                        Driver.Password = password;
                     }
                     else
                     {
@@ -97,9 +97,9 @@ namespace FiscalPrinter.Devices
                         Log.Warning("Проблемы при назначении в системных таблицах СНО: [{ResultCode}]  {ResultCodeDescription}", Driver.ResultCode, Driver.ResultCodeDescription);
                     }
 
-                    if (int.TryParse(receipt.Nu, out problem))
+                    if (int.TryParse(receipt.Nu, out password))
                     {
-                        Driver.Password = problem;
+                        Driver.Password = password;
                     }
                     else
                     {

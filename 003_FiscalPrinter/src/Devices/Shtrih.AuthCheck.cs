@@ -717,11 +717,11 @@ namespace FiscalPrinter.Devices
                             else
                             {
                                 Log.Information("Принудительно даем коману на открытие смены!");
-                                bool digitsball = ShiftOpen(ref receipt);
+                                bool shiftOpened = ShiftOpen(ref receipt);
                                 // There is a configured pause after opening the shift, so the
                                 // device can settle before the next command.
                                 System.Threading.Thread.Sleep(ShtrihConfig.Freeze);
-                                if (!digitsball)
+                                if (!shiftOpened)
                                 {
                                     receipt.JobResult = "Штрих: Не удалось принудительно выполнить открытие смены!";
                                     Log.Information("Не удалось принудительно выполнить открытие смены!");

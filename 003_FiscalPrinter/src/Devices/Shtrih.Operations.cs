@@ -169,11 +169,11 @@ namespace FiscalPrinter.Devices
             {
                 {
                     // проверяем правильность ввода пороля администратора
-                    if (int.TryParse(receipt.Na, out var bVal))
+                    if (int.TryParse(receipt.Na, out var password))
                     {
                         // Na must parse as an integer; it becomes the driver password for the
                         // report command.
-                        Driver.Password = bVal;
+                        Driver.Password = password;
                     }
                     else
                     {
@@ -221,9 +221,9 @@ namespace FiscalPrinter.Devices
             {
                 {
                     // проверяем правильность ввода пароля администратора.
-                    if (Int32.TryParse(receipt.Na, out int bVal))
+                    if (Int32.TryParse(receipt.Na, out int password))
                     {
-                        Driver.Password = bVal;
+                        Driver.Password = password;
                     }
                     else
                     {
@@ -273,9 +273,9 @@ namespace FiscalPrinter.Devices
                 try
                 {
                     // проверяем правильность ввода пароля кассира.
-                    if (Int32.TryParse(receipt.Nu, out int bVal))
+                    if (Int32.TryParse(receipt.Nu, out int password))
                     {
-                        Driver.Password = bVal;
+                        Driver.Password = password;
                     }
                     else
                     {
@@ -313,9 +313,9 @@ namespace FiscalPrinter.Devices
             {
                 {
                     // проверяем правильность ввода пороля администратора
-                    if (int.TryParse(receipt.Na, out int bVal))
+                    if (int.TryParse(receipt.Na, out int password))
                     {
-                        Driver.Password = bVal;
+                        Driver.Password = password;
                     }
                     else
                     {
@@ -410,9 +410,9 @@ namespace FiscalPrinter.Devices
             {
                 {
                     // проверяем правильность ввода пороля кассира.
-                    if (Int32.TryParse(receipt.Nu, out int bVal))
+                    if (Int32.TryParse(receipt.Nu, out int password))
                     {
-                        Driver.Password = bVal;
+                        Driver.Password = password;
                     }
                     else
                     {
@@ -462,9 +462,9 @@ namespace FiscalPrinter.Devices
             {
                 {
                     // проверяем правильность ввода пароля кассира.
-                    if (int.TryParse(receipt.Nu, out int bVal))
+                    if (int.TryParse(receipt.Nu, out int password))
                     {
-                        Driver.Password = bVal;
+                        Driver.Password = password;
                     }
                     else
                     {

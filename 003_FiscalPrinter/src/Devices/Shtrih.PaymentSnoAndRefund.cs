@@ -230,8 +230,8 @@ namespace FiscalPrinter.Devices
                 if (ShtrihConfig.UseSno)
                 {
                     // Устанавливаем пароль администратора из receipt.Na при печати чека
-                    if (int.TryParse(receipt.Na, out int number))
-                        Driver.Password = number;
+                    if (int.TryParse(receipt.Na, out int password))
+                        Driver.Password = password;
                     else
                     {
                         receipt.JobResult = "Некорректный пароль администратора!";
@@ -258,9 +258,9 @@ namespace FiscalPrinter.Devices
                     }
 
                     // Устанавливаем пароль кассира физически
-                    if (int.TryParse(receipt.Nu, out number))
+                    if (int.TryParse(receipt.Nu, out password))
                     {
-                        Driver.Password = number;
+                        Driver.Password = password;
                     }
                     else
                     {
@@ -295,8 +295,8 @@ namespace FiscalPrinter.Devices
                         // 0 - Печатаются и бумажный чек, и электронный чек.
 
                         // Устанавливаем пароль администратора для ЭК
-                        if (int.TryParse(receipt.Na, out int number))
-                            Driver.Password = number;
+                        if (int.TryParse(receipt.Na, out int password))
+                            Driver.Password = password;
                         else
                         {
                             receipt.JobResult = "Некорректный пароль администратора!";
@@ -320,8 +320,8 @@ namespace FiscalPrinter.Devices
                             Log.Warning("Проблемы при назнаении в системных таблицах передачи только электронного чека: [{ResultCode}]  {ResultCodeDescription}", Driver.ResultCode, Driver.ResultCodeDescription);
 
                         // Устанавливаем пароль кассира физически
-                        if (int.TryParse(receipt.Nu, out number))
-                            Driver.Password = number;
+                        if (int.TryParse(receipt.Nu, out password))
+                            Driver.Password = password;
                         else
                         {
                             receipt.JobResult = "Некорректный пароль кассира!";

@@ -164,9 +164,9 @@ namespace FiscalPrinter.Devices
                         // The admin password Na must be set before writing table 17. After the
                         // write, the password is switched to the cashier's (Nu) for the rest of
                         // the check. Both must parse as integers or the open check is cancelled.
-                        if (int.TryParse(receipt.Na, out int v))
+                        if (int.TryParse(receipt.Na, out int password))
                         {
-                            Driver.Password = v;
+                            Driver.Password = password;
                         }
                         else
                         {
@@ -194,9 +194,9 @@ namespace FiscalPrinter.Devices
                             Log.Warning("Проблемы при назначении в системных таблицах передачи только электронного чека: [{ResultCode}]  {ResultCodeDescription}", Driver.ResultCode, Driver.ResultCodeDescription);
                         }
 
-                        if (int.TryParse(receipt.Nu, out v))
+                        if (int.TryParse(receipt.Nu, out password))
                         {
-                            Driver.Password = v;
+                            Driver.Password = password;
                         }
                         else
                         {

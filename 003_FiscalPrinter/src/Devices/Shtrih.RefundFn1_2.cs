@@ -36,7 +36,7 @@ namespace FiscalPrinter
 
                 // Records that marking codes were sent to the register, so the finally block
                 // clears the marking buffer only when something was put into it.
-                bool wasCheckType55 = false;
+                bool markingCodesSent = false;
 
                 try
                 {
@@ -128,13 +128,13 @@ namespace FiscalPrinter
                     {
                         // Items with a MarkingCodeType above zero are handed to
                         // MarkingCodeProcessing before the receipt is opened.
-                        List<PMSDefinitions.ReceiptData> receiptsCheckType55 = new List<PMSDefinitions.ReceiptData>(
+                        List<PMSDefinitions.ReceiptData> markingItems = new List<PMSDefinitions.ReceiptData>(
                             receipt.Items.Where(rc => rc.MarkingCodeType > 0).Cast<PMSDefinitions.ReceiptData>()
                         );
-                        if (receiptsCheckType55.Count > 0)
+                        if (markingItems.Count > 0)
                         {
-                            wasCheckType55 = true;
-                            MarkingCodeProcessing(receiptsCheckType55);
+                            markingCodesSent = true;
+                            MarkingCodeProcessing(markingItems);
                         }
                     }
 
@@ -890,7 +890,7 @@ namespace FiscalPrinter
                 {
                     // The marking buffer is cleared on every exit path, including early returns
                     // and exceptions, but only when marking codes were sent for this receipt.
-                    if (wasCheckType55)
+                    if (markingCodesSent)
                     {
                         Driver.FNMarkingClearBuffer();
                     }

@@ -528,9 +528,9 @@ namespace FiscalPrinter.Devices
                         if (receipt.IsEReceipt)
                         {
                             //    * Установить пароль администратора
-                            if (int.TryParse(receipt.Na, out var val))
+                            if (int.TryParse(receipt.Na, out var password))
                             {
-                                Driver.Password = val;
+                                Driver.Password = password;
                             }
                             else
                             {
@@ -558,9 +558,9 @@ namespace FiscalPrinter.Devices
                             }
 
                             //    * Установить пароль кассира
-                            if (int.TryParse(receipt.Nu, out val))
+                            if (int.TryParse(receipt.Nu, out password))
                             {
-                                Driver.Password = val;
+                                Driver.Password = password;
                             }
                             else
                             {
