@@ -340,7 +340,7 @@ namespace FiscalPrinter.Devices
 
                  // A tax-system value of 99, or operation code 1 or 2, falls back to the config
                  // default. The value chosen is applied only at close, through TaxType.
-                 if (sno == 99 || receipt.Items[0].OperationCode == 1 || receipt.Items[0].OperationCode == 2)
+                 if (sno == (int)TaxSystems.NotSet || receipt.Items[0].OperationCode == 1 || receipt.Items[0].OperationCode == 2)
                  {
                         sno = ShtrihConfig.SnoDefault;
                  }
@@ -364,7 +364,7 @@ namespace FiscalPrinter.Devices
                 {
                     Driver.TagNumber = 1203;
 
-                    Driver.TagType = 7; //7 – строка;
+                    Driver.TagType = (int)FFDTagType.String; //7 – строка;
                     Driver.TagValueStr = receipt.CashierINN; // значение тега
 
                     if (Driver.FNSendTag() != 0)
@@ -383,7 +383,7 @@ namespace FiscalPrinter.Devices
                 {
                     Driver.TagNumber = 1021;
 
-                    Driver.TagType = 7; //7 – строка;
+                    Driver.TagType = (int)FFDTagType.String; //7 – строка;
                     Driver.TagValueStr = receipt.CashierFio; // значение тега
 
                     if (Driver.FNSendTag() != 0)
@@ -411,7 +411,7 @@ namespace FiscalPrinter.Devices
                     {
                         Driver.TagID = tagId;
                         Driver.TagNumber = 1227;
-                        Driver.TagType = 7; //7 – строка;
+                        Driver.TagType = (int)FFDTagType.String; //7 – строка;
                         Driver.TagValueStr = receipt.PayerName; // значение тега
                         if (Driver.FNAddTag() != 0)
                         {
@@ -430,7 +430,7 @@ namespace FiscalPrinter.Devices
                     {
                         Driver.TagID = tagId;
                         Driver.TagNumber = 1228;
-                        Driver.TagType = 7; //7 – строка;
+                        Driver.TagType = (int)FFDTagType.String; //7 – строка;
                         Driver.TagValueStr = receipt.PayerINN; // значение тега
                         if (Driver.FNAddTag() != 0)
                         {
@@ -458,7 +458,7 @@ namespace FiscalPrinter.Devices
                 {
                     Driver.TagNumber = 1125;
 
-                    Driver.TagType = 0; //0 – целое;
+                    Driver.TagType = (int)FFDTagType.Byte; //0 – целое;
                     Driver.TagValueInt = 1; // значение тега интернет признак
 
                     if (Driver.FNSendTag() != 0)
@@ -474,7 +474,7 @@ namespace FiscalPrinter.Devices
                 {
                     Driver.TagNumber = 1187; // место расчетов тег для рассылок и ЭЧ 
 
-                    Driver.TagType = 7; //7 – строка;
+                    Driver.TagType = (int)FFDTagType.String; //7 – строка;
                     Driver.TagValueStr = receipt.PaymentsPlace; // значение тега
 
                     if (Driver.FNSendTag() != 0)
@@ -497,7 +497,7 @@ namespace FiscalPrinter.Devices
                     // When the driver returns 51 for an internet payment and the address holds
                     // several space-separated parts, only the first part is sent again. A
                     // single-part address is left as it was.
-                    if (resultSend == 51 && receipt.Internet)
+                    if (resultSend == (int)ECRAnswerError.TagMustOnlyPhoneOrEmail && receipt.Internet)
                     {
                         string[] s = receipt.ConsumerAddress.Split(' ');
                         if (s.Length > 1)
@@ -610,11 +610,11 @@ namespace FiscalPrinter.Devices
                     Driver.Tax1 = ShtrihConfig.VatDefault;
                 }
 
-                Driver.PaymentTypeSign = 3;  // 3- Аванс
+                Driver.PaymentTypeSign = (int)RBSPaymentType.advance;  // 3- Аванс
                 Log.Debug("Назначен Предмета расчета по-умолчанию: {Pm}", ShtrihConfig.PaymentObjectDef);
                 // The item sign is fixed at 10 whatever the configured default is;
                 // PaymentObjectDef is only logged.
-                Driver.PaymentItemSign = 10;
+                Driver.PaymentItemSign = (int)FFDPaymentObject.payment;
                 // A failed registration sets JobResult and cancels the open check.
                 if (Driver.FNOperation() != 0)
                 {
@@ -656,31 +656,31 @@ namespace FiscalPrinter.Devices
 				// when the check is closed.
 				switch (receipt.TypeClosePayment)
                 {
-                    case 1:
+                    case (int)TypeClosePayment.Cash:
                         Driver.Summ1 = totalPaymentSum; // сумма оплаты в рублях
                         break;
-                    case 2:
+                    case (int)TypeClosePayment.Electronically:
                         Driver.Summ2 = totalPaymentSum;
                         break;
-                    case 3:
+                    case (int)TypeClosePayment.Supply:
                         Driver.Summ3 = totalPaymentSum;
                         break;
-                    case 4:
+                    case (int)TypeClosePayment.Subsequent:
                         Driver.Summ4 = totalPaymentSum;
                         break;
-                    case 5:
+                    case (int)TypeClosePayment.Other:
                         Driver.Summ5 = totalPaymentSum;
                         break;
-                    case 6:
+                    case (int)TypeClosePayment.Setoff:
                         Driver.Summ6 = totalPaymentSum;
                         break;
-                    case 7:
+                    case (int)TypeClosePayment.CommitmentOfDebt7:
                         Driver.Summ7 = totalPaymentSum;
                         break;
-                    case 8:
+                    case (int)TypeClosePayment.CommitmentOfDebt8:
                         Driver.Summ8 = totalPaymentSum;
                         break;
-                    case 9:
+                    case (int)TypeClosePayment.CommitmentOfDebt9:
                         Driver.Summ9 = totalPaymentSum;
                         break;
                 }
@@ -705,9 +705,9 @@ namespace FiscalPrinter.Devices
 				{
 					// Признак агента - тег 1222
 					Driver.TagNumber = 1222;
-					Driver.TagType = 0;
+					Driver.TagType = (int)FFDTagType.Byte;
 					// Any AgentType other than "commissionAgent" is sent as 64.
-					Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? 32 : 64;//32-комиссионер, 64-платежный агент
+					Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? (int)FFDPaymentAgentType.commissionAgent : (int)FFDPaymentAgentType.another;//32-комиссионер, 64-платежный агент
 					if (Driver.FNSendTagOperation() != 0)
 					{
 						var description = Driver.ResultCodeDescription;
@@ -717,7 +717,7 @@ namespace FiscalPrinter.Devices
 
 					// ИНН поставщика - тег 1226
 					Driver.TagNumber = 1226;
-					Driver.TagType = 7;
+					Driver.TagType = (int)FFDTagType.String;
 					Driver.TagValueStr = receipt.Items[0].SupplierInfo.Inn;
 					if (Driver.FNSendTagOperation() != 0)
 					{
@@ -737,7 +737,7 @@ namespace FiscalPrinter.Devices
 					if (!ShtrihConfig.AgentPrintOnlyINN)
 					{
 						Driver.TagNumber = 1171;
-						Driver.TagType = 7;
+						Driver.TagType = (int)FFDTagType.String;
 						Driver.TagValueStr = receipt.Items[0].SupplierInfo.HotelPhone;
 						if (Driver.FNAddTag() != 0)
 						{
@@ -751,7 +751,7 @@ namespace FiscalPrinter.Devices
 					if (!ShtrihConfig.AgentPrintOnlyINN)
 					{
 						Driver.TagNumber = 1225;
-						Driver.TagType = 7;
+						Driver.TagType = (int)FFDTagType.String;
 						Driver.TagValueStr = receipt.Items[0].SupplierInfo.Title;
 						if (Driver.FNAddTag() != 0)
 						{
@@ -778,8 +778,8 @@ namespace FiscalPrinter.Devices
 
 					// Признак агента - тег 1222 
 					Driver.TagNumber = 1222;
-					Driver.TagType = 0;
-					Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? 32 : 64;//32-комиссионер, 64-платежный агент
+					Driver.TagType = (int)FFDTagType.Byte;
+					Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? (int)FFDPaymentAgentType.commissionAgent : (int)FFDPaymentAgentType.another;//32-комиссионер, 64-платежный агент
 					if (Driver.FNSendTagOperation() != 0)
 					{
 						var description = Driver.ResultCodeDescription;
@@ -789,7 +789,7 @@ namespace FiscalPrinter.Devices
 
 					// ИНН поставщика - тег 1226
 					Driver.TagNumber = 1226;
-					Driver.TagType = 7;
+					Driver.TagType = (int)FFDTagType.String;
 					Driver.TagValueStr = receipt.HotelInn;
 					if (Driver.FNSendTagOperation() != 0)
 					{
@@ -806,7 +806,7 @@ namespace FiscalPrinter.Devices
 					if (!ShtrihConfig.AgentPrintOnlyINN)
 					{
 						Driver.TagNumber = 1171;
-						Driver.TagType = 7;
+						Driver.TagType = (int)FFDTagType.String;
 						Driver.TagValueStr = receipt.HotelPhone;
 						if (Driver.FNAddTag() != 0)
 						{
@@ -820,7 +820,7 @@ namespace FiscalPrinter.Devices
 					if (!ShtrihConfig.AgentPrintOnlyINN)
 					{
 						Driver.TagNumber = 1225;
-						Driver.TagType = 7;
+						Driver.TagType = (int)FFDTagType.String;
 						Driver.TagValueStr = receipt.HotelName;
 						if (Driver.FNAddTag() != 0)
 						{

@@ -37,7 +37,7 @@ namespace FiscalPrinter.Devices
                 if (receipt.CashierFio?.Length > 0)
                 {
                     Driver.TagNumber = 1021;
-                    Driver.TagType = 7;
+                    Driver.TagType = (int)FFDTagType.String;
                     Driver.TagValueStr = receipt.CashierFio;
                     if (Driver.FNSendTag() != 0)
                     {
@@ -50,7 +50,7 @@ namespace FiscalPrinter.Devices
                 if (receipt.CashierINN?.Length > 0)
                 {
                     Driver.TagNumber = 1203;
-                    Driver.TagType = 7;
+                    Driver.TagType = (int)FFDTagType.String;
                     Driver.TagValueStr = receipt.CashierINN;
                     if (Driver.FNSendTag() != 0)
                     {
@@ -160,7 +160,7 @@ namespace FiscalPrinter.Devices
                 System.Text.RegularExpressions.Regex r3 = new System.Text.RegularExpressions.Regex(@"(?<=cbn:)\w+|$", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
                 BillNumber = r3.Match(CorrectionString).Value;
                 Driver.TagNumber = 1179;
-                Driver.TagType = 7;
+                Driver.TagType = (int)FFDTagType.String;
                 Driver.TagValueStr = BillNumber;
                 Driver.FNSendTag();
                 if (Driver.ResultCode != 0)
@@ -201,7 +201,7 @@ namespace FiscalPrinter.Devices
                     return false;
                 }
                 Driver.TagNumber = 1177;
-                Driver.TagType = 7;
+                Driver.TagType = (int)FFDTagType.String;
                 Driver.TagValueStr = entityInfo;
                 Driver.FNSendTag();
                 if (Driver.ResultCode != 0)
@@ -282,7 +282,7 @@ namespace FiscalPrinter.Devices
                 }
                 var snotype = receipt.Items[0].TaxSystemNum;
                 // 99 means no tax system was given, so the configured default is used instead.
-                if (snotype == 99)
+                if (snotype == (int)TaxSystems.NotSet)
                 {
                     snotype = ShtrihConfig.SnoDefault;
                 }
@@ -396,7 +396,7 @@ namespace FiscalPrinter.Devices
                 // CorrectionBaseNumber is sent as it is, with no empty check. Only the driver's
                 // result code can reject it.
                 Driver.TagNumber = 1179;
-                Driver.TagType = 7;
+                Driver.TagType = (int)FFDTagType.String;
                 Driver.TagValueStr = receipt.CorrectionBaseNumber;
                 Driver.FNSendTag();
                 if (Driver.ResultCode != 0)
@@ -427,7 +427,7 @@ namespace FiscalPrinter.Devices
                     return false;
                 }
                 Driver.TagNumber = 1177;
-                Driver.TagType = 7;
+                Driver.TagType = (int)FFDTagType.String;
                 Driver.TagValueStr = tis;
                 Driver.FNSendTag();
                 if (Driver.ResultCode != 0)
@@ -498,7 +498,7 @@ namespace FiscalPrinter.Devices
                         break;
                 }
                 var snotype = receipt.Items[0].TaxSystemNum;
-                if (snotype == 99)
+                if (snotype == (int)TaxSystems.NotSet)
                 {
                     snotype = ShtrihConfig.SnoDefault;
                 }
@@ -592,7 +592,7 @@ namespace FiscalPrinter.Devices
                 }
                 {
                     var snotype = receipt.Items[0].TaxSystemNum;
-                    if (snotype == 99)
+                    if (snotype == (int)TaxSystems.NotSet)
                         snotype = ShtrihConfig.SnoDefault;
 
                     // Writing the tax-system table needs the admin password. After that the

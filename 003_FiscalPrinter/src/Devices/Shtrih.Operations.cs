@@ -362,7 +362,7 @@ namespace FiscalPrinter.Devices
                     // A fiscal-document request (operation 4) must also pass CheckReceipt; other
                     // operations are ready once the ribbon, the sensor and mode 0 all agree.
                     if (ribbonIsPresent && opticalSensor && mode == 0)
-                        result = receipt.OperationCode != 4 || CheckReceipt(ref receipt);
+                        result = receipt.OperationCode != FpCmdCode.fpcsFiscal || CheckReceipt(ref receipt);
                     else
                     {
                         var s = new StringBuilder();
@@ -543,7 +543,7 @@ namespace FiscalPrinter.Devices
                     {
                         // 3. ИНН кассира
                         Driver.TagNumber = 1203; // Тэг ИНН кассира
-                        Driver.TagType = 7; // Тип: строка
+                        Driver.TagType = (int)FFDTagType.String; // Тип: строка
                         Driver.TagValueStr = receipt.CashierINN;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -559,7 +559,7 @@ namespace FiscalPrinter.Devices
                     {
                         // 4. ФИО кассира
                         Driver.TagNumber = 1021; // Тэг ФИО кассира
-                        Driver.TagType = 7; // Тип: строка
+                        Driver.TagType = (int)FFDTagType.String; // Тип: строка
                         Driver.TagValueStr = receipt.CashierFio;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -625,7 +625,7 @@ namespace FiscalPrinter.Devices
                     {
                         // 2. ИНН кассира
                         Driver.TagNumber = 1203; // Тэг ИНН кассира
-                        Driver.TagType = 7; // Тип: строка
+                        Driver.TagType = (int)FFDTagType.String; // Тип: строка
                         Driver.TagValueStr = receipt.CashierINN;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -639,7 +639,7 @@ namespace FiscalPrinter.Devices
                     {
                         // 3. ФИО кассира
                         Driver.TagNumber = 1021; // Тэг ФИО кассира
-                        Driver.TagType = 7; // Тип: строка
+                        Driver.TagType = (int)FFDTagType.String; // Тип: строка
                         Driver.TagValueStr = receipt.CashierFio;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -848,7 +848,7 @@ namespace FiscalPrinter.Devices
             {
                 // Fiscal documents are gated by IsReady, which for operation 4 also runs
                 // CheckReceipt. Other commands go to the device without this check.
-                if (receipt.OperationCode == 4)
+                if (receipt.OperationCode == FpCmdCode.fpcsFiscal)
                 {
                     result = IsReady(ref receipt, false);
                     if (!result)
@@ -858,73 +858,73 @@ namespace FiscalPrinter.Devices
                 }
                 switch (receipt.OperationCode)
                 {
-                    case 0: // Открыть смену   
+                    case FpCmdCode.fpcsShiftOpen: // Открыть смену   
                         StatusInfo("Получена команда: Открыть смену!");
                         result = ShiftOpen(ref receipt);
                         break;
-                    case 1: // Закрыть смену  
+                    case FpCmdCode.fpcsShiftClose: // Закрыть смену  
                         StatusInfo("Получена команда: Закрыть смену!");
                         result = ShiftClose(ref receipt);
                         break;
-                    case 2: // Печать X-отчета   
+                    case FpCmdCode.fpcsXReport: // Печать X-отчета   
                         StatusInfo("Получена команда: Печать X-отчета!");
                         result = PrintXReport(ref receipt);
                         break;
-                    case 3: // Печать Z-отчета  
+                    case FpCmdCode.fpcsZReport: // Печать Z-отчета  
                         StatusInfo("Получена команда: Печать Z-отчета!");
                         result = PrintZReport(ref receipt);
                         break;
-                    case 12: // Печать отчета о текущем состоянии расчётов
+                    case FpCmdCode.fpcsCurrentStateReport: // Печать отчета о текущем состоянии расчётов
                         StatusInfo("Получена команда: Печать отчета о текущем состоянии расчётов!");
                         result = PrintCurrentStateReport(ref receipt);
                         break;
-                    case 7: // Внесения   
+                    case FpCmdCode.fpcsCashIn: // Внесения   
                         StatusInfo("Получена команда: Внесения!");
                         result = CashIn(ref receipt);
                         break;
-                    case 8: // Выемки  
+                    case FpCmdCode.fpcsCashOut: // Выемки  
                         StatusInfo("Получена команда: Выемки!");
                         result = CashOut(ref receipt);
                         break;
-                    case 6: // Открыть денежный ящик
+                    case FpCmdCode.fpcsDrawerOpen: // Открыть денежный ящик
                         StatusInfo("Получена команда: Открыть денежный ящик!");
                         result = OpenDrawer(ref receipt);
                         break;
-                    case 5: // Отобразить свойства драйвера.
+                    case FpCmdCode.fpcsFrProperty: // Отобразить свойства драйвера.
                         StatusInfo("Получена команда: Отобразить свойства драйвера!");
                         result = ShowProperties(ref receipt);
                         break;
-                    case 4: // Печать Фискального документа  
+                    case FpCmdCode.fpcsFiscal: // Печать Фискального документа  
                         StatusInfo("Получена команда: Печать Фискального документа!");
                         result = PrintFiscalDoc(ref receipt);
                         break;
-                    case 13: // Диагностика ОФД
+                    case FpCmdCode.fpcsOfdStatus: // Диагностика ОФД
                         StatusInfo("Диагностика соединения с ОФД!");
                         result = PrintOfdStatus(ref receipt);
                         break;
-                    case 10: // Печать чека авторизации
+                    case FpCmdCode.fpscAuthCheck: // Печать чека авторизации
                         StatusInfo("Получена команда: Печать чека авторизации!");
                         result = PrintAuthCheck_X(ref receipt);
                         break;
-                    case 21: //Печать нефискального документа.
+                    case FpCmdCode.fpcsNonFiscalDocument: //Печать нефискального документа.
                         StatusInfo("Получена команда: Печать нефискального документа");
                         result = PrintNonFiscalDocument(ref receipt);
                         break;
-                    case 11: // Проверить готовность к печати чека и состояние смены
+                    case FpCmdCode.fpcsShiftStateQuery: // Проверить готовность к печати чека и состояние смены
                         // This is the only status line built from the command-code table rather
                         // than a fixed string.
                         StatusInfo(FpCmdCode.FpCmdCodeDescription(receipt.OperationCode));
                         result = CheckReceipt(ref receipt);
                         break;
-                    case 16:  // Чек коррекции или Чек коррекции на предоплату
+                    case FpCmdCode.fpcsCorrectionCheck:  // Чек коррекции или Чек коррекции на предоплату
                         StatusInfo("Получена команда: Печать чека коррекции!");
                         result = CorrectionCheck(ref receipt);
                         break;
-                    case 17: // Продолжить печать
+                    case FpCmdCode.fpcsContinuePrint: // Продолжить печать
                         StatusInfo("Получена команда: Продолжить печать!");
                         result = ContinuePrint(ref receipt);
                         break;
-                    case 18: // Отменить печать чека систем админом
+                    case FpCmdCode.fpcsAdminCancelCheck: // Отменить печать чека систем админом
                         StatusInfo("Получена команда: Отмена печати чека сист. адм!");
                         result = AdminCancelCheck(ref receipt);
                         break;

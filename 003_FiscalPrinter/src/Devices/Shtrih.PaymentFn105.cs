@@ -89,7 +89,7 @@ namespace FiscalPrinter.Devices
                 // The tax system is decided once, from the first item, and used for every item
                 // below. Code 99 and advance operations 1 and 2 fall back to
                 // ShtrihConfig.SnoDefault.
-                if (curTaxSystemNum == 99 || receipt.Items[0].OperationCode == 1 || receipt.Items[0].OperationCode == 2) curTaxSystemNum = ShtrihConfig.SnoDefault;
+                if (curTaxSystemNum == (int)TaxSystems.NotSet || receipt.Items[0].OperationCode == 1 || receipt.Items[0].OperationCode == 2) curTaxSystemNum = ShtrihConfig.SnoDefault;
 
                 // CheckType must be set before OpenCheck; 0 is the value this sale receipt uses.
                 Driver.CheckType = 0;
@@ -112,7 +112,7 @@ namespace FiscalPrinter.Devices
                     if (receipt.CashierINN?.Length > 0)
                     {
                         Driver.TagNumber = 1203; // фискальный признак – ИНН кассира.
-                        Driver.TagType = 7; // строка
+                        Driver.TagType = (int)FFDTagType.String; // строка
                         Driver.TagValueStr = receipt.CashierINN;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -126,7 +126,7 @@ namespace FiscalPrinter.Devices
                     if (receipt.CashierFio?.Length > 0)
                     {
                         Driver.TagNumber = 1021; // фискальный признак – ФИО кассира.
-                        Driver.TagType = 7; // строка
+                        Driver.TagType = (int)FFDTagType.String; // строка
                         Driver.TagValueStr = receipt.CashierFio;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -142,7 +142,7 @@ namespace FiscalPrinter.Devices
                     if (receipt.PayerINN?.Length > 0)
                     {
                         Driver.TagNumber = 1228; // фискальный признак – ИНН плательщика Платежным Поручением.
-                        Driver.TagType = 7; // строка
+                        Driver.TagType = (int)FFDTagType.String; // строка
                         Driver.TagValueStr = receipt.PayerINN;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -161,7 +161,7 @@ namespace FiscalPrinter.Devices
                     if (receipt.PayerName?.Length > 0)
                     {
                         Driver.TagNumber = 1227; // фискальный признак – ФИО, должность, телефон или паспортные данные плательщика Платежным Поручением.
-                        Driver.TagType = 7; // строка
+                        Driver.TagType = (int)FFDTagType.String; // строка
                         Driver.TagValueStr = receipt.PayerName;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -180,7 +180,7 @@ namespace FiscalPrinter.Devices
                     if (receipt.Internet)
                     {
                         Driver.TagNumber = 1125; // фискальный признак – признак интернет-расчета
-                        Driver.TagType = 0;    // Целочисленный, для версий заточенных именно под 1.05 всегда равен 1 при расчете оплаты через Интернет.
+                        Driver.TagType = (int)FFDTagType.Byte;    // Целочисленный, для версий заточенных именно под 1.05 всегда равен 1 при расчете оплаты через Интернет.
                         Driver.TagValueInt = 1;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -194,7 +194,7 @@ namespace FiscalPrinter.Devices
                     if (receipt.Internet && !String.IsNullOrEmpty(receipt.PaymentsPlace))
                     {
                         Driver.TagNumber = 1187; // фискальный признак – Место расчетов при интернет-расчете.
-                        Driver.TagType = 7;      // Символьный
+                        Driver.TagType = (int)FFDTagType.String;      // Символьный
                         Driver.TagValueStr = receipt.PaymentsPlace;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -213,7 +213,7 @@ namespace FiscalPrinter.Devices
                     if (receipt.ConsumerAddress?.Length > 0)
                     {
                         Driver.CustomerEmail = receipt.ConsumerAddress;
-                        if (Driver.FNSendCustomerEmail() == 51)
+                        if (Driver.FNSendCustomerEmail() == (int)ECRAnswerError.TagMustOnlyPhoneOrEmail)
                         {
                             if (receipt.Internet)
                             {
@@ -502,7 +502,7 @@ namespace FiscalPrinter.Devices
                             case 4:
                                 // Operation 4 always uses item sign 10, whatever PaymentObject
                                 // says.
-                                Driver.PaymentItemSign = 10; // Для такой услуги всегда ставим 10.
+                                Driver.PaymentItemSign = (int)PaymentItem.AdvancePayment; // Для такой услуги всегда ставим 10.
                                 break;
                             // Codes 1 and 2 set no item sign and keep the driver's previous value.
                             case 1:
@@ -521,7 +521,7 @@ namespace FiscalPrinter.Devices
                             // every value set in the switch above.
                             if (receipt.PaymentMethod.Equals("fullPrepayment") || receipt.PaymentMethod.Equals("prepayment"))
                             {
-                                Driver.PaymentItemSign = 10; // 'Об уплате лица, реализующего товары (работы, услуги), выплат, вознаграждений в пользу физического лица,
+                                Driver.PaymentItemSign = (int)PaymentItem.AdvancePayment; // 'Об уплате лица, реализующего товары (работы, услуги), выплат, вознаграждений в пользу физического лица,
                                                              // не являющегося индивидуальным предпринимателем или патентообладателем, в случае, если такие выплаты, вознаграждения
                                                              // не связаны с выполнением данным физическим лицом трудовых обязанностей по трудовому договору (контракту).
                             }
@@ -629,9 +629,9 @@ namespace FiscalPrinter.Devices
                         {
                             // 1222 - Признак агента	FNSendTagOperation
                             Driver.TagNumber = 1222;
-                            Driver.TagType = 0; // Число Целочисленный
+                            Driver.TagType = (int)FFDTagType.Byte; // Число Целочисленный
                             // Any AgentType other than exactly "commissionAgent" sends 64.
-                            Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? 32 : 64; // 32 - "commissionAgent - Комиссионер", 64 - "payingAgent - Платежный агент"
+                            Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? (int)FFDPaymentAgentType.commissionAgent : (int)FFDPaymentAgentType.another; // 32 - "commissionAgent - Комиссионер", 64 - "payingAgent - Платежный агент"
                             if (Driver.FNSendTagOperation() != 0)
                             {
                                 string info = Driver.ResultCodeDescription;
@@ -640,7 +640,7 @@ namespace FiscalPrinter.Devices
                             }
                             // 1226 - ИНН поставщика	FNSendTagOperation
                             Driver.TagNumber = 1226;
-                            Driver.TagType = 7; // Символьный
+                            Driver.TagType = (int)FFDTagType.String; // Символьный
                             Driver.TagValueStr = it.SupplierInfo.Inn;
                             if (Driver.FNSendTagOperation() != 0)
                             {
@@ -659,7 +659,7 @@ namespace FiscalPrinter.Devices
                             {
                                 // 1171 - Номер телефона поставщика	FNAddTag
                                 Driver.TagNumber = 1171;
-                                Driver.TagType = 7; // Символьный
+                                Driver.TagType = (int)FFDTagType.String; // Символьный
                                 Driver.TagValueStr = it.SupplierInfo.HotelPhone;
                                 if (Driver.FNAddTag() != 0)
                                 {
@@ -672,7 +672,7 @@ namespace FiscalPrinter.Devices
                             {
                                 // 1225 - Наименование поставщика	FNAddTag
                                 Driver.TagNumber = 1225;
-                                Driver.TagType = 7; // Символьный
+                                Driver.TagType = (int)FFDTagType.String; // Символьный
                                 Driver.TagValueStr = it.SupplierInfo.Name;
                                 if (Driver.FNAddTag() != 0)
                                 {
@@ -696,8 +696,8 @@ namespace FiscalPrinter.Devices
                         {
                             // 1222 - Признак агента	FNSendTagOperation
                             Driver.TagNumber = 1222;
-                            Driver.TagType = 0; // Число Целочисленный
-                            Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? 32 : 64; // 32 - "commissionAgent - Комиссионер", 64 - "payingAgent - Платежный агент"
+                            Driver.TagType = (int)FFDTagType.Byte; // Число Целочисленный
+                            Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? (int)FFDPaymentAgentType.commissionAgent : (int)FFDPaymentAgentType.another; // 32 - "commissionAgent - Комиссионер", 64 - "payingAgent - Платежный агент"
                             if (Driver.FNSendTagOperation() != 0)
                             {
                                 string info = Driver.ResultCodeDescription;
@@ -706,7 +706,7 @@ namespace FiscalPrinter.Devices
                             }
                             // 1226 - ИНН поставщика	FNSendTagOperation
                             Driver.TagNumber = 1226;
-                            Driver.TagType = 7; // Символьный
+                            Driver.TagType = (int)FFDTagType.String; // Символьный
                             Driver.TagValueStr = receipt.HotelInn;
                             if (Driver.FNSendTagOperation() != 0)
                             {
@@ -721,7 +721,7 @@ namespace FiscalPrinter.Devices
                             {
                                 // 1171 - Номер телефона поставщика	FNAddTag
                                 Driver.TagNumber = 1171;
-                                Driver.TagType = 7; // Символьный
+                                Driver.TagType = (int)FFDTagType.String; // Символьный
                                 Driver.TagValueStr = receipt.HotelPhone;
                                 if (Driver.FNAddTag() != 0)
                                 {
@@ -734,7 +734,7 @@ namespace FiscalPrinter.Devices
                             {
                                 // 1225 - Наименование поставщика	FNAddTag
                                 Driver.TagNumber = 1225;
-                                Driver.TagType = 7; // Символьный
+                                Driver.TagType = (int)FFDTagType.String; // Символьный
                                 Driver.TagValueStr = receipt.HotelName;
                                 if (Driver.FNAddTag() != 0)
                                 {

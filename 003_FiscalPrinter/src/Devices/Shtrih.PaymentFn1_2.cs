@@ -127,7 +127,7 @@ namespace FiscalPrinter.Devices
 
             // A tax system of 99, or a first item with operation code 1 or 2, falls back to the
             // configured default. Only the first item decides this for the whole receipt.
-            if (fntax == 99 || receipt.Items[0].OperationCode == 1 || receipt.Items[0].OperationCode == 2)
+            if (fntax == (int)TaxSystems.NotSet || receipt.Items[0].OperationCode == 1 || receipt.Items[0].OperationCode == 2)
             {
                fntax = ShtrihConfig.SnoDefault;
             }
@@ -155,7 +155,7 @@ namespace FiscalPrinter.Devices
                // Tag 1203 carries the cashier's INN. Tag type 7 is used for string values
                // throughout this method.
                Driver.TagNumber = 1203;
-               Driver.TagType = 7;
+               Driver.TagType = (int)FFDTagType.String;
                Driver.TagValueStr = receipt.CashierINN;
 
                // Failures on optional tags are logged and shown but do not stop the receipt.
@@ -172,7 +172,7 @@ namespace FiscalPrinter.Devices
             if ((receipt.CashierFio?.Length ?? 0) > 0)
             {
                Driver.TagNumber = 1021;
-               Driver.TagType = 7;
+               Driver.TagType = (int)FFDTagType.String;
                Driver.TagValueStr = receipt.CashierFio;
 
                if (Driver.FNSendTag() != 0)
@@ -201,7 +201,7 @@ namespace FiscalPrinter.Devices
                {
                   Driver.TagID = tagId;
                   Driver.TagNumber = 1227;
-                  Driver.TagType = 7;
+                  Driver.TagType = (int)FFDTagType.String;
                   Driver.TagValueStr = receipt.PayerName;
 
                   if (Driver.FNAddTag() != 0)
@@ -222,7 +222,7 @@ namespace FiscalPrinter.Devices
                {
                   Driver.TagID = tagId;
                   Driver.TagNumber = 1228;
-                  Driver.TagType = 7;
+                  Driver.TagType = (int)FFDTagType.String;
                   Driver.TagValueStr = receipt.PayerINN;
 
                   if (Driver.FNAddTag() != 0)
@@ -249,7 +249,7 @@ namespace FiscalPrinter.Devices
             {
                // Tag type 0 carries an integer value.
                Driver.TagNumber = 1125;
-               Driver.TagType = 0;
+               Driver.TagType = (int)FFDTagType.Byte;
                Driver.TagValueInt = 1;
 
                if (Driver.FNSendTag() != 0)
@@ -266,7 +266,7 @@ namespace FiscalPrinter.Devices
             if (receipt.Internet && !string.IsNullOrEmpty(receipt.PaymentsPlace))
             {
                Driver.TagNumber = 1187;
-               Driver.TagType = 7;
+               Driver.TagType = (int)FFDTagType.String;
                Driver.TagValueStr = receipt.PaymentsPlace;
 
                if (Driver.FNSendTag() != 0)
@@ -283,7 +283,7 @@ namespace FiscalPrinter.Devices
             if (!string.IsNullOrEmpty(receipt.ConsumerAddress) && receipt.ConsumerAddress.Length > 0)
             {
                Driver.CustomerEmail = receipt.ConsumerAddress;
-               if ((Driver.FNSendCustomerEmail() == 51) && receipt.Internet)
+               if ((Driver.FNSendCustomerEmail() == (int)ECRAnswerError.TagMustOnlyPhoneOrEmail) && receipt.Internet)
                {
                   string[] strings = receipt.ConsumerAddress.Trim().Split(' ');
                   if (strings.Length > 1)
@@ -624,7 +624,7 @@ namespace FiscalPrinter.Devices
 
                   // установка БПР для Возврата аванса
                   case 4:
-                     Driver.PaymentItemSign = 10;
+                     Driver.PaymentItemSign = (int)FFDPaymentObject.payment;
                      break;
 
                   case 1:
@@ -649,7 +649,7 @@ namespace FiscalPrinter.Devices
                      // this point.
                      if (!receipt.PaymentMethod.Equals("resortFee"))
                      {
-                        Driver.PaymentItemSign = 10;
+                        Driver.PaymentItemSign = (int)FFDPaymentObject.payment;
                      }
                   }
                }
@@ -831,9 +831,9 @@ namespace FiscalPrinter.Devices
                {
                   //     Назначаем необязательные реквизиты Документа Гость Услуги - Тэг чека АГЕНТ
                   Driver.TagNumber = 1222;
-                  Driver.TagType = 0;
+                  Driver.TagType = (int)FFDTagType.Byte;
                   // "commissionAgent" gives agent flag 32. Any other value gives 64.
-                  Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? 32 : 64;
+                  Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? (int)FFDPaymentAgentType.commissionAgent : (int)FFDPaymentAgentType.another;
 
                   if (Driver.FNSendTagOperation() != 0)
                   {
@@ -845,7 +845,7 @@ namespace FiscalPrinter.Devices
 
                   //     Назначаем необязательные реквизиты Документа Гость Услуги - ИНН Поставщика
                   Driver.TagNumber = 1226;
-                  Driver.TagType = 7;
+                  Driver.TagType = (int)FFDTagType.String;
                   Driver.TagValueStr = item.SupplierInfo.Inn;
 
                   if (Driver.FNSendTagOperation() != 0)
@@ -865,7 +865,7 @@ namespace FiscalPrinter.Devices
                   {
                      //     Телефон Поставщика (тело тега 1171 из состава тега 1224)
                      Driver.TagNumber = 1171;
-                     Driver.TagType = 7;
+                     Driver.TagType = (int)FFDTagType.String;
                      Driver.TagValueStr = item.SupplierInfo.HotelPhone;
 
                      if (Driver.FNAddTag() != 0)
@@ -880,7 +880,7 @@ namespace FiscalPrinter.Devices
                   {
                      //     Наименование Поставщика (тело тега 1225 из состава тега 1224)
                      Driver.TagNumber = 1225;
-                     Driver.TagType = 7;
+                     Driver.TagType = (int)FFDTagType.String;
                      Driver.TagValueStr = item.SupplierInfo.Name;
 
                      if (Driver.FNAddTag() != 0)
@@ -908,8 +908,8 @@ namespace FiscalPrinter.Devices
                   //
                   //     Назначаем необязательные реквизиты Документа Гость Услуги - Тэг чека АГЕНТ
                   Driver.TagNumber = 1222;
-                  Driver.TagType = 0;
-                  Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? 32 : 64;
+                  Driver.TagType = (int)FFDTagType.Byte;
+                  Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? (int)FFDPaymentAgentType.commissionAgent : (int)FFDPaymentAgentType.another;
 
                   if (Driver.FNSendTagOperation() != 0)
                   {
@@ -921,7 +921,7 @@ namespace FiscalPrinter.Devices
 
                   //     Назначаем необязательные реквизиты Документа Гость Услуги - ИНН Поставщика
                   Driver.TagNumber = 1226;
-                  Driver.TagType = 7;
+                  Driver.TagType = (int)FFDTagType.String;
                   Driver.TagValueStr = receipt.HotelInn;
 
                   if (Driver.FNSendTagOperation() != 0)
@@ -939,7 +939,7 @@ namespace FiscalPrinter.Devices
                   {
                      //     Телефон Поставщика (тело тега 1171 из состава тега 1224)
                      Driver.TagNumber = 1171;
-                     Driver.TagType = 7;
+                     Driver.TagType = (int)FFDTagType.String;
                      Driver.TagValueStr = receipt.HotelPhone;
 
                      if (Driver.FNAddTag() != 0)
@@ -954,7 +954,7 @@ namespace FiscalPrinter.Devices
                   {
                      // Наименование Поставщика (тело тега 1225 из состава тега 1224)
                      Driver.TagNumber = 1225;
-                     Driver.TagType = 7;
+                     Driver.TagType = (int)FFDTagType.String;
                      Driver.TagValueStr = receipt.HotelName;
 
                      if (Driver.FNAddTag() != 0)
@@ -987,7 +987,7 @@ namespace FiscalPrinter.Devices
                {
                   // ### тег 1262 (Идентификатор ФОИВ) - 030 (Номер приказа Роспотребнадзора № 1944 от 21.11.23)
                   Driver.TagNumber = 1262;     // 1262
-                  Driver.TagType = 7;
+                  Driver.TagType = (int)FFDTagType.String;
                   Driver.TagValueStr = "030";
 
                   if (Driver.FNSendTagOperation() != 0)
@@ -1000,7 +1000,7 @@ namespace FiscalPrinter.Devices
 
                   // ### тег 1263 (Дата документа основания) - 21.11.2023
                   Driver.TagNumber = 1263;     // 1263
-                  Driver.TagType = 7;
+                  Driver.TagType = (int)FFDTagType.String;
                   Driver.TagValueStr = "21.11.2023";
 
                   if (Driver.FNSendTagOperation() != 0)
@@ -1013,7 +1013,7 @@ namespace FiscalPrinter.Devices
 
                   // ### тег 1264 (Номер документа основания) - 1944
                   Driver.TagNumber = 1264;     // 1264
-                  Driver.TagType = 7;
+                  Driver.TagType = (int)FFDTagType.String;
                   Driver.TagValueStr = "1944";
 
                   if (Driver.FNSendTagOperation() != 0)
@@ -1026,7 +1026,7 @@ namespace FiscalPrinter.Devices
 
                   // ### тег 1265 (Значение отраслевого реквизита) - Единый-Код-маркировки/УИД
                   Driver.TagNumber = 1265;     // 1265
-                  Driver.TagType = 7;
+                  Driver.TagType = (int)FFDTagType.String;
                   Driver.TagValueStr = item.MarkingCodeUUID;
 
                   if (Driver.FNSendTagOperation() != 0)

@@ -224,7 +224,7 @@ namespace FiscalPrinter.Devices
                 int sno = receipt.Items[0].TaxSystemNum;
                 // Type checks 2 and 5 and tax system 99 fall back to the configured default tax
                 // system. Only the first item decides the tax system for the whole refund.
-                if (receipt.Items[0].TypeCheck == 2 || receipt.Items[0].TypeCheck == 5 || sno == 99)
+                if (receipt.Items[0].TypeCheck == 2 || receipt.Items[0].TypeCheck == 5 || sno == (int)TaxSystems.NotSet)
                     sno = ShtrihConfig.SnoDefault;
 
                 if (ShtrihConfig.UseSno)

@@ -77,7 +77,7 @@ namespace FiscalPrinter.Devices
                 // Refunds (2), advance refunds (5) and tax system 99 all fall back to the
                 // configured default tax system. Only the first item decides this for the whole
                 // check.
-                if (receipt.Items[0].TypeCheck == 2 || receipt.Items[0].TypeCheck == 5 || TaxSystemNum == 99)
+                if (receipt.Items[0].TypeCheck == 2 || receipt.Items[0].TypeCheck == 5 || TaxSystemNum == (int)TaxSystems.NotSet)
                 {
                     // если чек закрытия аванса или выполняем расчет по не заведенной системе - контрольная лента покажет ее как СНО 0 - ОСН
                     TaxSystemNum = ShtrihConfig.SnoDefault;
@@ -111,7 +111,7 @@ namespace FiscalPrinter.Devices
                 {
                     // интернет-операция (1125)
                     Driver.TagNumber = 1125;
-                    Driver.TagType = 0;
+                    Driver.TagType = (int)FFDTagType.Byte;
                     Driver.TagValueInt = 1;
                     // Tag failures from here on are logged and shown but never abort the receipt;
                     // the fiscal storage may still accept the document without them.
@@ -129,7 +129,7 @@ namespace FiscalPrinter.Devices
                 {
                     // Id наименования интернет-сайта (1187)
                     Driver.TagNumber = 1187;
-                    Driver.TagType = 7;
+                    Driver.TagType = (int)FFDTagType.String;
                     Driver.TagValueStr = receipt.PaymentsPlace;
                     if (Driver.FNSendTag() != 0)
                     {
@@ -147,7 +147,7 @@ namespace FiscalPrinter.Devices
                     // Result 51 means the device wanted the other kind of contact (phone instead
                     // of email, or the reverse). When the address holds several space-separated
                     // values, only the first is retried. Non-internet receipts are not retried.
-                    if (Driver.FNSendCustomerEmail() == 51 && receipt.Internet)
+                    if (Driver.FNSendCustomerEmail() == (int)ECRAnswerError.TagMustOnlyPhoneOrEmail && receipt.Internet)
                     {
                         //ошибка: если указали email, но для чека требуется указать телефон и наоборот
                         var inList = receipt.ConsumerAddress.Split(' ');
@@ -210,7 +210,7 @@ namespace FiscalPrinter.Devices
                         if (receipt.CashierINN?.Length > 0)
                         {
                             Driver.TagNumber = 1203;
-                            Driver.TagType = 7;
+                            Driver.TagType = (int)FFDTagType.String;
                             Driver.TagValueStr = receipt.CashierINN;
                             if (Driver.FNSendTag() != 0)
                             {
@@ -222,7 +222,7 @@ namespace FiscalPrinter.Devices
                         if (receipt.CashierFio?.Length > 0)
                         {
                             Driver.TagNumber = 1021;
-                            Driver.TagType = 7;
+                            Driver.TagType = (int)FFDTagType.String;
                             Driver.TagValueStr = receipt.CashierFio;
                             if (Driver.FNSendTag() != 0)
                             {
@@ -235,7 +235,7 @@ namespace FiscalPrinter.Devices
                         if (receipt.PayerINN?.Length > 0)
                         {
                             Driver.TagNumber = 1228;
-                            Driver.TagType = 7;
+                            Driver.TagType = (int)FFDTagType.String;
                             Driver.TagValueStr = receipt.PayerINN;
                             if (Driver.FNSendTag() != 0)
                             {
@@ -247,7 +247,7 @@ namespace FiscalPrinter.Devices
                         if (receipt.PayerName?.Length > 0)
                         {
                             Driver.TagNumber = 1227;
-                            Driver.TagType = 7;
+                            Driver.TagType = (int)FFDTagType.String;
                             Driver.TagValueStr = receipt.PayerName;
                             if (Driver.FNSendTag() != 0)
                             {
@@ -273,7 +273,7 @@ namespace FiscalPrinter.Devices
                     // запишем в 1192
                     Log.Debug("Заносим в тэг 1192 значение: {Fd}", receipt.FiscalDocNumber);
                     Driver.TagNumber = 1192;
-                    Driver.TagType = 7;
+                    Driver.TagType = (int)FFDTagType.String;
                     Driver.TagValueStr = receipt.FiscalDocNumber.ToString();
                     if (Driver.FNSendTagOperation() != 0)
                     {
@@ -428,16 +428,16 @@ namespace FiscalPrinter.Devices
                     {
                         // отдельный признак для авансового возврата сальдо - посылаем «Аванс» и «Платеж»
                         // Признак способа расчета - тег 1214
-                        Driver.PaymentTypeSign = 3;
+                        Driver.PaymentTypeSign = (int)RBSPaymentType.advance;
                         // Признак предмета расчета - тег 1212
-                        Driver.PaymentItemSign = 10; // Выплата, выдача аванса
+                        Driver.PaymentItemSign = (int)PaymentItem.AdvancePayment; // Выплата, выдача аванса
                     }
                     if (receipt.IsRefundFullPrepayment)
                     {
                         // Признак способа расчета - тег 1214
-                        Driver.PaymentTypeSign = 1; // Признак способа расчета - тег 1214
+                        Driver.PaymentTypeSign = (int)RBSPaymentType.fullPrepayment; // Признак способа расчета - тег 1214
                         // Признак предмета расчета - тег 1212
-                        Driver.PaymentItemSign = 10; // Выплата, выдача аванса
+                        Driver.PaymentItemSign = (int)PaymentItem.AdvancePayment; // Выплата, выдача аванса
                     }
 
                     // определяем метод оплаты
@@ -462,7 +462,7 @@ namespace FiscalPrinter.Devices
                     if (receipt.CashierFio?.Length > 0)
                     {
                         Driver.TagNumber = 1021;
-                        Driver.TagType = 7;
+                        Driver.TagType = (int)FFDTagType.String;
                         Driver.TagValueStr = receipt.CashierFio;
 
                         if (Driver.FNSendTag() != 0)
@@ -477,7 +477,7 @@ namespace FiscalPrinter.Devices
                     {
                         // запишем в тег 1203 (ИНН кассира/администратора) сразу после регистрации позиции
                         Driver.TagNumber = 1203;
-                        Driver.TagType = 7;
+                        Driver.TagType = (int)FFDTagType.String;
                         Driver.TagValueStr = receipt.CashierINN;  // должны быть только цифры
                         if (Driver.FNSendTag() != 0)
                         {
@@ -491,7 +491,7 @@ namespace FiscalPrinter.Devices
                     {
                         // запишем в тег 1228 (ИНН плательщика)
                         Driver.TagNumber = 1228;
-                        Driver.TagType = 7;
+                        Driver.TagType = (int)FFDTagType.String;
                         Driver.TagValueStr = receipt.PayerINN;  // должны быть только цифры
                         if (Driver.FNSendTag() != 0)
                         {
@@ -505,7 +505,7 @@ namespace FiscalPrinter.Devices
                     {
                         // запишем в тег 1227 (наименование плательщика)
                         Driver.TagNumber = 1227;
-                        Driver.TagType = 7;
+                        Driver.TagType = (int)FFDTagType.String;
                         Driver.TagValueStr = receipt.PayerName;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -599,11 +599,11 @@ namespace FiscalPrinter.Devices
                     if (data.SupplierInfo != null)
                     {
                         Driver.TagNumber = 1222; // Запись информации тега 1222 - Признак Агента
-                        Driver.TagType = 0;
+                        Driver.TagType = (int)FFDTagType.Byte;
                         // Tags 1222 and 1226 are sent per operation before the compound tag 1224
                         // is opened. The agent sign value depends only on whether AgentType is
                         // exactly "commissionAgent".
-                        Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? 32 : 64;
+                        Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? (int)FFDPaymentAgentType.commissionAgent : (int)FFDPaymentAgentType.another;
                         if (Driver.FNSendTagOperation() != 0)
                         {
                             var xError = Driver.ResultCodeDescription;
@@ -611,7 +611,7 @@ namespace FiscalPrinter.Devices
                             StatusInfo(xError);
                         }
                         Driver.TagNumber = 1226; // Запись информации тега 1226 - ИНН поставщика
-                        Driver.TagType = 7;
+                        Driver.TagType = (int)FFDTagType.String;
                         Driver.TagValueStr = data.SupplierInfo.Inn;
                         if (Driver.FNSendTagOperation() != 0)
                         {
@@ -629,7 +629,7 @@ namespace FiscalPrinter.Devices
                         if (!ShtrihConfig.AgentPrintOnlyINN) // Не отправлять 1171 и 1225 в ФНС
                         {
                             Driver.TagNumber = 1171; // Добавление информации тега 1171 - Телефон поставщика
-                            Driver.TagType = 7;
+                            Driver.TagType = (int)FFDTagType.String;
                             Driver.TagValueStr = data.SupplierInfo.HotelPhone;
                             if (Driver.FNAddTag() != 0)
                             {
@@ -641,7 +641,7 @@ namespace FiscalPrinter.Devices
                         if (!ShtrihConfig.AgentPrintOnlyINN) // Не отправлять 1171 и 1225 в ФНС
                         {
                             Driver.TagNumber = 1225; // Добавления информации составного тега 1224 - Сведения о поставщике
-                            Driver.TagType = 7;
+                            Driver.TagType = (int)FFDTagType.String;
                             Driver.TagValueStr = data.SupplierInfo.Title;
                             if (Driver.FNAddTag() != 0)
                             {
@@ -667,8 +667,8 @@ namespace FiscalPrinter.Devices
                         {
                             // устанавливаем не кодируемые теги 1222 и 1226 - не зависят от Online/Offline
                             Driver.TagNumber = 1222; // Запись информации тега 1222 - Признак Агента
-                            Driver.TagType = 0;
-                            Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? 32 : 64;
+                            Driver.TagType = (int)FFDTagType.Byte;
+                            Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? (int)FFDPaymentAgentType.commissionAgent : (int)FFDPaymentAgentType.another;
                             if (Driver.FNSendTagOperation() != 0)
                             {
                                 var xError = Driver.ResultCodeDescription;
@@ -676,7 +676,7 @@ namespace FiscalPrinter.Devices
                                 StatusInfo(xError);
                             }
                             Driver.TagNumber = 1226; // Запись информации тега 1226 - ИНН поставщика
-                            Driver.TagType = 7;
+                            Driver.TagType = (int)FFDTagType.String;
                             Driver.TagValueStr = receipt.HotelInn;
                             if (Driver.FNSendTagOperation() != 0)
                             {
@@ -692,7 +692,7 @@ namespace FiscalPrinter.Devices
                             if (!ShtrihConfig.AgentPrintOnlyINN) // Не отправлять 1171 и 1225 в ФНС
                             {
                                 Driver.TagNumber = 1171; // Добавление информации тега 1171 - Телефон поставщика
-                                Driver.TagType = 7;
+                                Driver.TagType = (int)FFDTagType.String;
                                 Driver.TagValueStr = receipt.HotelPhone;
                                 if (Driver.FNAddTag() != 0)
                                 {
@@ -704,7 +704,7 @@ namespace FiscalPrinter.Devices
                             if (!ShtrihConfig.AgentPrintOnlyINN) // Не отправлять 1171 и 1225 в ФНС
                             {
                                 Driver.TagNumber = 1225; // Добавления информации составного тега 1224 - Сведения о поставщике
-                                Driver.TagType = 7;
+                                Driver.TagType = (int)FFDTagType.String;
                                 Driver.TagValueStr = receipt.HotelName;
                                 if (Driver.FNAddTag() != 0)
                                 {

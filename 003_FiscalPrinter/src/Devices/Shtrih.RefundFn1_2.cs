@@ -98,7 +98,7 @@ namespace FiscalPrinter
                     int snoType = receipt.Items[0].TaxSystemNum;
 
                     /// Если не задано СНО в чеке или задано глобально, вместо СНО из чека подставляем умолчательное, заданное в конфигурации:
-                    if (receipt.Items[0].TypeCheck == 2 || receipt.Items[0].TypeCheck == 5 || snoType == 99)
+                    if (receipt.Items[0].TypeCheck == 2 || receipt.Items[0].TypeCheck == 5 || snoType == (int)TaxSystems.NotSet)
                     {
                         // Type 2, type 5, or the marker value 99 on the first item makes the
                         // configured default taxation system replace the one from the receipt.

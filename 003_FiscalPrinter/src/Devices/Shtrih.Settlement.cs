@@ -69,7 +69,7 @@ namespace FiscalPrinter.Devices
                 int sno = receipt.Items[0].TaxSystemNum;
                 // The same operation codes 1 and 2 also switch each item's VAT to VatDefault in
                 // the item loop below.
-                if (sno == 99 || receipt.Items[0].OperationCode == 1 || receipt.Items[0].OperationCode == 2)
+                if (sno == (int)TaxSystems.NotSet || receipt.Items[0].OperationCode == 1 || receipt.Items[0].OperationCode == 2)
                 {
                     sno = ShtrihConfig.SnoDefault;
                 }
@@ -94,7 +94,7 @@ namespace FiscalPrinter.Devices
                 if (receipt.CashierINN?.Length > 0)
                 {
                     Driver.TagNumber = 1203;
-                    Driver.TagType = 7; // string
+                    Driver.TagType = (int)FFDTagType.String; // string
                     Driver.TagValueStr = receipt.CashierINN;
                     // A tag failure is shown to the user but does not fail the receipt.
                     if (Driver.FNSendTag() != 0)
@@ -107,7 +107,7 @@ namespace FiscalPrinter.Devices
                 if (receipt.CashierFio?.Length > 0)
                 {
                     Driver.TagNumber = 1021;
-                    Driver.TagType = 7; // string
+                    Driver.TagType = (int)FFDTagType.String; // string
                     Driver.TagValueStr = receipt.CashierFio;
                     if (Driver.FNSendTag() != 0)
                     {
@@ -120,7 +120,7 @@ namespace FiscalPrinter.Devices
                 if (receipt.PayerINN?.Length > 0)
                 {
                     Driver.TagNumber = 1228;
-                    Driver.TagType = 7; // string
+                    Driver.TagType = (int)FFDTagType.String; // string
                     Driver.TagValueStr = receipt.PayerINN;
                     if (Driver.FNSendTag() != 0)
                     {
@@ -132,7 +132,7 @@ namespace FiscalPrinter.Devices
                 if (receipt.PayerName?.Length > 0)
                 {
                     Driver.TagNumber = 1227;
-                    Driver.TagType = 7; // string
+                    Driver.TagType = (int)FFDTagType.String; // string
                     Driver.TagValueStr = receipt.PayerName;
                     if (Driver.FNSendTag() != 0)
                     {
@@ -202,7 +202,7 @@ namespace FiscalPrinter.Devices
                         if (receipt.CashierINN?.Length > 0)
                         {
                             Driver.TagNumber = 1203;
-                            Driver.TagType = 7; // string
+                            Driver.TagType = (int)FFDTagType.String; // string
                             Driver.TagValueStr = receipt.CashierINN;
                             if (Driver.FNSendTag() != 0)
                             {
@@ -214,7 +214,7 @@ namespace FiscalPrinter.Devices
                         if (receipt.CashierFio?.Length > 0)
                         {
                             Driver.TagNumber = 1021;
-                            Driver.TagType = 7; // string
+                            Driver.TagType = (int)FFDTagType.String; // string
                             Driver.TagValueStr = receipt.CashierFio;
                             if (Driver.FNSendTag() != 0)
                             {
@@ -227,7 +227,7 @@ namespace FiscalPrinter.Devices
                         if (receipt.PayerINN?.Length > 0)
                         {
                             Driver.TagNumber = 1228;
-                            Driver.TagType = 7; // string
+                            Driver.TagType = (int)FFDTagType.String; // string
                             Driver.TagValueStr = receipt.PayerINN;
                             if (Driver.FNSendTag() != 0)
                             {
@@ -239,7 +239,7 @@ namespace FiscalPrinter.Devices
                         if (receipt.PayerName?.Length > 0)
                         {
                             Driver.TagNumber = 1227;
-                            Driver.TagType = 7; // string
+                            Driver.TagType = (int)FFDTagType.String; // string
                             Driver.TagValueStr = receipt.PayerName;
                             if (Driver.FNSendTag() != 0)
                             {
@@ -496,7 +496,7 @@ namespace FiscalPrinter.Devices
                 // Same rule as in the final settlement: code 99 or an advance item uses
                 // SnoDefault.
                 int sno = receipt.Items[0].TaxSystemNum;
-                if (sno == 99 || receipt.Items[0].OperationCode == 1 || receipt.Items[0].OperationCode == 2)
+                if (sno == (int)TaxSystems.NotSet || receipt.Items[0].OperationCode == 1 || receipt.Items[0].OperationCode == 2)
                 {
                     sno = ShtrihConfig.SnoDefault;
                 }
@@ -515,7 +515,7 @@ namespace FiscalPrinter.Devices
                 if (receipt.CashierINN?.Length > 0)
                 {
                     Driver.TagNumber = 1203;
-                    Driver.TagType = 7; // string
+                    Driver.TagType = (int)FFDTagType.String; // string
                     Driver.TagValueStr = receipt.CashierINN;
                     if (Driver.FNSendTag() != 0)
                     {
@@ -527,7 +527,7 @@ namespace FiscalPrinter.Devices
                 if (receipt.CashierFio?.Length > 0)
                 {
                     Driver.TagNumber = 1021;
-                    Driver.TagType = 7; // string
+                    Driver.TagType = (int)FFDTagType.String; // string
                     Driver.TagValueStr = receipt.CashierFio;
                     if (Driver.FNSendTag() != 0)
                     {
@@ -540,7 +540,7 @@ namespace FiscalPrinter.Devices
                 if (receipt.PayerINN?.Length > 0)
                 {
                     Driver.TagNumber = 1228;
-                    Driver.TagType = 7; // string
+                    Driver.TagType = (int)FFDTagType.String; // string
                     Driver.TagValueStr = receipt.PayerINN;
                     if (Driver.FNSendTag() != 0)
                     {
@@ -552,7 +552,7 @@ namespace FiscalPrinter.Devices
                 if (receipt.PayerName?.Length > 0)
                 {
                     Driver.TagNumber = 1227;
-                    Driver.TagType = 7; // string
+                    Driver.TagType = (int)FFDTagType.String; // string
                     Driver.TagValueStr = receipt.PayerName;
                     if (Driver.FNSendTag() != 0)
                     {
@@ -609,7 +609,7 @@ namespace FiscalPrinter.Devices
                         if (receipt.CashierINN?.Length > 0)
                         {
                             Driver.TagNumber = 1203;
-                            Driver.TagType = 7; // string
+                            Driver.TagType = (int)FFDTagType.String; // string
                             Driver.TagValueStr = receipt.CashierINN;
                             if (Driver.FNSendTag() != 0)
                             {
@@ -621,7 +621,7 @@ namespace FiscalPrinter.Devices
                         if (receipt.CashierFio?.Length > 0)
                         {
                             Driver.TagNumber = 1021;
-                            Driver.TagType = 7; // string
+                            Driver.TagType = (int)FFDTagType.String; // string
                             Driver.TagValueStr = receipt.CashierFio;
                             if (Driver.FNSendTag() != 0)
                             {
@@ -634,7 +634,7 @@ namespace FiscalPrinter.Devices
                         if (receipt.PayerINN?.Length > 0)
                         {
                             Driver.TagNumber = 1228;
-                            Driver.TagType = 7; // string
+                            Driver.TagType = (int)FFDTagType.String; // string
                             Driver.TagValueStr = receipt.PayerINN;
                             if (Driver.FNSendTag() != 0)
                             {
@@ -646,7 +646,7 @@ namespace FiscalPrinter.Devices
                         if (receipt.PayerName?.Length > 0)
                         {
                             Driver.TagNumber = 1227;
-                            Driver.TagType = 7; // string
+                            Driver.TagType = (int)FFDTagType.String; // string
                             Driver.TagValueStr = receipt.PayerName;
                             if (Driver.FNSendTag() != 0)
                             {
@@ -688,8 +688,8 @@ namespace FiscalPrinter.Devices
 
                     // Advance receipts always register items as full prepayment of a payment item
                     // (1 and 10), whatever PaymentObject the item carries.
-                    Driver.PaymentTypeSign = 1;               // Признак способа расчета: Полная предоплата
-                    Driver.PaymentItemSign = 10;               // Признак предмета расчета: Платеж
+                    Driver.PaymentTypeSign = (int)RBSPaymentType.fullPrepayment;               // Признак способа расчета: Полная предоплата
+                    Driver.PaymentItemSign = (int)PaymentItem.AdvancePayment;               // Признак предмета расчета: Платеж
                     if (Driver.FNOperation() != 0) // Integer; Определяет тип способа расчёта позиции: начисление или выплата средств
                     {
                         var err_des = Driver.ResultCodeDescription;

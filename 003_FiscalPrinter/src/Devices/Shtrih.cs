@@ -421,7 +421,7 @@ namespace FiscalPrinter.Devices
                     if ((receipt.CashierINN?.Length) > 0)
                     {
                         Driver.TagNumber = 1203;
-                        Driver.TagType = 7;
+                        Driver.TagType = (int)FFDTagType.String;
                         Driver.TagValueStr = receipt.CashierINN;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -436,7 +436,7 @@ namespace FiscalPrinter.Devices
                     if ((receipt.CashierFio?.Length) > 0)
                     {
                         Driver.TagNumber = 1021;                                               // указать ФИО кассира
-                        Driver.TagType = 7;
+                        Driver.TagType = (int)FFDTagType.String;
                         Driver.TagValueStr = receipt.CashierFio;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -451,7 +451,7 @@ namespace FiscalPrinter.Devices
                     if ((receipt.PayerINN?.Length) > 0)
                     {
                         Driver.TagNumber = 1228;        // указать ИНН плательщика
-                        Driver.TagType = 7;
+                        Driver.TagType = (int)FFDTagType.String;
                         Driver.TagValueStr = receipt.PayerINN;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -464,7 +464,7 @@ namespace FiscalPrinter.Devices
                     if ((receipt.PayerName?.Length > 0))
                     {
                         Driver.TagNumber = 1227;                                    // указать ФИО плательщика
-                        Driver.TagType = 7;
+                        Driver.TagType = (int)FFDTagType.String;
                         Driver.TagValueStr = receipt.PayerName;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -480,7 +480,7 @@ namespace FiscalPrinter.Devices
                     if (receipt.Internet == true)  // 1125 - тег выводит в чеки продажи признак расчетов в сети «Интернет»
                     {
                         Driver.TagNumber = 1125;                // указать признак расчетов в сети "Интернет"
-                        Driver.TagType = 0;
+                        Driver.TagType = (int)FFDTagType.Byte;
                         Driver.TagValueInt = 1;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -493,7 +493,7 @@ namespace FiscalPrinter.Devices
                     if (receipt.Internet && (!String.IsNullOrEmpty(receipt.PaymentsPlace)))
                     {
                         Driver.TagNumber = 1187;                // указать место расчетов
-                        Driver.TagType = 7;
+                        Driver.TagType = (int)FFDTagType.String;
                         Driver.TagValueStr = receipt.PaymentsPlace;
                         if (Driver.FNSendTag() != 0)
                         {
@@ -674,8 +674,8 @@ namespace FiscalPrinter.Devices
                         // The agent sign is 32 only when AgentType is exactly "commissionAgent".
                         // Any other value gives 64.
                         Driver.TagNumber = 1222;    // Тег 1222 (признак агента)
-                        Driver.TagType = 0;
-                        Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? 32 : 64; // 32 = commissionAgent,  64 = paymentAgent;
+                        Driver.TagType = (int)FFDTagType.Byte;
+                        Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? (int)FFDPaymentAgentType.commissionAgent : (int)FFDPaymentAgentType.another; // 32 = commissionAgent,  64 = paymentAgent;
                         if (Driver.FNSendTagOperation() != 0)
                         {        // FNSendTagOperation - Отправляет на фискальный модуль заранее сформированный тег для текущего чека.
                             string info = Driver.ResultCodeDescription;
@@ -687,7 +687,7 @@ namespace FiscalPrinter.Devices
                         if (!string.IsNullOrEmpty(receipt.Items[0].SupplierInfo.Inn))
                         {
                             Driver.TagNumber = 1226;            // Тег 1226 (ИНН Поставщика)
-                            Driver.TagType = 7;
+                            Driver.TagType = (int)FFDTagType.String;
                             Driver.TagValueStr = receipt.Items[0].SupplierInfo.Inn;
                             if (Driver.FNSendTagOperation() != 0)
                             {
@@ -705,7 +705,7 @@ namespace FiscalPrinter.Devices
                         if (!ShtrihConfig.AgentPrintOnlyINN)
                         {
                             Driver.TagNumber = 1171;            // Тег 1171 (телефон Поставщика)
-                            Driver.TagType = 7;
+                            Driver.TagType = (int)FFDTagType.String;
                             Driver.TagValueStr = receipt.Items[0].SupplierInfo.HotelPhone;
                             if (Driver.FNAddTag() != 0)
                             {
@@ -717,7 +717,7 @@ namespace FiscalPrinter.Devices
                         if (!ShtrihConfig.AgentPrintOnlyINN)
                         {
                             Driver.TagNumber = 1225;            // Тег 1225 (наименование поставщика)
-                            Driver.TagType = 7;
+                            Driver.TagType = (int)FFDTagType.String;
                             Driver.TagValueStr = receipt.Items[0].SupplierInfo.Title;
                             if (Driver.FNAddTag() != 0)
                             {
@@ -738,8 +738,8 @@ namespace FiscalPrinter.Devices
                     else if (ShtrihConfig.JalrevexUseDefaultAgent && (!String.IsNullOrEmpty(receipt.HotelName)))
                     {  // Данные Агента в чек - по умолчанию пишется инфо локальной гостиницы
                         Driver.TagNumber = 1222;    // Тег 1222 (признак агента)
-                        Driver.TagType = 0;
-                        Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? 32 : 64; // 32 = "commissionAgent",  64 = "paymentAgent";
+                        Driver.TagType = (int)FFDTagType.Byte;
+                        Driver.TagValueInt = ShtrihConfig.AgentType.Equals("commissionAgent") ? (int)FFDPaymentAgentType.commissionAgent : (int)FFDPaymentAgentType.another; // 32 = "commissionAgent",  64 = "paymentAgent";
                         if (Driver.FNSendTagOperation() != 0)
                         {
                             string info = Driver.ResultCodeDescription;
@@ -747,7 +747,7 @@ namespace FiscalPrinter.Devices
                             StatusInfo(info);
                         }
                         Driver.TagNumber = 1226;            // Тег 1226 (ИНН Поставщика)
-                        Driver.TagType = 7;
+                        Driver.TagType = (int)FFDTagType.String;
                         // HotelInn is sent without an emptiness check, unlike the item supplier's
                         // INN.
                         Driver.TagValueStr = receipt.HotelInn;
@@ -763,7 +763,7 @@ namespace FiscalPrinter.Devices
                         if (!ShtrihConfig.AgentPrintOnlyINN)
                         {
                             Driver.TagNumber = 1171;            // Тег 1171 (телефон Поставщика)
-                            Driver.TagType = 7;
+                            Driver.TagType = (int)FFDTagType.String;
                             Driver.TagValueStr = receipt.HotelPhone;
                             if (Driver.FNAddTag() != 0)
                             {
@@ -775,7 +775,7 @@ namespace FiscalPrinter.Devices
                         if (!ShtrihConfig.AgentPrintOnlyINN)
                         {
                             Driver.TagNumber = 1225;            // Тег 1225 (наименование поставщика)  Supplier
-                            Driver.TagType = 7;
+                            Driver.TagType = (int)FFDTagType.String;
                             Driver.TagValueStr = receipt.HotelName;
                             if (Driver.FNAddTag() != 0)
                             {
