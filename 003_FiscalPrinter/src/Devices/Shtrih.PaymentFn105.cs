@@ -298,7 +298,7 @@ namespace FiscalPrinter.Devices
                     foreach (var it in receipt.Items)
                     {
                         itemNum++;
-                        decimal curItemPrice = Convert.ToDecimal(it.Price);
+                        decimal curItemPrice = it.Price;
                         // A non-positive price skips only this item and records the reason in
                         // JobResult. The receipt still closes with the other items.
                         if (curItemPrice <= 0)
@@ -845,7 +845,7 @@ namespace FiscalPrinter.Devices
             string KKMRegNumber = null;
             string fiscalDocTime = null;
             string fiscalDocTotalAmount = null;
-            string fiscalDocAutomedCalculated = null;
+            string fiscalDocAutonomy = null;
             try
             {
                 Driver.TableNumber = 2;    // Сведения о денежных итогах смены
@@ -905,11 +905,11 @@ namespace FiscalPrinter.Devices
                     // Payload.
                     if (!String.IsNullOrEmpty(buff) && buff.Equals("0"))
                     {
-                        fiscalDocAutomedCalculated = "нет";
+                        fiscalDocAutonomy = "нет";
                     }
                     if (!String.IsNullOrEmpty(buff) && buff.Equals("1"))
                     {
-                        fiscalDocAutomedCalculated = "да";
+                        fiscalDocAutonomy = "да";
                     }
                 }
                 else
@@ -937,7 +937,7 @@ namespace FiscalPrinter.Devices
                 result = false;
             }
             // Built outside the try block, so it is written after partial failures as well.
-            receipt.Payload = $"NUM:[{fiscalNum}];RNM:[{KKMRegNumber}];DATETIME:[{fiscalDocTime}];TOTAL:[{fiscalDocTotalAmount}];ISOFF:[{fiscalDocAutomedCalculated}]";
+            receipt.Payload = $"NUM:[{fiscalNum}];RNM:[{KKMRegNumber}];DATETIME:[{fiscalDocTime}];TOTAL:[{fiscalDocTotalAmount}];ISOFF:[{fiscalDocAutonomy}]";
             return result;
         }
 
