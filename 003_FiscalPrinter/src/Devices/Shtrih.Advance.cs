@@ -133,7 +133,7 @@ namespace FiscalPrinter.Devices
 
                 // The price is checked only after OpenCheck succeeded. A zero or negative price
                 // therefore cancels the open check and returns false.
-                decimal price = Convert.ToDecimal(receipt.Items[0].Price);
+                decimal price = receipt.Items[0].Price;
 
                 if (price <= 0)
                 {
@@ -568,7 +568,7 @@ namespace FiscalPrinter.Devices
 
                 // The item price is checked after the check is opened and the tags are sent, so
                 // the open check is cancelled before returning false.
-                decimal price = Convert.ToDecimal(receipt.Items[0].Price);
+                decimal price = receipt.Items[0].Price;
 
                 if (price <= 0)
                 {
@@ -649,7 +649,7 @@ namespace FiscalPrinter.Devices
 				decimal totalPaymentSum = receipt.TotalSum;
 				if (ShtrihConfig.UseSno && receipt.Items[0].TotalSumBySno > 0)
 				{
-					totalPaymentSum = (decimal)receipt.Items[0].TotalSumBySno;
+					totalPaymentSum = receipt.Items[0].TotalSumBySno;
 				}
 
 				// Only types 1 to 9 place the sum. Any other value leaves all payment sums at zero

@@ -698,7 +698,7 @@ namespace FiscalPrinter.Devices
 
                 foreach (ReceiptData Rd in receipt.Items)
                 {
-                    decimal singleprice = Convert.ToDecimal(Rd.Price);
+                    decimal singleprice = Rd.Price;
                     // Items with a zero or negative price are skipped, and the sale goes on.
                     // JobResult keeps the message unless a later step overwrites it.
                     if (singleprice <= 0)

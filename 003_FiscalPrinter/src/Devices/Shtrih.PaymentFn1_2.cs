@@ -71,7 +71,7 @@ namespace FiscalPrinter.Devices
             if (receipt.Items != null)
             {
                // Items with MarkingCodeType 0 or less are treated as unmarked.
-               var markingItems = receipt.Items.Where(rc => rc.MarkingCodeType > 0).ToList().Cast<ReceiptData>().ToList();
+               var markingItems = receipt.Items.Where(rc => rc.MarkingCodeType > 0).ToList();
 
                if (markingItems.Count > 0)
                {
@@ -365,7 +365,7 @@ namespace FiscalPrinter.Devices
             {
                itemNum++;
 
-               decimal priceLine = Convert.ToDecimal(item.Price);
+               decimal priceLine = item.Price;
 
                // Items with a non-positive price are skipped, but the receipt is still printed.
                // JobResult keeps the message unless a later step overwrites it.

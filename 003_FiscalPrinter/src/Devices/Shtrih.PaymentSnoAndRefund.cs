@@ -342,7 +342,7 @@ namespace FiscalPrinter.Devices
                 // Добавляем пункты чека
                 foreach (ReceiptData r in receipt.Items)
                 {
-                    decimal itemPrice = Convert.ToDecimal(r.Price);
+                    decimal itemPrice = r.Price;
                     // A non-positive item price skips only that item and records a message in
                     // JobResult. If the check then closes successfully, the success text replaces
                     // that message.

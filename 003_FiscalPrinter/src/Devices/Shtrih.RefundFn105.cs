@@ -294,7 +294,7 @@ namespace FiscalPrinter.Devices
                 foreach (var data in receipt.Items)
                 {
                     // цена (конвертируем в десятичный тип для проверки)
-                    decimal itemPrice = Convert.ToDecimal(data.Price);
+                    decimal itemPrice = data.Price;
                     if (itemPrice <= 0M)
                     {
                         receipt.JobResult = $"Получена нулевая либо отрицательная цена на услугу {data.Item}!";

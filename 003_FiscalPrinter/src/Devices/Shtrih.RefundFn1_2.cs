@@ -129,7 +129,7 @@ namespace FiscalPrinter
                         // Items with a MarkingCodeType above zero are handed to
                         // MarkingCodeProcessing before the receipt is opened.
                         List<PMSDefinitions.ReceiptData> markingItems = new List<PMSDefinitions.ReceiptData>(
-                            receipt.Items.Where(rc => rc.MarkingCodeType > 0).Cast<PMSDefinitions.ReceiptData>()
+                            receipt.Items.Where(rc => rc.MarkingCodeType > 0)
                         );
                         if (markingItems.Count > 0)
                         {
@@ -344,7 +344,7 @@ namespace FiscalPrinter
                         // Items with a non-positive price are skipped and the receipt continues.
                         // JobResult still records the last such item, even if the receipt later
                         // closes successfully.
-                        decimal itemPrice = Convert.ToDecimal(rc.Price);
+                        decimal itemPrice = rc.Price;
                         if (itemPrice <= 0)
                         {
                             receipt.JobResult = "Получена нулевая либо отрицательная цена на услугу " + rc.Item + "!";

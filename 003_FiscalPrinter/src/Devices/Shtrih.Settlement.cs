@@ -264,7 +264,7 @@ namespace FiscalPrinter.Devices
                 // ‑ Способ расчета: 4 – Полный расчет
                 foreach (var item in receipt.Items)
                 {
-                    decimal price_1 = Convert.ToDecimal(item.Price);
+                    decimal price_1 = item.Price;
                     // An item with price zero or below is skipped, not fatal. JobResult still
                     // holds its message, and the check goes on to close with the remaining items
                     // and the full receipt total.
@@ -665,7 +665,7 @@ namespace FiscalPrinter.Devices
 
                 foreach (var item in receipt.Items)
                 {
-                    decimal price_1 = Convert.ToDecimal(item.Price);
+                    decimal price_1 = item.Price;
                     if (price_1 <= 0)
                     {
                         receipt.JobResult = "Получена нулевая либо отрицательная цена на услугу " + item.Item + "!";

@@ -508,7 +508,7 @@ namespace FiscalPrinter.Devices
                     if (receipt.ConsumerAddress?.Length > 0)
                     {
                         Driver.CustomerEmail = receipt.ConsumerAddress;
-                        if (Driver.FNSendCustomerEmail() == 0x33 && receipt.Internet)  // Error: 33H - Некорректные параметры в команде
+                        if (Driver.FNSendCustomerEmail() == (int)ECRAnswerError.TagMustOnlyPhoneOrEmail && receipt.Internet)  // Error: 33H - Некорректные параметры в команде
                         {
                             string[] arrContacts = receipt.ConsumerAddress.Split(' ');
                             if (arrContacts.Length > 1)
@@ -582,7 +582,7 @@ namespace FiscalPrinter.Devices
                     Log.Debug("Назначаем стоимость!");
                     // The item price is validated separately from the total, so a positive total
                     // with a zero item price still aborts, and the open check is cancelled.
-                    decimal iSumm = Convert.ToDecimal(receipt.Items[0].Price);
+                    decimal iSumm = receipt.Items[0].Price;
                     if (iSumm <= 0)     //   Ошибка при попытке передать нулевую сумму
                     {
                         receipt.JobResult = "Получена нулевая либо отрицательная цена Аванса (Предоплаты 100%)!";
@@ -617,7 +617,7 @@ namespace FiscalPrinter.Devices
 
                     // Sign 3 together with payment item 10 (advance) marks the line as a full
                     // prepayment.
-                    Driver.PaymentTypeSign = 3;   // 3 - "Полная предварительная оплата до момента передачи предмета расчета"
+                    Driver.PaymentTypeSign = (int)RBSPaymentType.advance;   // 3 - "Полная предварительная оплата до момента передачи предмета расчета"
 
                     Log.Debug("Назначен Предмета расчета по-умолчанию: {Pm}", ShtrihConfig.PaymentObjectDef);
                     Driver.PaymentItemSign = (int)PaymentItem.AdvancePayment;   // признак предмета расчета - 10 - аванс (1.05)
@@ -638,7 +638,7 @@ namespace FiscalPrinter.Devices
                     Driver.Summ1 = 0; Driver.Summ2 = 0; Driver.Summ3 = 0; Driver.Summ4 = 0; Driver.Summ5 = 0; Driver.Summ6 = 0; Driver.Summ7 = 0; Driver.Summ8 = 0; Driver.Summ9 = 0;
                     Driver.Summ10 = 0; Driver.Summ11 = 0; Driver.Summ12 = 0; Driver.Summ13 = 0; Driver.Summ14 = 0; Driver.Summ15 = 0; Driver.Summ16 = 0;
 
-                    decimal cashsumm = (decimal)receipt.TotalSum;         // Тег 1031
+                    decimal cashsumm = receipt.TotalSum;         // Тег 1031
                     if (ShtrihConfig.UseSno && receipt.Items[0].TotalSumBySno > 0)
                         cashsumm = receipt.Items[0].TotalSumBySno;
 
