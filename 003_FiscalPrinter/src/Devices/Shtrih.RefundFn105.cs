@@ -579,11 +579,11 @@ namespace FiscalPrinter.Devices
                     // ищем дату сейчас  и 01.01.2019
                     Log.Debug("Возврат в 2019 году по ставке 18% БУДЕТ: {TaxSum}", paymentAmount * 18 / 118);
                     DateTime dtNow = DateTime.Now;
-                    DateTime dt2019Height = new DateTime(2019, 1, 1);
+                    DateTime dt2019Start = new DateTime(2019, 1, 1);
                     // VAT is extracted from the gross amount at 18/118 only for 18% items. For
                     // example, a total of 1180 gives a TaxValue1 of 180. Any other rate leaves all
                     // tax sums at zero.
-                    if (dtNow > dt2019Height && data.NDSPrint == 18M && data.NDSPrint > 0M)
+                    if (dtNow > dt2019Start && data.NDSPrint == 18M && data.NDSPrint > 0M)
                     {
                         Driver.TaxValue1 = paymentAmount * 18 / 118;
                     }

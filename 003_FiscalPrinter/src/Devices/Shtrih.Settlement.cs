@@ -30,11 +30,11 @@ namespace FiscalPrinter.Devices
                 // This check reads Items[0], so an empty item list throws here and is reported
                 // through the catch block. A total of zero or below stops the job before anything
                 // is printed or opened on the device.
-                double price_0 = Convert.ToDouble(ShtrihConfig.UseSno ? receipt.Items[0].TotalSumBySno : receipt.TotalSum);
-                if (price_0 <= 0)
+                double receiptTotal = Convert.ToDouble(ShtrihConfig.UseSno ? receipt.Items[0].TotalSumBySno : receipt.TotalSum);
+                if (receiptTotal <= 0)
                 {
-                    receipt.JobResult = $"Получена общая нулевая либо отрицательная цена {price_0}!";
-                    Log.Error("Получена общая нулевая либо отрицательная цена! {price}   Печать невозможна!", price_0);
+                    receipt.JobResult = $"Получена общая нулевая либо отрицательная цена {receiptTotal}!";
+                    Log.Error("Получена общая нулевая либо отрицательная цена! {price}   Печать невозможна!", receiptTotal);
                     return false;
                 }
 
@@ -264,19 +264,19 @@ namespace FiscalPrinter.Devices
                 // ‑ Способ расчета: 4 – Полный расчет
                 foreach (var item in receipt.Items)
                 {
-                    decimal price_1 = item.Price;
+                    decimal itemPrice = item.Price;
                     // An item with price zero or below is skipped, not fatal. JobResult still
                     // holds its message, and the check goes on to close with the remaining items
                     // and the full receipt total.
-                    if (price_1 <= 0)
+                    if (itemPrice <= 0)
                     {
                         receipt.JobResult = "Получена нулевая либо отрицательная цена на услугу " + item.Item + "!";
-                        Log.Error("Получена отрицательная либо нулевая цена {price} для услуги {Item}!  Печать услуги будет пропущена!", price_1, item.Item);
+                        Log.Error("Получена отрицательная либо нулевая цена {price} для услуги {Item}!  Печать услуги будет пропущена!", itemPrice, item.Item);
                         continue;
                     }
 
                     Driver.StringForPrinting = item.Item;
-                    Driver.Price = price_1;
+                    Driver.Price = itemPrice;
                     Driver.Quantity = item.Quantity;
                     if (item.OperationCode == 1 || item.OperationCode == 2)
                     {
@@ -381,10 +381,10 @@ namespace FiscalPrinter.Devices
                     // from the whole receipt, the same source as the check at the top. It is set
                     // on every pass of the loop, so the values left after the last item are the
                     // ones used at close.
-                    var total_0 = ShtrihConfig.UseSno ? receipt.Items[0].TotalSumBySno : receipt.TotalSum;
+                    var paymentSum = ShtrihConfig.UseSno ? receipt.Items[0].TotalSumBySno : receipt.TotalSum;
                     // In the final settlement the whole total always goes into Summ14, whatever
                     // TypeClosePayment says. The other fifteen sums stay at zero.
-                    Driver.Summ14 = total_0;
+                    Driver.Summ14 = paymentSum;
                     Driver.RoundingSumm = 0; // Вероятность устанавливать сдачу в 0 
                     Driver.TaxValue1 = 0.0M;
                     Driver.TaxValue2 = 0.0M;
@@ -464,11 +464,11 @@ namespace FiscalPrinter.Devices
                 Log.Debug(receipt.JobResult);
                 // As in the final settlement, an empty item list throws here, and a total of zero
                 // or below stops the job before printing.
-                double price_0 = Convert.ToDouble(ShtrihConfig.UseSno ? receipt.Items[0].TotalSumBySno : receipt.TotalSum);
-                if (price_0 <= 0)
+                double receiptTotal = Convert.ToDouble(ShtrihConfig.UseSno ? receipt.Items[0].TotalSumBySno : receipt.TotalSum);
+                if (receiptTotal <= 0)
                 {
-                    receipt.JobResult = $"Получена общая нулевая либо отрицательная цена {price_0}!";
-                    Log.Error("Получена общая нулевая либо отрицательная цена! {price}   Печать невозможна!", price_0);
+                    receipt.JobResult = $"Получена общая нулевая либо отрицательная цена {receiptTotal}!";
+                    Log.Error("Получена общая нулевая либо отрицательная цена! {price}   Печать невозможна!", receiptTotal);
                     return false;
                 }
 
@@ -665,16 +665,16 @@ namespace FiscalPrinter.Devices
 
                 foreach (var item in receipt.Items)
                 {
-                    decimal price_1 = item.Price;
-                    if (price_1 <= 0)
+                    decimal itemPrice = item.Price;
+                    if (itemPrice <= 0)
                     {
                         receipt.JobResult = "Получена нулевая либо отрицательная цена на услугу " + item.Item + "!";
-                        Log.Error("Получена отрицательная либо нулевая цена {price} для услуги {Item}!  Печать услуги будет пропущена!", price_1, item.Item);
+                        Log.Error("Получена отрицательная либо нулевая цена {price} для услуги {Item}!  Печать услуги будет пропущена!", itemPrice, item.Item);
                         continue;
                     }
 
                     Driver.StringForPrinting = item.Item;
-                    Driver.Price = price_1;
+                    Driver.Price = itemPrice;
                     Driver.Quantity = item.Quantity;
                     if (item.OperationCode == 1 || item.OperationCode == 2)
                     {
@@ -717,37 +717,37 @@ namespace FiscalPrinter.Devices
                     Driver.Summ14 = 0.0M;   // типом оплаты 14
                     Driver.Summ15 = 0.0M;   // типом оплаты 15
                     Driver.Summ16 = 0.0M;   // типом оплаты 16
-                    var total_0 = ShtrihConfig.UseSno ? receipt.Items[0].TotalSumBySno : receipt.TotalSum;
+                    var paymentSum = ShtrihConfig.UseSno ? receipt.Items[0].TotalSumBySno : receipt.TotalSum;
                     // Only payment types 1 to 9 are mapped. Any other TypeClosePayment leaves all
                     // sixteen sums at zero when the check is closed.
                     switch (receipt.TypeClosePayment)
                     {
                         case 1:
-                            Driver.Summ1 = total_0;
+                            Driver.Summ1 = paymentSum;
                             break;
                         case 2:
-                            Driver.Summ2 = total_0;
+                            Driver.Summ2 = paymentSum;
                             break;
                         case 3:
-                            Driver.Summ3 = total_0;
+                            Driver.Summ3 = paymentSum;
                             break;
                         case 4:
-                            Driver.Summ4 = total_0;
+                            Driver.Summ4 = paymentSum;
                             break;
                         case 5:
-                            Driver.Summ5 = total_0;
+                            Driver.Summ5 = paymentSum;
                             break;
                         case 6:
-                            Driver.Summ6 = total_0;
+                            Driver.Summ6 = paymentSum;
                             break;
                         case 7:
-                            Driver.Summ7 = total_0;
+                            Driver.Summ7 = paymentSum;
                             break;
                         case 8:
-                            Driver.Summ8 = total_0;
+                            Driver.Summ8 = paymentSum;
                             break;
                         case 9:
-                            Driver.Summ9 = total_0;
+                            Driver.Summ9 = paymentSum;
                             break;
                     }
                     Driver.RoundingSumm = 0; // Вероятность устанавливать сдачу в 0 
