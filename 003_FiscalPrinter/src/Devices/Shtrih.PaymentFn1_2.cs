@@ -770,39 +770,39 @@ namespace FiscalPrinter.Devices
                // every sum at zero.
                switch (receipt.TypeClosePayment)
                {
-                  case 1:
+                  case (int)TypeClosePayment.Cash:
                      Driver.Summ1 = msum;
                      break;
 
-                  case 2:
+                  case (int)TypeClosePayment.Electronically:
                      Driver.Summ2 = msum;
                      break;
 
-                  case 3:
+                  case (int)TypeClosePayment.Supply:
                      Driver.Summ3 = msum;
                      break;
 
-                  case 4:
+                  case (int)TypeClosePayment.Subsequent:
                      Driver.Summ4 = msum;
                      break;
 
-                  case 5:
+                  case (int)TypeClosePayment.Other:
                      Driver.Summ5 = msum;
                      break;
 
-                  case 6:
+                  case (int)TypeClosePayment.Setoff:
                      Driver.Summ6 = msum;
                      break;
 
-                  case 7:
+                  case (int)TypeClosePayment.CommitmentOfDebt7:
                      Driver.Summ7 = msum;
                      break;
 
-                  case 8:
+                  case (int)TypeClosePayment.CommitmentOfDebt8:
                      Driver.Summ8 = msum;
                      break;
 
-                  case 9:
+                  case (int)TypeClosePayment.CommitmentOfDebt9:
                      Driver.Summ9 = msum;
                      break;
 

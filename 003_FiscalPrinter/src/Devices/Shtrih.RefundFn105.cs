@@ -537,31 +537,31 @@ namespace FiscalPrinter.Devices
                     decimal paymentAmount = ShtrihConfig.UseSno ? receipt.Items[0].TotalSumBySno : receipt.TotalSum;
                     switch (receipt.TypeClosePayment)
                     {
-                        case 1:
+                        case (int)TypeClosePayment.Cash:
                             Driver.Summ1 = paymentAmount;  // наличными
                             break;
-                        case 2:
+                        case (int)TypeClosePayment.Electronically:
                             Driver.Summ2 = paymentAmount;  // электронными
                             break;
-                        case 3:
+                        case (int)TypeClosePayment.Supply:
                             Driver.Summ3 = paymentAmount;  // предварительная оплата (аванс)
                             break;
-                        case 4:
+                        case (int)TypeClosePayment.Subsequent:
                             Driver.Summ4 = paymentAmount;  // последующая оплата (кредит)
                             break;
-                        case 5:
+                        case (int)TypeClosePayment.Other:
                             Driver.Summ5 = paymentAmount;  // иная форма оплаты (встречное предоставление)
                             break;
-                        case 6:
+                        case (int)TypeClosePayment.Setoff:
                             Driver.Summ6 = paymentAmount;
                             break;
-                        case 7:
+                        case (int)TypeClosePayment.CommitmentOfDebt7:
                             Driver.Summ7 = paymentAmount;
                             break;
-                        case 8:
+                        case (int)TypeClosePayment.CommitmentOfDebt8:
                             Driver.Summ8 = paymentAmount;
                             break;
-                        case 9:
+                        case (int)TypeClosePayment.CommitmentOfDebt9:
                             Driver.Summ9 = paymentAmount;
                             break;
                         default:

@@ -607,31 +607,31 @@ namespace FiscalPrinter
                         decimal summa = (ShtrihConfig.UseSno ? receipt.Items[0].TotalSumBySno : receipt.TotalSum);
                         switch (receipt.TypeClosePayment)
                         {
-                            case 1:
+                            case (int)TypeClosePayment.Cash:
                                 Driver.Summ1 = summa; // whole sum
                                 break;
-                            case 2:
+                            case (int)TypeClosePayment.Electronically:
                                 Driver.Summ2 = summa; // whole sum
                                 break;
-                            case 3:
+                            case (int)TypeClosePayment.Supply:
                                 Driver.Summ3 = summa; // whole sum
                                 break;
-                            case 4:
+                            case (int)TypeClosePayment.Subsequent:
                                 Driver.Summ4 = summa; // whole sum
                                 break;
-                            case 5:
+                            case (int)TypeClosePayment.Other:
                                 Driver.Summ5 = summa; // whole sum
                                 break;
-                            case 6:
+                            case (int)TypeClosePayment.Setoff:
                                 Driver.Summ6 = summa; // whole sum
                                 break;
-                            case 7:
+                            case (int)TypeClosePayment.CommitmentOfDebt7:
                                 Driver.Summ7 = summa; // whole sum
                                 break;
-                            case 8:
+                            case (int)TypeClosePayment.CommitmentOfDebt8:
                                 Driver.Summ8 = summa; // whole sum
                                 break;
-                            case 9:
+                            case (int)TypeClosePayment.CommitmentOfDebt9:
                                 Driver.Summ9 = summa; // whole sum
                                 break;
                             default:

@@ -722,31 +722,31 @@ namespace FiscalPrinter.Devices
                     // sixteen sums at zero when the check is closed.
                     switch (receipt.TypeClosePayment)
                     {
-                        case 1:
+                        case (int)TypeClosePayment.Cash:
                             Driver.Summ1 = paymentSum;
                             break;
-                        case 2:
+                        case (int)TypeClosePayment.Electronically:
                             Driver.Summ2 = paymentSum;
                             break;
-                        case 3:
+                        case (int)TypeClosePayment.Supply:
                             Driver.Summ3 = paymentSum;
                             break;
-                        case 4:
+                        case (int)TypeClosePayment.Subsequent:
                             Driver.Summ4 = paymentSum;
                             break;
-                        case 5:
+                        case (int)TypeClosePayment.Other:
                             Driver.Summ5 = paymentSum;
                             break;
-                        case 6:
+                        case (int)TypeClosePayment.Setoff:
                             Driver.Summ6 = paymentSum;
                             break;
-                        case 7:
+                        case (int)TypeClosePayment.CommitmentOfDebt7:
                             Driver.Summ7 = paymentSum;
                             break;
-                        case 8:
+                        case (int)TypeClosePayment.CommitmentOfDebt8:
                             Driver.Summ8 = paymentSum;
                             break;
-                        case 9:
+                        case (int)TypeClosePayment.CommitmentOfDebt9:
                             Driver.Summ9 = paymentSum;
                             break;
                     }
