@@ -28,7 +28,7 @@ namespace FiscalPrinter.Devices
         {
             Log.Debug("Формируем данные чека основания с ФД [{N}]", basisInfo.Fd);
             bool result = false;
-            using (var dlg = new Forms.BaseСheckDialog(ModelRNM, basisInfo, Log))
+            using (var dlg = new Forms.BaseCheckDialog(ModelRNM, basisInfo, Log))
             {
                 dlg.StartPosition = FormStartPosition.CenterParent;
                 dlg.Shown += (s, e) =>

@@ -913,7 +913,7 @@ namespace FiscalPrinter.Devices
 
             var result = false;
             // Opens a modal dialog. The method must run on a UI thread that can show a window.
-            using (BaseСheckDialog dlg = new BaseСheckDialog(ModelRNM, basisInfo, Log))
+            using (BaseCheckDialog dlg = new BaseCheckDialog(ModelRNM, basisInfo, Log))
             {
                 dlg.StartPosition = FormStartPosition.CenterParent;
                 dlg.Shown += (s, e) =>

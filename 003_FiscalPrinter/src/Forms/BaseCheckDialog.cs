@@ -10,7 +10,7 @@ namespace FiscalPrinter.Forms
     /// Данные чека-основания возврата: кассир подтверждает или исправляет ФБ/ФП, РНМ, дату и время,
     /// сумму исходного чека и признак автономного режима.
     /// </summary>
-    public class BaseСheckDialog : Form
+    public class BaseCheckDialog : Form
     {
         private readonly ILogger Log;
         private readonly TextBox tbFbFp = new TextBox();
@@ -40,7 +40,7 @@ namespace FiscalPrinter.Forms
         /// </summary>
         public bool Autonomy => cbAutonomy.Checked;
 
-        public BaseСheckDialog(string modelRnm, ReceiptBasisInfo basisInfo, ILogger log)
+        public BaseCheckDialog(string modelRnm, ReceiptBasisInfo basisInfo, ILogger log)
         {
             Log = log;
             basisInfo = basisInfo ?? new ReceiptBasisInfo();
