@@ -194,7 +194,7 @@ namespace FiscalPrinter.Devices
 
                 // Readiness is checked up front only for fiscal documents; the other commands
                 // either check it themselves or do not need it.
-                if (receipt.OperationCode == (int)FpCmdCode.FpFiscalDoc_4)
+                if (receipt.OperationCode == FpCmdCode.FpFiscalDoc_4)
                 {
                     res = IsReady(ref receipt);
                     if (!res)
@@ -205,61 +205,61 @@ namespace FiscalPrinter.Devices
 
                 switch (receipt.OperationCode)
                 {
-                    case (int)FpCmdCode.OpenShift_0:
+                    case FpCmdCode.OpenShift_0:
                         StatusInfo("Получена команда: Открыть смену!");
                         res = ShiftOpen(ref receipt);
                         break;
-                    case (int)FpCmdCode.CloseShift_1:
+                    case FpCmdCode.CloseShift_1:
                         StatusInfo("Получена команда: Закрыть смену!");
                         res = ShiftClose(ref receipt);
                         break;
-                    case (int)FpCmdCode.XReport_2:
+                    case FpCmdCode.XReport_2:
                         StatusInfo("Получена команда: Печать X-отчета!");
                         res = PrintXReport(ref receipt);
                         break;
-                    case (int)FpCmdCode.ZReport_3:
+                    case FpCmdCode.ZReport_3:
                         StatusInfo("Получена команда: Печать Z-отчета!");
                         res = PrintZReport(ref receipt);
                         break;
-                    case (int)FpCmdCode.PrintCurrentState_12:
+                    case FpCmdCode.PrintCurrentState_12:
                         StatusInfo("Получена команда: Печать отчета о текущем состоянии расчётов!");
                         res = PrintCurrentStateReport(ref receipt);
                         break;
-                    case (int)FpCmdCode.CashIn_7:
+                    case FpCmdCode.CashIn_7:
                         StatusInfo("Получена команда: Внесения!");
                         res = CashIn(ref receipt);
                         break;
-                    case (int)FpCmdCode.CashOut_8:
+                    case FpCmdCode.CashOut_8:
                         StatusInfo("Получена команда: Выемки!");
                         res = CashOut(ref receipt);
                         break;
-                    case (int)FpCmdCode.OpenDrawer_6:
+                    case FpCmdCode.OpenDrawer_6:
                         StatusInfo("Получена команда: Открыть денежный ящик!");
                         res = OpenDrawer(ref receipt);
                         break;
-                    case (int)FpCmdCode.ShowProperties_5:
+                    case FpCmdCode.ShowProperties_5:
                         StatusInfo("Получена команда: Отобразить свойства драйвера!");
                         res = ShowProperties(ref receipt);
                         break;
-                    case (int)FpCmdCode.FpFiscalDoc_4:
+                    case FpCmdCode.FpFiscalDoc_4:
                         StatusInfo("Получена команда: Печать Фискального документа!");
                         res = PrintFiscalDoc(ref receipt);
                         break;
-                    case (int)FpCmdCode.PrintOfdStatus_13:
+                    case FpCmdCode.PrintOfdStatus_13:
                         StatusInfo("Диагностика соединения с ОФД!");
                         res = PrintOfdStatus(ref receipt);
                         break;
-                    case (int)FpCmdCode.PrintAuthCheck_10:
+                    case FpCmdCode.PrintAuthCheck_10:
                         StatusInfo("Получена команда: Печать чека авторизации");
                         res = PrintAuthCheck(ref receipt);
                         break;
-                    case (int)FpCmdCode.ConnectionCheck_11:
+                    case FpCmdCode.ConnectionCheck_11:
                         // For the connection check, IsReady is the whole command, with status
                         // logging switched on.
                         StatusInfo(FpCmdCode.FpCmdCodeDescription(receipt.OperationCode));
                         res = IsReady(ref receipt, true);
                         break;
-                    case (int)FpCmdCode.CorrectionFpFiscalDoc_16:
+                    case FpCmdCode.CorrectionFpFiscalDoc_16:
                         StatusInfo("Получена команда: Печать чека коррекции!");
                         res = CorrectionCheck(ref receipt);
                         break;
@@ -984,22 +984,22 @@ namespace FiscalPrinter.Devices
 
             switch (receipt.Items[0].OperationCode)
             {
-                case (int)FpCmdCode.FdAdvance_1:
-                case (int)FpCmdCode.FdPrepayment_2:
+                case FpCmdCode.FdAdvance_1:
+                case FpCmdCode.FdPrepayment_2:
                     res = Advance(ref receipt);
                     break;
-                case (int)FpCmdCode.FdPayment_0:
+                case FpCmdCode.FdPayment_0:
                     // With tax-system splitting on, a payment goes through PaymentSNO, which may
                     // print several receipts.
                     res = FPrintConfig.UseSno ? PaymentSNO(ref receipt) : Payment(ref receipt);
                     break;
-                case (int)FpCmdCode.FdFinalSettlement_4:
+                case FpCmdCode.FdFinalSettlement_4:
                     res = PaymentSNO(ref receipt);
                     break;
-                case (int)FpCmdCode.FdFullPrepayment_5:
+                case FpCmdCode.FdFullPrepayment_5:
                     res = PaymentSNO(ref receipt);
                     break;
-                case (int)FpCmdCode.FdRefund_3:
+                case FpCmdCode.FdRefund_3:
                     res = FPrintConfig.UseSno ? RefundSNO(ref receipt) : Refund(ref receipt);
                     break;
                 default:
@@ -1317,7 +1317,7 @@ namespace FiscalPrinter.Devices
                 int sno = receipt.Items[0].TaxSystemNum;
                 // A tax-system code of 99 means "use the configured default". Advance and
                 // prepayment items always use the default.
-                if (sno == 99 || receipt.Items[0].OperationCode == (int)FpCmdCode.FdAdvance_1 || receipt.Items[0].OperationCode == (int)FpCmdCode.FdPrepayment_2)
+                if (sno == 99 || receipt.Items[0].OperationCode == FpCmdCode.FdAdvance_1 || receipt.Items[0].OperationCode == FpCmdCode.FdPrepayment_2)
                 {
                     sno = FPrintConfig.SnoDefault;
                 }
@@ -1820,7 +1820,7 @@ namespace FiscalPrinter.Devices
                 }
 
                 int sno = receipt.Items[0].TaxSystemNum;
-                if (sno == 99 || receipt.Items[0].OperationCode == (int)FpCmdCode.FdAdvance_1 || receipt.Items[0].OperationCode == (int)FpCmdCode.FdPrepayment_2)
+                if (sno == 99 || receipt.Items[0].OperationCode == FpCmdCode.FdAdvance_1 || receipt.Items[0].OperationCode == FpCmdCode.FdPrepayment_2)
                 {
                     sno = FPrintConfig.SnoDefault;
                 }
@@ -2370,7 +2370,7 @@ namespace FiscalPrinter.Devices
                 }
 
                 int sno = receipt.Items[0].TaxSystemNum;
-                if (sno == 99 || receipt.Items[0].OperationCode == (int)FpCmdCode.FdAdvance_1 || receipt.Items[0].OperationCode == (int)FpCmdCode.FdPrepayment_2)
+                if (sno == 99 || receipt.Items[0].OperationCode == FpCmdCode.FdAdvance_1 || receipt.Items[0].OperationCode == FpCmdCode.FdPrepayment_2)
                 {
                     sno = FPrintConfig.SnoDefault;
                 }
@@ -2508,17 +2508,17 @@ namespace FiscalPrinter.Devices
                         // or call carries over.
                         switch (data.OperationCode)
                         {
-                            case (int)FpCmdCode.FdPayment_0:
+                            case FpCmdCode.FdPayment_0:
                                 AtolFR.PaymentMode = (int)PaymentType.ПолныйРасчетВКредит_4;
                                 break;
-                            case (int)FpCmdCode.FdFinalSettlement_4:
+                            case FpCmdCode.FdFinalSettlement_4:
                                 AtolFR.PaymentMode = (int)PaymentType.ВслчаеАванса_2;
                                 break;
-                            case (int)FpCmdCode.FdFullPrepayment_5:
+                            case FpCmdCode.FdFullPrepayment_5:
                                 AtolFR.PaymentMode = (int)PaymentType.ПолныйРасчетВКредит_4;
                                 break;
-                            case (int)FpCmdCode.FdAdvance_1:
-                            case (int)FpCmdCode.FdPrepayment_2:
+                            case FpCmdCode.FdAdvance_1:
+                            case FpCmdCode.FdPrepayment_2:
                                 break;
                             default:
                                 AtolFR.PaymentMode = (int)PaymentType.ПолныйРасчетВКредит_4;
@@ -2530,8 +2530,8 @@ namespace FiscalPrinter.Devices
                         // the same item skip the lookup.
                         switch (data.OperationCode)
                         {
-                            case (int)FpCmdCode.FdPayment_0:
-                            case (int)FpCmdCode.FdFullPrepayment_5:
+                            case FpCmdCode.FdPayment_0:
+                            case FpCmdCode.FdFullPrepayment_5:
                                 if (data.PaymentObjectId == 0)
                                 {
                                     if (data.PaymentObject?.Length > 0)
@@ -2587,11 +2587,11 @@ namespace FiscalPrinter.Devices
 
                                 AtolFR.ItemType = data.PaymentObjectId;
                                 break;
-                            case (int)FpCmdCode.FdFinalSettlement_4:
+                            case FpCmdCode.FdFinalSettlement_4:
                                 AtolFR.ItemType = (int)PaymentObjectTypeCode.Платеж_10;
                                 break;
-                            case (int)FpCmdCode.FdAdvance_1:
-                            case (int)FpCmdCode.FdPrepayment_2:
+                            case FpCmdCode.FdAdvance_1:
+                            case FpCmdCode.FdPrepayment_2:
                                 break;
                             default:
                                 AtolFR.ItemType = FPrintConfig.PaymentObjectDef;
