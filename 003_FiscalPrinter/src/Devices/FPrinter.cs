@@ -1317,7 +1317,7 @@ namespace FiscalPrinter.Devices
                 int sno = receipt.Items[0].TaxSystemNum;
                 // A tax-system code of 99 means "use the configured default". Advance and
                 // prepayment items always use the default.
-                if (sno == 99 || receipt.Items[0].OperationCode == FpCmdCode.FdAdvance_1 || receipt.Items[0].OperationCode == FpCmdCode.FdPrepayment_2)
+                if (sno == (int)TaxSystems.NotSet || receipt.Items[0].OperationCode == FpCmdCode.FdAdvance_1 || receipt.Items[0].OperationCode == FpCmdCode.FdPrepayment_2)
                 {
                     sno = FPrintConfig.SnoDefault;
                 }
@@ -1820,7 +1820,7 @@ namespace FiscalPrinter.Devices
                 }
 
                 int sno = receipt.Items[0].TaxSystemNum;
-                if (sno == 99 || receipt.Items[0].OperationCode == FpCmdCode.FdAdvance_1 || receipt.Items[0].OperationCode == FpCmdCode.FdPrepayment_2)
+                if (sno == (int)TaxSystems.NotSet || receipt.Items[0].OperationCode == FpCmdCode.FdAdvance_1 || receipt.Items[0].OperationCode == FpCmdCode.FdPrepayment_2)
                 {
                     sno = FPrintConfig.SnoDefault;
                 }
@@ -2114,7 +2114,7 @@ namespace FiscalPrinter.Devices
                 }
 
                 int sno = receipt.Items[0].TaxSystemNum;
-                if (sno == 99)
+                if (sno == (int)TaxSystems.NotSet)
                 {
                     sno = FPrintConfig.SnoDefault;
                 }
@@ -2370,7 +2370,7 @@ namespace FiscalPrinter.Devices
                 }
 
                 int sno = receipt.Items[0].TaxSystemNum;
-                if (sno == 99 || receipt.Items[0].OperationCode == FpCmdCode.FdAdvance_1 || receipt.Items[0].OperationCode == FpCmdCode.FdPrepayment_2)
+                if (sno == (int)TaxSystems.NotSet || receipt.Items[0].OperationCode == FpCmdCode.FdAdvance_1 || receipt.Items[0].OperationCode == FpCmdCode.FdPrepayment_2)
                 {
                     sno = FPrintConfig.SnoDefault;
                 }
@@ -2906,7 +2906,7 @@ namespace FiscalPrinter.Devices
                 var sno = receipt.Items[0].TaxSystemNum;
                 // Prepayment and deposit-payment refunds, like code 99, use the configured default
                 // tax system.
-                if (receipt.Items[0].TypeCheck == (int)TypeCheck.ОплатаДоЗавершения_2 || receipt.Items[0].TypeCheck == (int)TypeCheck.ОплатаСДепозита_5 || sno == 99)
+                if (receipt.Items[0].TypeCheck == (int)TypeCheck.ОплатаДоЗавершения_2 || receipt.Items[0].TypeCheck == (int)TypeCheck.ОплатаСДепозита_5 || sno == (int)TaxSystems.NotSet)
                 {
                     sno = FPrintConfig.SnoDefault;
                 }
@@ -3180,7 +3180,7 @@ namespace FiscalPrinter.Devices
                 Log.Debug("СНО на услуге: {TaxSystemNum}", sno);
                 if ((receipt.Items[0].TypeCheck == (int)TypeCheck.ОплатаДоЗавершения_2) ||
                     (receipt.Items[0].TypeCheck == (int)TypeCheck.ОплатаСДепозита_5) ||
-                    (sno == 99))
+                    (sno == (int)TaxSystems.NotSet))
                 {
                     sno = FPrintConfig.SnoDefault;
                     // For a deposit-payment refund the first item's name is cleared before
