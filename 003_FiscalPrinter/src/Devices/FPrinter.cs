@@ -508,9 +508,9 @@ namespace FiscalPrinter.Devices
             var mode = AtolFR.Mode;
             var advMode = AtolFR.AdvancedMode;
             var flSessionOpened = AtolFR.SessionOpened;
-            var flIsChParaPaperPres = true;
+            var flIsCheckPaperPres = true;
             // When paper checking is off in the config, paper is assumed present.
-            if (FPrintConfig.CheckReceiptRibbon) { flIsChParaPaperPres = AtolFR.CheckPaperPresent; }
+            if (FPrintConfig.CheckReceiptRibbon) { flIsCheckPaperPres = AtolFR.CheckPaperPresent; }
             
             var flIsKLentaPaperPres = AtolFR.ControlPaperPresent;
             var flCoverOpened = AtolFR.CoverOpened;
@@ -531,7 +531,7 @@ namespace FiscalPrinter.Devices
             }
 
             string strSess = (flSessionOpened ? "открыта" : "закрыта");
-            string strPaper = (flIsChParaPaperPres ? "есть" : "закончилась");
+            string strPaper = (flIsCheckPaperPres ? "есть" : "закончилась");
             string strCover = (flCoverOpened ? "открыта" : "закрыта");
             string strChek = "";
             switch (numCheckState)
@@ -567,7 +567,7 @@ namespace FiscalPrinter.Devices
             // The device is ready only when three things hold: there is paper or the receipt is
             // electronic, the cover is closed, and no check is open. The non-short-circuit & and |
             // evaluate every operand, but all are plain bools read above.
-            if ((receipt.IsEReceipt | flIsChParaPaperPres) & (!flCoverOpened) & (numCheckState == 0))
+            if ((receipt.IsEReceipt | flIsCheckPaperPres) & (!flCoverOpened) & (numCheckState == 0))
             {
                 if (fLogInfo)
                     Log.Verbose("{@Status}", strStatus);
