@@ -500,8 +500,7 @@ namespace FiscalPrinter.Devices
             AtolFR.SetMode();
             if (AtolFR.NewDocument() != 0)
             {
-                var jobInfo = " ФР не готов к работе. " + AtolFR.ResultDescription;
-                receipt.JobResult = jobInfo;
+                receipt.JobResult = " ФР не готов к работе. " + AtolFR.ResultDescription;
                 Log.Error(" ФР не готов к работе. {ResultDescription}", AtolFR.ResultDescription);
                 return false;
             }
@@ -1017,8 +1016,7 @@ namespace FiscalPrinter.Devices
 
                     if (AtolFR.CancelCheck() != 0)
                     {
-                        var err = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
-                        receipt.JobResult = err;
+                        receipt.JobResult = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
                         Log.Error("Ошибка при попытке отменить открытый чек! {ParserErrorFp}", ParserErrorFp());
                     }
                 }
@@ -1065,8 +1063,7 @@ namespace FiscalPrinter.Devices
 
                     if (AtolFR.CancelCheck() != 0)
                     {
-                        var err = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
-                        receipt.JobResult = err;
+                        receipt.JobResult = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
                         Log.Error("Ошибка при попытке отменить открытый чек! {ParserErrorFp}", ParserErrorFp());
                         return false;
                     }
@@ -1230,8 +1227,7 @@ namespace FiscalPrinter.Devices
 
                     if (AtolFR.CancelCheck() != 0)
                     {
-                        var err = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
-                        receipt.JobResult = err;
+                        receipt.JobResult = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
                         Log.Error("Ошибка при попытке отменить открытый чек! {ParserErrorFp}", ParserErrorFp());
                         return false;
                     }
@@ -1480,8 +1476,7 @@ namespace FiscalPrinter.Devices
 
                     if (AtolFR.CancelCheck() != 0)
                     {
-                        var err = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
-                        receipt.JobResult = err;
+                        receipt.JobResult = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
                         Log.Error("Ошибка при попытке отменить открытый чек! {ParserErrorFp}", ParserErrorFp());
                         return false;
                     }
@@ -1734,8 +1729,7 @@ namespace FiscalPrinter.Devices
 
                     if (AtolFR.CancelCheck() != 0)
                     {
-                        var err = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
-                        receipt.JobResult = err;
+                        receipt.JobResult = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
                         Log.Error("Ошибка при попытке отменить открытый чек! {ParserErrorFp}", ParserErrorFp());
                         return false;
                     }
@@ -2055,8 +2049,7 @@ namespace FiscalPrinter.Devices
 
                     if (AtolFR.CancelCheck() != 0)
                     {
-                        var err = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
-                        receipt.JobResult = err;
+                        receipt.JobResult = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
                         Log.Error("Ошибка при попытке отменить открытый чек! {ParserErrorFp}", ParserErrorFp());
                         return false;
                     }
@@ -2275,8 +2268,7 @@ namespace FiscalPrinter.Devices
 
                     if (AtolFR.CancelCheck() != 0)
                     {
-                        var err = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
-                        receipt.JobResult = err;
+                        receipt.JobResult = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
                         Log.Error("Ошибка при попытке отменить открытый чек! {ParserErrorFp}", ParserErrorFp());
                         return false;
                     }
@@ -2814,8 +2806,7 @@ namespace FiscalPrinter.Devices
 
                     if (AtolFR.CancelCheck() != 0)
                     {
-                        var err = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
-                        receipt.JobResult = err;
+                        receipt.JobResult = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
                         Log.Error("Ошибка при попытке отменить открытый чек! {ParserErrorFp}", ParserErrorFp());
                         return false;
                     }
@@ -3067,8 +3058,7 @@ namespace FiscalPrinter.Devices
 
                     if (AtolFR.CancelCheck() != 0)
                     {
-                        var err = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
-                        receipt.JobResult = err;
+                        receipt.JobResult = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
                         Log.Error("Ошибка при попытке отменить открытый чек! {ParserErrorFp}", ParserErrorFp());
                         return false;
                     }
@@ -3921,8 +3911,7 @@ namespace FiscalPrinter.Devices
 
                     if (AtolFR.CancelCheck() != 0)
                     {
-                        var err = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
-                        receipt.JobResult = err;
+                        receipt.JobResult = "Ошибка при попытке отменить открытый чек! " + ParserErrorFp();
                         Log.Error("Ошибка при попытке отменить открытый чек! {ParserErrorFp}", ParserErrorFp());
                         return false;
                     }
