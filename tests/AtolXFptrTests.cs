@@ -222,7 +222,7 @@ namespace Tests
             var reply = p.ValidateMarkingCodeByJson("010465998522302521jKM33GA=6*lWF\u001d93dGVz", ref code, ref description);
             Assert.Single(reply);
             Assert.Equal(19, code);
-            Assert.Equal(p.Tag2016Result(19), description);
+            Assert.Equal(p.Tag2106Result(19), description);
         }
 
         [Fact]

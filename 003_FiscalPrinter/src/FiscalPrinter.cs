@@ -215,7 +215,7 @@ namespace FiscalPrinter
         /// Maps a marking-code check result to a cashier message; codes without a case, such as 2,
         /// 4 or 6, return an empty string, so callers should not treat empty as success.
         /// </summary>
-        public string Tag2016Result(int tag)
+        public string Tag2106Result(int tag)
         {
             string str = "";
             switch (tag)

@@ -718,7 +718,7 @@ namespace FiscalPrinter.Devices
                     // 0, which produces the 2106 value.
                     bits.CopyTo(tag2106, 0);
                     mkCodeResult = tag2106[0];
-                    description = Tag2016Result(mkCodeResult);
+                    description = Tag2106Result(mkCodeResult);
                     Log.Debug("Результат проверки КМ: {C} {X}", mkCodeResult, description);
                 }
             }
@@ -761,7 +761,7 @@ namespace FiscalPrinter.Devices
                 } while (!fptr.getParamBool(65850));
 
                 result = fptr.getParamInt(65886);
-                sb.Append(Tag2016Result((int)result));
+                sb.Append(Tag2106Result((int)result));
                 // Every code is accepted regardless of the result value, so the device will allow
                 // it in the next receipt.
                 fptr.acceptMarkingCode();
@@ -877,7 +877,7 @@ namespace FiscalPrinter.Devices
 
                 // After a timeout, result is still 0xFFFF. It is converted to text and the code is
                 // accepted all the same.
-                description = Tag2016Result((int)result);
+                description = Tag2106Result((int)result);
                 fptr.acceptMarkingCode();
             }
             catch (Exception e)
@@ -1078,7 +1078,7 @@ namespace FiscalPrinter.Devices
                 }
                 var validationResult = ValidateMarkingCodeByParam(code, ref description, Atol10XConfig.ClearMarkingCodeValidationResult);
                 mkCodeResult = Convert.ToInt32(validationResult);
-                description = Tag2016Result(mkCodeResult);
+                description = Tag2106Result(mkCodeResult);
                 // ResultCode carries the raw tag 2106 value, while JobResult carries its text.
                 r.ResultCode = mkCodeResult;
                 r.JobResult = description;

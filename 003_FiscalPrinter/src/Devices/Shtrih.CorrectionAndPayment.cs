@@ -829,7 +829,7 @@ namespace FiscalPrinter.Devices
                         $"Код ответа ФН на команду онлайн-проверки: {KMServerErrorCode}{Environment.NewLine}" +
                         $"Результат проверки КМ. (Тег 2106 ФФД): {KMServerCheckingStatus}{Environment.NewLine}" +
                         $"Код: " + fullHexMarkingCode;
-                    description = Tag2016Result(KMServerCheckingStatus);
+                    description = Tag2106Result(KMServerCheckingStatus);
                     // -1 is taken to mean the printer got no answer from the marking operator, so
                     // a settings hint replaces the normal text.
                     if (KMServerCheckingStatus == -1)
