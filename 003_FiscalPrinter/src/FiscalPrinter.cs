@@ -438,8 +438,7 @@ namespace FiscalPrinter
                 case 11: return (10, $"Магадан, Южно-Сахалинск (UTC+11)");
                 case 12: return (11, $"Петропавловск-Камчатский, Анадырь (UTC+12)");
                 default:
-                    var inform = $"Неизвестный часовой пояс UTC+{offset}. Используется Москва (2).";
-                    return (2, inform);
+                    return (2, $"Неизвестный часовой пояс UTC+{offset}. Используется Москва (2).");
             }
         }
 
