@@ -478,7 +478,7 @@ namespace Tests
         {
             var p = Printer(tune: c => c.FrPaymentTypeCreditCard = (int)AtolPaymentTypes.electronically);
             var r = Gal(0, accountType);
-            Assert.Equal(atolType, p.GaltedorFiscalProxy(ref r).Paymentses[0].Type);
+            Assert.Equal(atolType, p.GaltedorFiscalProxy(ref r).Payments[0].Type);
         }
 
         [Theory]
@@ -491,7 +491,7 @@ namespace Tests
             var p = Printer(source: Jalrevex);
             var r = Web(0, typeClosePayment: typeClosePayment);
             r.PaymentMethod = paymentMethod;
-            Assert.Equal(atolType, p.JalrevexFiscalProxy(ref r).Paymentses[0].Type);
+            Assert.Equal(atolType, p.JalrevexFiscalProxy(ref r).Payments[0].Type);
         }
 
         [Theory]

@@ -2918,7 +2918,7 @@ namespace FiscalPrinter.Devices
                     Vatin = string.IsNullOrEmpty(receipt.PayerINN) ? null : receipt.PayerINN
                 },
                 Items = items,
-                Paymentses = new Payments[] { pays },
+                Payments = new Payments[] { pays },
                 Total = receipt.TotalSum,
             };
 
@@ -2995,7 +2995,7 @@ namespace FiscalPrinter.Devices
 
             if (receipt.IsEReceipt)
             {
-                result_tmp.Ectronically = true;
+                result_tmp.Electronically = true;
             }
 
             return result_tmp;
@@ -3657,7 +3657,7 @@ namespace FiscalPrinter.Devices
                     Vatin = string.IsNullOrEmpty(receipt.PayerINN) ? null : receipt.PayerINN
                 },
                 Items = items,
-                Paymentses = new Payments[] { pays },
+                Payments = new Payments[] { pays },
                 Total = receipt.TotalSum,
             };
 
@@ -3708,7 +3708,7 @@ namespace FiscalPrinter.Devices
             // built in the initializer, which this method never clears.
             if (!string.IsNullOrEmpty(receipt.ConsumerAddress) && receipt.IsEReceipt)
             {
-                result_tmp.Ectronically = true;
+                result_tmp.Electronically = true;
                 result_tmp.ClientInfo.EmailOrPhone = receipt.ConsumerAddress;
             }
 
@@ -4078,7 +4078,7 @@ namespace FiscalPrinter.Devices
                     Vatin = receipt.CashierINN
                 },
                 Items = items,
-                Paymentses = payments,
+                Payments = payments,
                 Total = Atol10XConfig.UseSno && receipt.Items[0].TotalSumBySno > 0 ?
                 receipt.Items[0].TotalSumBySno : receipt.TotalSum
             };
@@ -4130,11 +4130,11 @@ namespace FiscalPrinter.Devices
             }
             if (!string.IsNullOrEmpty(receipt.ConsumerAddress))
             {
-                // The address is attached only for e-receipts or internet sales. Ectronically
+                // The address is attached only for e-receipts or internet sales. Electronically
                 // follows IsEReceipt, so an internet sale can still print on paper.
                 if (receipt.IsEReceipt || receipt.Internet)
                 {
-                    result_tmp.Ectronically = receipt.IsEReceipt;  //выявление источника чека (E- ЭЛЕКТРОННЫЙ Прочерк - БУМАЖНЫЙ)
+                    result_tmp.Electronically = receipt.IsEReceipt;  //выявление источника чека (E- ЭЛЕКТРОННЫЙ Прочерк - БУМАЖНЫЙ)
 
                     if (result_tmp.ClientInfo == null)
                     {
@@ -4562,7 +4562,7 @@ namespace FiscalPrinter.Devices
                     Vatin = string.IsNullOrEmpty(receipt.PayerINN) ? null : receipt.PayerINN
                 },
                 Items = items,
-                Paymentses = payments,
+                Payments = payments,
                 Total = Atol10XConfig.UseSno && receipt.Items[0].TotalSumBySno > 0 ?
                 receipt.Items[0].TotalSumBySno : receipt.TotalSum
             };
@@ -4604,7 +4604,7 @@ namespace FiscalPrinter.Devices
             {
                 if (receipt.IsEReceipt || receipt.Internet)
                 {
-                    result_tmp.Ectronically = receipt.IsEReceipt;  //выявление источника чека (E- ЭЛЕКТРОННЫЙ Прочерк - БУМАЖНЫЙ)
+                    result_tmp.Electronically = receipt.IsEReceipt;  //выявление источника чека (E- ЭЛЕКТРОННЫЙ Прочерк - БУМАЖНЫЙ)
                     // The address is set on the ClientInfo created in the initializer, which
                     // always exists here.
                     result_tmp.ClientInfo.EmailOrPhone = receipt.ConsumerAddress;

@@ -17,13 +17,13 @@ namespace FiscalPrinter.Devices
         public Operator Operator { get; set; }
         public ClientInfo ClientInfo { get; set; }
         [JsonProperty("electronically")]
-        public bool Ectronically { get; set; }
+        public bool Electronically { get; set; }
         public bool Internet { get; set; }
         public string PaymentsPlace { get; set; }
         public TextItems[] PreItems { get; set; }
         public AtolXItems[] Items { get; set; }
         [JsonProperty("payments")]
-        public Payments[] Paymentses { get; set; }
+        public Payments[] Payments { get; set; }
         public decimal Total { get; set; }
         public TextItems[] PostItems { get; set; }
     }
